@@ -1,0 +1,35 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace Compilers {
+	public class Settings {
+		public string Architecture;
+		public string Debug;
+		public string Format;
+		public string Entry;
+
+		/// <summary>
+		/// Only Architecture and Debug are read, in the same order that Save writes them, so Format
+		/// and Entry remain null.
+		/// </summary>
+		public Settings(BinaryReader br) {
+			Architecture = br.ReadString();
+			Debug = br.ReadString();
+		}
+
+		public Settings() {
+			Architecture = "x86";
+			Debug = "false";
+			Format = "console";
+			Entry = "Main";
+		}
+
+		/// <summary>
+		/// The write order must match the BinaryReader constructor.
+		/// </summary>
+		public void Save(BinaryWriter bw) {
+			bw.Write(Architecture);
+			bw.Write(Debug);
+		}
+	}
+}
