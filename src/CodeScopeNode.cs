@@ -275,7 +275,7 @@ namespace Compilers
 			{
 				return false;
 			}
-			else if (Result == CommRecognizerRes.None)
+			else if (Result == CommRecognizerRes.UnknownOp)
 			{
 				State.Messages.Add(MessageId.NotExpected, Original);
 				return false;

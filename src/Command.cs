@@ -85,7 +85,7 @@ namespace Compilers
 
                 foreach(IdExpressionNode IdNode in Vars.AssignedIds)
                 {
-                    Data.OnAssign(State, IdNode.Id);
+                    Data.OnAssign(State, IdNode.Id, IdNode);
                 }
 
                 foreach(IdExpressionNode IdNode in Vars.UsedBeforeAssignIds)

@@ -886,6 +886,40 @@ namespace Compilers
 
 
 
+	public class AsmCommRecognizer: CommRecognizer
+		{
+		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
+			{
+			return CommRecognizerRes.UnknownOp;
+			}
+		}
+
+	public class IfCommRecognizer: CommRecognizer
+		{
+		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
+			{
+			return CommRecognizerRes.UnknownOp;
+			}
+		}
+
+	public class ElseCommRecognizer: CommRecognizer
+		{
+		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
+			{
+			return CommRecognizerRes.UnknownOp;
+			}
+		}
+
+	public class LabelCommRecognizer: CommRecognizer
+		{
+		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
+			{
+			return CommRecognizerRes.UnknownOp;
+			}
+		}
+
+
+
 	public class AsCommRecognizers: MultiCommRecognizer
 		{
 		/// <summary>

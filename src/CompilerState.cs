@@ -39,7 +39,7 @@ namespace Compilers
         {
             get
             {
-                return Format == ImageFormat.Console || Format == ImageFormat.PE || Format == ImageFormat.MSCoff;
+                return Format == ImageFormat.Console || Format == ImageFormat.GUI || Format == ImageFormat.MSCoff;
             }
         }
 

@@ -27,6 +27,15 @@ namespace Compilers
             return base.GetExprRec(Name, PlugIn, Mode);
         }
 
+        /// <summary>
+        /// An enum body holds only its values.
+        /// </summary>
+        public override Variable CreateVariable(PString Name, Type Type, ModifierList Mods = null)
+        {
+            State.Messages.Add(MessageId.CannotDeclVar, Name);
+            return null;
+        }
+
         public override bool ProcessScope()
         {
             if(!GetEnumValues(Source, Type))

@@ -78,7 +78,7 @@ namespace Compilers
         /// <param name="Name">Name of the type</param>
         /// <param name="TypeOfValues">Definition-type of the enum-type values</param>
         /// <param name="Values">The definition-values of the enum-type</param>
-        public EnumType(IdContainer Container, PString Name, Type TypeOfValues, EnumValue[] Values)
+        public EnumType(IdContainer Container, PString Name, Type TypeOfValues, EnumValue[] Values = null)
             : base(Container, Name)
         {
             this.TypeOfValues = TypeOfValues;
@@ -202,7 +202,7 @@ namespace Compilers
         /// <param name="Name">Name of the type</param>
         /// <param name="TypeOfValues">Definition-type of the flag-type values</param>
         /// <param name="Values">The definition-values of the flag-type</param>
-        public FlagType(IdContainer Container, PString Name, Type TypeOfValues, EnumValue[] Values)
+        public FlagType(IdContainer Container, PString Name, Type TypeOfValues, EnumValue[] Values = null)
             : base(Container, Name, TypeOfValues, Values)
         {
         }

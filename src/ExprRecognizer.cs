@@ -491,8 +491,8 @@ public class MultiplicativeRecognizer : ExprRecognizer {
     public MultiplicativeRecognizer() { Operators = NewLineLeft = NewLineRight = new string[] { "*", "/", "%" }; }
 
     public override ExprRecognizerRes Recognize(PString Code, ExprPlugIn PlugIn, ref ExpressionNode Ret) {
-        // MinIndex 1 stops the search from matching an operator in the first character.
-        FindRes Find = StringHelper.Find(Code.String, Operators, Skip, true, false, null, true, MinIndex: 1);
+        // End 1 stops the backward search from matching an operator in the first character.
+        FindRes Find = StringHelper.Find(Code.String, Operators, Skip, true, false, null, true, End: 1);
         if (Find.Position != -1) {
             List<ExpressionNode> Args = Expressions.TwoParamOpNode(Code, Find, PlugIn);
             if (Args == null) return ExprRecognizerRes.Failed;

@@ -208,4 +208,32 @@ namespace Compilers
 			return ExprRecognizerRes.Succeeded;
 			}
 		}
-	}
+	
+	/// <summary>
+	/// The parser's helpers that build expression trees.
+	/// </summary>
+	public static class Expressions
+		{
+		public static ExpressionNode NewExpressionTree(PString Code, ExprPlugIn PlugIn, bool End) { throw new NotImplementedException(); }
+		public static ExpressionNode Recognize(PString Code, ExprPlugIn PlugIn, bool CallNewNode) { throw new NotImplementedException(); }
+		public static ConstExpressionNode GetBoolValue(IdContainer Container, bool Value, PString Code) { throw new NotImplementedException(); }
+		public static ConstExpressionNode GetBoolValue(BoolType Type, bool Value, PString Code) { throw new NotImplementedException(); }
+		public static ConstExpressionNode GetFloatValue(IdContainer Container, double Value, PString Code) { throw new NotImplementedException(); }
+		public static ConstExpressionNode GetIntValue(IdContainer Container, int Value, PString Code) { throw new NotImplementedException(); }
+		public static ConstExpressionNode ConvStrToConst(CompilerState State, PString Code, string String, Type Type, IdContainer Container, int Radix, bool Neg) { throw new NotImplementedException(); }
+		public static bool IsLiteral(string String) { throw new NotImplementedException(); }
+		public static ExpressionNode GetLiteral(ExprPlugIn PlugIn, PString Code) { throw new NotImplementedException(); }
+		public static ExpressionNode GetId(ExprPlugIn PlugIn, PString Code, IdContainer Container) { throw new NotImplementedException(); }
+		public static bool IsCastString(CompilerState State, string String) { throw new NotImplementedException(); }
+		public static FindRes Find2(CompilerState State, string String, string[] Operators, string[] Skip) { throw new NotImplementedException(); }
+		public static int AsFindParamPosition(CompilerState State, string String) { throw new NotImplementedException(); }
+		public static List<ExpressionNode> TwoParamOpNode(PString Code, FindRes Find, ExprPlugIn PlugIn) { throw new NotImplementedException(); }
+		public static ExpressionNode OneParamOpNode(PString Code, ExprPlugIn PlugIn, Operator Op, int OpLength = 1) { throw new NotImplementedException(); }
+		public static ExpressionNode IncDecNode(PString Code, ExprPlugIn PlugIn, Operator Op, int OpLength) { throw new NotImplementedException(); }
+		public static List<ExpressionNode> CreateParamNodes(ExprPlugIn PlugIn, PString Code, ExpressionNode First, PString Params, int Count = -1) { throw new NotImplementedException(); }
+		public static List<PString> ConstructCallIndexParams(CompilerState State, PString Left, PString Right) { throw new NotImplementedException(); }
+		public static ExpressionNode CreateCallIndexExpr(PString Code, ExprPlugIn PlugIn, Operator Op, List<PString> Params) { throw new NotImplementedException(); }
+		public static ExpressionNode CreateCallIndexExpr(PString Code, ExprPlugIn PlugIn, Operator Op, List<ExpressionNode> Params) { throw new NotImplementedException(); }
+		public static ExpressionNode CreateFuncCallNode(PString Code, ExprPlugIn PlugIn) { throw new NotImplementedException(); }
+		}
+}

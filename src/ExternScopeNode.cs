@@ -4,7 +4,7 @@ namespace Compilers
 {
     public class ExternScopeNode : ProcessableScope
     {
-        public ExternScopeNode(IdContainer Parent, PString[] Source) : base(Parent, Source) { }
+        public ExternScopeNode(IdContainer Parent, PString[] Source = null) : base(Parent, Source) { }
         public override Variable CreateVariable(PString Name, Type Type, ModifierList Mods = null)
         {
             throw new NotImplementedException();

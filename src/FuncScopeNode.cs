@@ -68,7 +68,7 @@ namespace Compilers
                     RetMembers = new List<Identifier>();
                     foreach (var member in tupleType.Members)
                     {
-                        RetMembers.Add(new PackedMemberId(this, member.Name, member.Type, RetVar, member));
+                        RetMembers.Add(new PackedMemberId(this, member.Name, (member as MemberVariable).Type, RetVar, member));
                     }
                 }
             }

@@ -8,7 +8,7 @@ namespace Compilers
 		public FuncScopeNode FunctionScope;
 		public FunctionType Type;
 
-		public Function(IdContainer Container, PString Name, FunctionType Type, FuncScopeNode Scope)
+		public Function(IdContainer Container, PString Name, FunctionType Type, FuncScopeNode Scope = null)
 			: base(Container, Name)
 		{
 			this.Type = Type;

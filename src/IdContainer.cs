@@ -489,7 +489,7 @@ namespace Compilers
 
 			// Find skips dots inside brackets and quotes, so only a top-level dot splits the
 			// structured name from the member.
-			int Index = Code.String.Find('.', AllowBrackets: true, AllowSQ: true);
+			int Index = Code.String.Find('.', InZ: true);
 			if (Index != -1)
 			{
 				PString StructuredName = Code.Substring(0, Index);
@@ -512,7 +512,7 @@ namespace Compilers
 				return MemberId;
 			}
 
-			Index = Code.String.Find(',', AllowBrackets: true, AllowSQ: true);
+			Index = Code.String.Find(',', InZ: true);
 			if (Index != -1)
 			{
 				return CreateTupleType(Code, true, EnableMessages) as T;

@@ -49,7 +49,7 @@ namespace Compilers
 
         public virtual bool ProcessScope()
         {
-            return ForEachLine(_ProcessScopeFunc, ProcessSubScopes: true);
+            return ForEachLine(_ProcessScopeFunc);
         }
 
         public virtual bool OnUnTypedFuncDecl(ModifierList Mods, PString Name, VarDeclList Params, PString[] Inner)

@@ -205,10 +205,14 @@ namespace Compilers
 
         /// <summary>
         /// Every argument but the last is a source file, and the last is the output assembly path.
-        /// At least one input and one output are required.
+        /// At least one input and one output are required; a single -pipe starts the project loop
+        /// and a single -ftest writes the stress source.
         /// </summary>
         public static void Main(string[] Args)
         {
+            if (Args.Length == 1 && Args[0] == "-pipe") { Pipe(); return; }
+            if (Args.Length == 1 && Args[0] == "-ftest") { MakeFTest(); return; }
+
             if (Args.Length < 2)
             {
                 Console.WriteLine("Command line error");

@@ -110,8 +110,8 @@ namespace Compilers
         {
             Name = Name.ToLower();
 
-            Type type = typeof(Settings);
-            System.Reflection.FieldInfo Info = type.GetField(Name);
+            System.Type type = typeof(Settings);
+            System.Reflection.FieldInfo Info = type.GetField(Name, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
 
             if (Info == null)
             {
@@ -243,7 +243,7 @@ namespace Compilers
             // DLL formats may leave the entry empty.
             if (Settings.Entry == "" && (State.Format == ImageFormat.GUI || State.Format == ImageFormat.Console))
             {
-                State.Messages.Add(MessageId.EntryNotSpecified, null);
+                State.Messages.Add(MessageId.EntryNotSpecified);
 
                 Res = false;
             }
@@ -256,7 +256,7 @@ namespace Compilers
             {
                 foreach (var WSetting in WSettings)
                 {
-                    State.Messages.Add(MessageId.WrongSettings, null, WSetting);
+                    State.Messages.Add(MessageId.WrongSettings, (PString)null, WSetting);
                 }
 
                 return false;

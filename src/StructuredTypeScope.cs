@@ -110,7 +110,7 @@ namespace Compilers
                     return null;
                 }
                 PString _Constructor = Str_Mem.TrimmedSubstring(1, ParamPos);
-                FuncParams = Str_Mem.TrimmedSubstring(ParamPos).TrimOneBracket();
+                FuncParams = BracketHelper.TrimOneBracket(Str_Mem.TrimmedSubstring(ParamPos));
                 // Only "base" is accepted as the initializer target.
                 if (_Constructor.String == "base")
                 {

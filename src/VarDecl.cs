@@ -113,7 +113,7 @@ namespace Compilers
 		public PString Declaration, Name, InitString, TypeName;
 		public Type Type;
 
-		public VarDecl(PString Declaration, PString TypeName, Type Type, PString Name, PString InitString)
+		public VarDecl(PString Declaration, PString TypeName, Type Type, PString Name = null, PString InitString = null)
 		{
 			this.Declaration = Declaration;
 			this.TypeName = TypeName;

@@ -176,7 +176,7 @@ namespace Compilers
             }
         }
 
-        public x86Architecture(bool x86_64)
+        public x86Architecture(bool x86_64 = false)
         {
             this.x86_64 = x86_64;
         }
@@ -288,7 +288,7 @@ namespace Compilers
         /// <summary>
         /// Ids 4 and 5 have byte forms (sil/dil) only in 64-bit mode.
         /// </summary>
-        public bool RegExists(int Index, int Size, bool HighBytes)
+        public bool RegExists(int Index, int Size, bool HighBytes = false)
         {
             if (Index >= RegCount)
                 return false;

@@ -2601,7 +2601,7 @@ namespace Compilers
                     Append("	format MS COFF\n");
             }
             else
-            if (State.Format == ImageFormat.Default)
+            if (State.Format == ImageFormat.GUI)
             {
                 if (Arch.x86_64)
                     Append("	format PE64 GUI 4.0\n");

@@ -786,7 +786,7 @@ namespace Compilers
 			}
 			
 			var Op = Node as OpExpressionNode;
-			var OpEr = Op != null ? Op.Operator : Operator.None;
+			var OpEr = Op != null ? Op.Operator : Operator.Nothing;
 			// Tuple members with slot indices Index+1, Index+2 and so on are written straight into
 			// their part of the tuple's output. For example, member 1 goes to slot Index+2 at that
 			// member's offset.

@@ -130,7 +130,7 @@ namespace Compilers
                 Type type = local.Type;
                 // Value types and locals that cannot live in registers may go to registers or
                 // memory; others must get a general register.
-                var flags = (type is ValueType) || local.CanBeInReg == false ? x86DataCalcPos.GRegMem : x86DataCalcPos.GReg;
+                var flags = (type is ValueType) || local.CanBeInReg == false ? x86DataCalcPos.GRegMem : x86DataCalcPos.GeneralReg;
                 local.ArchData = alloc.Alloc(type.Size, Arch.GetAlign(type), flags, null);
             }
 

@@ -76,7 +76,7 @@ namespace Compilers
         {
             // Int constants print signed so negative values appear with a minus sign; every other
             // type prints its raw bytes as unsigned.
-            if (Data.Type == ConstDataType.Int)
+            if (Data.Type == ConstDataType.Signed)
                 return Signed.ToString();
             else return Unsigned.ToString();
         }

@@ -1,0 +1,11 @@
+namespace Compilers
+{
+    public class TypeMgrPlugIn : ExprPlugIn
+    {
+        public Type RetType;
+
+        public TypeMgrPlugIn(IdContainer Container) : base(Container)
+        {
+        }
+    }
+}
