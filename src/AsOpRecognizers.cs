@@ -31,6 +31,7 @@ namespace Compilers
 			Recognizers.Add(new CastRecognizer());
 			Recognizers.Add(new NegateRecognizer());
 			Recognizers.Add(new NotRecognizer());
+			Recognizers.Add(new ComplementRecognizer());
 			Recognizers.Add(new AddressRecognizer());
 			Recognizers.Add(new IncDecRecognizer());
 			Recognizers.Add(new IndirectionRecognizer());

@@ -957,12 +957,12 @@ namespace Compilers
         public override void GetAsmCode(Compiler Compiler)
         {
             Compiler.Append("\t");
-            // Only string items are emitted; an expression node in the list throws here.
+            // A referenced identifier is written as the place the architecture gave it.
             foreach(object Item in List)
                 if(Item is string)
                     Compiler.Append(Item as string);
                 else 
-                    throw new Exception("ERROR");
+                    Compiler.Append((Item as IdExpressionNode).Id.ArchData.ToString());
             Compiler.Append("\n");
         }
 

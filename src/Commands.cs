@@ -116,9 +116,7 @@ namespace Compilers
 					}
 
 
-				// It is given the BreakLabel of the enclosing scope, the same label break uses;
-				// what jump is emitted is left to ContinueCommand.
-				ContinueCommand Comm = Scope.CreateContinueCommand(BrScope.BreakLabel);
+				ContinueCommand Comm = Scope.CreateContinueCommand(BrScope.ContinueLabel);
 				if(!Scope.AddCommand(Word, Comm, true))
 					return CommRecognizerRes.Failed;
 
@@ -203,8 +201,13 @@ namespace Compilers
 				// an earlier case, which add no new command to the scope.
 				Command LastCmd = Scope.LastCommand;
 
-				// The body is taken before the switch check, so a body that cannot be extracted is
-				// reported ahead of a missing switch.
+				// The header is split at its colon first, so the body starts with the statement
+				// after it. The body is taken before the switch check, so a body that cannot be
+				// extracted is reported ahead of a missing switch.
+				PString SCase = SwitchCommRecognizer.ChkCaseDef(Code, Scope, ref Line);
+				if(SCase == null)
+					return CommRecognizerRes.Failed;
+
 				PString[] Inner = Scope.FInnerScope(Code, Line, Index, true, true);
 				if(Inner == null)
 					return CommRecognizerRes.Failed;
@@ -216,11 +219,6 @@ namespace Compilers
 					State.Messages.Add(MessageId.CaseWithoutSwitch, Code);
 					return CommRecognizerRes.Failed;
 					}
-
-
-				PString SCase = SwitchCommRecognizer.ChkCaseDef(Code, Scope, ref Line);
-				if(SCase == null)
-					return CommRecognizerRes.Failed;
 
 				// "case :" with nothing before the colon is rejected as an incomplete expression.
 				if(SCase.StrLen == 0)
@@ -288,6 +286,10 @@ namespace Compilers
 				CompilerState State = Scope.State;
 				Command LastCmd = Scope.LastCommand;
 
+				PString SCase = SwitchCommRecognizer.ChkCaseDef(Code, Scope, ref Line);
+				if(SCase == null)
+					return CommRecognizerRes.Failed;
+
 				PString[] Inner = Scope.FInnerScope(Code, Line, Index, true, true);
 				if(Inner == null)
 					return CommRecognizerRes.Failed;
@@ -307,12 +309,6 @@ namespace Compilers
 					State.Messages.Add(MessageId.SwitchAlreadyHasDef, Code);
 					return CommRecognizerRes.Failed;
 					}
-
-
-
-				PString SCase = SwitchCommRecognizer.ChkCaseDef(Code, Scope, ref Line);
-				if(SCase == null)
-					return CommRecognizerRes.Failed;
 
 				// Any text between "default" and the colon is reported as unexpected.
 				if(SCase.StrLen != 0)
@@ -886,34 +882,249 @@ namespace Compilers
 
 
 
+	/// <summary>
+	/// Recognizes "asm". The text after the keyword and each line of an indented block below it
+	/// become one AsmCommand apiece, since an AsmCommand emits a single line of assembly. In that
+	/// text $name refers to an identifier.
+	/// </summary>
 	public class AsmCommRecognizer: CommRecognizer
 		{
 		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
 			{
+			if(Word.String == "asm")
+				{
+				CompilerState State = Scope.State;
+				bool Success = true;
+
+
+				// Line is passed as the inline part, so with both an inline text and a block the
+				// inline text is the first line.
+				PString[] Inner = Scope.FInnerScope(Code, Line, Index, true, true);
+				if(Inner == null)
+					return CommRecognizerRes.Failed;
+
+
+				foreach(PString AsmLine in Inner)
+					{
+					if(AsmLine == null)
+						continue;
+
+					PString AsmCode = AsmLine.Trim();
+					if(AsmCode.String == "")
+						continue;
+
+
+					// Every line is processed even after a failure, so each bad reference is
+					// reported.
+					AsmCommand Comm = Scope.CreateAsmCommand();
+					if(!Comm.Process(State, AsmCode) || !Scope.AddCommand(AsmCode, Comm, true))
+						Success = false;
+					}
+
+
+				if(Success)
+					return CommRecognizerRes.Succeeded;
+
+				return CommRecognizerRes.Failed;
+				}
+
 			return CommRecognizerRes.UnknownOp;
 			}
 		}
 
+
+
+	/// <summary>
+	/// Recognizes "if cond" followed by an indented block, and the one-line "if cond then
+	/// statement". The if creates the ConditionCommand with its first part; else lines add the
+	/// rest.
+	/// </summary>
 	public class IfCommRecognizer: CommRecognizer
 		{
+		/// <summary>
+		/// Adds a condition part to Comm from the text after "if". The statement after "then", or
+		/// the indented block when nothing follows "then", is the part's Then scope. Without "then"
+		/// a block must follow, otherwise MissingThen is reported. For "x > 0 then y = 1" the
+		/// condition is "x > 0" and the Then scope holds the single line "y = 1".
+		/// </summary>
+		public static bool ProcessCondPart(PString Code, PString Line, int Index, CodeScopeNode Scope, ConditionCommand Comm)
+			{
+			CompilerState State = Scope.State;
+
+			PString CondStr = Line;
+			PString[] Inner = null;
+
+			FindRes FRes = StringHelper.Find(Line.String, new string[]{"then"}, null, true, true);
+			if(FRes.Position != -1)
+				{
+				CondStr = Line.TrimmedSubstring(0, FRes.Position);
+				PString ThenStr = Line.TrimmedSubstring(FRes.Position + FRes.String.Length);
+
+				Inner = Scope.FInnerScope(Code, ThenStr, Index, true, true);
+				if(Inner == null)
+					return false;
+				}
+			else
+				{
+				Inner = Scope.FInnerScope(Code, null, Index, true, false);
+				if(Inner == null)
+					return false;
+
+				if(Inner.Length == 0)
+					{
+					State.Messages.Add(MessageId.MissingThen, Code);
+					return false;
+					}
+				}
+
+
+			// The part is created only once its body is known, so Then is never null.
+			CondPart IPart = Comm.CreateCondition();
+			IPart.Then = IPart.CreateCodeScopeNode(Inner);
+
+
+
+			MultiPlugIn PlugIn = IPart.GetPlugIn();
+			PlugIn.GetPlugIn<TypeMgrPlugIn>().RetType = Scope.GlobalScope.BoolType;
+			if((IPart.Condition = Expressions.NewExpressionTree(CondStr, PlugIn, true)) == null)
+				return false;
+
+
+			// The body is processed only after its condition is built. The one-line statement
+			// goes through the command recognizers like any line of a block.
+			return IPart.Then.ProcessCode();
+			}
+
+
 		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
 			{
+			if(Word.String == "if")
+				{
+				ConditionCommand Comm = Scope.CreateConditionCommand();
+				bool Success = ProcessCondPart(Code, Line, Index, Scope, Comm);
+
+
+				// The command is added even when its part failed, so a following else does not
+				// join an earlier if.
+				if(!Scope.AddCommand(Code, Comm, true))
+					Success = false;
+
+
+				if(Success)
+					return CommRecognizerRes.Succeeded;
+
+				return CommRecognizerRes.Failed;
+				}
+
 			return CommRecognizerRes.UnknownOp;
 			}
 		}
 
+
+
+	/// <summary>
+	/// Recognizes "else" and "else if cond", each with a block or on one line. It adds no command
+	/// of its own: "else if" adds a condition part to the if directly before it, and a plain else
+	/// becomes the Else scope of that if's last part.
+	/// </summary>
 	public class ElseCommRecognizer: CommRecognizer
 		{
 		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
 			{
+			if(Word.String == "else")
+				{
+				CompilerState State = Scope.State;
+				ConditionCommand Comm = Scope.LastCommand as ConditionCommand;
+
+
+				// A switch is a condition command too, but its parts come from case and default.
+				// An if that already ended in a plain else takes nothing more.
+				if(Comm == null || Comm is SwitchCommand || Comm.HasElseNIf())
+					{
+					// The block is still taken, so its lines are not read as statements of this
+					// scope.
+					Scope.InnerScope(null, Index, true);
+					State.Messages.Add(MessageId.NoMatchingIf, Code);
+					return CommRecognizerRes.Failed;
+					}
+
+
+
+				PString IfLine = Line.Copy();
+				if(IfLine.Word().String == "if")
+					{
+					if(!IfCommRecognizer.ProcessCondPart(Code, IfLine, Index, Scope, Comm))
+						return CommRecognizerRes.Failed;
+
+					return CommRecognizerRes.Succeeded;
+					}
+
+
+
+				PString[] Inner = Scope.FInnerScope(Code, Line, Index, true, true);
+				if(Inner == null)
+					return CommRecognizerRes.Failed;
+
+
+				CondPart IPart = Comm.LastCondition;
+				IPart.Else = IPart.CreateCodeScopeNode(Inner);
+
+
+				if(!IPart.Else.ProcessCode())
+					return CommRecognizerRes.Failed;
+
+
+				return CommRecognizerRes.Succeeded;
+				}
+
 			return CommRecognizerRes.UnknownOp;
 			}
 		}
 
+
+
+	/// <summary>
+	/// Recognizes "label name", the target of goto. The keyword form keeps labels apart from
+	/// "case x:" and "default:" lines. Labels belong to the whole function, so a name can be
+	/// defined only once in it.
+	/// </summary>
 	public class LabelCommRecognizer: CommRecognizer
 		{
 		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
 			{
+			if(Word.String == "label")
+				{
+				CompilerState State = Scope.State;
+				FuncScopeNode FScope = Scope.FuncScope;
+
+
+				if(!Helper.IsValidIdentifierName(Line.String))
+					{
+					State.Messages.Add(MessageId.NotValidName, Line);
+					return CommRecognizerRes.Failed;
+					}
+
+
+				if(FScope.GetLabelCmd(Line.String) != null)
+					{
+					State.Messages.Add(MessageId.LabelAlreadyDefined, Line);
+					return CommRecognizerRes.Failed;
+					}
+
+
+				// FuncScopeNode.ProcessLabels binds the gotos to this list after the whole body
+				// is processed.
+				LabelCommand Comm = Scope.CreateLabelCommand(State.NextLabelIndex);
+				FScope.Labels.Add(Line.String, Comm);
+
+
+				if(!Scope.AddCommand(Code, Comm, true))
+					return CommRecognizerRes.Failed;
+
+
+				return CommRecognizerRes.Succeeded;
+				}
+
 			return CommRecognizerRes.UnknownOp;
 			}
 		}

@@ -74,16 +74,17 @@ namespace Compilers
         #region ====== Optimize and output ======
 
         /// <summary>
-        /// Puts the registered code in place of the jumps to its label, then leaves out the jumps
-        /// to the label right after them and the removable labels that nothing jumps to.
+        /// Leaves out the jumps to the label right after them, puts the registered code in place of
+        /// the other jumps to its label, and leaves out the removable labels that nothing jumps to.
         /// </summary>
         public void Optimize()
         {
+            SkipJumpsToNext();
             for (int i = 0; i < Instructions.Count; i++)
             {
                 ReplaceableJumpInstruction Jump = Instructions[i] as ReplaceableJumpInstruction;
                 ReplaceJumpsFunc Func;
-                if (Jump == null || !JumpReplacing.TryGetValue(Jump.Label, out Func)) continue;
+                if (Jump == null || Jump.Skip || !JumpReplacing.TryGetValue(Jump.Label, out Func)) continue;
 
                 Compiler Comp = State.Arch.CreateCompiler(State, Container);
                 Func(Comp);
@@ -93,7 +94,17 @@ namespace Compilers
                 RemovableLabels.UnionWith(Comp.RemovableLabels);
                 i += Comp.Instructions.Count - 1;
             }
+            SkipJumpsToNext();
 
+            HashSet<int> Targets = new HashSet<int>();
+            foreach (JumpInstruction Jump in Instructions.OfType<JumpInstruction>())
+                if (!Jump.Skip) Targets.Add(Jump.Label);
+            foreach (LabelInstruction Label in RemovableLabels)
+                if (!Targets.Contains(Label.Label)) Label.Skip = true;
+        }
+
+        void SkipJumpsToNext()
+        {
             for (int i = 0; i < Instructions.Count; i++)
             {
                 JumpInstruction Jump = Instructions[i] as JumpInstruction;
@@ -101,12 +112,6 @@ namespace Compilers
                 for (int j = i + 1; j < Instructions.Count && Instructions[j] is LabelInstruction Next; j++)
                     if (Next.Label == Jump.Label) { Jump.Skip = true; break; }
             }
-
-            HashSet<int> Targets = new HashSet<int>();
-            foreach (JumpInstruction Jump in Instructions.OfType<JumpInstruction>())
-                if (!Jump.Skip) Targets.Add(Jump.Label);
-            foreach (LabelInstruction Label in RemovableLabels)
-                if (!Targets.Contains(Label.Label)) Label.Skip = true;
         }
 
         public string GetAssembly()

@@ -365,8 +365,7 @@ namespace Compilers {
 			switch (OpNode.Operator) {
 				case Operator.Equal: return Expressions.GetBoolValue(BoolType, Dst.Bool == Src.Bool, OpNode.Code);
 				case Operator.Nonequal: return Expressions.GetBoolValue(BoolType, Dst.Bool != Src.Bool, OpNode.Code);
-				// For bool operands, Add folds as logical AND.
-				case Operator.Add: return Expressions.GetBoolValue(BoolType, Dst.Bool && Src.Bool, OpNode.Code);
+				case Operator.And: return Expressions.GetBoolValue(BoolType, Dst.Bool && Src.Bool, OpNode.Code);
 				case Operator.Or: return Expressions.GetBoolValue(BoolType, Dst.Bool || Src.Bool, OpNode.Code);
 				// True when exactly one operand is true.
 				case Operator.Xor: return Expressions.GetBoolValue(BoolType, (Dst.Bool || Src.Bool) && (!Dst.Bool || !Src.Bool), OpNode.Code);

@@ -29,16 +29,19 @@ namespace Compilers
         #region ====== Children ======
 
         /// <summary>
-        /// The direct children, LinkingNodes included; the shared nodes behind them are not listed.
+        /// The children and the shared nodes this node owns. A LinkingNode is not listed: the node
+        /// behind it is listed once, by its owner.
         /// </summary>
         public IEnumerable<ExpressionNode> EnumChildren
         {
-            get { return EnumChildrenF(NodeEnumMode.Nodes | NodeEnumMode.Linking); }
+            get { return EnumChildrenF(NodeEnumMode.NodesnLinked); }
         }
 
         public virtual IEnumerable<ExpressionNode> EnumChildrenF(NodeEnumMode Mode)
         {
-            yield break;
+            if (Mode.HasFlag(NodeEnumMode.Linked) && LinkedNodes != null)
+                foreach (LinkedExprNode LNode in LinkedNodes)
+                    yield return LNode.Node;
         }
 
         public virtual void ReplaceNodes(ExpressionNode From, ExpressionNode To)
@@ -73,8 +76,7 @@ namespace Compilers
             if (Begin && !Settings.Begin()) return null;
 
             CallChNewNode(Settings, CallToLinkedNodes);
-            if (EnumChildrenF(NodeEnumMode.Nodes | NodeEnumMode.Linking).Contains(null)) return null;
-            if (LinkedNodes != null && LinkedNodes.Any(x => x.Node == null)) return null;
+            if (EnumChildrenF(NodeEnumMode.NodesnLinked | NodeEnumMode.Linking).Contains(null)) return null;
 
             ExpressionNode Node = Settings.NewNode(this);
             if (Node != null && End) Node = Settings.End(Node);
@@ -156,7 +158,7 @@ namespace Compilers
             IdExpressionNode IdNode = this as IdExpressionNode;
             if (IdNode != null && (Id == null || IdNode.Id == Id)) return true;
 
-            foreach (ExpressionNode Child in EnumChildrenF(NodeEnumMode.NodesnLinked | NodeEnumMode.Linking))
+            foreach (ExpressionNode Child in EnumChildren)
                 if (Child.IdUsed(Id)) return true;
             return false;
         }

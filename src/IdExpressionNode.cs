@@ -17,7 +17,7 @@ namespace Compilers
         public override ExpressionNode Copy(CompilerState State, PString Code, ReplaceNodeFunc Func)
         {
             if (Code == null) Code = this.Code;
-            return Func(CopyData(new IdExpressionNode(Id, Code) { MustBeAssigned = MustBeAssigned }));
+            return Func(CopyData(new IdExpressionNode(Id, Code)));
         }
     }
 }

@@ -161,6 +161,8 @@ namespace Compilers
 					State.Messages.Add(MessageId.ZNumErr, MError);
 					return ExprRecognizerRes.Failed;
 				}
+				// Text after the closing bracket, as in "f(x).y", is left to the later recognizers.
+				if (ZPos != Code.StrLen - 1) return ExprRecognizerRes.UnknownOp;
 
 				Operator Op;
 

@@ -145,9 +145,10 @@ namespace Compilers
 
             int ElsoZJ = -1;
             var Left = Line;
-            // A '(' from position 1 on marks a function declaration; without one the line is read
-            // as variable declarations.
-            if ((ElsoZJ = Left.IndexOf('(', 1, true)) != -1)
+            // A '(' from position 1 on, before any '=', marks a function declaration; without one
+            // the line is read as variable declarations.
+            int EqPos = Left.IndexOf('=', 0, true);
+            if ((ElsoZJ = Left.IndexOf('(', 1, true)) != -1 && (EqPos == -1 || ElsoZJ < EqPos))
             {
                 var NameWithParams = Line.Copy();
                 // Text before the parenthesis holds the optional return type and the name; with no

@@ -109,7 +109,7 @@ namespace Compilers
                     State.Messages.Add(MessageId.NotExpected, Line);
                     return null;
                 }
-                PString _Constructor = Str_Mem.TrimmedSubstring(1, ParamPos);
+                PString _Constructor = Str_Mem.TrimmedSubstring(1, ParamPos - 1);
                 FuncParams = BracketHelper.TrimOneBracket(Str_Mem.TrimmedSubstring(ParamPos));
                 // Only "base" is accepted as the initializer target.
                 if (_Constructor.String == "base")

@@ -51,9 +51,6 @@ namespace Compilers
 				else if (First.String == "type") Keyword = TypeDeclType.TypeDef;
 				else continue;
 
-				// Consumed lines are nulled so later passes over the same source skip them.
-				Code[i] = null;
-
 				if (Keyword != TypeDeclType.TypeDef)
 				{
 					PString Name = Str.Word();
@@ -89,6 +86,9 @@ namespace Compilers
 				}
 				else
 				{
+					// Consumed lines are nulled so later passes over the same source skip them;
+					// InnerScope does this for the declarations with a body.
+					Code[i] = null;
 					List<PString> Args = new List<PString>();
 					ArgRecognizer ArgS = State.OpRecognizer.GetRecognizer<ArgRecognizer>();
 					if (!ArgS.SplitArgs(State, Str, Args, true)) Success = false;

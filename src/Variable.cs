@@ -92,7 +92,7 @@ namespace Compilers
 			{
 				Comp.Label(AsmName);
 
-				Type.Declare(Comp, GlbInitVal);
+				Type.RealType.Declare(Comp, GlbInitVal);
 				Comp.Append("\n");
 			}
 		}

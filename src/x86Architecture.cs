@@ -143,6 +143,8 @@ namespace Compilers
         public override int GetAlign(Type Type)
         {
             Type = Type.RealType;
+            if (Type is EnumType)
+                Type = (Type as EnumType).TypeOfValues.RealType;
             if (Type is NumberType || Type is BoolType)
             {
                 int TypeSize = Type.Size;
@@ -587,7 +589,7 @@ namespace Compilers
                     x86MoveCondBranch ElseMove = ElseCode as x86MoveCondBranch;
                     // If the else move reads a constant, then-constants are converted too, so both
                     // sides use memory sources.
-                    bool ConvToConst = ElseMove != null && ElseMove.Src is x86ConstPosition;
+                    bool ConvToConst = ElseMove == null || ElseMove.Src is x86ConstPosition;
                     ExpressionNode ThenExpr = GetExpr(Then);
                     CondBranch ThenCode = GetNodeCondBrach(Compiler, Global, ThenExpr, ConvToConst, true, true);
                     x86MoveCondBranch ThenMove = ThenCode as x86MoveCondBranch;

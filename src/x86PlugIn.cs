@@ -1,12 +1,570 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Compilers
 {
+    /// <summary>
+    /// The last plug-in of a function's expressions. At End it rewrites what the x86 back end has
+    /// no code for into what it has, and gives every node its x86NodeData: the expression's
+    /// x86ExprScope, the data slot the node's value is computed in (Index, -1 for none) and the
+    /// registers that the node destroys or must not use.
+    /// </summary>
     public class x86PlugIn : ExprPlugIn
     {
         public x86Architecture Arch;
+
+        x86ExprScope Scope;
+        int NextIndex;
+        x86RegList Clobbered;
+        List<x86ExprScope> Scopes;
+        HashSet<ExpressionNode> Placed;
 
         public x86PlugIn(x86Architecture Arch, IdContainer Container) : base(Container)
         {
             this.Arch = Arch;
         }
+
+        public override PlugInRes End(ref ExpressionNode Node)
+        {
+            NodeVariables Vars = Node.Vars;
+            Placed = new HashSet<ExpressionNode>();
+            Node = Lower(Node);
+            if (Node == null) return PlugInRes.Failed;
+
+            Clobbered = new x86RegList(Arch.RegCount);
+            Scopes = new List<x86ExprScope>();
+            Placed = new HashSet<ExpressionNode>();
+
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Node.Type is BoolType && (Op == null || (Op.Operator != Operator.Assignment && Op.Operator != Operator.Call)))
+                Node = Condition(Node);
+            Node = NewScope(Node, true);
+
+            // No slot, linked value or temporary register may be held in a register that a call
+            // or a division inside the expression destroys.
+            x86NodeData Data = Node.ArchData as x86NodeData;
+            Data.AllScopes = Scopes;
+            Data.AllUsedRegs = Clobbered;
+            foreach (x86ExprScope Sc in Scopes)
+            {
+                foreach (x86ExprDataPos Pos in Sc.DataPositions.Values)
+                    Pos.CantBe.SetUsed(Clobbered);
+                Sc.PreAllocated = new x86DataAllocator(Container, true);
+                Sc.PreAllocated.UsedRegs.SetUsed(Clobbered);
+            }
+
+            Node.Vars = Vars;
+            return PlugInRes.Succeeded;
+        }
+
+        #region ====== Lowering ======
+
+        Type IntType { get { return Container.GetType(typeof(SignedType), Arch.RegSize); } }
+
+        OpExpressionNode NewOp(Operator Op, Type Type, PString Code, params ExpressionNode[] Children)
+        {
+            return new OpExpressionNode(Op, Children.ToList(), Code) { Type = Type };
+        }
+
+        /// <summary>
+        /// A call of one of the runtime helpers that the architecture declares in every global
+        /// scope.
+        /// </summary>
+        ExpressionNode Helper(string Name, Type Type, PString Code, params ExpressionNode[] Args)
+        {
+            Function Func = Container.GlobalScope.GetIdRec<Function>(new PString(Name));
+            Func.SetUsed();
+            ExpressionNode FuncNode = new IdExpressionNode(Func, Code) { Type = Func.Type };
+            List<ExpressionNode> Children = new List<ExpressionNode>() { FuncNode };
+            for (int i = 0; i < Args.Length; i++)
+            {
+                Type ParamType = Func.Type.Params[i].Type;
+                Children.Add(Args[i].Type.Size == ParamType.Size ? Args[i] : new CastExpressionNode(ParamType, Args[i], Code));
+            }
+            return new OpExpressionNode(Operator.Call, Children, Code) { Type = Type };
+        }
+
+        /// <summary>
+        /// Rewrites the operators that the back end does not compile itself.
+        /// </summary>
+        ExpressionNode Lower(ExpressionNode Node)
+        {
+            if (!Placed.Add(Node)) return Node;
+            if (Node.LinkedNodes != null)
+                foreach (LinkedExprNode LNode in Node.LinkedNodes) LNode.Node = Lower(LNode.Node);
+
+            if (Node is IdExpressionNode)
+            {
+                // The x87 unit reads and writes floating point values only in memory.
+                LocalVariable Var = (Node as IdExpressionNode).Id as LocalVariable;
+                if (Var != null && Var.Type.RealType is FloatType) Var.CanBeInReg = false;
+                return Node;
+            }
+
+            if (Node is ConstExpressionNode)
+            {
+                // Besides 0, 1 and pi the x87 unit loads a constant from memory only.
+                ConstExpressionNode Const = Node as ConstExpressionNode;
+                if (!(Node.Type.RealType is FloatType) || Const.Double == 0 || Const.Double == 1 || Const.Double == Math.PI)
+                    return Node;
+                GlobalVariable Var = Container.GlobalScope.CreateExprConst(Const.Value, Node.Type);
+                return new IdExpressionNode(Var, Node.Code) { Type = Node.Type };
+            }
+
+            if (Node is CastExpressionNode)
+            {
+                CastExpressionNode Cast = Node as CastExpressionNode;
+                Cast.Child = Lower(Cast.Child);
+                Type From = Cast.Child.Type.RealType, To = Cast.Type.RealType;
+                if (From is UnsignedType && From.Size > Arch.RegSize && To is FloatType)
+                {
+                    ExpressionNode Call = Helper("ULongToFloat", Container.GetType(typeof(FloatType), 4), Node.Code, Cast.Child);
+                    return To.Size == 4 ? Call : new CastExpressionNode(Cast.Type, Call, Node.Code);
+                }
+                if (From is FloatType && To is UnsignedType && To.Size > Arch.RegSize)
+                    return Helper(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
+                return Node;
+            }
+
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Op == null) return Node;
+            List<ExpressionNode> Ch = Op.Children;
+            for (int i = 0; i < Ch.Count; i++) Ch[i] = Lower(Ch[i]);
+            Type T = Op.Type.RealType;
+            bool Long = T is NonFltNumType && T.Size > Arch.RegSize;
+            bool Signed = T is SignedType;
+
+            switch (Op.Operator)
+            {
+                case Operator.Not:
+                    return NewOp(Operator.Equal, Op.Type, Op.Code, Ch[0], new ConstExpressionNode(Ch[0].Type, false, Op.Code));
+                case Operator.Ref:
+                    Op.Operator = Operator.Address;
+                    break;
+                case Operator.Indirection:
+                    return NewOp(Operator.Index, Op.Type, Op.Code, Ch[0], new ConstExpressionNode(IntType, 0L, Op.Code));
+                case Operator.ASin:
+                    return Helper("Math_ArcSine", Op.Type, Op.Code, Ch[0]);
+                case Operator.ACos:
+                    return Helper("Math_ArcCosine", Op.Type, Op.Code, Ch[0]);
+                case Operator.Multiply:
+                    if (Long) return Helper("LongMul", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    break;
+                case Operator.Divide:
+                    if (Long) return Helper(Signed ? "LongDiv" : "ULongDiv", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    break;
+                case Operator.Modolus:
+                    if (Long) return Helper(Signed ? "LongMod" : "ULongMod", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    break;
+                case Operator.ShiftLeft:
+                    if (Long) return Helper("LongShiftLeft", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    break;
+                case Operator.ShiftRight:
+                    if (Long) return Helper(Signed ? "LongShiftRight" : "ULongShiftRight", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    break;
+                case Operator.Address:
+                    // A variable whose address is taken must live in memory.
+                    IdExpressionNode IdNode = Ch[0] as IdExpressionNode;
+                    if (IdNode != null) IdNode.Id.CanBeInReg = false;
+                    break;
+                case Operator.Call:
+                    // An argument that calls a function is computed before the others are passed,
+                    // so that call cannot destroy the registers that hold them.
+                    for (int i = 1; i < Ch.Count; i++)
+                        if (HasCall(Ch[i]))
+                        {
+                            LinkedExprNode LNode = new LinkedExprNode(Ch[i]);
+                            if (Op.LinkedNodes == null) Op.LinkedNodes = new List<LinkedExprNode>();
+                            Op.LinkedNodes.Add(LNode);
+                            Ch[i] = new LinkingNode(LNode, Ch[i].Code) { Type = Ch[i].Type };
+                        }
+                    break;
+            }
+            return Node;
+        }
+
+        static bool HasCall(ExpressionNode Node)
+        {
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Op != null && Op.Operator == Operator.Call) return true;
+            foreach (ExpressionNode Child in Node.EnumChildren)
+                if (HasCall(Child)) return true;
+            return false;
+        }
+
+        /// <summary>
+        /// The back end compiles a condition only as an operator that returns bool.
+        /// </summary>
+        ExpressionNode Condition(ExpressionNode Node)
+        {
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Op != null && Operators.IsBoolRetOp(Op.Operator)) return Node;
+            return NewOp(Operator.Equal, Node.Type, Node.Code, Node, new ConstExpressionNode(Node.Type, true, Node.Code));
+        }
+
+        #endregion
+        #region ====== Data slots ======
+
+        /// <summary>
+        /// Places a node that opens a scope: the root of the expression or a linked node, whose
+        /// value is computed in a slot.
+        /// </summary>
+        ExpressionNode NewScope(ExpressionNode Node, bool Root)
+        {
+            x86ExprScope Parent = Scope;
+            int Index = NextIndex;
+
+            Scope = new x86ExprScope(Parent, Container);
+            if (Parent != null) Parent.Children.Add(Scope);
+            Scopes.Add(Scope);
+            // Slot 0 is left free: the data position calculator reads it as the value of an
+            // assignment whose right side has no slot of its own.
+            NextIndex = 1;
+
+            // A call that returns a structure needs a place for it even when its value is unused.
+            if (!Root || Node.Type is ValueType && Node is OpExpressionNode && (Node as OpExpressionNode).Operator == Operator.Call)
+                Node = Value(Node);
+            else Node = Place(Node, -1);
+
+            (Node.ArchData as x86NodeData).NewScope = true;
+            Scope = Parent;
+            NextIndex = Index;
+            return Node;
+        }
+
+        int NewSlot()
+        {
+            return NextIndex++;
+        }
+
+        x86NodeData SetData(ExpressionNode Node, int Index, x86DataCalcPos Pos = x86DataCalcPos.GRegMem, x86RegList CantBe = null)
+        {
+            x86NodeData Data = new x86NodeData() { Index = Index, CantBe = CantBe };
+            if (Index != -1) Data.DataCalcPos = Pos & x86Architecture.TypePos(Node.Type);
+            Node.ArchData = Data;
+            Scope.NewDataPosition(Node);
+            return Data;
+        }
+
+        void SetOutput(ExpressionNode Node, x86DataPosition Output, params int[] Regs)
+        {
+            x86NodeData Data = SetData(Node, -1);
+            Data.Output = Output;
+            Data.UsedRegs = new x86RegList(Arch.RegCount);
+            foreach (int Reg in Regs)
+                Data.UsedRegs.SetUsed(Reg, Arch.RegSize);
+            Clobbered.SetUsed(Data.UsedRegs);
+        }
+
+        x86RegList Regs(params int[] Indexes)
+        {
+            x86RegList List = new x86RegList(Arch.RegCount);
+            foreach (int Index in Indexes)
+                List.SetUsed(Index, Arch.RegSize);
+            return List;
+        }
+
+        /// <summary>
+        /// A cast to the node's own type: the back end compiles it as a move into its slot.
+        /// </summary>
+        ExpressionNode Move(ExpressionNode Node, int Index, x86DataCalcPos Pos = x86DataCalcPos.GRegMem, x86RegList CantBe = null)
+        {
+            CastExpressionNode Cast = new CastExpressionNode(Node.Type, Node, Node.Code);
+            SetData(Cast, Index, Pos, CantBe);
+            return Cast;
+        }
+
+        /// <summary>
+        /// Whether the back end finds the node's value where the node is, without a slot: in a
+        /// variable, a constant, memory, a fixed register or on the x87 stack.
+        /// </summary>
+        bool IsNatural(ExpressionNode Node)
+        {
+            if (Node is CastExpressionNode) return Node.Type.RealType is FloatType;
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Op == null) return true;
+            switch (Op.Operator)
+            {
+                case Operator.Index:
+                case Operator.Member:
+                case Operator.Assignment:
+                    return true;
+                case Operator.Call:
+                    return !(Node.Type is ValueType);
+                case Operator.Divide:
+                case Operator.Modolus:
+                    return true;
+            }
+            return Node.Type.RealType is FloatType && !Operators.IsBoolRetOp(Op.Operator) && Op.Operator != Operator.Condition;
+        }
+
+        /// <summary>
+        /// The node's value where the back end can read it: where it is, or in a new slot.
+        /// </summary>
+        ExpressionNode Value(ExpressionNode Node, x86DataCalcPos Pos = x86DataCalcPos.GRegMem)
+        {
+            if (IsNatural(Node) && Pos == x86DataCalcPos.GRegMem) return Place(Node, -1);
+            return Place(Node, NewSlot(), Pos);
+        }
+
+        /// <summary>
+        /// Gives the node and its children their data. Target is the slot the value must end in,
+        /// or -1 when the node may keep it where it is.
+        /// </summary>
+        ExpressionNode Place(ExpressionNode Node, int Target, x86DataCalcPos Pos = x86DataCalcPos.GRegMem, x86RegList CantBe = null)
+        {
+            if (!Placed.Add(Node))
+                return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+
+            if (Node.LinkedNodes != null)
+                foreach (LinkedExprNode LNode in Node.LinkedNodes)
+                {
+                    LNode.ArchData = new x86LinkedNodeData(null);
+                    LNode.Node = NewScope(LNode.Node, false);
+                    if (IsNatural(LNode.Node)) Scope.NeedTmpReg = true;
+                }
+
+            OpExpressionNode Op = Node as OpExpressionNode;
+            CastExpressionNode Cast = Node as CastExpressionNode;
+
+            if (Cast != null)
+            {
+                bool ToFloat = Cast.Type.RealType is FloatType;
+                if (Cast.Child.Type.RealType is FloatType || ToFloat) Cast.Child = Place(Cast.Child, -1);
+                else Cast.Child = Value(Cast.Child);
+                if (ToFloat && Target == -1)
+                {
+                    SetData(Node, -1);
+                    return Node;
+                }
+
+                x86NodeData Data = SetData(Node, Target != -1 ? Target : NewSlot(), Pos, CantBe);
+                // Widening a signed value over two registers uses cdq.
+                if (Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize)
+                {
+                    Data.UsedRegs = Regs(0, 2);
+                    Clobbered.SetUsed(Data.UsedRegs);
+                }
+                return Node;
+            }
+
+            if (Op == null)
+            {
+                if (Target != -1) return Move(PlaceLeaf(Node), Target, Pos, CantBe);
+                return PlaceLeaf(Node);
+            }
+
+            List<ExpressionNode> Ch = Op.Children;
+            Operator Operator = Op.Operator;
+            bool Float = Node.Type.RealType is FloatType;
+
+            if (Operators.IsBoolRetOp(Operator))
+            {
+                if (Target != -1) return Move(PlaceCondition(Op), Target, Pos, CantBe);
+                return PlaceCondition(Op);
+            }
+
+            switch (Operator)
+            {
+                case Operator.Call:
+                    if (Target != -1 || Node.Type is ValueType)
+                    {
+                        if (Target == -1) return PlaceCall(Op);
+                        return Move(PlaceCall(Op), Target, Pos, CantBe);
+                    }
+                    return PlaceCall(Op);
+
+                case Operator.New:
+                    for (int i = 0; i < Ch.Count; i++) Ch[i] = i == 0 && Ch[i] is IdExpressionNode ? Place(Ch[i], -1) : Value(Ch[i]);
+                    SetData(Node, -1);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+
+                case Operator.Index:
+                    Ch[0] = Value(Ch[0]);
+                    if (!(Ch[1] is ConstExpressionNode))
+                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg);
+                    else Ch[1] = Place(Ch[1], -1);
+                    (Ch[1].ArchData as x86NodeData).MulBy = Node.Type.Size;
+                    SetData(Node, -1);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+
+                case Operator.Member:
+                    Ch[0] = Ch[0].Type.RealType is ClassType ? Value(Ch[0]) : Place(Ch[0], -1);
+                    if (Ch[0].Type.RealType is ClassType) Scope.NeedTmpReg = true;
+                    Ch[1] = Place(Ch[1], -1);
+                    SetData(Node, -1);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+
+                case Operator.Assignment:
+                    Ch[0] = Place(Ch[0], -1);
+                    OpExpressionNode Src = Ch[1] as OpExpressionNode;
+                    if (Src != null && (Operators.IsBoolRetOp(Src.Operator) || Src.Operator == Operator.New || Src.Operator == Operator.Call))
+                        Ch[1] = Place(Ch[1], -1);
+                    else Ch[1] = Value(Ch[1]);
+                    SetData(Node, -1);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+
+                case Operator.Address:
+                    Ch[0] = Place(Ch[0], -1);
+                    SetData(Node, Target != -1 ? Target : NewSlot(), x86DataCalcPos.GeneralReg, CantBe);
+                    return Node;
+
+                case Operator.Condition:
+                {
+                    int Slot = Target != -1 ? Target : NewSlot();
+                    Ch[0] = PlaceCondition(Condition(Ch[0]) as OpExpressionNode);
+                    Ch[1] = Place(Ch[1], Slot, Pos, CantBe);
+                    Ch[2] = Place(Ch[2], Slot, Pos, CantBe);
+                    SetData(Node, Slot, Pos, CantBe);
+                    return Node;
+                }
+
+                case Operator.CreateTuple:
+                {
+                    int Slot = NewSlot();
+                    NextIndex += Ch.Count;
+                    for (int i = 0; i < Ch.Count; i++)
+                        Ch[i] = IsNatural(Ch[i]) ? Place(Ch[i], -1) : Place(Ch[i], Slot + 1 + i);
+                    SetData(Node, Slot, x86DataCalcPos.Memory);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+                }
+
+                case Operator.Divide:
+                case Operator.Modolus:
+                    if (Float) break;
+                    {
+                        // The dividend goes to the accumulator; the quotient stays there and the
+                        // remainder in the data register (ah for bytes).
+                        Ch[0] = Value(Ch[0]);
+                        Ch[1] = Ch[1] is ConstExpressionNode ? Place(Ch[1], NewSlot()) : Value(Ch[1]);
+                        int Size = Node.Type.Size;
+                        bool Mod = Operator == Operator.Modolus;
+                        x86DataPosition Output = Size == 1 && Mod ? new x86RegPosition(Arch, 1, 0, true) :
+                            new x86RegPosition(Arch, Size, Mod ? 2 : 0);
+                        SetOutput(Node, Output, 0, 2);
+                        return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+                    }
+            }
+
+            if (Float)
+            {
+                // One operand may be read from memory, the other must be on the x87 stack.
+                for (int i = 0; i < Ch.Count; i++) Ch[i] = Place(Ch[i], -1);
+                if (Ch.Count == 2 && InMemory(Ch[0]) && InMemory(Ch[1]))
+                {
+                    CastExpressionNode Load = new CastExpressionNode(Ch[0].Type, Ch[0], Ch[0].Code);
+                    SetData(Load, -1);
+                    Ch[0] = Load;
+                }
+                SetData(Node, -1);
+                return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
+            }
+
+            {
+                // The operation is done in the place of the first operand.
+                int Slot = Target != -1 ? Target : NewSlot();
+                x86RegList SlotCantBe = CantBe;
+                if (Operator == Operator.Multiply) SlotCantBe = Union(SlotCantBe, Regs(0));
+                if (Operators.IsShiftOp(Operator)) SlotCantBe = Union(SlotCantBe, Regs(1));
+
+                if (Ch.Count > 1)
+                {
+                    if (Operators.IsShiftOp(Operator) && !(Ch[1] is ConstExpressionNode))
+                    {
+                        // The count of a shift is read from cl.
+                        x86RegList NotCl = new x86RegList(Arch.RegCount);
+                        for (int i = 0; i < Arch.RegCount; i++)
+                            if (i != 1) NotCl.SetUsed(i, Arch.RegSize);
+                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, NotCl);
+                    }
+                    else Ch[1] = Value(Ch[1]);
+                }
+                Ch[0] = Place(Ch[0], Slot, Pos, SlotCantBe);
+                SetData(Node, Slot, Pos, SlotCantBe);
+                return Node;
+            }
+        }
+
+        static x86RegList Union(x86RegList A, x86RegList B)
+        {
+            return A == null ? B : A.Union(B);
+        }
+
+        static bool InMemory(ExpressionNode Node)
+        {
+            if (Node is CastExpressionNode) return false;
+            OpExpressionNode Op = Node as OpExpressionNode;
+            if (Op == null) return !(Node is ConstExpressionNode);
+            return Op.Operator == Operator.Index || Op.Operator == Operator.Member;
+        }
+
+        ExpressionNode PlaceLeaf(ExpressionNode Node)
+        {
+            SetData(Node, -1);
+            return Node;
+        }
+
+        /// <summary>
+        /// A comparison or logical operator compiled as jumps; a compared value cannot be an
+        /// immediate on the left.
+        /// </summary>
+        ExpressionNode PlaceCondition(OpExpressionNode Node)
+        {
+            Placed.Add(Node);
+            List<ExpressionNode> Ch = Node.Children;
+            if (Operators.IsLogicalOp(Node.Operator))
+            {
+                for (int i = 0; i < Ch.Count; i++) Ch[i] = Place(Condition(Ch[i]), -1);
+            }
+            else
+            {
+                bool Float = Ch[0].Type.RealType is FloatType;
+                Ch[0] = Ch[0] is ConstExpressionNode && !Float ? Place(Ch[0], NewSlot()) : Value(Ch[0]);
+                Ch[1] = Value(Ch[1]);
+            }
+
+            SetData(Node, -1);
+            if (Ch[0].Type.RealType is FloatType)
+            {
+                // fnstsw writes the accumulator.
+                x86NodeData Data = Node.ArchData as x86NodeData;
+                Data.UsedRegs = Regs(0);
+                Clobbered.SetUsed(Data.UsedRegs);
+            }
+            return Node;
+        }
+
+        ExpressionNode PlaceCall(OpExpressionNode Node)
+        {
+            List<ExpressionNode> Ch = Node.Children;
+            Ch[0] = Place(Ch[0], -1);
+            for (int i = 1; i < Ch.Count; i++)
+            {
+                // Arguments are pushed a register at a time.
+                if (Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType) && !(Ch[i] is LinkingNode))
+                {
+                    CastExpressionNode Widen = new CastExpressionNode(Container.GetType(typeof(UnsignedType), Arch.RegSize), Ch[i], Ch[i].Code);
+                    Widen.Child = Value(Widen.Child);
+                    SetData(Widen, NewSlot());
+                    Ch[i] = Widen;
+                }
+                else Ch[i] = Value(Ch[i]);
+            }
+
+            FunctionType Func = Ch[0].Type.RealType as FunctionType;
+            Type Ret = Func.RetType.RealType;
+            x86DataPosition Output = null;
+            if (Ret.Size > Arch.RegSize && !(Ret is FloatType) && !(Ret is ValueType)) Output = Arch.MultiRegPos(0, 2);
+            else if (!(Ret is FloatType) && !(Ret is VoidType) && !(Ret is ValueType)) Output = new x86RegPosition(Arch, Ret.Size, 0);
+
+            List<int> Volatile = new List<int>();
+            for (int i = 0; i < Arch.RegCount; i++)
+                if (x86Architecture.IsVolatileReg(i, Func.Conv == CallConv.AsCall ? CallConv.AsCall : CallConv.CDecl)) Volatile.Add(i);
+            SetOutput(Node, Output, Volatile.ToArray());
+            return Node;
+        }
+
+        #endregion
     }
 }
