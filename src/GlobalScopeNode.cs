@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace Compilers
@@ -195,6 +196,7 @@ namespace Compilers
         {
             if (!PreState.ProcessLines(this, Source))
                 return false;
+            JoinLines();
 
             bool Ret = DeclareTypes();
             if (!GetTypeDeclarations().ResolveTypedefs())
@@ -230,6 +232,32 @@ namespace Compilers
 
             ChkUnusedIds();
             return true;
+        }
+
+        /// <summary>
+        /// Joins an expression broken over lines: a line that ends with an operator goes on in the
+        /// next line when that is indented deeper. An operator that only starts a line, such as
+        /// "++", ends none.
+        /// </summary>
+        void JoinLines()
+        {
+            ExprRecognizer Rec = State.OpRecognizer;
+            for (int i = 0; i < Source.Length; i++)
+            {
+                if (Source[i] == null) continue;
+                int Next = i + 1;
+                while (Next < Source.Length && (Source[Next] == null || Source[Next].Trim().StrLen == 0)) Next++;
+                if (Next == Source.Length) break;
+
+                string Line = Source[i].String.TrimEnd();
+                if (State.GetIndent(Source[Next]) <= State.GetIndent(Source[i]) ||
+                    Rec.OnlyLeft.Any(x => Line.EndsWith(x)) ||
+                    !Rec.NewLineRight.Any(x => !char.IsLetter(x[0]) && Line.EndsWith(x))) continue;
+
+                Source[i] = new PString(Source[i].File, Source[i].Line, Source[i].Char, Line + " " + Source[Next].String.Trim());
+                Source[Next] = null;
+                i--;
+            }
         }
 
         /// <summary>

@@ -128,9 +128,9 @@ namespace Compilers
             foreach (var local in Container.EnumLocals)
             {
                 Type type = local.Type;
-                // Value types and locals that cannot live in registers may go to registers or
-                // memory; others must get a general register.
-                var flags = (type is ValueType) || local.CanBeInReg == false ? x86DataCalcPos.GRegMem : x86DataCalcPos.GeneralReg;
+                // Value types and locals that cannot live in registers go to memory; others get a
+                // general register while one is free.
+                var flags = (type is ValueType) || local.CanBeInReg == false ? x86DataCalcPos.Memory : x86DataCalcPos.GRegMem;
                 local.ArchData = alloc.Alloc(type.Size, Arch.GetAlign(type), flags, null);
             }
 

@@ -104,10 +104,10 @@ namespace Compilers
 
             if (Node is ConstExpressionNode)
             {
-                // Besides 0, 1 and pi the x87 unit loads a constant from memory only.
+                // The x87 unit loads a constant from memory, except 0, 1 and pi, which it pushes;
+                // one in memory also serves as a compared or pushed operand.
                 ConstExpressionNode Const = Node as ConstExpressionNode;
-                if (!(Node.Type.RealType is FloatType) || Const.Double == 0 || Const.Double == 1 || Const.Double == Math.PI)
-                    return Node;
+                if (!(Node.Type.RealType is FloatType)) return Node;
                 GlobalVariable Var = Container.GlobalScope.CreateExprConst(Const.Value, Node.Type);
                 return new IdExpressionNode(Var, Node.Code) { Type = Node.Type };
             }
@@ -134,6 +134,10 @@ namespace Compilers
             Type T = Op.Type.RealType;
             bool Long = T is NonFltNumType && T.Size > Arch.RegSize;
             bool Signed = T is SignedType;
+
+            // A floating point comparison with two computed operands compares them the other way.
+            if (Operators.IsRelEqualityOp(Op.Operator) && Ch[0].Type.RealType is FloatType && !InMemory(Ch[1]))
+                Op.Operator = Mirror(Op.Operator);
 
             switch (Op.Operator)
             {
@@ -182,6 +186,18 @@ namespace Compilers
                     break;
             }
             return Node;
+        }
+
+        static Operator Mirror(Operator Op)
+        {
+            switch (Op)
+            {
+                case Operator.Less: return Operator.Greater;
+                case Operator.Greater: return Operator.Less;
+                case Operator.LessEqual: return Operator.GreaterEqual;
+                case Operator.GreaterEqual: return Operator.LessEqual;
+            }
+            return Op;
         }
 
         static bool HasCall(ExpressionNode Node)
