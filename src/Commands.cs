@@ -417,9 +417,12 @@ namespace Compilers
 				// A new loop is always built. If it turns out to be the tail of a do-while, it is
 				// dropped and only its condition is kept.
 				WhileCommand WhileComm = Scope.CreateWhileCommand(null, false);
+				WhileCommand WhileLastCmd = Scope.LastCommand as WhileCommand;
+				bool DoWhileTail = WhileLastCmd != null && WhileLastCmd.DoWhile && WhileLastCmd.Condition == null;
 
 
-				PString[] Inner = Scope.FInnerScope(Code, null, Index, true, true);
+				// The tail of a do-while has no body of its own.
+				PString[] Inner = Scope.FInnerScope(Code, null, Index, true, !DoWhileTail);
 				if(Inner == null)
 					return CommRecognizerRes.Failed;
 
@@ -443,15 +446,11 @@ namespace Compilers
 
 
 				// A "while" directly after a "do" whose condition is still null gives its
-				// condition to that do-while.
-				WhileCommand WhileLastCmd = Scope.LastCommand as WhileCommand;
-				if(WhileLastCmd != null && WhileLastCmd.DoWhile && WhileLastCmd.Condition == null)
+				// condition to that do-while; the new loop is never added to the scope.
+				if(DoWhileTail)
 					{
 					WhileLastCmd.Condition = Cond;
-
-					// That path returns Failed even though the condition was assigned, and the new
-					// loop is never added to the scope.
-					return CommRecognizerRes.Failed;
+					return CommRecognizerRes.Succeeded;
 					}
 
 

@@ -146,8 +146,9 @@ namespace Compilers
         }
 
         /// <summary>
-        /// A line that starts with neither a type, a modifier, import, extern nor a function name
-        /// with its parameters is a statement, which only a function can hold.
+        /// A line that starts with neither a type, a bracketed tuple type, a modifier, import,
+        /// extern nor a function name with its parameters is a statement, which only a function
+        /// can hold.
         /// </summary>
         public override bool _ProcessScopeFunc(PString Line, int LineIndex)
         {
@@ -161,7 +162,7 @@ namespace Compilers
             bool Decl = First == "import" || First == "extern" || StartsWithType(Line) ||
                 (End > 0 && StartsWithType(Line.Substring(0, End))) ||
                 Modifiers.ModifiersLst.Exists(Attr => Attr.Name == First) ||
-                (End > 0 && After.StrLen > 0 && After[0] == '(');
+                (End > 0 && After.StrLen > 0 && After[0] == '(') || Line[0] == '(';
             if (!Decl)
             {
                 // Its indented lines are taken too, so they are not reported again.

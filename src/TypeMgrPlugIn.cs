@@ -86,6 +86,18 @@ namespace Compilers
                 Identifier Id = Container.GetIdRec<Identifier>(Node.Code);
                 if (Id == null) return PlugInRes.Succeeded;
                 Node = new IdExpressionNode(Id, Node.Code);
+
+                // A member named alone in a member function is a member of "this".
+                FuncScopeNode Func = Container.FuncScope;
+                if ((Id is MemberVariable || Id is MemberFunction) && !Id.IsStatic && Func != null && Func.Self != null)
+                {
+                    ExpressionNode Self = Root.NewNode(new IdExpressionNode(Func.Self, Node.Code));
+                    ExpressionNode Member = Self == null ? null : Root.NewNode(Node);
+                    if (Member == null) return PlugInRes.Failed;
+                    List<ExpressionNode> Children = new List<ExpressionNode>() { Self, Member };
+                    Node = Root.NewNode(new OpExpressionNode(Operator.Member, Children, Node.Code));
+                    return Node == null ? PlugInRes.Failed : PlugInRes.Ready;
+                }
             }
 
             if (Node is IdExpressionNode) return IdNode(ref Node);

@@ -39,6 +39,7 @@ namespace Compilers
             OpExpressionNode Op = Node as OpExpressionNode;
             if (Node.Type is BoolType && (Op == null || (Op.Operator != Operator.Assignment && Op.Operator != Operator.Call)))
                 Node = Condition(Node);
+            Adopt(Node, Node, new HashSet<LinkedExprNode>());
             Node = NewScope(Node, true);
 
             // No slot, linked value or temporary register may be held in a register that a call
@@ -186,6 +187,28 @@ namespace Compilers
                     break;
             }
             return Node;
+        }
+
+        /// <summary>
+        /// A LinkingNode whose shared node no node of the expression owns, as a case's link to its
+        /// switch value, gets a copy of that node owned by the root, so the value is computed first.
+        /// </summary>
+        void Adopt(ExpressionNode Root, ExpressionNode Node, HashSet<LinkedExprNode> Owned)
+        {
+            if (Node.LinkedNodes != null)
+                foreach (LinkedExprNode LNode in Node.LinkedNodes)
+                    if (Owned.Add(LNode)) Adopt(Root, LNode.Node, Owned);
+
+            LinkingNode Link = Node as LinkingNode;
+            if (Link != null && Owned.Add(Link.LinkedNode))
+            {
+                Link.LinkedNode.Node = Link.LinkedNode.Node.Copy(State, null, x => x);
+                if (Root.LinkedNodes == null) Root.LinkedNodes = new List<LinkedExprNode>();
+                Root.LinkedNodes.Add(Link.LinkedNode);
+            }
+
+            foreach (ExpressionNode Child in Node.EnumChildrenF(NodeEnumMode.Nodes | NodeEnumMode.Linking))
+                Adopt(Root, Child, Owned);
         }
 
         static Operator Mirror(Operator Op)
@@ -422,9 +445,10 @@ namespace Compilers
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
 
                 case Operator.Address:
+                    // lea writes a register only.
                     Ch[0] = Place(Ch[0], -1);
-                    SetData(Node, Target != -1 ? Target : NewSlot(), x86DataCalcPos.GeneralReg, CantBe);
-                    return Node;
+                    SetData(Node, NewSlot(), x86DataCalcPos.GeneralReg);
+                    return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
 
                 case Operator.Condition:
                 {
