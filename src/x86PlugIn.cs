@@ -146,7 +146,7 @@ namespace Compilers
                     return NewOp(Operator.Equal, Op.Type, Op.Code, Ch[0], new ConstExpressionNode(Ch[0].Type, false, Op.Code));
                 case Operator.Ref:
                     Op.Operator = Operator.Address;
-                    break;
+                    goto case Operator.Address;
                 case Operator.Indirection:
                     return NewOp(Operator.Index, Op.Type, Op.Code, Ch[0], new ConstExpressionNode(IntType, 0L, Op.Code));
                 case Operator.ASin:
@@ -343,7 +343,8 @@ namespace Compilers
         /// </summary>
         ExpressionNode Value(ExpressionNode Node, x86DataCalcPos Pos = x86DataCalcPos.GRegMem)
         {
-            if (IsNatural(Node) && Pos == x86DataCalcPos.GRegMem) return Place(Node, -1);
+            bool Address = Node is OpExpressionNode && (Node as OpExpressionNode).Operator == Operator.Address;
+            if ((IsNatural(Node) || Address) && Pos == x86DataCalcPos.GRegMem) return Place(Node, -1);
             return Place(Node, NewSlot(), Pos);
         }
 
@@ -440,6 +441,10 @@ namespace Compilers
                     OpExpressionNode Src = Ch[1] as OpExpressionNode;
                     if (Src != null && (Operators.IsBoolRetOp(Src.Operator) || Src.Operator == Operator.New || Src.Operator == Operator.Call))
                         Ch[1] = Place(Ch[1], -1);
+                    // The slot of the right side may become the variable itself, which lea cannot
+                    // write when it is in memory.
+                    else if (Src != null && Src.Operator == Operator.Address)
+                        Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
                     SetData(Node, -1);
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
