@@ -413,8 +413,8 @@ namespace Compilers {
 				case Operator.Multiply: return new ConstExpressionNode(Dst.Type, Dst.Unsigned * Src.Unsigned, OpNode.Code);
 				case Operator.Divide: return new ConstExpressionNode(Dst.Type, Dst.Unsigned / Src.Unsigned, OpNode.Code);
 				case Operator.Modolus: return new ConstExpressionNode(Dst.Type, Dst.Unsigned % Src.Unsigned, OpNode.Code);
-				case Operator.ShiftLeft: return new ConstExpressionNode(Dst.Type, Dst.Unsigned * Helper.Pow(Src.Unsigned, 2), OpNode.Code);
-				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Unsigned / Helper.Pow(Src.Unsigned, 2), OpNode.Code);
+				case Operator.ShiftLeft: return new ConstExpressionNode(Dst.Type, Dst.Unsigned * Helper.Pow(2, Src.Unsigned), OpNode.Code);
+				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Unsigned / Helper.Pow(2, Src.Unsigned), OpNode.Code);
 				case Operator.Equal: return Expressions.GetBoolValue(Container, Dst.Unsigned == Src.Unsigned, OpNode.Code);
 				case Operator.Nonequal: return Expressions.GetBoolValue(Container, Dst.Unsigned != Src.Unsigned, OpNode.Code);
 				case Operator.Greater: return Expressions.GetBoolValue(Container, Dst.Unsigned > Src.Unsigned, OpNode.Code);
@@ -450,8 +450,8 @@ namespace Compilers {
 				case Operator.Multiply: return new ConstExpressionNode(Dst.Type, Dst.Signed * Src.Signed, OpNode.Code);
 				case Operator.Divide: return new ConstExpressionNode(Dst.Type, Dst.Signed / Src.Signed, OpNode.Code);
 				case Operator.Modolus: return new ConstExpressionNode(Dst.Type, Dst.Signed % Src.Signed, OpNode.Code);
-				case Operator.ShiftLeft: return new ConstExpressionNode(Dst.Type, Dst.Signed * Helper.Pow(Src.Signed, 2), OpNode.Code);
-				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Signed / Helper.Pow(Src.Signed, 2), OpNode.Code);
+				case Operator.ShiftLeft: return new ConstExpressionNode(Dst.Type, Dst.Signed * Helper.Pow(2, Src.Signed), OpNode.Code);
+				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Signed / Helper.Pow(2, Src.Signed), OpNode.Code);
 				case Operator.Equal: return Expressions.GetBoolValue(Container, Dst.Signed == Src.Signed, OpNode.Code);
 				case Operator.Nonequal: return Expressions.GetBoolValue(Container, Dst.Signed != Src.Signed, OpNode.Code);
 				case Operator.Greater: return Expressions.GetBoolValue(Container, Dst.Signed > Src.Signed, OpNode.Code);

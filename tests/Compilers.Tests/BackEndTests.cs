@@ -1,0 +1,59 @@
+using Xunit;
+
+namespace Compilers.Tests
+{
+    /// <summary>
+    /// What the x86 plug-in and the Compiler base give the back end: registers, slots, jumps.
+    /// </summary>
+    public class BackEndTests
+    {
+        [Fact]
+        public void EveryReturnGetsTheEpilogue()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint a = 1, b = 2, c = 3, d = 4, e = 5, f = 6, g = 7, h = 8\n" +
+                "\tif a > 0 then return a + b + c + d\n\treturn e + f + g + h\n");
+            // eight locals do not fit in the registers; the stack frame is freed before each ret
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(Asm, @"\tadd esp, \d+\n\tpop ebp\n\tpop edi\n\tpop esi\n\tret\n").Count);
+            Assert.DoesNotContain("\tjmp _1\n", Asm);
+        }
+
+        [Fact]
+        public void DivisionUsesTheAccumulator()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint a = 7, b = 2\n\treturn a / b + a % 3\n");
+            Assert.Matches(@"\tmov eax, \w+\n\tcdq\n\tidiv (\w+)\n\tmov (\w+), eax\n", Asm);
+            Assert.Matches(@"\tmov (\w+), 3\n\tmov eax, \w+\n\tcdq\n\tidiv \1\n\tadd \w+, edx\n", Asm);
+        }
+
+        [Fact]
+        public void ValuesOutliveTheCallsBetween()
+        {
+            string Asm = Run.Asm("int F(int a)\n\treturn a\n\nint AsEntry()\n\treturn 1 + F(2) * F(3)\n");
+            // the partial results are kept in registers that calls do not destroy
+            Assert.Matches(@"\tcall _F\n\tmov (esi|edi|ebp), eax\n(?s:.*)\tcall _F\n\timul \1, eax\n", Asm);
+        }
+
+        [Fact]
+        public void FloatComparisonsKeepTheirDirection()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tdouble d = 2\n\tif d > 1.5 then return 1\n\treturn 0\n");
+            Assert.Matches(@"\tfld qword\[esp\]\n\tfcomp qword\[_%Const\d\]\n\tfnstsw ax\n\tsahf\n\tjbe _", Asm);
+        }
+
+        [Fact]
+        public void LongArithmeticCallsTheRuntime()
+        {
+            string Asm = Run.Asm("long AsEntry()\n\tlong a = 5, b = 3\n\treturn a * b + a / b - (a << 2)\n");
+            Assert.Contains("\textrn _LongMul\n\textrn _LongDiv\n\textrn _LongShiftLeft\n", Asm);
+            Assert.Contains("\tsbb ", Asm);
+        }
+
+        [Fact]
+        public void AddressedVariablesLiveInMemory()
+        {
+            string Asm = Run.Asm("void Inc(ref int a)\n\ta = a + 1\n\nint AsEntry()\n\tint x = 1\n\tInc(ref x)\n\treturn x\n");
+            Assert.Matches(@"\tmov dword\[esp\], 1\n\tmov (\w+), esp\n\tmov eax, \1\n\tcall _Inc\n", Asm);
+            Assert.Contains("_Inc:\n\tmov edx, dword[eax]\n\tinc edx\n\tmov dword[eax], edx\n", Asm);
+        }
+    }
+}

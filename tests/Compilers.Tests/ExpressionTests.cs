@@ -1,0 +1,60 @@
+using Xunit;
+
+namespace Compilers.Tests
+{
+    /// <summary>
+    /// Parsing, folding and the type rules of expressions.
+    /// </summary>
+    public class ExpressionTests
+    {
+        static string Body(string Lines)
+        {
+            return "int AsEntry()\n\t" + Lines.Replace("\n", "\n\t") + "\n";
+        }
+
+        [Theory]
+        [InlineData("return 1 + 2 * 3", "\tmov eax, 7\n")]
+        [InlineData("return 10 - 4 - 3", "\tmov eax, 3\n")]
+        [InlineData("return (2 + 3) * 4", "\tmov eax, 20\n")]
+        [InlineData("return 0x10 + 0b11 + 'a'", "\tmov eax, 116\n")]
+        [InlineData("return if 2 > 1 and !(3 < 2) then 5 else 6", "\tmov eax, 5\n")]
+        [InlineData("return sizeof(long) + (int)sqrt(16.0)", "\tmov eax, 12\n")]
+        [InlineData("return 1 << 3", "\tmov eax, 8\n")]
+        public void ConstantsFoldByPrecedence(string Line, string Code)
+        {
+            Assert.Contains(Code, Run.Asm(Body(Line)));
+        }
+
+        [Theory]
+        [InlineData("return 1 +", "Error 1023(1,8,3)")]
+        [InlineData("return (1 + 2", "Error 1010(1,8,1)")]
+        [InlineData("return 1 $ 2", "Error 1013(1,8,5)")]
+        [InlineData("return y", "Error 1018(1,8,1)")]
+        [InlineData("return 99999999999999999999", "Error 1066")]
+        public void MalformedExpressionsAreReported(string Line, string Message)
+        {
+            Assert.Contains(Message, Run.Errors(Body(Line)));
+        }
+
+        [Theory]
+        [InlineData("long l = 5\nint i = 2\nl = l + i", "\tcdq\n")]
+        [InlineData("double d = 2\nint i = 3\nd = d * i", "\tfild dword[esp]\n")]
+        [InlineData("int* p = null\nint x = 1\np = &x\nreturn p[0]", "\tmov eax, esp\n")]
+        public void OperandsConvertAutomatically(string Lines, string Code)
+        {
+            Assert.Contains(Code, Run.Asm(Body(Lines + (Lines.Contains("return") ? "" : "\nreturn 0"))));
+        }
+
+        [Theory]
+        [InlineData("float f = 1\ndouble d = 2\nf = d\nreturn 0", "Error 1037")]
+        [InlineData("bool b = true\nreturn b + 1", "Error 1053")]
+        [InlineData("int x = 1\nx = true\nreturn x", "Error 1016")]
+        [InlineData("return 1 = 2", "Error 1034")]
+        [InlineData("return int", "Error 1030")]
+        [InlineData("int x = 1\nreturn x(2)", "Error 1028")]
+        public void MismatchedTypesAreReported(string Lines, string Message)
+        {
+            Assert.Contains(Message, Run.Errors(Body(Lines)));
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using Xunit;
+
+namespace Compilers.Tests
+{
+    /// <summary>
+    /// The preprocessor and the declarations of a whole program.
+    /// </summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void MacrosAndConditionsChooseTheLines()
+        {
+            string Asm = Run.Asm("#define Sq(x) x * x\n#define DEBUG\n#ifdef DEBUG\nint Mode = 1\n#else\nint Mode = 2\n#endif\n" +
+                "#if defined(DEBUG) and !defined(NONE)\nint On = Sq(3)\n#endif\nint AsEntry()\n\treturn Mode + On\n");
+            Assert.Contains("_Mode:\n\tdd 1\n", Asm);
+            Assert.Contains("_On:\n\tdd 9\n", Asm);
+        }
+
+        [Theory]
+        [InlineData("#error stop here\n", "Error 1054(0,7,9): : stop here.")]
+        [InlineData("#if defined(X)\n", "Error 1007(0,0,14)")]
+        [InlineData("#endif\n", "Error 1003")]
+        [InlineData("#undef X\n", "Error 1000")]
+        [InlineData("#define A 1\n#define A 2\n", "Error 1004")]
+        [InlineData("#define F(a,) a\n", "Error 1005")]
+        public void DirectivesReportTheirErrors(string Lines, string Message)
+        {
+            Assert.Contains(Message, Run.Errors(Lines + "int AsEntry()\n\treturn 1\n"));
+        }
+
+        [Fact]
+        public void WarningsAndInformationDoNotStopTheCompile()
+        {
+            string Asm;
+            string Output = Run.Compile("#warning careful\n#info note\nint AsEntry()\n\treturn 1\n", out Asm);
+            Assert.NotNull(Asm);
+            Assert.Contains("Warning 2007(0,9,7): : careful.", Output);
+            Assert.Contains("Info 3000(1,6,4): : note.", Output);
+        }
+
+        [Fact]
+        public void TypesAndExternsAreDeclared()
+        {
+            string Asm = Run.Asm("enum Color\n\tRed, Green = 5, Blue\n\nstruct Point\n\tint x, y\n\tint Sum()\n\t\treturn x + y\n\n" +
+                "extern\n\tint Ext(int a)\n\tint Unused()\n\nint AsEntry()\n\tPoint p = new Point\n\tp.y = Ext(2)\n" +
+                "\treturn p.Sum() + (int)Color.Blue\n");
+            Assert.Contains("\textrn _Ext\n", Asm);
+            Assert.DoesNotContain("_Unused", Asm);
+            Assert.Contains("\tadd eax, dword[edx + 8]\n", Asm);
+            Assert.Contains("_Point_%InitVal:\n\tdd _", Asm);
+        }
+
+        [Theory]
+        [InlineData("int Main()\n\treturn 1\n", "Error 1044: Nem található a kezdő függvény ('AsEntry').")]
+        [InlineData("x = 5\nint AsEntry()\n\treturn 1\n", "Error 1019")]
+        [InlineData("struct S\n\tint a\nint AsEntry()\n\tS s = new S\n\tint x = s\n\treturn x\n", "Error 1016")]
+        public void ProgramErrorsAreReported(string Source, string Message)
+        {
+            Assert.Contains(Message, Run.Errors(Source));
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using Xunit;
+
+namespace Compilers.Tests
+{
+    /// <summary>
+    /// The statements of a function body and the code they give.
+    /// </summary>
+    public class StatementTests
+    {
+        [Fact]
+        public void IfElseChainsBranch()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint x = 3, r\n\tif x > 5\n\t\tr = 1\n\telse if x > 2 then r = 2\n" +
+                "\telse\n\t\tr = 3\n\treturn r\n");
+            Assert.Matches(@"\tcmp (\w+), 5\n\tjle (_\d+)\n(?s:.*)\2:\n\tcmp \1, 2\n", Asm);
+        }
+
+        [Fact]
+        public void LoopsJumpToTheirLabels()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint i = 0, r = 0\n\twhile i < 10\n\t\ti++\n\t\tif i == 3 then continue\n" +
+                "\t\tif i == 8 then break\n\t\tr += i\n\tdo\n\t\ti--\n\twhile i > 0\n\treturn r\n");
+            // continue goes to the test at the end of the loop, break past it
+            Assert.Matches(@"\tje (_\d+)\n(?s:.*)\tadd \w+, \w+\n\1:\n\tcmp \w+, 10\n", Asm);
+            Assert.Matches(@"(_\d+):\n\tdec \w+\n(?s:.*)\tcmp \w+, 0\n\tjg \1\n", Asm);
+        }
+
+        [Fact]
+        public void SwitchComparesEachCase()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint x = 2, r = 0\n\tswitch x\n\tcase 1: r = 10\n\tcase 2:\n\t\tr = 20\n" +
+                "\tdefault: r = 30\n\treturn r\n");
+            Assert.Contains(", 1\n\tjne _", Asm);
+            Assert.Contains(", 2\n\tjne _", Asm);
+            Assert.Contains(", 30\n", Asm);
+        }
+
+        [Fact]
+        public void LabelsAsmAndGoto()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint r = 200\n\tlabel top\n\tr = r - 1\n\tif r > 100 then goto top\n" +
+                "\tasm mov eax, $r\n\treturn r\n");
+            Assert.Matches(@"(_\d+):\n\tdec (\w+)\n\tcmp \2, 100\n\tjg \1\n", Asm);
+            Assert.Contains("\tmov eax, ", Asm);
+        }
+
+        [Theory]
+        [InlineData("\telse\n\t\treturn 1\n\treturn 2", "Error 1003")]
+        [InlineData("\tgoto nowhere\n\treturn 1", "Error 1065")]
+        [InlineData("\tlabel a\n\tlabel a\n\treturn 1", "Error 1064")]
+        [InlineData("\tint x = 1\n\tif x > 0\n\treturn 1", "Error 1031")]
+        [InlineData("\tbreak\n\treturn 1", "Error 1058")]
+        [InlineData("\tint x\n\treturn x", "Error 1048")]
+        [InlineData("\tint x = 1", "Error 1033")]
+        public void MisplacedStatementsAreReported(string Lines, string Message)
+        {
+            Assert.Contains(Message, Run.Errors("int AsEntry()\n" + Lines + "\n"));
+        }
+    }
+}
