@@ -30,7 +30,6 @@ namespace Compilers
             NodeVariables Vars = Node.Vars;
             Placed = new HashSet<ExpressionNode>();
             Node = Lower(Node);
-            if (Node == null) return PlugInRes.Failed;
 
             Clobbered = new x86RegList(Arch.RegCount);
             Scopes = new List<x86ExprScope>();
