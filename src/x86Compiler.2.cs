@@ -1295,14 +1295,14 @@ namespace Compilers
             else
                 if (Op == Operator.Call)
             {
-                CalcLinkedNodes(Node);
-
                 var left = Ch[0].Type;
                 var funcdata = left as FunctionType;
                 var rettype = funcdata.RetType;
 
+                // Other calls compute their linked nodes where their position is asked for.
                 if (rettype is ValueType)
                 {
+                    CalcLinkedNodes(Node);
                     GetCallExprCode(BinOp, Dst);
 
                     return true;

@@ -506,10 +506,20 @@ namespace Compilers
             }
 
             {
-                // The operation is done in the place of the first operand.
-                int Slot = Target != -1 ? Target : NewSlot();
-                x86RegList SlotCantBe = CantBe;
-                if (Operator == Operator.Multiply) SlotCantBe = Union(SlotCantBe, Regs(0));
+                // The operation is done in the place of the first operand. imul has a two operand
+                // form only for words and wider; the one operand form multiplies the accumulator
+                // and, but for bytes, writes the data register too. So a product is made in a
+                // slot of its own, not in a variable that may be the accumulator.
+                bool Mul = Operator == Operator.Multiply, ByteMul = Mul && Node.Type.Size == 1;
+                int Slot = Target != -1 && !Mul ? Target : NewSlot();
+                x86DataCalcPos SlotPos = Mul ? x86DataCalcPos.GRegMem : Pos;
+                x86RegList SlotCantBe = Mul ? Regs(0) : CantBe;
+                if (ByteMul)
+                {
+                    SlotCantBe = new x86RegList(Arch.RegCount);
+                    for (int i = 1; i < Arch.RegCount; i++) SlotCantBe.SetUsed(i, Arch.RegSize);
+                    SlotPos = x86DataCalcPos.GeneralReg;
+                }
                 if (Operators.IsShiftOp(Operator)) SlotCantBe = Union(SlotCantBe, Regs(1));
 
                 if (Ch.Count > 1)
@@ -522,11 +532,12 @@ namespace Compilers
                             if (i != 1) NotCl.SetUsed(i, Arch.RegSize);
                         Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, NotCl);
                     }
+                    else if (ByteMul && Ch[1] is ConstExpressionNode) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
                 }
-                Ch[0] = Place(Ch[0], Slot, Pos, SlotCantBe);
-                SetData(Node, Slot, Pos, SlotCantBe);
-                return Node;
+                Ch[0] = Place(Ch[0], Slot, SlotPos, SlotCantBe);
+                SetData(Node, Slot, SlotPos, SlotCantBe);
+                return Mul && Target != -1 ? Move(Node, Target, Pos, CantBe) : Node;
             }
         }
 
