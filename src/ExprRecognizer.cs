@@ -226,7 +226,7 @@ public class NewRecognizer : ExprRecognizer {
                 if (i == -1) { State.Messages.Add(MessageId.ZNumErr, Rest.Substring(l - 1)); return ExprRecognizerRes.Failed; }
                 // The text inside the brackets becomes constructor arguments, and the text before
                 // them is the type name.
-                PString Rest2 = Rest.TrimmedSubstring(i + 1, l - i - 1);
+                PString Rest2 = Rest.TrimmedSubstring(i + 1, l - i - 2);
                 Rest = Rest.TrimmedSubstring(0, i);
                 List<ExpressionNode> Args = Expressions.CreateParamNodes(PlugIn, Code, null, Rest2);
                 if (Args == null) return ExprRecognizerRes.Failed;

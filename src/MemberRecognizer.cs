@@ -20,7 +20,7 @@ namespace Compilers
 		
 		public override ExprRecognizerRes Recognize(PString Code, ExprPlugIn PlugIn, ref ExpressionNode Ret)
 		{
-			FindRes Position = StringHelper.Find(Code.String, Operators, Skip, true);
+			FindRes Position = StringHelper.Find(Code.String, Operators, Skip, true, false, null, true);
 			// An operator at position 0 has no left operand, so it is not treated as member
 			// access.
 			if (Position.Position > 0)

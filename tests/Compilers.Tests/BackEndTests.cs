@@ -34,6 +34,20 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void NestedCallsRunOnce()
+        {
+            string Asm = Run.Asm("int F(int a, int b)\n\treturn a - b\n\nint AsEntry()\n\treturn F(F(1, 2), F(3, F(4, 5)))\n");
+            Assert.Equal(4, System.Text.RegularExpressions.Regex.Matches(Asm, "\tcall _F\n").Count);
+        }
+
+        [Fact]
+        public void BytesAreMultipliedInTheAccumulator()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tbyte a = 3, b = 4\n\tbyte c = a * b\n\treturn c\n");
+            Assert.Matches(@"\tmov al, (\w+)\n\timul (\w+)\n", Asm);
+        }
+
+        [Fact]
         public void FloatComparisonsKeepTheirDirection()
         {
             string Asm = Run.Asm("int AsEntry()\n\tdouble d = 2\n\tif d > 1.5 then return 1\n\treturn 0\n");

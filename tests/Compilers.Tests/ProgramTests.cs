@@ -50,6 +50,20 @@ namespace Compilers.Tests
             Assert.Contains("_Point_%InitVal:\n\tdd _", Asm);
         }
 
+        [Fact]
+        public void NestedTypesConstructorsAndTupleResults()
+        {
+            string Asm = Run.Asm("int g = (1 + 2) * 3\n\nstruct Outer\n\tstruct Inner\n\t\tint q\n\tInner i\n\tint w\n\n" +
+                "struct Base\n\tint v\n\tBase(int x)\n\t\tv = x\n\nstruct Derived : Base\n\tDerived(int y)\n\t\t: base(y + 1)\n\n" +
+                "(int q, int r) DivMod(int a, int b)\n\tq = a / b\n\tr = a % b\n\n" +
+                "int AsEntry()\n\tOuter o = new Outer\n\tOuter* p = &o\n\tp[0].w = 2\n\tvar t = DivMod(7, 2)\n" +
+                "\tDerived d = new Derived(3)\n\treturn g + t.q + p[0].w + o.i.q\n");
+            Assert.Contains("_g:\n\tdd 9\n", Asm);
+            Assert.Matches(@"_Derived_Derived:\n(?s:.*)\tinc (\w+)\n\tmov edx, \1\n\tcall _Base_Base\n", Asm);
+            Assert.Matches(@"\tmov dword\[(\w+) \+ 4\], 2\n(?s:.*)\tadd eax, dword\[\1 \+ 4\]\n\tadd eax, dword\[esp\]\n", Asm);
+            Assert.Contains("\tidiv ecx\n\tmov dword[ebx + 4], edx\n", Asm);
+        }
+
         [Theory]
         [InlineData("int Main()\n\treturn 1\n", "Error 1044: Nem található a kezdő függvény ('AsEntry').")]
         [InlineData("x = 5\nint AsEntry()\n\treturn 1\n", "Error 1019")]
