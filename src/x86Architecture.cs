@@ -587,8 +587,8 @@ namespace Compilers
                     ExpressionNode ElseExpr = GetExpr(Else);
                     CondBranch ElseCode = GetNodeCondBrach(Compiler, Global, ElseExpr, false, true, true);
                     x86MoveCondBranch ElseMove = ElseCode as x86MoveCondBranch;
-                    // If the else move reads a constant, then-constants are converted too, so both
-                    // sides use memory sources.
+                    // Without an else move, or when it reads a constant, then-constants are converted
+                    // too, since a conditional move takes no constant source.
                     bool ConvToConst = ElseMove == null || ElseMove.Src is x86ConstPosition;
                     ExpressionNode ThenExpr = GetExpr(Then);
                     CondBranch ThenCode = GetNodeCondBrach(Compiler, Global, ThenExpr, ConvToConst, true, true);
