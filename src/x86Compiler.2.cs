@@ -1451,6 +1451,9 @@ namespace Compilers
         {
             Dst = Dst.Extract();
             Src = Src.Extract();
+            // A destination of one part takes the low part of a value held in several.
+            if (Src is x86MultiPosition && Dst.Size <= Arch.RegSize)
+                Src = (Src as x86MultiPosition).Positions[0];
             // Nothing is emitted when source and destination are equal and the destination is no
             // wider; a wider destination still needs an extension move.
             var SrcDstEqu = Src.IsEqual(Dst, false);

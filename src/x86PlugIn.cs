@@ -80,7 +80,10 @@ namespace Compilers
             for (int i = 0; i < Args.Length; i++)
             {
                 Type ParamType = Func.Type.Params[i].Type;
-                Children.Add(Args[i].Type.Size == ParamType.Size ? Args[i] : new CastExpressionNode(ParamType, Args[i], Code));
+                ConstExpressionNode Const = Args[i] as ConstExpressionNode;
+                if (Args[i].Type.Size == ParamType.Size) Children.Add(Args[i]);
+                else if (Const != null) Children.Add(Const.ConvertTo(State, ParamType));
+                else Children.Add(new CastExpressionNode(ParamType, Args[i], Code));
             }
             return new OpExpressionNode(Operator.Call, Children, Code) { Type = Type };
         }
@@ -148,6 +151,18 @@ namespace Compilers
                     goto case Operator.Address;
                 case Operator.Indirection:
                     return NewOp(Operator.Index, Op.Type, Op.Code, Ch[0], new ConstExpressionNode(IntType, 0L, Op.Code));
+                case Operator.Abs:
+                    if (T is FloatType) break;
+                    {
+                        // An integer's absolute value: x < 0 ? -x : x, with x computed once.
+                        LinkedExprNode Value = new LinkedExprNode(Ch[0]);
+                        ExpressionNode Less = NewOp(Operator.Less, Container.GlobalScope.BoolType, Op.Code,
+                            new LinkingNode(Value, Op.Code) { Type = Op.Type }, new ConstExpressionNode(Op.Type, 0L, Op.Code));
+                        ExpressionNode Neg = NewOp(Operator.Neg, Op.Type, Op.Code, new LinkingNode(Value, Op.Code) { Type = Op.Type });
+                        ExpressionNode Abs = NewOp(Operator.Condition, Op.Type, Op.Code, Less, Neg, new LinkingNode(Value, Op.Code) { Type = Op.Type });
+                        Abs.LinkedNodes = new List<LinkedExprNode>() { Value };
+                        return Abs;
+                    }
                 case Operator.ASin:
                     return Helper("Math_ArcSine", Op.Type, Op.Code, Ch[0]);
                 case Operator.ACos:
@@ -458,8 +473,11 @@ namespace Compilers
                 {
                     int Slot = Target != -1 ? Target : NewSlot();
                     Ch[0] = PlaceCondition(Condition(Ch[0]) as OpExpressionNode);
-                    Ch[1] = Place(Ch[1], Slot, Pos, CantBe);
-                    Ch[2] = Place(Ch[2], Slot, Pos, CantBe);
+                    // The back end reads an operator of a branch as an assignment unless it is
+                    // moved into the slot.
+                    for (int i = 1; i < 3; i++)
+                        Ch[i] = Ch[i] is OpExpressionNode && (Ch[i] as OpExpressionNode).Children.Count < 2 ?
+                            Move(Place(Ch[i], NewSlot()), Slot, Pos, CantBe) : Place(Ch[i], Slot, Pos, CantBe);
                     SetData(Node, Slot, Pos, CantBe);
                     return Node;
                 }
@@ -593,11 +611,24 @@ namespace Compilers
         ExpressionNode PlaceCall(OpExpressionNode Node)
         {
             List<ExpressionNode> Ch = Node.Children;
+            FunctionType Func = Ch[0].Type.RealType as FunctionType;
+            Type Ret = Func.RetType.RealType;
+
+            // The arguments that AsCall passes in registers, after the hidden result address and
+            // self.
+            HashSet<int> InRegs = new HashSet<int>();
+            if (Func.Conv == CallConv.AsCall)
+            {
+                OpExpressionNode Member = Ch[0] as OpExpressionNode;
+                int First = (Ret is ValueType ? 1 : 0) + (Member != null && Member.Operator == Operator.Member ? 1 : 0);
+                foreach (int i in Arch.EnumFirstAsCallParams(Func.Params.GetTypes(), First)) InRegs.Add(i + 1);
+            }
+
             Ch[0] = Place(Ch[0], -1);
             for (int i = 1; i < Ch.Count; i++)
             {
                 // Arguments are pushed a register at a time.
-                if (Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType) && !(Ch[i] is LinkingNode))
+                if (!InRegs.Contains(i) && Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType) && !(Ch[i] is LinkingNode))
                 {
                     CastExpressionNode Widen = new CastExpressionNode(Container.GetType(typeof(UnsignedType), Arch.RegSize), Ch[i], Ch[i].Code);
                     Widen.Child = Value(Widen.Child);
@@ -607,8 +638,6 @@ namespace Compilers
                 else Ch[i] = Value(Ch[i]);
             }
 
-            FunctionType Func = Ch[0].Type.RealType as FunctionType;
-            Type Ret = Func.RetType.RealType;
             x86DataPosition Output = null;
             if (Ret.Size > Arch.RegSize && !(Ret is FloatType) && !(Ret is ValueType)) Output = Arch.MultiRegPos(0, 2);
             else if (!(Ret is FloatType) && !(Ret is VoidType) && !(Ret is ValueType)) Output = new x86RegPosition(Arch, Ret.Size, 0);
