@@ -47,6 +47,15 @@ namespace Compilers.Tests
             Assert.Matches(@"\tmov al, (\w+)\n\timul (\w+)\n", Asm);
         }
 
+        [Theory]
+        [InlineData("int AsEntry()\n\tint a = -5\n\treturn abs(a)\n", @"\tcmp (\w+), 0\n\tjge _\d+\n\tmov (\w+), \1\n\tneg \2\n")]
+        [InlineData("int AsEntry()\n\tlong a = 5\n\treturn (int)(a + 1)\n", @"\tadc (\w+), 0\n\tmov eax, \w+\n")]
+        [InlineData("void P(bool b, char c)\n\treturn\n\nint AsEntry()\n\tP(true, 'x')\n\treturn 0\n", @"\tpush (\w+)\n\tmov al, 120\n\tcall _P\n")]
+        public void ValuesTakeTheFormTheInstructionsNeed(string Source, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Source));
+        }
+
         [Fact]
         public void FloatComparisonsKeepTheirDirection()
         {
