@@ -71,7 +71,7 @@ namespace Compilers
         /// A call of one of the runtime helpers that the architecture declares in every global
         /// scope.
         /// </summary>
-        ExpressionNode Helper(string Name, Type Type, PString Code, params ExpressionNode[] Args)
+        ExpressionNode RuntimeCall(string Name, Type Type, PString Code, params ExpressionNode[] Args)
         {
             Function Func = Container.GlobalScope.GetIdRec<Function>(new PString(Name));
             Func.SetUsed();
@@ -122,11 +122,11 @@ namespace Compilers
                 Type From = Cast.Child.Type.RealType, To = Cast.Type.RealType;
                 if (From is UnsignedType && From.Size > Arch.RegSize && To is FloatType)
                 {
-                    ExpressionNode Call = Helper("ULongToFloat", Container.GetType(typeof(FloatType), 4), Node.Code, Cast.Child);
+                    ExpressionNode Call = RuntimeCall("ULongToFloat", Container.GetType(typeof(FloatType), 4), Node.Code, Cast.Child);
                     return To.Size == 4 ? Call : new CastExpressionNode(Cast.Type, Call, Node.Code);
                 }
                 if (From is FloatType && To is UnsignedType && To.Size > Arch.RegSize)
-                    return Helper(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
+                    return RuntimeCall(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
                 return Node;
             }
 
@@ -164,23 +164,23 @@ namespace Compilers
                         return Abs;
                     }
                 case Operator.ASin:
-                    return Helper("Math_ArcSine", Op.Type, Op.Code, Ch[0]);
+                    return RuntimeCall("Math_ArcSine", Op.Type, Op.Code, Ch[0]);
                 case Operator.ACos:
-                    return Helper("Math_ArcCosine", Op.Type, Op.Code, Ch[0]);
+                    return RuntimeCall("Math_ArcCosine", Op.Type, Op.Code, Ch[0]);
                 case Operator.Multiply:
-                    if (Long) return Helper("LongMul", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    if (Long) return RuntimeCall("LongMul", Op.Type, Op.Code, Ch[0], Ch[1]);
                     break;
                 case Operator.Divide:
-                    if (Long) return Helper(Signed ? "LongDiv" : "ULongDiv", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    if (Long) return RuntimeCall(Signed ? "LongDiv" : "ULongDiv", Op.Type, Op.Code, Ch[0], Ch[1]);
                     break;
                 case Operator.Modolus:
-                    if (Long) return Helper(Signed ? "LongMod" : "ULongMod", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    if (Long) return RuntimeCall(Signed ? "LongMod" : "ULongMod", Op.Type, Op.Code, Ch[0], Ch[1]);
                     break;
                 case Operator.ShiftLeft:
-                    if (Long) return Helper("LongShiftLeft", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    if (Long) return RuntimeCall("LongShiftLeft", Op.Type, Op.Code, Ch[0], Ch[1]);
                     break;
                 case Operator.ShiftRight:
-                    if (Long) return Helper(Signed ? "LongShiftRight" : "ULongShiftRight", Op.Type, Op.Code, Ch[0], Ch[1]);
+                    if (Long) return RuntimeCall(Signed ? "LongShiftRight" : "ULongShiftRight", Op.Type, Op.Code, Ch[0], Ch[1]);
                     break;
                 case Operator.Address:
                     // A variable whose address is taken must live in memory.
