@@ -247,7 +247,55 @@ namespace Compilers
             }
 
             if (Ch.Count == 1 || Op == Operator.ATan2) return UnaryNode(OpNode, T0, T1);
+            if (T0 is TupleType && T1 is TupleType && Operators.IsBitArithmOp(Op))
+            {
+                if (!T0.CanOpApplied(Op, T1)) return CantOpApplied(OpNode, T0, T1);
+                ExtractTupleOpFunc Extract = (Index, Children) => Root.NewNode(new OpExpressionNode(Op, Children, OpNode.Code));
+                Node = TupleOp(OpNode, Extract);
+                return Node == null ? PlugInRes.Failed : PlugInRes.Ready;
+            }
             return BinaryNode(OpNode, T0, T1);
+        }
+
+        /// <summary>
+        /// An operator on two tuples works member by member; the result is the tuple of the
+        /// members' results. An operand that is not written as a tuple is computed once and its
+        /// members are read through a link to it.
+        /// </summary>
+        ExpressionNode TupleOp(OpExpressionNode Node, ExtractTupleOpFunc Extract)
+        {
+            List<LinkedExprNode> Linked = new List<LinkedExprNode>();
+            LinkedExprNode[] Operands = new LinkedExprNode[2];
+            List<ExpressionNode> Members = new List<ExpressionNode>();
+            IdentifierList Ids = (Node.Children[0].Type.RealType as TupleType).Members;
+
+            for (int i = 0; i < Ids.Count; i++)
+            {
+                List<ExpressionNode> Args = new List<ExpressionNode>();
+                for (int j = 0; j < 2; j++)
+                {
+                    OpExpressionNode Tuple = Node.Children[j] as OpExpressionNode;
+                    if (Tuple != null && Tuple.Operator == Operator.CreateTuple)
+                    {
+                        Args.Add(Tuple.Children[i]);
+                        continue;
+                    }
+                    if (Operands[j] == null) Linked.Add(Operands[j] = new LinkedExprNode(Node.Children[j]));
+                    IdentifierList JIds = (Node.Children[j].Type.RealType as TupleType).Members;
+                    ExpressionNode Link = Root.NewNode(new LinkingNode(Operands[j], Node.Code));
+                    ExpressionNode Member = Link == null ? null : Root.NewNode(new IdExpressionNode(JIds[i], Node.Code));
+                    if (Member == null) return null;
+                    List<ExpressionNode> MemberCh = new List<ExpressionNode>() { Link, Member };
+                    Args.Add(Root.NewNode(new OpExpressionNode(Operator.Member, MemberCh, Node.Code)));
+                    if (Args[Args.Count - 1] == null) return null;
+                }
+                Members.Add(Extract(i, Args));
+                if (Members[i] == null) return null;
+            }
+
+            ExpressionNode Ret = new OpExpressionNode(Operator.CreateTuple, Members, Node.Code);
+            if (Linked.Count > 0) Ret.LinkedNodes = Linked;
+            return Root.NewNode(Ret);
         }
 
         PlugInRes CallNode(OpExpressionNode Node)

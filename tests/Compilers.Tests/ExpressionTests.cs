@@ -45,6 +45,17 @@ namespace Compilers.Tests
             Assert.Contains(Code, Run.Asm(Body(Lines + (Lines.Contains("return") ? "" : "\nreturn 0"))));
         }
 
+        [Fact]
+        public void TuplesWorkMemberByMember()
+        {
+            string Asm = Run.Asm("(int, int) P()\n\treturn 1, 2\n\nint AsEntry()\n\tvar a = (3, 4)\n\tvar b = a + P()\n" +
+                "\tvar c = (1, 2) * (3, 4)\n\treturn b.0 + b.1 + c.1\n");
+            Assert.Contains("\tcall _P\n", Asm);
+            Assert.Matches(@"\tadd dword\[esp \+ (\d+)\], \w+\n(?s:.*)\tadd dword\[esp \+ \d+\], \w+\n", Asm);
+            Assert.Contains("\tmov dword[esp + 4], 8\n", Asm);
+            Assert.DoesNotContain("adc", Asm);
+        }
+
         [Theory]
         [InlineData("float f = 1\ndouble d = 2\nf = d\nreturn 0", "Error 1037")]
         [InlineData("bool b = true\nreturn b + 1", "Error 1053")]
