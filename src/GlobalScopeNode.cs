@@ -110,24 +110,13 @@ namespace Compilers
             if (Ret != null)
                 return Ret;
 
-            if (ExternScopes != null)
+            IEnumerable<ExternScopeNode> Blocks = (ExternScopes ?? new List<ExternScopeNode>())
+                .Concat(ImportScopes ?? new List<ImportScopeNode>());
+            foreach (ExternScopeNode Scope in Blocks)
             {
-                foreach (ExternScopeNode Scope in ExternScopes)
-                {
-                    Ret = Scope.Identifiers.GetIdRec<T>(Name.String);
-                    if (Ret != null)
-                        return Ret;
-                }
-            }
-
-            if (ImportScopes != null)
-            {
-                foreach (ImportScopeNode Scope in ImportScopes)
-                {
-                    Ret = Scope.Identifiers.GetIdRec<T>(Name.String);
-                    if (Ret != null)
-                        return Ret;
-                }
+                Ret = Scope.Identifiers.GetIdRec<T>(Name.String);
+                if (Ret != null)
+                    return Ret;
             }
             return null;
         }

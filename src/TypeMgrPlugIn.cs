@@ -112,7 +112,7 @@ namespace Compilers
                         State.Messages.Add(MessageId.NotVariable, Child.Code, Child.Code.String);
                         return PlugInRes.Failed;
                     }
-                return OpNode.Children.Contains(null) ? PlugInRes.Failed : OperatorNode(ref Node, OpNode);
+                return OperatorNode(ref Node, OpNode);
             }
 
             return PlugInRes.Succeeded;
@@ -131,8 +131,7 @@ namespace Compilers
             // A reference is read through: the node stands for the value it refers to.
             if (Node.Type is RefType && Id is Variable)
             {
-                List<ExpressionNode> Children = new List<ExpressionNode>() { Node };
-                Node = Root.NewNode(new OpExpressionNode(Operator.Indirection, Children, Node.Code));
+                Node = Node.Indirection(State, Container, Node.Code, Root);
                 return Node == null ? PlugInRes.Failed : PlugInRes.Ready;
             }
             return PlugInRes.Succeeded;

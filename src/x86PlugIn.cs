@@ -156,10 +156,10 @@ namespace Compilers
                     {
                         // An integer's absolute value: x < 0 ? -x : x, with x computed once.
                         LinkedExprNode Value = new LinkedExprNode(Ch[0]);
+                        ExpressionNode Link() => new LinkingNode(Value, Op.Code) { Type = Op.Type };
                         ExpressionNode Less = NewOp(Operator.Less, Container.GlobalScope.BoolType, Op.Code,
-                            new LinkingNode(Value, Op.Code) { Type = Op.Type }, new ConstExpressionNode(Op.Type, 0L, Op.Code));
-                        ExpressionNode Neg = NewOp(Operator.Neg, Op.Type, Op.Code, new LinkingNode(Value, Op.Code) { Type = Op.Type });
-                        ExpressionNode Abs = NewOp(Operator.Condition, Op.Type, Op.Code, Less, Neg, new LinkingNode(Value, Op.Code) { Type = Op.Type });
+                            Link(), new ConstExpressionNode(Op.Type, 0L, Op.Code));
+                        ExpressionNode Abs = NewOp(Operator.Condition, Op.Type, Op.Code, Less, NewOp(Operator.Neg, Op.Type, Op.Code, Link()), Link());
                         Abs.LinkedNodes = new List<LinkedExprNode>() { Value };
                         return Abs;
                     }
@@ -300,13 +300,19 @@ namespace Compilers
             return Data;
         }
 
-        void SetOutput(ExpressionNode Node, x86DataPosition Output, params int[] Regs)
+        void SetOutput(ExpressionNode Node, x86DataPosition Output, params int[] Used)
         {
             x86NodeData Data = SetData(Node, -1);
             Data.Output = Output;
-            Data.UsedRegs = new x86RegList(Arch.RegCount);
-            foreach (int Reg in Regs)
-                Data.UsedRegs.SetUsed(Reg, Arch.RegSize);
+            Destroys(Data, Used);
+        }
+
+        /// <summary>
+        /// Records the registers the node's code writes besides its value.
+        /// </summary>
+        void Destroys(x86NodeData Data, params int[] Indexes)
+        {
+            Data.UsedRegs = Regs(Indexes);
             Clobbered.SetUsed(Data.UsedRegs);
         }
 
@@ -316,6 +322,14 @@ namespace Compilers
             foreach (int Index in Indexes)
                 List.SetUsed(Index, Arch.RegSize);
             return List;
+        }
+
+        /// <summary>
+        /// Every register but one, to keep a slot in that one.
+        /// </summary>
+        x86RegList AllBut(int Index)
+        {
+            return Regs(Enumerable.Range(0, Arch.RegCount).Where(i => i != Index).ToArray());
         }
 
         /// <summary>
@@ -342,12 +356,11 @@ namespace Compilers
                 case Operator.Index:
                 case Operator.Member:
                 case Operator.Assignment:
-                    return true;
-                case Operator.Call:
-                    return !(Node.Type is ValueType);
                 case Operator.Divide:
                 case Operator.Modolus:
                     return true;
+                case Operator.Call:
+                    return !(Node.Type is ValueType);
             }
             return Node.Type.RealType is FloatType && !Operators.IsBoolRetOp(Op.Operator) && Op.Operator != Operator.Condition;
         }
@@ -396,10 +409,7 @@ namespace Compilers
                 x86NodeData Data = SetData(Node, Target != -1 ? Target : NewSlot(), Pos, CantBe);
                 // Widening a signed value over two registers uses cdq.
                 if (Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize)
-                {
-                    Data.UsedRegs = Regs(0, 2);
-                    Clobbered.SetUsed(Data.UsedRegs);
-                }
+                    Destroys(Data, 0, 2);
                 return Node;
             }
 
@@ -422,12 +432,7 @@ namespace Compilers
             switch (Operator)
             {
                 case Operator.Call:
-                    if (Target != -1 || Node.Type is ValueType)
-                    {
-                        if (Target == -1) return PlaceCall(Op);
-                        return Move(PlaceCall(Op), Target, Pos, CantBe);
-                    }
-                    return PlaceCall(Op);
+                    return Target == -1 ? PlaceCall(Op) : Move(PlaceCall(Op), Target, Pos, CantBe);
 
                 case Operator.New:
                     for (int i = 0; i < Ch.Count; i++) Ch[i] = i == 0 && Ch[i] is IdExpressionNode ? Place(Ch[i], -1) : Value(Ch[i]);
@@ -534,8 +539,7 @@ namespace Compilers
                 x86RegList SlotCantBe = Mul ? Regs(0) : CantBe;
                 if (ByteMul)
                 {
-                    SlotCantBe = new x86RegList(Arch.RegCount);
-                    for (int i = 1; i < Arch.RegCount; i++) SlotCantBe.SetUsed(i, Arch.RegSize);
+                    SlotCantBe = AllBut(0);
                     SlotPos = x86DataCalcPos.GeneralReg;
                 }
                 if (Operators.IsShiftOp(Operator)) SlotCantBe = Union(SlotCantBe, Regs(1));
@@ -545,10 +549,7 @@ namespace Compilers
                     if (Operators.IsShiftOp(Operator) && !(Ch[1] is ConstExpressionNode))
                     {
                         // The count of a shift is read from cl.
-                        x86RegList NotCl = new x86RegList(Arch.RegCount);
-                        for (int i = 0; i < Arch.RegCount; i++)
-                            if (i != 1) NotCl.SetUsed(i, Arch.RegSize);
-                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, NotCl);
+                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, AllBut(1));
                     }
                     else if (ByteMul && Ch[1] is ConstExpressionNode) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
@@ -597,14 +598,9 @@ namespace Compilers
                 Ch[1] = Value(Ch[1]);
             }
 
-            SetData(Node, -1);
-            if (Ch[0].Type.RealType is FloatType)
-            {
-                // fnstsw writes the accumulator.
-                x86NodeData Data = Node.ArchData as x86NodeData;
-                Data.UsedRegs = Regs(0);
-                Clobbered.SetUsed(Data.UsedRegs);
-            }
+            x86NodeData Data = SetData(Node, -1);
+            // fnstsw writes the accumulator.
+            if (Ch[0].Type.RealType is FloatType) Destroys(Data, 0);
             return Node;
         }
 
@@ -638,9 +634,10 @@ namespace Compilers
                 else Ch[i] = Value(Ch[i]);
             }
 
+            // A floating point result is on the x87 stack, and a structure at the address passed.
             x86DataPosition Output = null;
-            if (Ret.Size > Arch.RegSize && !(Ret is FloatType) && !(Ret is ValueType)) Output = Arch.MultiRegPos(0, 2);
-            else if (!(Ret is FloatType) && !(Ret is VoidType) && !(Ret is ValueType)) Output = new x86RegPosition(Arch, Ret.Size, 0);
+            if (!(Ret is FloatType || Ret is VoidType || Ret is ValueType))
+                Output = Ret.Size > Arch.RegSize ? Arch.MultiRegPos(0, 2) : new x86RegPosition(Arch, Ret.Size, 0);
 
             List<int> Volatile = new List<int>();
             for (int i = 0; i < Arch.RegCount; i++)
