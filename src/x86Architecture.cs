@@ -333,7 +333,7 @@ namespace Compilers
 
         public static bool IsVolatileReg(int Id, CallConv Conv)
         {
-            // Register ids follow RegStr order: 0..3 are ax/cx/dx/bx and 7..10 are r7..r10. AsCall
+            // Register ids follow RegStr order: 0..3 are ax/cx/dx/bx and 7..10 are r8..r11. AsCall
             // additionally treats id 3 as volatile.
             if (Conv == CallConv.CDecl)
             {
@@ -377,10 +377,9 @@ namespace Compilers
                         case 4: return "sil";
                         case 5: return "dil";
                     }
-                    // Ids from 7 upward are named r7..r15 directly, so numbering is not the
-                    // hardware encoding for 6 and 7.
+                    // Ids from 7 upward are r8..r15: the ids skip rsp, so id N is register N + 1.
                     if (Id > 6 && Id < 16)
-                        return "r" + Id + "b";
+                        return "r" + (Id + 1) + "b";
                     break;
                 case 2:
                     switch (Id)
@@ -394,7 +393,7 @@ namespace Compilers
                         case 6: return "bp";
                     }
                     if (Id > 6 && Id < 16)
-                        return "r" + Id + "w";
+                        return "r" + (Id + 1) + "w";
                     break;
                 case 4:
                     switch (Id)
@@ -408,7 +407,7 @@ namespace Compilers
                         case 6: return "ebp";
                     }
                     if (Id > 6 && Id < 16)
-                        return "r" + Id + "d";
+                        return "r" + (Id + 1) + "d";
                     break;
                 case 8:
                     switch (Id)
@@ -422,7 +421,7 @@ namespace Compilers
                         case 6: return "rbp";
                     }
                     if (Id > 6 && Id < 16)
-                        return "r" + Id;
+                        return "r" + (Id + 1);
                     break;
                 default: return null;
             }
