@@ -321,9 +321,9 @@ public class AssignmentRecognizer : ExprRecognizer {
                 case 4: op = Operator.Modolus; break;
                 case 5: op = Operator.ShiftLeft; break;
                 case 6: op = Operator.ShiftRight; break;
-                case 7: op = Operator.Or; break;
-                case 8: op = Operator.And; break;
-                case 9: op = Operator.Xor; break;
+                case 7: op = Operator.BitwiseOr; break;
+                case 8: op = Operator.BitwiseAnd; break;
+                case 9: op = Operator.BitwiseXor; break;
                 // A plain assignment leaves op as Nothing, so the rebuild below is skipped.
                 case 10: Ret = new OpExpressionNode(Operator.Assignment, Args, Code); break;
                 default: throw new Exception("ERROR");

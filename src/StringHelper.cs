@@ -159,15 +159,15 @@ namespace Compilers
 			}
 			if (Self.SubstringEqualsS(i, CmpWith, NotIdChar, Func))
 			{
-				// Any Skip string overlapping the match rejects it, so "<" can be refused where it
-				// is part of "<=".
+				// Any Skip string overlapping the match and reaching past it rejects it, so "<" can be
+				// refused where it is part of "<=", while "<<=" still holds "<=".
 				if (Skip != null)
 				{
 					foreach (string Str in Skip)
 					{
 						for (int j = -Str.Length + 1; j < CmpWith.Length; j++)
 						{
-							if (Self.SubstringEquals(i + j, Skip, null, false, null).Position != -1)
+							if ((j < 0 || j + Str.Length > CmpWith.Length) && Self.SubstringEqualsS(i + j, Str))
 							{
 								return -1;
 							}

@@ -67,5 +67,12 @@ namespace Compilers.Tests
         {
             Assert.Contains(Message, Run.Errors(Body(Lines)));
         }
+
+        [Fact]
+        public void CompoundAssignmentsOfBitsAndShifts()
+        {
+            string Asm = Run.Asm(Body("int a = 10\na |= 1\na &= 3\na ^= 2\na <<= 1\na >>= 1\nreturn a"));
+            Assert.Contains("\tor eax, 1\n\tand eax, 3\n\txor eax, 2\n\tshl eax, 1\n\tsar eax, 1\n", Asm);
+        }
     }
 }
