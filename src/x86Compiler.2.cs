@@ -2283,7 +2283,7 @@ namespace Compilers
             }
 
             var DstSpl = GetSplPositions(Dst, Arch.RegSize);
-            var SrcSpl = GetSplPositions(Src, Arch.RegSize);
+            var SrcSpl = Src == null ? null : GetSplPositions(Src, Arch.RegSize);
 
             // Both operands must split into the same number of register-sized parts, or the
             // part-wise loops below would pair mismatched halves.

@@ -74,5 +74,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm(Body("int a = 10\na |= 1\na &= 3\na ^= 2\na <<= 1\na >>= 1\nreturn a"));
             Assert.Contains("\tor eax, 1\n\tand eax, 3\n\txor eax, 2\n\tshl eax, 1\n\tsar eax, 1\n", Asm);
         }
+
+        [Fact]
+        public void ComplementHasNoSource()
+        {
+            string Asm = Run.Asm(Body("int a = 10\nlong l = 5\nl = ~l\nreturn ~a + (int)l"));
+            Assert.Matches(@"\tnot \w+\n\tnot \w+\n(?s:.*)\tnot eax\n", Asm);
+        }
     }
 }
