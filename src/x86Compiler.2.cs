@@ -444,7 +444,7 @@ namespace Compilers
                     for (int y = 0; y < count - 1; y++)
                     {
                         cond = GetCmpCode(
-                             Dst1[y], Src1[y], TmpReg, trueOp,
+                             Dst1[count - 1 - y], Src1[count - 1 - y], TmpReg, trueOp,
                              OperandsType, Ch[1].Type);
 
                         // For (in)equality each higher part jumps straight away: on inequality the
@@ -488,9 +488,10 @@ namespace Compilers
                                 throw new Exception("ERROR");
                         }
                     }
-                    cond = GetCmpCode(
-                            Dst1[count - 1], Src1[count - 1], TmpReg, trueOp,
+                    GetCmpCode(
+                            Dst1[0], Src1[0], TmpReg, trueOp,
                             OperandsType, Ch[1].Type);
+                    cond = x86Architecture.OpInstruction(trueOp, false);
                 }
                 else
                     cond = GetCmpCode(Ch, TmpReg,

@@ -81,5 +81,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm(Body("int a = 10\nlong l = 5\nl = ~l\nreturn ~a + (int)l"));
             Assert.Matches(@"\tnot \w+\n\tnot \w+\n(?s:.*)\tnot eax\n", Asm);
         }
+
+        [Fact]
+        public void LongComparisonsDecideOnTheHighPartFirst()
+        {
+            string Asm = Run.Asm(Body("long a = 5, b = 0x100000000\nif a < b then return 1\nreturn 0"));
+            Assert.Matches(@"\tcmp edx, ebx\n\tjg _\d+\n\tjl _\d+\n\tcmp eax, ecx\n\tjae _\d+\n", Asm);
+        }
     }
 }
