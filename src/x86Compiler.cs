@@ -268,10 +268,11 @@ namespace Compilers
 			
 			if(CanUse && CantBe != null)
 			{
-				var Pos = Var.ArchData as x86RegPosition;
+				var Pos = Var.ArchData as x86DataPosition;
 				// CantBe is indexed by register number, and a positive entry marks that register
-				// as forbidden for this slot.
-				if(Pos != null && CantBe[Pos.Index] > 0) CanUse = false;
+				// as forbidden for this slot; each register of a pair is checked.
+				var Regs = Pos != null ? Pos.GetRegs() : null;
+				if(Regs != null) for(int i = 0; i < Regs.Size; i++) if(Regs[i] > 0 && CantBe[i] > 0) CanUse = false;
 			}
 			
 			ND.CanUseAssignVar_Calced = true;

@@ -88,5 +88,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm(Body("long a = 5, b = 0x100000000\nif a < b then return 1\nreturn 0"));
             Assert.Matches(@"\tcmp edx, ebx\n\tjg _\d+\n\tjl _\d+\n\tcmp eax, ecx\n\tjae _\d+\n", Asm);
         }
+
+        [Fact]
+        public void LongResultIsNotBuiltInRegistersAWideningDestroys()
+        {
+            string Asm = Run.Asm("long AsEntry()\n\tlong a = 5\n\tint g = 6\n\treturn a + g\n");
+            Assert.Matches(@"\tcdq\n(?s:.*)\tadc (\w+), \w+\n(?s:.*)\tmov edx, \1\n", Asm);
+        }
     }
 }
