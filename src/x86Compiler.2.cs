@@ -2413,10 +2413,6 @@ namespace Compilers
 
                 var srcsize = divdPos.Size;
 
-                //Also byte division has 'ax' not 'al' as operand
-                if (srcsize == 1)
-                    divdPos.Size = 2;
-
                 // The dividend must sit in the accumulator (register index 0); it is moved there
                 // unless it is already there.
                 if (!x86Architecture.IsRegPos(divdPos, 0))

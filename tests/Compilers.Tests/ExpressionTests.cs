@@ -95,5 +95,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm("long AsEntry()\n\tlong a = 5\n\tint g = 6\n\treturn a + g\n");
             Assert.Matches(@"\tcdq\n(?s:.*)\tadc (\w+), \w+\n(?s:.*)\tmov edx, \1\n", Asm);
         }
+
+        [Fact]
+        public void ByteDivisionKeepsItsDividendAByte()
+        {
+            string Asm = Run.Asm(Body("byte a = 200, b = 7\nbyte c = a / b\nbyte d = a % b\nreturn c + d"));
+            Assert.Matches(@"\tmov al, (\w[lh])\n\txor ah, ah\n\tdiv (\w[lh])\n(?s:.*)\tmov al, \1\n\txor ah, ah\n\tdiv \2\n", Asm);
+        }
     }
 }
