@@ -444,7 +444,7 @@ namespace Compilers
                     for (int y = 0; y < count - 1; y++)
                     {
                         cond = GetCmpCode(
-                             Dst1[y], Src1[y], TmpReg, trueOp,
+                             Dst1[count - 1 - y], Src1[count - 1 - y], TmpReg, trueOp,
                              OperandsType, Ch[1].Type);
 
                         // For (in)equality each higher part jumps straight away: on inequality the
@@ -488,9 +488,10 @@ namespace Compilers
                                 throw new Exception("ERROR");
                         }
                     }
-                    cond = GetCmpCode(
-                            Dst1[count - 1], Src1[count - 1], TmpReg, trueOp,
+                    GetCmpCode(
+                            Dst1[0], Src1[0], TmpReg, trueOp,
                             OperandsType, Ch[1].Type);
+                    cond = x86Architecture.OpInstruction(trueOp, false);
                 }
                 else
                     cond = GetCmpCode(Ch, TmpReg,
@@ -2283,7 +2284,7 @@ namespace Compilers
             }
 
             var DstSpl = GetSplPositions(Dst, Arch.RegSize);
-            var SrcSpl = GetSplPositions(Src, Arch.RegSize);
+            var SrcSpl = Src == null ? null : GetSplPositions(Src, Arch.RegSize);
 
             // Both operands must split into the same number of register-sized parts, or the
             // part-wise loops below would pair mismatched halves.
@@ -2411,10 +2412,6 @@ namespace Compilers
                 //2 regs: eax, edx(remainder)
 
                 var srcsize = divdPos.Size;
-
-                //Also byte division has 'ax' not 'al' as operand
-                if (srcsize == 1)
-                    divdPos.Size = 2;
 
                 // The dividend must sit in the accumulator (register index 0); it is moved there
                 // unless it is already there.

@@ -67,5 +67,40 @@ namespace Compilers.Tests
         {
             Assert.Contains(Message, Run.Errors(Body(Lines)));
         }
+
+        [Fact]
+        public void CompoundAssignmentsOfBitsAndShifts()
+        {
+            string Asm = Run.Asm(Body("int a = 10\na |= 1\na &= 3\na ^= 2\na <<= 1\na >>= 1\nreturn a"));
+            Assert.Contains("\tor eax, 1\n\tand eax, 3\n\txor eax, 2\n\tshl eax, 1\n\tsar eax, 1\n", Asm);
+        }
+
+        [Fact]
+        public void ComplementHasNoSource()
+        {
+            string Asm = Run.Asm(Body("int a = 10\nlong l = 5\nl = ~l\nreturn ~a + (int)l"));
+            Assert.Matches(@"\tnot \w+\n\tnot \w+\n(?s:.*)\tnot eax\n", Asm);
+        }
+
+        [Fact]
+        public void LongComparisonsDecideOnTheHighPartFirst()
+        {
+            string Asm = Run.Asm(Body("long a = 5, b = 0x100000000\nif a < b then return 1\nreturn 0"));
+            Assert.Matches(@"\tcmp edx, ebx\n\tjg _\d+\n\tjl _\d+\n\tcmp eax, ecx\n\tjae _\d+\n", Asm);
+        }
+
+        [Fact]
+        public void LongResultIsNotBuiltInRegistersAWideningDestroys()
+        {
+            string Asm = Run.Asm("long AsEntry()\n\tlong a = 5\n\tint g = 6\n\treturn a + g\n");
+            Assert.Matches(@"\tcdq\n(?s:.*)\tadc (\w+), \w+\n(?s:.*)\tmov edx, \1\n", Asm);
+        }
+
+        [Fact]
+        public void ByteDivisionKeepsItsDividendAByte()
+        {
+            string Asm = Run.Asm(Body("byte a = 200, b = 7\nbyte c = a / b\nbyte d = a % b\nreturn c + d"));
+            Assert.Matches(@"\tmov al, (\w[lh])\n\txor ah, ah\n\tdiv (\w[lh])\n(?s:.*)\tmov al, \1\n\txor ah, ah\n\tdiv \2\n", Asm);
+        }
     }
 }
