@@ -447,13 +447,13 @@ namespace Compilers
                              Dst1[count - 1 - y], Src1[count - 1 - y], TmpReg, trueOp,
                              OperandsType, Ch[1].Type);
 
-                        // For (in)equality each higher part jumps straight away: on inequality the
-                        // result is known. Only the last part's compare is left for the final
-                        // jump.
+                        // For (in)equality each higher part jumps straight away on inequality, to
+                        // Dst for != and past the final compare for ==. Only the last part's
+                        // compare is left for the final jump.
                         if (trueOp == Operator.Equal ||
                             trueOp == Operator.Nonequal)
                         {
-                            Append(new x86ConditionalJump(Dst, cond));
+                            Append(new x86ConditionalJump(trueOp == Operator.Equal ? tmp : Dst, "ne"));
                         }
                         else
                         {

@@ -87,6 +87,9 @@ namespace Compilers.Tests
         {
             string Asm = Run.Asm(Body("long a = 5, b = 0x100000000\nif a < b then return 1\nreturn 0"));
             Assert.Matches(@"\tcmp edx, ebx\n\tjg _\d+\n\tjl _\d+\n\tcmp eax, ecx\n\tjae _\d+\n", Asm);
+            // an equal high part alone does not make the values equal
+            Asm = Run.Asm(Body("long a = 5, b = 0x100000005\nint c = 0\nif a == b or c == 1 then return 1\nreturn 0"));
+            Assert.Matches(@"\tcmp edx, ebx\n\tjne (_\d+)\n\tcmp eax, ecx\n\tje _\d+\n\1:\n", Asm);
         }
 
         [Fact]
