@@ -7,7 +7,8 @@ namespace Compilers
         public ExternScopeNode(IdContainer Parent, PString[] Source = null) : base(Parent, Source) { }
         public override Variable CreateVariable(PString Name, Type Type, ModifierList Mods = null)
         {
-            throw new NotImplementedException();
+            State.Messages.Add(MessageId.CannotDeclVar, Name);
+            return null;
         }
         /// <summary>
         /// Extern functions only declare a signature, so any body is an error; they are marked

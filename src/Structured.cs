@@ -240,23 +240,25 @@ namespace Compilers
         /// Declares the initial values of all member variables, including those of the base types
         /// </summary>
         /// <param name="Comp">The compiler object</param>
-        public void DeclareInitValues(Compiler Comp)
+        public void DeclareInitValues(Compiler Comp, bool AsBase = false)
         {
             // Base values come first, matching the layout where derived members follow the base
-            // bytes.
+            // bytes. The base's end padding is left out, as derived members start at its VarSize.
             if (Base != null)
-                Base.DeclareInitValues(Comp);
+                Base.DeclareInitValues(Comp, true);
 
             foreach (Identifier Id in Members)
             {
                 if (Id is MemberVariable)
                 {
                     MemberVariable Var = Id as MemberVariable;
-                    // Value-type members are stored inline, so their own member values and padding
-                    // are emitted in place.
+                    // Value-type members are stored inline, so their own table pointer, member
+                    // values and padding are emitted in place.
                     if (Var.Type is ValueType)
                     {
                         StructuredType Str = Var.Type as StructuredType;
+                        if (Str.FuncSize > 0)
+                            Comp.DeclareLabelPtr(Str.AsmName + "_%FuncPtrs");
                         Str.DeclareInitValues(Comp);
                     }
                     else
@@ -278,7 +280,7 @@ namespace Compilers
             /* Unknown memory space */
             int Unknown = Pow2Size - VarSize;
             // Padding up to Pow2Size, e.g. VarSize 20 with Pow2Size 24 adds 4 unknown bytes.
-            if (Unknown > 0)
+            if (Unknown > 0 && !AsBase)
                 Comp.DeclareUnknownBytes(Unknown);
         }
 
@@ -299,20 +301,19 @@ namespace Compilers
 
             if (Mode == GetAsmCodeMode.Data && !IsStatic)
             {
-                // With a function table, the table is emitted first under an index label. The
+                // With a function table, the table is emitted first under the _%FuncPtrs label. The
                 // _%InitVal object then starts with a pointer to it, filling the slot
                 // CalcPositions reserved.
                 if (FuncSize > 0)
                 {
                     /* Declare object for function pointer list */
-                    int i = Comp.State.NextLabelIndex;
-                    Comp.Label(i, false);
+                    Comp.Label(AsmName + "_%FuncPtrs");
                     DeclareFuncPtrs(Comp);
                     Comp.Append("\n");
 
                     /* Make ref to it. */
                     Comp.Label(AsmName + "_%InitVal");
-                    Comp.DeclareLabelPtr(i);
+                    Comp.DeclareLabelPtr(AsmName + "_%FuncPtrs");
                 }
                 else
                     Comp.Label(AsmName + "_%InitVal");

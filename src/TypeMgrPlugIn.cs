@@ -84,11 +84,14 @@ namespace Compilers
             if (Node is StrExpressionNode)
             {
                 Identifier Id = Container.GetIdRec<Identifier>(Node.Code);
+                FuncScopeNode Func = Container.FuncScope;
+                // A base member named alone in a member function is found through the type.
+                if (Id == null && Func != null && Func.Self != null)
+                    Id = (Func.Parent as StructuredTypeScope).Type.GetId<Identifier>(Node.Code.String);
                 if (Id == null) return PlugInRes.Succeeded;
                 Node = new IdExpressionNode(Id, Node.Code);
 
                 // A member named alone in a member function is a member of "this".
-                FuncScopeNode Func = Container.FuncScope;
                 if ((Id is MemberVariable || Id is MemberFunction) && !Id.IsStatic && Func != null && Func.Self != null)
                 {
                     ExpressionNode Self = Root.NewNode(new IdExpressionNode(Func.Self, Node.Code));

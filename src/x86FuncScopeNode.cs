@@ -127,7 +127,7 @@ namespace Compilers
 
             foreach (var local in Container.EnumLocals)
             {
-                Type type = local.Type;
+                Type type = local.Type.RealType;
                 // Value types and locals that cannot live in registers go to memory; others get a
                 // general register while one is free.
                 var flags = (type is ValueType) || local.CanBeInReg == false ? x86DataCalcPos.Memory : x86DataCalcPos.GRegMem;
@@ -172,8 +172,9 @@ namespace Compilers
                 else
                     Compiler.Append("\tpop ");
 
-                // Push and pop need at least a 16-bit operand, so byte registers are widened.
-                if (Size < 2) Size = 2;
+                // Push and pop take the whole register, as PushedBytes counts a register's size
+                // for each; 64-bit code has no 32-bit push.
+                Size = Arch.RegSize;
 
                 Compiler.Append(x86Architecture.RegStr(Index, Size));
 

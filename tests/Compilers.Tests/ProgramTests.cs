@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace Compilers.Tests
@@ -71,6 +72,50 @@ namespace Compilers.Tests
         public void ProgramErrorsAreReported(string Source, string Message)
         {
             Assert.Contains(Message, Run.Errors(Source));
+        }
+
+        [Fact]
+        public void InitialValuesHoldInnerTablesAndFollowTheBase()
+        {
+            string Asm = Run.Asm("struct Inner\n\tint q = 5\n\tint Get()\n\t\treturn q\nstruct Outer\n\tInner i\n\tint w = 9\n" +
+                "struct D : Outer\n\tint z = 7\nint AsEntry()\n\tD d = new D\n\treturn d.z + d.w + d.i.Get()\n");
+            Assert.Matches(@"(_\S+):\n\tdd _Inner_Get\n(?s:.*)_D_%InitVal:\n\tdd \1\n\tdd 5\n\tdd 9\n\tdd 7\n\n", Asm);
+        }
+
+        [Fact]
+        public void TypedefOfAStructIsALocalInMemory()
+        {
+            string Asm = Run.Asm("struct S\n\tint a\ntype P = S\nint AsEntry()\n\tP p = new S\n\tp.a = 2\n\treturn p.a\n");
+            Assert.Contains("\tmov dword[esp], 2\n\tmov eax, dword[esp]\n", Asm);
+        }
+
+        [Fact]
+        public void MemberFunctionNamesABaseMemberAlone()
+        {
+            string Asm = Run.Asm("struct B\n\tint v\nstruct D : B\n\tint w\n\tint Both()\n\t\treturn v + w\n" +
+                "int AsEntry()\n\tD d = new D\n\treturn d.Both()\n");
+            Assert.Contains("_D_Both:\n\tmov edx, eax\n\tmov eax, dword[edx]\n\tadd eax, dword[edx + 8]\n", Asm);
+        }
+
+        [Fact]
+        public void ExternVariableIsRefused()
+        {
+            Assert.Contains("Error 1052(1,5,1): Nem lehet itt deklarálni a változót: x.", Run.Errors("extern\n\tint x\nint AsEntry()\n\treturn 1\n"));
+        }
+
+        [Fact]
+        public void X64ProjectSavesWholeRegisters()
+        {
+            string Old = Directory.GetCurrentDirectory(), Dir = Run.Dir();
+            Directory.SetCurrentDirectory(Dir);
+            try
+            {
+                File.WriteAllText("m.as", "int F(int a)\n\treturn a + 1\nint Main()\n\tint a = F(1)\n\treturn a + F(a)\n");
+                Run.Main("new\naddfile m.as\nsetsetting architecture x64\ncompile\nexit\n", "-pipe");
+                string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
+                Assert.Matches(@"_Main:\r\n\tpush rsi\r\n(?s:.*)\tpop rsi\r\n\tret\r\n", Asm);
+            }
+            finally { Directory.SetCurrentDirectory(Old); }
         }
     }
 }
