@@ -104,16 +104,16 @@ namespace Compilers.Tests
         }
 
         [Fact]
-        public void X64ProjectSavesWholeRegisters()
+        public void X64ProjectWritesRegistersOf64BitCode()
         {
             string Old = Directory.GetCurrentDirectory(), Dir = Run.Dir();
             Directory.SetCurrentDirectory(Dir);
             try
             {
-                File.WriteAllText("m.as", "int F(int a)\n\treturn a + 1\nint Main()\n\tint a = F(1)\n\treturn a + F(a)\n");
+                File.WriteAllText("m.as", "int Main()\n\tint a = 1, b = 2, c = 3, d = 4\n\treturn a * b + c * d\n");
                 Run.Main("new\naddfile m.as\nsetsetting architecture x64\ncompile\nexit\n", "-pipe");
                 string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
-                Assert.Matches(@"_Main:\r\n\tpush rsi\r\n(?s:.*)\tpop rsi\r\n\tret\r\n", Asm);
+                Assert.Matches(@"_Main:\r\n\tpush rsi\r\n(?s:.*)\tmov r8d, 4\r\n(?s:.*)\timul \w+, r8d\r\n(?s:.*)\tpop rsi\r\n\tret\r\n", Asm);
             }
             finally { Directory.SetCurrentDirectory(Old); }
         }
