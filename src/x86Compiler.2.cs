@@ -1522,10 +1522,12 @@ namespace Compilers
             x86DataPosition Src, x86ExprScope Scope)
         {
             var size = Dst.Size;
-            // Same split rule as ZeroMemSSE. For example, a 12-byte copy moves in 8-byte parts; a
-            // leftover part that is a multiple of 4 recurses, and any other size falls back to a
-            // single-part mov.
-            if (size < 16)
+            // Same split rule as ZeroMemSSE, but a copy over 16 bytes moves in 16-byte parts. For
+            // example, a 12-byte copy moves in 8-byte parts; a leftover part that is a multiple of
+            // 4 recurses, and any other size falls back to a single-part mov.
+            if (size > 16)
+                size = 16;
+            else if (size < 16)
             {
                 var npow = (int)Helper.Pow2((uint)size);
                 if (npow != size)

@@ -83,6 +83,13 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void LargeStructsAreCopiedIn16ByteParts()
+        {
+            string Asm = Run.Asm("struct S\n\tint a, b, c, d, e = 5\nint AsEntry()\n\tS s = new S\n\treturn s.e\n");
+            Assert.Contains("\tmovdqu dqword[esp], xmm0\n\tmovdqu xmm0, dqword[_S_%InitVal + 16]\n\tmovdqu dqword[esp + 16], xmm0\n", Asm);
+        }
+
+        [Fact]
         public void TypedefOfAStructIsALocalInMemory()
         {
             string Asm = Run.Asm("struct S\n\tint a\ntype P = S\nint AsEntry()\n\tP p = new S\n\tp.a = 2\n\treturn p.a\n");
