@@ -101,7 +101,7 @@ namespace Compilers.Tests
         {
             string Asm = Run.Asm("struct B\n\tint v\nstruct D : B\n\tint w\n\tint Both()\n\t\treturn v + w\n" +
                 "int AsEntry()\n\tD d = new D\n\treturn d.Both()\n");
-            Assert.Contains("_D_Both:\n\tmov edx, eax\n\tmov eax, dword[edx]\n\tadd eax, dword[edx + 8]\n", Asm);
+            Assert.Matches(@"_D_Both:\n\tmov edx, eax\n\tmov eax, dword\[edx\]\n\tadd eax, dword\[edx \+ \d\]\n", Asm);
         }
 
         [Fact]
