@@ -62,10 +62,11 @@ namespace Compilers
 		}
 
 		/// <summary>
-		/// A new command first closes the previous one: a do block with no following while
-		/// condition is an error and is removed, and a switch with no case or default is rejected.
+		/// Closes the last command, as a new command or the end of the block does: a do block with
+		/// no following while condition is an error and is removed, and so is a switch with no
+		/// case or default.
 		/// </summary>
-		public bool AddCommand(PString Code, Command Comm, bool ChkUnreachable = true)
+		public bool ChkLastCommand()
 		{
 			Command Last = LastCommand;
 			if (Last != null)
@@ -86,9 +87,19 @@ namespace Compilers
 					if (Switch.Conditions.Count == 0)
 					{
 						State.Messages.Add(MessageId.SwitchNoCaseDef, Switch.Code);
+						Commands.RemoveAt(Commands.Count - 1);
 						return false;
 					}
 				}
+			}
+			return true;
+		}
+
+		public bool AddCommand(PString Code, Command Comm, bool ChkUnreachable = true)
+		{
+			if (!ChkLastCommand())
+			{
+				return false;
 			}
 
 			// CommIndex is the command's position in Commands, used when checking resumes from a
@@ -357,7 +368,7 @@ namespace Compilers
 
 		public virtual bool ProcessCode()
 		{
-			return ForEachLine(this._ProcessCodeFunc);
+			return ForEachLine(this._ProcessCodeFunc) && ChkLastCommand();
 		}
 
 		public virtual void GetAsmCode(Compiler Compiler)

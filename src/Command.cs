@@ -202,7 +202,17 @@ namespace Compilers
                 // JumpTo must be resolved and its parent must be a CodeScopeNode before the check
                 // runs, or this line throws.
                 CodeScopeNode Scope = JumpTo.Parent as CodeScopeNode;
-                Scope.ChkCodeRec(Data, JumpTo.CommIndex, ref Succeeded);
+                bool JumpsAway = Scope.ChkCodeRec(Data, JumpTo.CommIndex, ref Succeeded);
+                // The commands that hold the label are reached too. Where the label's block falls
+                // through, the path goes on after them; a loop may run its whole body again.
+                for(Command Holder = Scope.GetScope<Command>(); Holder != null; Holder = Holder.Parent.GetScope<Command>())
+                {
+                    Holder.Unreachable = false;
+                    if(Holder is LoopCommand)
+                        JumpsAway = Holder.ChkCodeRec(Data, ref Succeeded);
+                    if(!JumpsAway)
+                        JumpsAway = (Holder.Parent as CodeScopeNode).ChkCodeRec(Data, Holder.CommIndex + 1, ref Succeeded);
+                }
                 CodeChk = false;                
             }
             // A goto never falls through, so it always reports that control leaves here.
@@ -227,6 +237,7 @@ namespace Compilers
                 Unreachable = false;
                 CodeChk = true;
                 BreakableCommand Com = GetScope<BreakableCommand>();
+                Com.BreakReached = true;
                 CodeScopeNode Scope = Com.Parent as CodeScopeNode;
                 Scope.ChkCodeRec(Data, Com.CommIndex + 1, ref Succeeded);
                 CodeChk = false;
@@ -243,13 +254,14 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Continue only marks itself reachable and reports no fall-through; the loop condition is
-        /// not followed again here.
+        /// Continue marks itself reachable, tells its loop that the loop condition is reached, and
+        /// reports no fall-through; the loop condition is not followed again here.
         /// </summary>
         public override bool ChkCodeRec(CodeChkData Data, ref bool Succeeded)
         {
             Unreachable = false;
             CodeChk = true;
+            GetScope<BreakableCommand>().ContinueReached = true;
             return true;
         }
     }
@@ -319,8 +331,9 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Each branch is checked separately. Only once a final else exists is every path covered,
-        /// so only then are the variables assigned in all branches added to the caller's data.
+        /// Each branch is checked separately. Only once a final else or default exists is every path
+        /// covered, so only then are the variables assigned in all branches added to the caller's
+        /// data.
         /// </summary>
         public override bool ChkCodeRec(CodeChkData Data, ref bool Succeeded)
         {
@@ -332,16 +345,17 @@ namespace Compilers
             {
                 if(!ChkCodeRec(Cond.Then, Data, Datas, ref Succeeded))
                     Result = false;
-                if(Cond.Else != null)
+                // A part with no condition, a switch's default, closes the chain as an else does.
+                if(Cond.Else != null || Cond.Condition == null)
                 {
-                    if(!ChkCodeRec(Cond.Else, Data, Datas, ref Succeeded))
+                    if(Cond.Else != null && !ChkCodeRec(Cond.Else, Data, Datas, ref Succeeded))
                         Result = false;
                     // Intersect keeps only the variables assigned on every branch; a variable set
                     // in just one branch stays unassigned after the if.
                     Data.Vars.AddRange(CodeChkDataExtensions.Intersect(Datas).Vars);
 
-                    // Result is true only when no branch falls through. Without an else, the
-                    // command always reports that control may continue.
+                    // Result is true only when no branch falls through. Without an else or a
+                    // default, the command always reports that control may continue.
                     return Result;
                 }
             }
@@ -616,6 +630,8 @@ namespace Compilers
     public abstract class BreakableCommand : Command
     {
         public int BreakLabel, ContinueLabel;
+        // Set when the path check reaches a break or a continue of this command.
+        public bool BreakReached, ContinueReached;
         public BreakableCommand(IdContainer Parent) : base(Parent)
         {
             // Each call takes a new label index, so break and continue always get different
@@ -649,6 +665,20 @@ namespace Compilers
         public override IEnumerable<ExpressionNode> EnumExpressions
         {
             get { yield break; }
+        }
+
+        /// <summary>
+        /// A while or for loop can always end through its condition, a do-while once its body falls
+        /// through or continues; the endless loop ends only through a break, which checks on from
+        /// the command after the loop.
+        /// </summary>
+        public override bool ChkCodeRec(CodeChkData Data, ref bool Succeeded)
+        {
+            bool BodyJumpsAway = base.ChkCodeRec(Data, ref Succeeded);
+            WhileCommand While = this as WhileCommand;
+            if(While != null && (!While.DoWhile || !BodyJumpsAway || ContinueReached))
+                return false;
+            return !BreakReached;
         }
 
         public override void GetAsmCode(Compiler Compiler)

@@ -159,18 +159,29 @@ namespace Compilers
 
 
 		/// <summary>
-		/// Recognizes "switch expr". Only the command and its value expression are created here;
-		/// each following case or default attaches itself to this command as a condition part.
+		/// Recognizes "switch expr". Only the command and the local that holds its value are created
+		/// here; each following case or default attaches itself to this command as a condition part.
 		/// </summary>
 		public override CommRecognizerRes Recognize(PString Code, PString Word, PString Line, int Index, CodeScopeNode Scope)
 			{
 			if(Word.String == "switch")
 				{
 				SwitchCommand Comm = Scope.CreateSwitchCommand();
-				Comm.Node = Expressions.NewExpressionTree(Line, Scope.GetPlugIn(), true);
+				MultiPlugIn PlugIn = Scope.GetPlugIn();
+				Comm.Node = Expressions.NewExpressionTree(Line, PlugIn, false);
 
 				if(Comm.Node == null)
 					return CommRecognizerRes.Failed;
+
+				// The value is computed once, into a local that no source can name, and every case
+				// links to a read of that local.
+				LocalVariable Value = new LocalVariable(Scope, new PString("%switch"), Comm.Node.Type);
+				Scope.Identifiers.Add(Value);
+				ExpressionNode Assign = Comm.Node.CreateAssignExpr(Value, Line, PlugIn);
+				if(Assign == null || !Scope.AddExpressionCommand(Line, Assign, false) || !PlugIn.Begin())
+					return CommRecognizerRes.Failed;
+
+				Comm.Node = PlugIn.End(PlugIn.NewNode(new IdExpressionNode(Value, Line)));
 
 
 				if(!Scope.AddCommand(Line, Comm, true))
@@ -304,7 +315,7 @@ namespace Compilers
 
 
                 // Only one default is allowed per switch.
-                if(SIf.HasElseNIf())
+                if(SIf.Conditions.Count > 0 && SIf.HasElseNIf())
 					{
 					State.Messages.Add(MessageId.SwitchAlreadyHasDef, Code);
 					return CommRecognizerRes.Failed;

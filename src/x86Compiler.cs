@@ -858,7 +858,7 @@ namespace Compilers
 			{
 				foreach(var LiN in Node.LinkedNodes)
 				{
-					if(LiN.Node.NeedTmpReg(Arch,LiN.ArchData as x86DataPosition))
+					if(LiN.Node.NeedTmpReg(Arch,(LiN.ArchData as x86LinkedNodeData).Position))
 					{
 						Size = LiN.Node.Type.Size;
 						// Values that are multiples of 4 bytes and wider than a general register

@@ -56,5 +56,41 @@ namespace Compilers.Tests
         {
             Assert.Contains(Message, Run.Errors("int AsEntry()\n" + Lines + "\n"));
         }
+
+        [Fact]
+        public void SwitchValueIsComputedOnceAndDefaultClosesIt()
+        {
+            // every path returns through a case or the default, the first clause may be the default,
+            // F runs once for both cases, and a double value is never copied memory to memory
+            string Asm = Run.Asm("int G\nint F()\n\tG++\n\treturn G\nint Pick(double d)\n\tswitch d\n" +
+                "\tdefault: return 0\n\tcase 1.5: return 1\nint AsEntry()\n\tswitch F()\n\tcase 1: return 10\n" +
+                "\tcase 2: return 20\n\tdefault:\n\t\treturn Pick(1.5)\n");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(Asm, @"\tcall _F\n"));
+            Assert.DoesNotMatch(@"\tmovq qword\[.*\], qword", Asm);
+        }
+
+        [Fact]
+        public void LoopsEndThroughTheirConditionOrABreak()
+        {
+            string Asm = Run.Asm("int F(int x)\n\trepeat\n\t\tx++\n\t\tif x > 3 then return x\nint AsEntry()\n" +
+                "\tint x = F(0)\n\twhile x < 5\n\t\tx++\n\t\tcontinue\n\treturn x + 100\n");
+            Assert.Matches(@"\tadd \w+, 100\n", Asm);
+            Assert.Contains("Error 1033", Run.Errors("int AsEntry()\n\tint x = 1\n\twhile x > 0\n\t\treturn 1\n"));
+        }
+
+        [Fact]
+        public void GotoReachesTheBlockThatHoldsItsLabel()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint r = 0\n\tgoto a\n\tif r == 5\n\t\tlabel a\n\t\tr++\n" +
+                "\treturn r + 7\n");
+            Assert.Matches(@"\tjmp (_\d+)\n(?s:.*)\n\1:\n\tinc \w+\n(?s:.*)\tadd \w+, 7\n", Asm);
+        }
+
+        [Fact]
+        public void UnclosedLastStatementOfABlockIsReported()
+        {
+            Assert.Contains("Error 1061", Run.Errors("int AsEntry()\n\tint i = 0\n\tif i == 0\n\t\tswitch i\n\treturn i\n"));
+            Assert.Contains("Error 1024", Run.Errors("int AsEntry()\n\tint i = 0\n\tif i == 0\n\t\tdo\n\t\t\ti++\n\treturn i\n"));
+        }
     }
 }
