@@ -19,6 +19,7 @@ namespace Compilers
         x86RegList Clobbered;
         List<x86ExprScope> Scopes;
         HashSet<ExpressionNode> Placed;
+        Dictionary<ExpressionNode, ExpressionNode> Lowered;
 
         public x86PlugIn(x86Architecture Arch, IdContainer Container) : base(Container)
         {
@@ -28,7 +29,7 @@ namespace Compilers
         public override PlugInRes End(ref ExpressionNode Node)
         {
             NodeVariables Vars = Node.Vars;
-            Placed = new HashSet<ExpressionNode>();
+            Lowered = new Dictionary<ExpressionNode, ExpressionNode>();
             Node = Lower(Node);
 
             Clobbered = new x86RegList(Arch.RegCount);
@@ -89,11 +90,18 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Rewrites the operators that the back end does not compile itself.
+        /// Rewrites the operators that the back end does not compile itself. A node that two
+        /// parents share, as the target of a compound assignment, is rewritten once for both.
         /// </summary>
         ExpressionNode Lower(ExpressionNode Node)
         {
-            if (!Placed.Add(Node)) return Node;
+            ExpressionNode Res;
+            if (!Lowered.TryGetValue(Node, out Res)) Lowered[Node] = Res = LowerNode(Node);
+            return Res;
+        }
+
+        ExpressionNode LowerNode(ExpressionNode Node)
+        {
             if (Node.LinkedNodes != null)
                 foreach (LinkedExprNode LNode in Node.LinkedNodes) LNode.Node = Lower(LNode.Node);
 

@@ -78,5 +78,12 @@ namespace Compilers.Tests
             Assert.Matches(@"\tmov dword\[esp\], 1\n\tmov (\w+), esp\n\tmov eax, \1\n\tcall _Inc\n", Asm);
             Assert.Contains("_Inc:\n\tmov edx, dword[eax]\n\tinc edx\n\tmov dword[eax], edx\n", Asm);
         }
+
+        [Fact]
+        public void CompoundAssignmentThroughAPointer()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n\treturn v\n");
+            Assert.Matches(@"\tmov (\w+), dword\[(\w+)\]\n\tinc \1\n\tmov dword\[\2\], \1\n", Asm);
+        }
     }
 }
