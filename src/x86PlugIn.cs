@@ -485,6 +485,9 @@ namespace Compilers
                 case Operator.Condition:
                 {
                     int Slot = Target != -1 ? Target : NewSlot();
+                    // The x87 unit stores a float branch to memory only, and the slot may be
+                    // registers, as that of a returned value.
+                    if (Float && Scope.NeedTmpMem < Node.Type.Size) Scope.NeedTmpMem = Node.Type.Size;
                     Ch[0] = PlaceCondition(Condition(Ch[0]) as OpExpressionNode);
                     // The back end reads an operator of a branch as an assignment unless it is
                     // moved into the slot.

@@ -85,5 +85,13 @@ namespace Compilers.Tests
             string Asm = Run.Asm("int AsEntry()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n\treturn v\n");
             Assert.Matches(@"\tmov (\w+), dword\[(\w+)\]\n\tinc \1\n\tmov dword\[\2\], \1\n", Asm);
         }
+
+        [Fact]
+        public void FloatConditionReturnsThroughMemory()
+        {
+            string Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\treturn if a > b then a else b\n");
+            Assert.Matches(@"\tfstp qword\[esp\]\n\tmov eax, dword\[esp\]\n\tmov edx, dword\[esp \+ 4\]\n", Asm);
+            Assert.Contains("\tmov dword[esp + 4], edx\n\tfld qword[esp]\n_1:\n", Asm);
+        }
     }
 }
