@@ -1798,8 +1798,9 @@ namespace Compilers
             if (!(Dst is x86MemPosition))
                 newdst = Scope.TmpMem.Copy(Dst.Size);
 
+            // fisttp truncates toward zero, as the constant conversion does; fistp would round.
             if (Int)
-                Append("	fistp " + newdst + "\n");
+                Append("	fisttp " + newdst + "\n");
             else
                 Append("	fstp " + newdst + "\n");
 

@@ -80,6 +80,13 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void FloatToIntegerTruncates()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tdouble d = -7.9\n\treturn (int)d\n");
+            Assert.Contains("\tfisttp dword[esp]\n\tmov eax, dword[esp]\n", Asm);
+        }
+
+        [Fact]
         public void CompoundAssignmentThroughAPointer()
         {
             string Asm = Run.Asm("int AsEntry()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n\treturn v\n");
