@@ -86,6 +86,14 @@ namespace Compilers.Tests
             Assert.Contains("\tfisttp dword[esp]\n\tmov eax, dword[esp]\n", Asm);
         }
 
+        [Theory]
+        [InlineData("double AsEntry()\n\tuint u = 4000000000\n\treturn (double)u\n", @"\tmov edx, 0\n\tmov dword\[esp\], eax\n\tmov dword\[esp \+ 4\], edx\n\tfild qword\[esp\]\n")]
+        [InlineData("double AsEntry()\n\tbyte b = 5\n\tdouble d = b\n\treturn d\n", @"\tmovzx (\w+), \w+\n\tmov word\[esp\], \1\n\tfild word\[esp\]\n")]
+        public void IntegersLoadAsSignedWordsOrWider(string Source, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Source));
+        }
+
         [Fact]
         public void CompoundAssignmentThroughAPointer()
         {
