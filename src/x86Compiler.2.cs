@@ -1609,7 +1609,17 @@ namespace Compilers
             else
             {
                 str = "	mov ";
-                Src.Size = dsize;
+                // A register that has no byte form, as esi in 32-bit code, is moved whole into a
+                // low byte register. The source position itself keeps its size.
+                var sreg = Src as x86RegPosition;
+                var dreg = Dst as x86RegPosition;
+                if (sreg != null && dreg != null && !dreg.HighBytes && !Arch.RegExists(sreg.Index, dsize))
+                {
+                    dsize = ssize;
+                    Dst = Dst.Copy(dsize);
+                }
+                else
+                    Src = Src.Copy(dsize);
             }
 
             Dst.Size = dsize;

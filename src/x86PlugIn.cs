@@ -154,6 +154,10 @@ namespace Compilers
             if (Operators.IsRelEqualityOp(Op.Operator) && Ch[0].Type.RealType is FloatType && !InMemory(Ch[1]))
                 Op.Operator = Mirror(Op.Operator);
 
+            // The runtime takes the count of a long shift as a long, widened here from the count's own
+            // value: a byte between them would lie in memory, as a call leaves no byte register.
+            if (Long && Operators.IsShiftOp(Op.Operator) && Ch[1] is CastExpressionNode) Ch[1] = (Ch[1] as CastExpressionNode).Child;
+
             switch (Op.Operator)
             {
                 case Operator.Not:
@@ -563,8 +567,11 @@ namespace Compilers
                 {
                     if (Operators.IsShiftOp(Operator) && !(Ch[1] is ConstExpressionNode))
                     {
-                        // The count of a shift is read from cl.
-                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, AllBut(1));
+                        // The count of a shift is read from cl, so no other slot may be in ecx.
+                        CastExpressionNode Count = Ch[1] as CastExpressionNode ?? new CastExpressionNode(Ch[1].Type, Ch[1], Ch[1].Code);
+                        Count.Child = Value(Count.Child);
+                        SetOutput(Count, new x86RegPosition(Arch, 1, 1), 1);
+                        Ch[1] = Count;
                     }
                     else if (ByteMul && Ch[1] is ConstExpressionNode) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);

@@ -94,6 +94,15 @@ namespace Compilers.Tests
             Assert.Matches(Code, Run.Asm(Source));
         }
 
+        [Theory]
+        [InlineData("int AsEntry()\n\tint a = -64, n = 3\n\treturn (a >> n) + (a << n)\n", @"\tmov ecx, (\w+)\n\tsar eax, cl\n(?s:.*)\tmov ecx, \1\n\tshl \w+, cl\n")]
+        [InlineData("int AsEntry()\n\tint n = 3, a = -64\n\treturn (a >> n) + n\n", @"\tmov cl, ([a-d])l\n\tsar eax, cl\n\tadd eax, e\1x\n")]
+        [InlineData("long AsEntry()\n\tlong a = -64\n\tint n = 3\n\treturn a << n\n", @"\tmov eax, dword\[esp \+ 4\]\n\tcdq\n(?s:.*)\tcall _LongShiftLeft\n")]
+        public void ShiftCountsAreReadFromCl(string Source, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Source));
+        }
+
         [Fact]
         public void CompoundAssignmentThroughAPointer()
         {
