@@ -1612,7 +1612,17 @@ namespace Compilers
             else
             {
                 str = "	mov ";
-                Src.Size = dsize;
+                // A register that has no byte form, as esi in 32-bit code, is moved whole into a
+                // low byte register. The source position itself keeps its size.
+                var sreg = Src as x86RegPosition;
+                var dreg = Dst as x86RegPosition;
+                if (sreg != null && dreg != null && !dreg.HighBytes && !Arch.RegExists(sreg.Index, dsize))
+                {
+                    dsize = ssize;
+                    Dst = Dst.Copy(dsize);
+                }
+                else
+                    Src = Src.Copy(dsize);
             }
 
             Dst.Size = dsize;
@@ -1801,8 +1811,9 @@ namespace Compilers
             if (!(Dst is x86MemPosition))
                 newdst = Scope.TmpMem.Copy(Dst.Size);
 
+            // fisttp truncates toward zero, as the constant conversion does; fistp would round.
             if (Int)
-                Append("	fistp " + newdst + "\n");
+                Append("	fisttp " + newdst + "\n");
             else
                 Append("	fstp " + newdst + "\n");
 

@@ -19,6 +19,7 @@ namespace Compilers
         x86RegList Clobbered;
         List<x86ExprScope> Scopes;
         HashSet<ExpressionNode> Placed;
+        Dictionary<ExpressionNode, ExpressionNode> Lowered;
 
         public x86PlugIn(x86Architecture Arch, IdContainer Container) : base(Container)
         {
@@ -28,7 +29,7 @@ namespace Compilers
         public override PlugInRes End(ref ExpressionNode Node)
         {
             NodeVariables Vars = Node.Vars;
-            Placed = new HashSet<ExpressionNode>();
+            Lowered = new Dictionary<ExpressionNode, ExpressionNode>();
             Node = Lower(Node);
 
             Clobbered = new x86RegList(Arch.RegCount);
@@ -89,11 +90,18 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Rewrites the operators that the back end does not compile itself.
+        /// Rewrites the operators that the back end does not compile itself. A node that two
+        /// parents share, as the target of a compound assignment, is rewritten once for both.
         /// </summary>
         ExpressionNode Lower(ExpressionNode Node)
         {
-            if (!Placed.Add(Node)) return Node;
+            ExpressionNode Res;
+            if (!Lowered.TryGetValue(Node, out Res)) Lowered[Node] = Res = LowerNode(Node);
+            return Res;
+        }
+
+        ExpressionNode LowerNode(ExpressionNode Node)
+        {
             if (Node.LinkedNodes != null)
                 foreach (LinkedExprNode LNode in Node.LinkedNodes) LNode.Node = Lower(LNode.Node);
 
@@ -125,6 +133,10 @@ namespace Compilers
                     ExpressionNode Call = RuntimeCall("ULongToFloat", Container.GetType(typeof(FloatType), 4), Node.Code, Cast.Child);
                     return To.Size == 4 ? Call : new CastExpressionNode(Cast.Type, Call, Node.Code);
                 }
+                // fild reads only signed words and wider, so a byte or an unsigned value is first
+                // widened to the signed type of twice its size.
+                if (From is NonFltNumType && (From.Size == 1 || From is UnsignedType) && From.Size < 8 && To is FloatType)
+                    Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), From.Size * 2), Cast.Child, Node.Code);
                 if (From is FloatType && To is UnsignedType && To.Size > Arch.RegSize)
                     return RuntimeCall(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
                 return Node;
@@ -141,6 +153,10 @@ namespace Compilers
             // A floating point comparison with two computed operands compares them the other way.
             if (Operators.IsRelEqualityOp(Op.Operator) && Ch[0].Type.RealType is FloatType && !InMemory(Ch[1]))
                 Op.Operator = Mirror(Op.Operator);
+
+            // The runtime takes the count of a long shift as a long, widened here from the count's own
+            // value: a byte between them would lie in memory, as a call leaves no byte register.
+            if (Long && Operators.IsShiftOp(Op.Operator) && Ch[1] is CastExpressionNode) Ch[1] = (Ch[1] as CastExpressionNode).Child;
 
             switch (Op.Operator)
             {
@@ -477,6 +493,9 @@ namespace Compilers
                 case Operator.Condition:
                 {
                     int Slot = Target != -1 ? Target : NewSlot();
+                    // The x87 unit stores a float branch to memory only, and the slot may be
+                    // registers, as that of a returned value.
+                    if (Float && Scope.NeedTmpMem < Node.Type.Size) Scope.NeedTmpMem = Node.Type.Size;
                     Ch[0] = PlaceCondition(Condition(Ch[0]) as OpExpressionNode);
                     // The back end reads an operator of a branch as an assignment unless it is
                     // moved into the slot.
@@ -548,8 +567,11 @@ namespace Compilers
                 {
                     if (Operators.IsShiftOp(Operator) && !(Ch[1] is ConstExpressionNode))
                     {
-                        // The count of a shift is read from cl.
-                        Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg, AllBut(1));
+                        // The count of a shift is read from cl, so no other slot may be in ecx.
+                        CastExpressionNode Count = Ch[1] as CastExpressionNode ?? new CastExpressionNode(Ch[1].Type, Ch[1], Ch[1].Code);
+                        Count.Child = Value(Count.Child);
+                        SetOutput(Count, new x86RegPosition(Arch, 1, 1), 1);
+                        Ch[1] = Count;
                     }
                     else if (ByteMul && Ch[1] is ConstExpressionNode) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);

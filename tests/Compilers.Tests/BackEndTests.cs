@@ -78,5 +78,44 @@ namespace Compilers.Tests
             Assert.Matches(@"\tmov dword\[esp\], 1\n\tmov (\w+), esp\n\tmov eax, \1\n\tcall _Inc\n", Asm);
             Assert.Contains("_Inc:\n\tmov edx, dword[eax]\n\tinc edx\n\tmov dword[eax], edx\n", Asm);
         }
+
+        [Fact]
+        public void FloatToIntegerTruncates()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tdouble d = -7.9\n\treturn (int)d\n");
+            Assert.Contains("\tfisttp dword[esp]\n\tmov eax, dword[esp]\n", Asm);
+        }
+
+        [Theory]
+        [InlineData("double AsEntry()\n\tuint u = 4000000000\n\treturn (double)u\n", @"\tmov edx, 0\n\tmov dword\[esp\], eax\n\tmov dword\[esp \+ 4\], edx\n\tfild qword\[esp\]\n")]
+        [InlineData("double AsEntry()\n\tbyte b = 5\n\tdouble d = b\n\treturn d\n", @"\tmovzx (\w+), \w+\n\tmov word\[esp\], \1\n\tfild word\[esp\]\n")]
+        public void IntegersLoadAsSignedWordsOrWider(string Source, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Source));
+        }
+
+        [Theory]
+        [InlineData("int AsEntry()\n\tint a = -64, n = 3\n\treturn (a >> n) + (a << n)\n", @"\tmov ecx, (\w+)\n\tsar eax, cl\n(?s:.*)\tmov ecx, \1\n\tshl \w+, cl\n")]
+        [InlineData("int AsEntry()\n\tint n = 3, a = -64\n\treturn (a >> n) + n\n", @"\tmov cl, ([a-d])l\n\tsar eax, cl\n\tadd eax, e\1x\n")]
+        [InlineData("long AsEntry()\n\tlong a = -64\n\tint n = 3\n\treturn a << n\n", @"\tmov eax, dword\[esp \+ 4\]\n\tcdq\n(?s:.*)\tcall _LongShiftLeft\n")]
+        public void ShiftCountsAreReadFromCl(string Source, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Source));
+        }
+
+        [Fact]
+        public void CompoundAssignmentThroughAPointer()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n\treturn v\n");
+            Assert.Matches(@"\tmov (\w+), dword\[(\w+)\]\n\tinc \1\n\tmov dword\[\2\], \1\n", Asm);
+        }
+
+        [Fact]
+        public void FloatConditionReturnsThroughMemory()
+        {
+            string Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\treturn if a > b then a else b\n");
+            Assert.Matches(@"\tfstp qword\[esp\]\n\tmov eax, dword\[esp\]\n\tmov edx, dword\[esp \+ 4\]\n", Asm);
+            Assert.Contains("\tmov dword[esp + 4], edx\n\tfld qword[esp]\n_1:\n", Asm);
+        }
     }
 }
