@@ -113,7 +113,7 @@ namespace Compilers.Tests
         [Fact]
         public void FloatConditionReturnsThroughMemory()
         {
-            string Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\treturn if a > b then a else b\n");
+            string Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\tint i = 1\n\treturn if i > 0 then a else b\n");
             Assert.Matches(@"\tfstp qword\[esp\]\n\tmov eax, dword\[esp\]\n\tmov edx, dword\[esp \+ 4\]\n", Asm);
             Assert.Contains("\tmov dword[esp + 4], edx\n\tfld qword[esp]\n_1:\n", Asm);
         }
