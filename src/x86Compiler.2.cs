@@ -180,8 +180,10 @@ namespace Compilers
         bool ConditionalMove(CondBranch Then, CondBranch Else,
             x86NodeData Data, Operator Op, List<ExpressionNode> Ch)
         {
+            // A value split into parts has no single compare for the move to follow.
             if (Operators.IsRelEqualityOp(Op) &&
-                Then is x86MoveCondBranch)
+                Then is x86MoveCondBranch &&
+                !(Ch[0].Type.Size > Arch.RegSize && Ch[0].Type is NonFltNumType))
             if (Else == null || Else is x86MoveCondBranch)
             {
                 var ThenMove = Then as x86MoveCondBranch;

@@ -90,6 +90,9 @@ namespace Compilers.Tests
             // an equal high part alone does not make the values equal
             Asm = Run.Asm(Body("long a = 5, b = 0x100000005\nint c = 0\nif a == b or c == 1 then return 1\nreturn 0"));
             Assert.Matches(@"\tcmp edx, ebx\n\tjne (_\d+)\n\tcmp eax, ecx\n\tje _\d+\n\1:\n", Asm);
+            // a conditional value takes the same compare, not a conditional move
+            Asm = Run.Asm(Body("long a = 5, b = 7\nreturn if a < b then 1 else 0"));
+            Assert.Matches(@"\tcmp \w+, \w+\n\tjg _\d+\n\tjl _\d+\n\tcmp \w+, \w+\n\tjae _\d+\n", Asm);
         }
 
         [Fact]
