@@ -498,9 +498,9 @@ namespace Compilers
                     if (Float && Scope.NeedTmpMem < Node.Type.Size) Scope.NeedTmpMem = Node.Type.Size;
                     Ch[0] = PlaceCondition(Condition(Ch[0]) as OpExpressionNode);
                     // The back end reads an operator of a branch as an assignment unless it is
-                    // moved into the slot.
+                    // moved into the slot; a float branch is stored into the slot by its own code.
                     for (int i = 1; i < 3; i++)
-                        Ch[i] = Ch[i] is OpExpressionNode && (Ch[i] as OpExpressionNode).Children.Count < 2 ?
+                        Ch[i] = !Float && Ch[i] is OpExpressionNode && (Ch[i] as OpExpressionNode).Children.Count < 2 ?
                             Move(Place(Ch[i], NewSlot()), Slot, Pos, CantBe) : Place(Ch[i], Slot, Pos, CantBe);
                     SetData(Node, Slot, Pos, CantBe);
                     return Node;

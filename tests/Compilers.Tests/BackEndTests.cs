@@ -116,6 +116,9 @@ namespace Compilers.Tests
             string Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\tint i = 1\n\treturn if i > 0 then a else b\n");
             Assert.Matches(@"\tfstp qword\[esp\]\n\tmov eax, dword\[esp\]\n\tmov edx, dword\[esp \+ 4\]\n", Asm);
             Assert.Contains("\tmov dword[esp + 4], edx\n\tfld qword[esp]\n_1:\n", Asm);
+            // a one-operand float branch is stored once, straight into the slot
+            Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\treturn if a < b then a else -b\n");
+            Assert.Matches(@"\tfchs\n\tfstp qword\[esp \+ \d+\]\n_\d+:\n", Asm);
         }
     }
 }
