@@ -139,6 +139,10 @@ namespace Compilers
                     Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), From.Size * 2), Cast.Child, Node.Code);
                 if (From is FloatType && To is UnsignedType && To.Size > Arch.RegSize)
                     return RuntimeCall(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
+                // fisttp likewise writes only signed words and wider, so a byte or an unsigned
+                // result is stored through the signed type of twice its size.
+                if (From is FloatType && To is NonFltNumType && (To.Size == 1 || To is UnsignedType) && To.Size < 8)
+                    Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), To.Size * 2), Cast.Child, Node.Code);
                 return Node;
             }
 

@@ -84,6 +84,9 @@ namespace Compilers.Tests
         {
             string Asm = Run.Asm("int AsEntry()\n\tdouble d = -7.9\n\treturn (int)d\n");
             Assert.Contains("\tfisttp dword[esp]\n\tmov eax, dword[esp]\n", Asm);
+            // a byte goes through a word, as no x87 store writes a byte
+            Asm = Run.Asm("int AsEntry()\n\tdouble d = 5.5\n\tbyte b = (byte)d\n\treturn b\n");
+            Assert.Contains("\tfisttp word[esp]\n", Asm);
         }
 
         [Theory]
