@@ -118,6 +118,7 @@ namespace Compilers
 				var N = Node as IdExpressionNode;
 				var Id = N.Id;
 				if(Id.ArchData is x86MemPosition) return true;
+				if(Id.ArchData is x86MultiPosition MP) return MP.HasMemPart();
 				return false;
 			}
 			else if(Node is ConstExpressionNode) return false;
@@ -148,6 +149,11 @@ namespace Compilers
 			}
 			
 			return false;
+		}
+		
+		public static bool IsMultiPos(this ExpressionNode Node)
+		{
+			return (Node is IdExpressionNode N ? N.Id.ArchData : GetPosition(Node)) is x86MultiPosition;
 		}
 		
 		/// <summary>
@@ -971,7 +977,9 @@ namespace Compilers
 							
 							Size = SubT.Size;
 							
-							if(Op == Operator.Assignment && Size % 4 == 0 && Size > Arch.RegSize)
+							// A value in several parts is copied part by part through a general register.
+							if(Op == Operator.Assignment && Size % 4 == 0 && Size > Arch.RegSize &&
+								!Children[0].IsMultiPos() && !Children[1].IsMultiPos())
 								AllocType = TmpRegAllocType.SSE;
 								
 							if(ChkMem2Mem_Recheck_Index == 0)

@@ -123,5 +123,12 @@ namespace Compilers.Tests
             Asm = Run.Asm("double AsEntry()\n\tdouble a = 3, b = 9\n\treturn if a < b then a else -b\n");
             Assert.Matches(@"\tfchs\n\tfstp qword\[esp \+ \d+\]\n_\d+:\n", Asm);
         }
+
+        [Fact]
+        public void LongHalfInRegisterHalfInMemoryCopiesThroughARegister()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint r = 0\n\tfor int i = 0 until 3\n\t\tr += i\n\tint a = r, b = r, c = r\n\tlong l = 5\n\tlong m = l\n\treturn r + a + b + c + (int)m\n");
+            Assert.Matches(@"\tmov dword\[esp \+ 4\], ebp\n\tmov (\w+), dword\[esp\]\n\tmov dword\[esp \+ 8\], \1\n", Asm);
+        }
     }
 }
