@@ -278,7 +278,7 @@ namespace Compilers
 				// CantBe is indexed by register number, and a positive entry marks that register
 				// as forbidden for this slot; each register of a pair is checked.
 				var Regs = Pos != null ? Pos.GetRegs() : null;
-				if(Regs != null) for(int i = 0; i < Regs.Size; i++) if(Regs[i] > 0 && CantBe[i] > 0) CanUse = false;
+				if(Regs != null) for(int i = 0; i < Regs.Size; i++) if(Regs.Contains(i) && CantBe.Contains(i)) CanUse = false;
 			}
 			
 			ND.CanUseAssignVar_Calced = true;

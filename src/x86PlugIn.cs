@@ -133,16 +133,13 @@ namespace Compilers
                     ExpressionNode Call = RuntimeCall("ULongToFloat", Container.GetType(typeof(FloatType), 4), Node.Code, Cast.Child);
                     return To.Size == 4 ? Call : new CastExpressionNode(Cast.Type, Call, Node.Code);
                 }
-                // fild reads only signed words and wider, so a byte or an unsigned value is first
-                // widened to the signed type of twice its size.
-                if (From is NonFltNumType && (From.Size == 1 || From is UnsignedType) && From.Size < 8 && To is FloatType)
-                    Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), From.Size * 2), Cast.Child, Node.Code);
+                // fild and fisttp take only signed words and wider, so a byte or an unsigned value
+                // on the integer side goes through the signed type of twice its size.
+                Type Int = To is FloatType ? From : From is FloatType ? To : null;
+                if (Int is NonFltNumType && (Int.Size == 1 || Int is UnsignedType) && Int.Size < 8)
+                    Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), Int.Size * 2), Cast.Child, Node.Code);
                 if (From is FloatType && To is UnsignedType && To.Size > Arch.RegSize)
                     return RuntimeCall(From.Size == 4 ? "FloatToULong" : "DoubleToULong", Cast.Type, Node.Code, Cast.Child);
-                // fisttp likewise writes only signed words and wider, so a byte or an unsigned
-                // result is stored through the signed type of twice its size.
-                if (From is FloatType && To is NonFltNumType && (To.Size == 1 || To is UnsignedType) && To.Size < 8)
-                    Cast.Child = new CastExpressionNode(Container.GetType(typeof(SignedType), To.Size * 2), Cast.Child, Node.Code);
                 return Node;
             }
 
