@@ -72,6 +72,7 @@ namespace Compilers
                 /* Build up on these bytes in the base objects */
                 VarSize = Base.VarSize;
                 FuncSize = Base.FuncSize;
+                FuncPtrPos = Base.FuncPtrPos;
             }
 
             /* Calculate space of member functions */
@@ -79,7 +80,8 @@ namespace Compilers
             {
                 // Only non-static functions get slots, placed in a separate pointer table whose
                 // size is FuncSize. Functions are handled before variables because the first one
-                // reserves the table pointer at the start of the object.
+                // reserves the table pointer after the base's variables, at the start of the
+                // object when there are none.
                 if (Id is MemberFunction && !Id.IsStatic)
                 {
                     MemberFunction Func = Id as MemberFunction;
@@ -93,7 +95,10 @@ namespace Compilers
 
                     /* Reserve space for the function pointer list at the first function */
                     if (FuncSize == 0)
+                    {
+                        FuncPtrPos = VarSize;
                         VarSize += Size;
+                    }
 
                     /* Calculate new size of bytes */
                     FuncSize = Func.Offset + Size;
@@ -133,6 +138,11 @@ namespace Compilers
         /// Size of the declared functions
         /// </summary>
         public int FuncSize;
+
+        /// <summary>
+        /// Offset of the function table pointer in the object, valid when FuncSize is not 0
+        /// </summary>
+        public int FuncPtrPos;
 
         /// <summary>
         /// The size of all declared member-variables
@@ -240,26 +250,39 @@ namespace Compilers
         /// Declares the initial values of all member variables, including those of the base types
         /// </summary>
         /// <param name="Comp">The compiler object</param>
-        public void DeclareInitValues(Compiler Comp, bool AsBase = false)
+        /// <param name="Object">The type of the whole object, whose function table is pointed to</param>
+        public void DeclareInitValues(Compiler Comp, StructuredType Object, bool AsBase = false)
         {
             // Base values come first, matching the layout where derived members follow the base
             // bytes. The base's end padding is left out, as derived members start at its VarSize.
             if (Base != null)
-                Base.DeclareInitValues(Comp, true);
+                Base.DeclareInitValues(Comp, Object, true);
+
+            // The first type in the chain with functions puts the table pointer at FuncPtrPos,
+            // right after the base's bytes.
+            int Pos = Base != null ? Base.VarSize : 0;
+            if (FuncSize > 0 && (Base == null || Base.FuncSize == 0))
+            {
+                Comp.DeclareLabelPtr(Object.AsmName + "_%FuncPtrs");
+                Pos += Arch.RegSize;
+            }
 
             foreach (Identifier Id in Members)
             {
                 if (Id is MemberVariable)
                 {
                     MemberVariable Var = Id as MemberVariable;
+                    // The alignment gap before the member's offset is left unknown.
+                    if (Var.Offset > Pos)
+                        Comp.DeclareUnknownBytes(Var.Offset - Pos);
+                    Pos = Var.Offset + Var.Type.Size;
+
                     // Value-type members are stored inline, so their own table pointer, member
                     // values and padding are emitted in place.
                     if (Var.Type is ValueType)
                     {
                         StructuredType Str = Var.Type as StructuredType;
-                        if (Str.FuncSize > 0)
-                            Comp.DeclareLabelPtr(Str.AsmName + "_%FuncPtrs");
-                        Str.DeclareInitValues(Comp);
+                        Str.DeclareInitValues(Comp, Str);
                     }
                     else
                     {
@@ -302,25 +325,17 @@ namespace Compilers
             if (Mode == GetAsmCodeMode.Data && !IsStatic)
             {
                 // With a function table, the table is emitted first under the _%FuncPtrs label. The
-                // _%InitVal object then starts with a pointer to it, filling the slot
-                // CalcPositions reserved.
+                // _%InitVal object holds a pointer to it in the slot CalcPositions reserved.
                 if (FuncSize > 0)
                 {
                     /* Declare object for function pointer list */
                     Comp.Label(AsmName + "_%FuncPtrs");
                     DeclareFuncPtrs(Comp);
                     Comp.Append("\n");
-
-                    /* Make ref to it. */
-                    Comp.Label(AsmName + "_%InitVal");
-                    Comp.DeclareLabelPtr(AsmName + "_%FuncPtrs");
                 }
-                else
-                    Comp.Label(AsmName + "_%InitVal");
+                Comp.Label(AsmName + "_%InitVal");
 
-                // Member values follow the table pointer, or start the object when there are no
-                // functions.
-                DeclareInitValues(Comp);
+                DeclareInitValues(Comp, this);
 
                 Comp.Append("\n");
             }

@@ -682,9 +682,9 @@ namespace Compilers
                         var mf = mid.Id as MemberFunction;
 
                         // A member function is called through the table whose pointer sits at
-                        // offset 0 of the object: the pointer is loaded and the entry is read at
+                        // FuncPtrPos of the object: the pointer is loaded and the entry is read at
                         // the function's offset.
-                        var VPtr = ClassData.GetPart(0, size);
+                        var VPtr = ClassData.GetPart((mf.Container as StructuredTypeScope).Type.FuncPtrPos, size);
 
                         Append("	mov " + memreg + ", " +
                             VPtr + "\n");

@@ -101,7 +101,24 @@ namespace Compilers.Tests
         {
             string Asm = Run.Asm("struct B\n\tint v\nstruct D : B\n\tint w\n\tint Both()\n\t\treturn v + w\n" +
                 "int AsEntry()\n\tD d = new D\n\treturn d.Both()\n");
-            Assert.Matches(@"_D_Both:\n\tmov edx, eax\n\tmov eax, dword\[edx\]\n\tadd eax, dword\[edx \+ \d\]\n", Asm);
+            Assert.Contains("_D_Both:\n\tmov edx, eax\n\tmov eax, dword[edx]\n\tadd eax, dword[edx + 8]\n", Asm);
+        }
+
+        [Fact]
+        public void InitialValuesFillTheGapsBeforeMembers()
+        {
+            string Asm = Run.Asm("struct In\n\tint q = 5\nstruct Pair\n\tint a = 1\n\tshort b = 2\n\tlong c = 3\n\tbyte k\n\tIn i\n" +
+                "long AsEntry()\n\tPair p = new Pair\n\treturn p.c + p.b + p.i.q\n");
+            Assert.Contains("_Pair_%InitVal:\n\tdd 1\n\tdw 2\n\tdw ?\n\tdq 3\n\tdb ?\n\tdw ?\n\tdb ?\n\tdd 5\n", Asm);
+        }
+
+        [Fact]
+        public void FunctionTablePointerFollowsTheBaseVariables()
+        {
+            string Asm = Run.Asm("struct B\n\tint v\nstruct D : B\n\tint w\n\tint Both()\n\t\treturn v + w\n" +
+                "int AsEntry()\n\tD d = new D\n\td.v = 3\n\td.w = 4\n\treturn d.Both()\n");
+            Assert.Contains("_D_%InitVal:\n\tdd ?\n\tdd _D_%FuncPtrs\n\tdd ?\n", Asm);
+            Assert.Matches(@"\tmov dword\[esp\], 3\n\tmov dword\[esp \+ 8\], 4\n(?s:.*)\tmov (\w+), dword\[esp \+ 4\]\n\tcall dword\[\1\]\n", Asm);
         }
 
         [Fact]
