@@ -170,8 +170,9 @@ namespace Compilers
             string Dir = ProjDir;
             char c = Path.DirectorySeparatorChar;
 
-            // Makes sure exactly one separator comes before ".as".
-            if (Dir.Length <= 0 || Dir[Dir.Length - 1] != c)
+            // Makes sure exactly one separator comes before ".as". A project named without a
+            // folder has an empty ProjDir, and its ".as" is in the current folder, beside it.
+            if (Dir.Length > 0 && Dir[Dir.Length - 1] != c)
             {
                 Dir += Path.DirectorySeparatorChar;
             }
@@ -285,11 +286,13 @@ namespace Compilers
                 if (Lines != null)
                 {
                     Compiler Compiler = State.Arch.CreateCompiler(State);
-                    Compiler.Compile(State, Lines);
+                    bool Res = Compiler.Compile(State, Lines);
 
                     string AsmCode = Compiler.GetAssembly().Replace("\n", "\r\n");
 
-                    if (AsmCode != null)
+                    // As in the command-line build, nothing is written or assembled after a
+                    // failed compile.
+                    if (Res && AsmCode != null)
                     {
                         if (Asm)
                         {

@@ -9,12 +9,13 @@ namespace Compilers {
 		public string Entry;
 
 		/// <summary>
-		/// Only Architecture and Debug are read, in the same order that Save writes them, so Format
-		/// and Entry remain null.
+		/// Reads all four settings in the same order that Save writes them.
 		/// </summary>
 		public Settings(BinaryReader br) {
 			Architecture = br.ReadString();
 			Debug = br.ReadString();
+			Format = br.ReadString();
+			Entry = br.ReadString();
 		}
 
 		public Settings() {
@@ -30,6 +31,8 @@ namespace Compilers {
 		public void Save(BinaryWriter bw) {
 			bw.Write(Architecture);
 			bw.Write(Debug);
+			bw.Write(Format);
+			bw.Write(Entry);
 		}
 	}
 }

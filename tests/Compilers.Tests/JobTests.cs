@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Compilers.Tests
@@ -39,28 +40,22 @@ namespace Compilers.Tests
             finally { Directory.SetCurrentDirectory(Old); }
         }
 
-        [Fact]
-        public void PipeJobRunsAProjectSession()
+        /// <summary>
+        /// Runs the project loop on the input in the folder, with the assembler stand-in on PATH;
+        /// fails if the loop does not end.
+        /// </summary>
+        private static string Pipe(string Dir, string Input)
         {
             string Old = Directory.GetCurrentDirectory(), Path_ = Environment.GetEnvironmentVariable("PATH");
-            string Dir = Run.Dir();
             Directory.SetCurrentDirectory(Dir);
             string Stubs = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(Stubs, "stubs"))) Stubs = Path.GetDirectoryName(Stubs);
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "stubs") + Path.PathSeparator + Path_);
             try
             {
-                File.WriteAllText("prog.as", "int Main()\n\treturn 6\n");
-                string Project = Path.Combine(Dir, "tmp\\untitled1.asproj");
-                string Output = Run.Main("getcurrent\nnew\naddfile prog.as\nsetsetting format console\nsave\ngetcurrent\n" +
-                    "compile\nload " + Project + "\ngetprojects\nfly\nexit\n", "-pipe");
-
-                Assert.StartsWith("Unknown project\n" + Project + "\n", Output);
-                Assert.EndsWith(Project + "\n" + Project + "\nUnknown command\n", Output);
-                Assert.DoesNotContain("Exception", Output);
-                Assert.True(File.Exists(Project));
-                string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x86.s"));
-                Assert.StartsWith("\tformat PE CONSOLE 4.0\r\n\tentry _Main\r\n", Asm);
+                Task<string> Job = Task.Run(() => Run.Main(Input, "-pipe"));
+                Assert.True(Job.Wait(30000), "The loop did not end.");
+                return Job.Result;
             }
             finally
             {
@@ -68,5 +63,47 @@ namespace Compilers.Tests
                 Environment.SetEnvironmentVariable("PATH", Path_);
             }
         }
+
+        [Fact]
+        public void PipeJobRunsAProjectSession()
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn 6\n");
+            string Project = Path.Combine(Dir, "tmp\\untitled1.asproj");
+            string Output = Pipe(Dir, "getcurrent\nnew\naddfile prog.as\nsetsetting format console\nsave\ngetcurrent\n" +
+                "compile\nload " + Project + "\ngetprojects\nfly\nexit\n");
+
+            Assert.StartsWith("Unknown project\n" + Project + "\n", Output);
+            Assert.EndsWith(Project + "\n" + Project + "\nUnknown command\n", Output);
+            Assert.DoesNotContain("Exception", Output);
+            Assert.True(File.Exists(Project));
+            string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x86.s"));
+            Assert.StartsWith("\tformat PE CONSOLE 4.0\r\n\tentry _Main\r\n", Asm);
+        }
+
+        [Fact]
+        public void PipeProjectByARelativePathLoadsWithItsSettingsAndWritesBesideIt()
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn 6\n");
+            Pipe(Dir, "new\naddfile prog.as\nsetsetting format gui\nsaveas one.asproj\nexit\n");
+            string Output = Pipe(Dir, "load one.asproj\ncompile\nexit\n");
+
+            Assert.DoesNotContain("Error", Output);
+            string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "one.release.x86.s"));
+            Assert.StartsWith("\tformat PE GUI 4.0\r\n\tentry _Main\r\n", Asm);
+        }
+
+        [Fact]
+        public void PipeCompileThatFailsWritesNothing()
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn x\n");
+            string Output = Pipe(Dir, "new\naddfile prog.as\ncompile\nexit\n");
+
+            Assert.Contains("Error 1018(1,8,1): Ismeretlen megkülömböztető név: x.", Output);
+            Assert.False(Directory.Exists(Path.Combine(Dir, ".as")));
+        }
+
     }
 }
