@@ -68,11 +68,17 @@ namespace Compilers
             {
                 try
                 {
-                    // The whole line is lowercased, so file paths and setting values reach the
-                    // handlers in lowercase. A null from ReadLine at end of input throws and is
-                    // caught below.
-                    String = new PString(Console.ReadLine().ToLower());
+                    // The loop ends at the end of its input. Only the command word is lowercased,
+                    // so file paths and the entry keep their case.
+                    string Line = Console.ReadLine();
+                    if (Line == null)
+                    {
+                        break;
+                    }
+
+                    String = new PString(Line);
                     PString Cmd = String.Word(-1, false, false, false, null, true);
+                    Cmd.String = Cmd.String.ToLower();
                     String.TrimThis();
 
                     if (Cmd.String == "new")

@@ -105,5 +105,17 @@ namespace Compilers.Tests
             Assert.False(Directory.Exists(Path.Combine(Dir, ".as")));
         }
 
+        [Fact]
+        public void PipeLineKeepsItsCaseAfterTheCommandAndEndsWithItsInput()
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "Prog.as"), "int Start()\n\treturn 6\n");
+            string Output = Pipe(Dir, "NEW\naddfile Prog.as\nSetSetting entry Start\nCompile\n");
+
+            Assert.DoesNotContain("Error", Output);
+            Assert.DoesNotContain("Exception", Output);
+            string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x86.s"));
+            Assert.StartsWith("\tformat PE CONSOLE 4.0\r\n\tentry _Start\r\n", Asm);
+        }
     }
 }
