@@ -35,6 +35,8 @@ namespace Compilers
 
         public override int MaxStructPow2Size => 16;
 
+        public string StackReg => x86_64 ? "rsp" : "esp";
+
         /// <summary>
         /// In 64-bit mode the eight legacy registers plus six extended ones are usable as bytes; in
         /// 32-bit mode only the first four have low-byte forms.

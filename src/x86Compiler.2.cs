@@ -927,9 +927,10 @@ namespace Compilers
             {
                 if (trail == 0)
                 {
-                    // Adjacent float arguments that are not simple positions are computed on the
-                    // x87 stack; the stack space for the whole run is reserved once with sub esp
-                    // and filled with fstp at decreasing offsets.
+                    // Adjacent float arguments that are not simple positions, or narrower than the
+                    // 8-byte pushes of 64-bit code, are computed or loaded on the x87 stack; the
+                    // stack space for the whole run, a register-sized slot each, is reserved once
+                    // with sub esp and filled with fstp at decreasing offsets.
                     for (int y = x; y >= 1; y--)
                     {
                         var addtrail = false;
@@ -938,20 +939,20 @@ namespace Compilers
                         {
                             var pos2 = GetNodePos_Float(Ch[y], GetNodePosMode.StrOnly);
 
-                            if (pos2 == null &&
-                                (!(Ch[x] is ConstExpressionNode)))
+                            if ((pos2 == null &&
+                                (!(Ch[x] is ConstExpressionNode))) || Ch[y].Type.Size < Arch.RegSize)
                                 addtrail = true;
                         }
 
                         if (!addtrail)
                             break;
 
-                        trail += Ch[y].Type.Size;
+                        trail += Helper.AdjustVarPos(Ch[y].Type.Size, Arch.RegSize);
                     }
 
                     if (trail > 0)
                     {
-                        Append("	sub esp, " + trail + "\n");
+                        Append("	sub " + Arch.StackReg + ", " + trail + "\n");
                         fcdata.FuncCallPushed += trail;
                     }
                 }
@@ -973,19 +974,25 @@ namespace Compilers
                 {
                     itmp = GetNodePos_Float(Ch[x]);
 
+                    if (itmp != null && type.Size < Arch.RegSize)
+                    {
+                        FltLoad(itmp, data.Scope, false);
+                        itmp = null;
+                    }
+
                     if (itmp == null)
                     {
                         // trail counts the bytes still free in the reserved block; a value is
-                        // stored at [esp + trail] after trail is reduced by the value's size.
-                        trail -= type.Size;
+                        // stored at [esp + trail] after trail is reduced by the value's slot.
+                        trail -= Helper.AdjustVarPos(type.Size, Arch.RegSize);
 
                         var tsize = x86Architecture.GetTypeString(type.Size);
 
                         if (trail == 0)
-                            Append("	fstp " + tsize + "[esp]\n");
+                            Append("	fstp " + tsize + "[" + Arch.StackReg + "]\n");
                         else
                             Append("	fstp " + tsize +
-                                "[esp + " + trail + "]\n");
+                                "[" + Arch.StackReg + " + " + trail + "]\n");
 
                         continue;
                     }
@@ -1034,7 +1041,7 @@ namespace Compilers
             {
                 var sizeargs = fcdata.FuncCallPushed - FCPushOld;
                 if (sizeargs > 0)
-                    Append("	add esp, " + sizeargs + "\n");
+                    Append("	add " + Arch.StackReg + ", " + sizeargs + "\n");
             }
 
             fcdata.FuncCallPushed = FCPushOld;
@@ -1606,8 +1613,20 @@ namespace Compilers
             if (dsize > ssize &&
                 !(uco != null))
             {
+                // 64-bit code has no movzx from 32 bits and no high byte beside a 64-bit register:
+                // the 32-bit register is written, which clears the upper half, and a signed value
+                // is then extended with movsxd.
+                var hreg = Src as x86RegPosition;
+                if (dsize == 8 && Dst is x86RegPosition && ((ssize == 4 && !SrcSigned) || (hreg != null && hreg.HighBytes)))
+                {
+                    MoveDataSinglePart(Dst.Copy(4), Src, Scope, SrcSigned);
+                    if (SrcSigned)
+                        Append("	movsxd " + Dst + ", " + Dst.Copy(4) + "\n");
+                    return;
+                }
+
                 if (SrcSigned)
-                    str = "	movsx ";
+                    str = ssize == 4 ? "	movsxd " : "	movsx ";
                 else
                     str = "	movzx ";
             }

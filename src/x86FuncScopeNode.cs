@@ -220,7 +220,7 @@ namespace Compilers
             {
                 // The stack space is released before the saved registers are popped, reversing
                 // BeginFunction.
-                Compiler.Append("\tadd esp, " + funcData.StackAlloc + "\n");
+                Compiler.Append("\tadd " + Arch.StackReg + ", " + funcData.StackAlloc + "\n");
             }
 
             PushPopRegs(Compiler, ContainerData, false, Type.Conv);
@@ -255,7 +255,7 @@ namespace Compilers
             if (funcData.StackAlloc > 0)
             {
                 funcData.StackAlloc = Helper.AdjustVarPos(funcData.StackAlloc, Arch.RegSize);
-                Compiler.Append("\tsub esp, " + funcData.StackAlloc + "\n");
+                Compiler.Append("\tsub " + Arch.StackReg + ", " + funcData.StackAlloc + "\n");
             }
 
             // Register parameters whose register the body needs are moved to their stack slots

@@ -283,8 +283,8 @@ namespace Compilers
     }
 
     /// <summary>
-    /// Stack slot addressed from esp; the printed offset is corrected for everything pushed since
-    /// the slot was assigned.
+    /// Stack slot addressed from the stack pointer; the printed offset is corrected for everything
+    /// pushed since the slot was assigned.
     /// </summary>
     public class x86StackPosition : x86MemPosition
     {
@@ -305,15 +305,16 @@ namespace Compilers
             {
                 var data = FuncScope.ArchData as x86FuncContainerData;
                 var add = data.FuncCallPushed;
-                // Parameters sit above the saved registers, the local area and the 4-byte return
-                // address. For example 8 pushed bytes and 16 allocated give param offset + 28.
+                // Parameters sit above the saved registers, the local area and the register-sized
+                // return address. For example 8 pushed bytes and 16 allocated give param offset + 28
+                // in 32-bit code.
                 if (FuncParam)
-                    add += data.PushedBytes + data.StackAlloc + 4;
+                    add += data.PushedBytes + data.StackAlloc + FuncScope.Arch.RegSize;
                 return add;
             }
         }
 
-        public x86StackPosition(x86FuncScopeNode FuncScope, int Size, int Offset, bool FuncParam) : base(FuncScope.Arch, Size, "esp", Offset)
+        public x86StackPosition(x86FuncScopeNode FuncScope, int Size, int Offset, bool FuncParam) : base(FuncScope.Arch, Size, FuncScope.Arch.StackReg, Offset)
         {
             this.FuncScope = FuncScope;
             this.FuncParam = FuncParam;

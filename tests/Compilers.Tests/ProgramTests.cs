@@ -124,5 +124,28 @@ namespace Compilers.Tests
             }
             finally { Directory.SetCurrentDirectory(Old); }
         }
+
+        [Fact]
+        public void X64ProjectWritesStackAndWideningOf64BitCode()
+        {
+            string Old = Directory.GetCurrentDirectory(), Dir = Run.Dir();
+            Directory.SetCurrentDirectory(Dir);
+            try
+            {
+                File.WriteAllText("m.as", "long Many(int a, long b, short c, byte d, int e, long f, int g, int h)\n\tlong s = b + f\n" +
+                    "\tint i = a + c + d + e + g + h\n\treturn s + i\ndouble Avg(double a, double b)\n\treturn (a + b) / 2\n" +
+                    "float Half(float x)\n\treturn x / 2\nlong Wide(uint u)\n\treturn u\nuint UDiv(uint a, uint b)\n\treturn a / b\n" +
+                    "sbyte SbMod(sbyte a, sbyte b)\n\treturn a % b\nint Main()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n" +
+                    "\tint r = v + (int)Many(1, 2, 3, 4, 5, 6, 7, 8)\n\tr += (int)Avg(3.0, 5.0) + (int)(Half(3.0) * 2)\n" +
+                    "\tlong w = Wide(4000000000)\n\tr += (int)(w - Wide(3999999000))\n\tr += (int)UDiv(100, 7)\n\tsbyte m = SbMod(-7, 3)\n\treturn r + m\n");
+                Run.Main("new\naddfile m.as\nsetsetting architecture x64\nsetsetting format console\ncompile\nexit\n", "-pipe");
+                string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
+                // Parameters lie above the 8-byte return address; a float argument takes an 8-byte slot.
+                Assert.DoesNotMatch(@"\besp\b|push dword|mov[sz]x r\w+, (e\w+|r\d+d|dword\[.*|ah)\r|0xFFFFFFFF", Asm);
+                Assert.Matches(@"byte\[rsp \+ 32\](?s:.*)\tfld qword\[rsp \+ 8\](?s:.*)\tsub rsp, 8\r\n\tfld dword\[_%Const\d\]\r\n\tfstp dword\[rsp\]\r\n\tcall _Half\r\n", Asm);
+                Assert.Contains("\tmovsx eax, ah\r\n\tmovsxd rax, eax\r\n", Asm);
+            }
+            finally { Directory.SetCurrentDirectory(Old); }
+        }
     }
 }
