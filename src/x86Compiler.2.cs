@@ -859,65 +859,11 @@ namespace Compilers
                 }
             }
 
-            List<ExpressionNode> ChCleared = Ch;
-            x86Compiler ArgFirst = null;
-
-            // For AsCall, the hidden return pointer, self, and the parameters chosen by the
-            // architecture go to argument positions in a separate compiler. Those are dropped from
-            // the push list, and that code is appended after the stack pushes.
-            if (LeftType.Conv == CallConv.AsCall)
-            {
-                ArgFirst = Arch.CreateCompiler(State, Container)
-                   as x86Compiler;
-
-                ChCleared = Ch.ToList();
-
-                if (RetType is ValueType)
-                {
-                    if (ValueTypeRet == null)
-                        throw new Exception("ERROR");
-
-                    ArgFirst.GetAddrOf(Arch.GetArgP(
-                        ref nextarg, Arch.RegSize),
-                        ValueTypeRet);
-                    ValueTypeRet = null;
-                }
-                else
-                    if (ValueTypeRet != null)
-                    throw new Exception("ERROR");
-
-                if (Self != null)
-                {
-                    var posmem = Arch.GetArgP(ref nextarg,
-                        RefSelf ? Arch.RegSize : Self.Size);
-
-                    if (!RefSelf)
-                        ArgFirst.MoveData(posmem, Self, data.Scope);
-                    else
-                        ArgFirst.GetAddrOf(posmem, Self);
-
-                    Self = null;
-                }
-
-                //Bytes for fastcall
-                var types = LeftType.Params.GetTypes();
-                foreach (int i in Arch.EnumFirstAsCallParams(
-                    types,
-                    nextarg))
-                {
-                    var param = LeftType.Params[i];
-                    var item = Ch[i + 1];
-
-                    var pos = ArgFirst.GetNodePos(item);
-                    var posmem = Arch.GetArgP(ref nextarg,
-                        param.Type.Size);
-
-                    ArgFirst.MoveData(posmem, pos, data.Scope,
-                        param.Type is SignedType);
-
-                    ChCleared.Remove(item);
-                }
-            }
+            // For AsCall, the parameters chosen by the architecture after the hidden return pointer
+            // and self are passed in registers, so they are dropped from the push list.
+            var regParams = LeftType.Conv != CallConv.AsCall ? new List<int>() : Arch.EnumFirstAsCallParams(
+                LeftType.Params.GetTypes(), (RetType is ValueType ? 1 : 0) + (Self != null ? 1 : 0)).ToList();
+            List<ExpressionNode> ChCleared = Ch.Where((item, i) => !regParams.Contains(i - 1)).ToList();
 
             int trail = 0;
             Ch = ChCleared;
@@ -997,8 +943,51 @@ namespace Compilers
                 PushData(itmp);
             }
 
-            if (ArgFirst != null)
-                Append(ArgFirst);
+            // The hidden return pointer, self and the register parameters are set after the stack
+            // pushes, so their stack offsets count the pushed bytes.
+            if (LeftType.Conv == CallConv.AsCall)
+            {
+                if (RetType is ValueType)
+                {
+                    if (ValueTypeRet == null)
+                        throw new Exception("ERROR");
+
+                    GetAddrOf(Arch.GetArgP(
+                        ref nextarg, Arch.RegSize),
+                        ValueTypeRet);
+                    ValueTypeRet = null;
+                }
+                else
+                    if (ValueTypeRet != null)
+                    throw new Exception("ERROR");
+
+                if (Self != null)
+                {
+                    var posmem = Arch.GetArgP(ref nextarg,
+                        RefSelf ? Arch.RegSize : Self.Size);
+
+                    if (!RefSelf)
+                        MoveData(posmem, Self, data.Scope);
+                    else
+                        GetAddrOf(posmem, Self);
+
+                    Self = null;
+                }
+
+                //Bytes for fastcall
+                foreach (int i in regParams)
+                {
+                    var param = LeftType.Params[i];
+                    var item = OpNode.Children[i + 1];
+
+                    var pos = GetNodePos(item);
+                    var posmem = Arch.GetArgP(ref nextarg,
+                        param.Type.Size);
+
+                    MoveData(posmem, pos, data.Scope,
+                        param.Type is SignedType);
+                }
+            }
 
             // For other conventions self and the value-type return address are pushed last, after
             // the explicit arguments.

@@ -130,5 +130,13 @@ namespace Compilers.Tests
             string Asm = Run.Asm("int AsEntry()\n\tint r = 0\n\tfor int i = 0 until 3\n\t\tr += i\n\tint a = r, b = r, c = r\n\tlong l = 5\n\tlong m = l\n\treturn r + a + b + c + (int)m\n");
             Assert.Matches(@"\tmov dword\[esp \+ 4\], ebp\n\tmov (\w+), dword\[esp\]\n\tmov dword\[esp \+ 8\], \1\n", Asm);
         }
+
+        [Theory]
+        [InlineData("int H(int* p, double v)\n\treturn *p\nint AsEntry()\n\tint x = 10\n\treturn H(&x, 2.0)\n", "\tpush dword[_%Const0]\n\tlea esi, [esp + 8]\n\tmov eax, esi\n")]
+        [InlineData("struct V\n\tint x, y\nV Twice(V v)\n\treturn v\nint AsEntry()\n\tV a = new V\n\tV c = Twice(a)\n\treturn c.x\n", "\tpush dword[esp + 4]\n\tlea eax, [esp + 16]\n\tcall _Twice\n")]
+        public void RegisterArgumentsCountThePushedBytes(string Source, string Code)
+        {
+            Assert.Contains(Code, Run.Asm(Source));
+        }
     }
 }
