@@ -276,6 +276,10 @@ namespace Compilers
             Dictionary<x86DataPosition, x86DataPosition> paramsRegPos = null;
             Dictionary<LocalVariable, object> paramsRegPosBefore = null;
 
+            // The registers the parameters arrive in; no spilled parameter is moved into one, as
+            // that would destroy a parameter still to be moved.
+            var paramRegs = funcData.UsedByParams == null ? null : funcData.UsedByParams.Copy();
+
             int iter = 0;
             bool changed = false;
             do
@@ -320,7 +324,7 @@ namespace Compilers
                     // stack slot.
                     if ((regPos != null) && (ContainerData.UsedRegs[regPos.Index] > 0))
                     {
-                        var stackPos = ContainerData.Alloc(regPos.Size, regPos.Size, x86DataCalcPos.GRegMem, null);
+                        var stackPos = ContainerData.Alloc(regPos.Size, regPos.Size, x86DataCalcPos.GRegMem, paramRegs);
                         param.ArchData = stackPos;
                         paramsRegPos.Add(regPos, stackPos);
                         // Freeing a register that was still marked for parameters changes

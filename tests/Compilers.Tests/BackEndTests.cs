@@ -138,5 +138,15 @@ namespace Compilers.Tests
         {
             Assert.Contains(Code, Run.Asm(Source));
         }
+
+        [Fact]
+        public void ByteParametersKeepEachOther()
+        {
+            string Asm = Run.Asm("byte BAdd(byte a, byte b)\n\treturn a + b\nint AsEntry()\n\treturn BAdd(20, 10)\n");
+            Assert.Matches(@"_BAdd:\n\tmov ([abc]l), al\n\tmov al, \1\n\tadd al, dl\n", Asm);
+            // a byte moved from a high byte register to the low one of the same register
+            Asm = Run.Asm("int F(byte a, sbyte b)\n\treturn a + b\nint AsEntry()\n\treturn F(20, -3)\n");
+            Assert.Contains("_F:\n\tmov dh, al\n\tmov cl, dl\n\tmov dl, dh\n\tadd dl, cl\n", Asm);
+        }
     }
 }
