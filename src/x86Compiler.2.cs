@@ -513,12 +513,12 @@ namespace Compilers
                 var SecLabel = State.NextLabelIndex;
 
                 // A child must be handled as a standalone condition when it is a different logical
-                // operator than this one; the right child also is when this node is the last in
-                // its chain.
+                // operator than this one. The right child must jump the way this node does, so it
+                // takes Last as it is, or inverted when it is the other logical operator.
                 var Need1Open = OpNode1 != null &&
                           OpNode1.Operator != Op &&
                           Operators.IsLogicalOp(OpNode1.Operator);
-                var Need2Open = Last || (OpNode2 != null &&
+                var Need2Open = Last != (OpNode2 != null &&
                     OpNode2.Operator != Op &&
                           Operators.IsLogicalOp(OpNode2.Operator));
 

@@ -92,5 +92,16 @@ namespace Compilers.Tests
             Assert.Contains("Error 1061", Run.Errors("int AsEntry()\n\tint i = 0\n\tif i == 0\n\t\tswitch i\n\treturn i\n"));
             Assert.Contains("Error 1024", Run.Errors("int AsEntry()\n\tint i = 0\n\tif i == 0\n\t\tdo\n\t\t\ti++\n\treturn i\n"));
         }
+
+        [Theory]
+        [InlineData("a == 5 or (a == 0 and b == 0)", "jne", 7)]
+        [InlineData("(a == 1 and b == 1) or (a == 0 and b == 0)", "jne", 7)]
+        [InlineData("(a == 1 and (b == 1 or b == 0)) or a == 5", "je", 1)]
+        public void LastCompareOfAnInnerAndOrJumps(string Condition, string Jump, int Value)
+        {
+            string Asm = Run.Asm("int F(int a, int b)\n\tif " + Condition + " then return 1\n\treturn 7\n" +
+                "int AsEntry()\n\treturn F(0, 1)\n");
+            Assert.Matches(@"\tcmp edx, 0\n\t" + Jump + @" (_\d+)\n(?s:.*)\n\1:\n(?:_\d+:\n)*\tmov eax, " + Value + @"\n", Asm);
+        }
     }
 }
