@@ -457,22 +457,10 @@ namespace Compilers
             if (Data != null)
                 throw new Exception("ERROR");
 
-            /* Declare all member-variables */
-            foreach (Identifier Id in Members)
-            {
-                if (Id is MemberVariable)
-                {
-                    MemberVariable MemberVar = Id as MemberVariable;
-                    // Each member is declared without data, in member order, and the result is
-                    // then padded to Pow2Size.
-                    MemberVar.Type.Declare(Comp, null);
-                }
-            }
-
-            /* Size of the remaining, unknown bytes */
-            int Unknown = Pow2Size - VarSize;
-            if (Unknown > 0)
-                Comp.DeclareUnknownBytes(Unknown);
+            // The object's bytes are left unknown, as CalcPositions lays them out with the base
+            // members, the table pointer, the gaps and the padding to Pow2Size.
+            if (Size > 0)
+                Comp.DeclareUnknownBytes(Size);
         }
     }
 

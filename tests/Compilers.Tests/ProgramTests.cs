@@ -113,6 +113,13 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void GlobalStructTakesItsWholeLayout()
+        {
+            string Asm = Run.Asm("struct P\n\tbyte a\n\tint b\nP g\nint h = 5\nint AsEntry()\n\tg.b = 7\n\treturn g.b + h\n");
+            Assert.Contains("_g:\n\tdq ?\n\n_h:\n", Asm);
+        }
+
+        [Fact]
         public void FunctionTablePointerFollowsTheBaseVariables()
         {
             string Asm = Run.Asm("struct B\n\tint v\nstruct D : B\n\tint w\n\tint Both()\n\t\treturn v + w\n" +
