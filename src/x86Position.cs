@@ -121,7 +121,7 @@ namespace Compilers
         public override bool IsEqual(x86DataPosition Pos, bool Size = true)
         {
             var pos = Pos as x86RegPosition;
-            return pos != null && pos.Index == Index && (!Size || pos.Size == this.Size);
+            return pos != null && pos.Index == Index && pos.HighBytes == HighBytes && (!Size || pos.Size == this.Size);
         }
 
         public override x86DataPosition Copy(int Size = -1)

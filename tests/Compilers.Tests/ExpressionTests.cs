@@ -108,5 +108,11 @@ namespace Compilers.Tests
             string Asm = Run.Asm(Body("byte a = 200, b = 7\nbyte c = a / b\nbyte d = a % b\nreturn c + d"));
             Assert.Matches(@"\tmov al, (\w[lh])\n\txor ah, ah\n\tdiv (\w[lh])\n(?s:.*)\tmov al, \1\n\txor ah, ah\n\tdiv \2\n", Asm);
         }
+
+        [Fact]
+        public void ByteInAHighByteRegisterIsMovedToTheLowByte()
+        {
+            Assert.Contains("\tmov al, ah\n", Run.Asm(Body("byte a = 20\nbyte b = 10\nint t = a + b\nreturn t")));
+        }
     }
 }
