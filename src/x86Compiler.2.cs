@@ -1642,7 +1642,7 @@ namespace Compilers
                 }
             }
 
-            StdMem2MemOp(str, Dst, Src, Scope.TmpReg);
+            WidenData(str, Dst, Src, Scope.TmpReg);
         }
 
         void MoveDataMultiParts(x86DataPosition Dst, x86DataPosition Src,
@@ -1727,7 +1727,7 @@ namespace Compilers
                             dstpart + "\n");
                     else
                             if (dstpart.Size > srcpart.Size)
-                        StdMem2MemOp(str2, dstpart, srcpart,
+                        WidenData(str2, dstpart, srcpart,
                             Scope.TmpReg);
                     else
                         if (!dstpart.IsEqual(srcpart, true))
@@ -1774,6 +1774,23 @@ namespace Compilers
                 S = TmpReg;
             }
             return S;
+        }
+
+        /// <summary>
+        /// movsx and movzx write a register only, so a widening into memory is done in the
+        /// temporary register, which is then stored. Moves of one size are left to StdMem2MemOp.
+        /// </summary>
+        void WidenData(string Op, x86DataPosition D,
+            x86DataPosition S, x86DataPosition TmpReg)
+        {
+            if (!(D is x86MemPosition) || D.Size <= S.Size)
+                StdMem2MemOp(Op, D, S, TmpReg);
+            else
+            {
+                var tmp = TmpReg.Copy(D.Size);
+                Append(Op + tmp + ", " + S + "\n");
+                Append("	mov " + D + ", " + tmp + "\n");
+            }
         }
 
         void StdMem2MemOp(string Op, x86DataPosition D,

@@ -899,7 +899,9 @@ namespace Compilers
 					AllocType = TmpRegAllocType.Mem;
 				}
 				
-				if(ND.Index != -1 && !Child.SamePosition(N) && N.NeedTmpReg(Arch,Child))
+				// movsx and movzx write a register only, so a widening into memory needs one too.
+				bool Widen = !(NewT is FloatType) && !(Child.Type is FloatType) && NewT.Size > Child.Type.Size && N.IsMem(Arch);
+				if(ND.Index != -1 && !Child.SamePosition(N) && (Widen || N.NeedTmpReg(Arch,Child)))
 				{
 					Size = Child.Type.Size;
 					if(NewT.Size == Size && Size % 4 == 0 && Size > Arch.RegSize)

@@ -114,5 +114,16 @@ namespace Compilers.Tests
         {
             Assert.Contains("\tmov al, ah\n", Run.Asm(Body("byte a = 20\nbyte b = 10\nint t = a + b\nreturn t")));
         }
+
+        [Theory]
+        [InlineData("int AsEntry()\n\tshort a = -5\n\tshort b = 2\n\tint t = a + b\n\tint* p = &t\n\treturn *p\n")]
+        [InlineData("long F(int x)\n\treturn x\nint AsEntry()\n\tlong p = F(1)\n\tlong q = F(2)\n\tlong r = F(3)\n" +
+            "\tint i = 4\n\tbyte y = 5\n\treturn (int)(p + q + r + i + y)\n")]
+        public void WideningIntoMemoryGoesThroughARegister(string Source)
+        {
+            string Asm = Run.Asm(Source);
+            Assert.Matches(@"\tmov[sz]x (\w+), [^\n]+\n\tmov dword\[esp( \+ \d+)?\], \1\n", Asm);
+            Assert.DoesNotMatch(@"\tmov[sz]x \w+\[", Asm);
+        }
     }
 }
