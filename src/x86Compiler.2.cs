@@ -1623,6 +1623,17 @@ namespace Compilers
                     dsize = ssize;
                     Dst = Dst.Copy(dsize);
                 }
+                else if (sreg != null && Dst is x86MemPosition && !Arch.RegExists(sreg.Index, dsize))
+                {
+                    // Into memory it is stored from a low byte register that the address does not
+                    // use, exchanged with it around the store.
+                    var swap = new x86RegPosition(Arch, ssize, Enumerable.Range(0, 4).First(i =>
+                        !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize))));
+                    Append("	xchg " + swap + ", " + Src + "\n");
+                    Append("	mov " + Dst + ", " + swap.Copy(dsize) + "\n");
+                    Append("	xchg " + swap + ", " + Src + "\n");
+                    return;
+                }
                 else
                     Src = Src.Copy(dsize);
             }

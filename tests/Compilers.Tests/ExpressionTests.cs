@@ -125,5 +125,13 @@ namespace Compilers.Tests
             Assert.Matches(@"\tmov[sz]x (\w+), [^\n]+\n\tmov dword\[esp( \+ \d+)?\], \1\n", Asm);
             Assert.DoesNotMatch(@"\tmov[sz]x \w+\[", Asm);
         }
+
+        [Fact]
+        public void ByteIsStoredFromEsiThroughALowByteRegister()
+        {
+            string Asm = Run.Asm("int G(byte c)\n\treturn c\nint AsEntry()\n\tint s = 0\n\tfor int i = 0 until 3\n" +
+                "\t\ts += G((byte)(65 + i))\n\treturn s\n");
+            Assert.Contains("\txchg eax, esi\n\tmov byte[esp], al\n\txchg eax, esi\n", Asm);
+        }
     }
 }
