@@ -886,22 +886,26 @@ namespace Compilers
 				if(NewT is NonFltNumType)
 				{
 					// Float/integer conversion goes through memory when the other side is not in
-					// memory already.
-					if((Child.Type is FloatType) && !N.IsMem(Arch))
+					// memory already. A value split over registers and memory is not in memory
+					// either; its memory part is copied through a general register.
+					if((Child.Type is FloatType) && (!N.IsMem(Arch) || N.IsMultiPos()))
 					{
 						Size = NewT.Size;
 						AllocType = TmpRegAllocType.Mem;
+						if(N.IsMem(Arch)) AllocType |= TmpRegAllocType.General;
 					}
 				}
-				else if(NewT is FloatType && !Child.IsMem(Arch))
+				else if(NewT is FloatType && (!Child.IsMem(Arch) || Child.IsMultiPos()))
 				{
 					Size = Child.Type.Size;
 					AllocType = TmpRegAllocType.Mem;
+					if(Child.IsMem(Arch)) AllocType |= TmpRegAllocType.General;
 				}
 				
-				// movsx and movzx write a register only, so a widening into memory needs one too.
+				// movsx and movzx write a register only, so a widening into memory needs one too. A
+				// conversion through memory has asked for all it needs above.
 				bool Widen = !(NewT is FloatType) && !(Child.Type is FloatType) && NewT.Size > Child.Type.Size && N.IsMem(Arch);
-				if(ND.Index != -1 && !Child.SamePosition(N) && (Widen || N.NeedTmpReg(Arch,Child)))
+				if(!AllocType.HasFlag(TmpRegAllocType.Mem) && ND.Index != -1 && !Child.SamePosition(N) && (Widen || N.NeedTmpReg(Arch,Child)))
 				{
 					Size = Child.Type.Size;
 					if(NewT.Size == Size && Size % 4 == 0 && Size > Arch.RegSize)

@@ -133,5 +133,13 @@ namespace Compilers.Tests
                 "\t\ts += G((byte)(65 + i))\n\treturn s\n");
             Assert.Contains("\txchg eax, esi\n\tmov byte[esp], al\n\txchg eax, esi\n", Asm);
         }
+
+        [Theory]
+        [InlineData("double d = 3.75\nlong L = (long)d\nreturn a + b + c + e + (int)L", @"\tfisttp qword\[esp\]\n")]
+        [InlineData("long L = 3750\ndouble back = L\nreturn a + b + c + e + (int)back", @"\tfild qword\[esp\]\n")]
+        public void LongSplitOverRegisterAndMemoryConvertsThroughMemory(string Lines, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Body("int a = 1\nint b = 2\nint c = 3\nint e = 4\n" + Lines)));
+        }
     }
 }
