@@ -53,8 +53,8 @@ namespace Compilers
             if (SrcType != null && SrcType != null)
                 SrcType = SrcType.RealType;
 
-            // Abs is left out here, so among the number types only SignedType, which allows it
-            // explicitly, accepts it.
+            // Abs is left out here, so among the number types only SignedType and FloatType, which
+            // allow it explicitly, accept it.
             if (Operators.IsMathsOp(Op) && Op != Operator.Abs)
             {
                 // A null SrcType means the unary form of the operator.
@@ -353,8 +353,8 @@ namespace Compilers
             // floats.
             if (Op == Operator.Modolus)
                 return false;
-            // Neg is added for floats here; Abs is not.
-            return base.CanOpApplied(Op, SrcType) || Op == Operator.Neg;
+            // Neg and Abs are added for floats here.
+            return base.CanOpApplied(Op, SrcType) || Op == Operator.Neg || Op == Operator.Abs;
         }
 
         /// <summary>

@@ -141,5 +141,11 @@ namespace Compilers.Tests
         {
             Assert.Matches(Code, Run.Asm(Body("int a = 1\nint b = 2\nint c = 3\nint e = 4\n" + Lines)));
         }
+
+        [Fact]
+        public void AbsOfADoubleIsAccepted()
+        {
+            Assert.Contains("\tfabs\n", Run.Asm(Body("double d = -2.5\nreturn (int)abs(d)")));
+        }
     }
 }
