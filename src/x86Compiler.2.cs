@@ -1631,6 +1631,17 @@ namespace Compilers
                     dsize = ssize;
                     Dst = Dst.Copy(dsize);
                 }
+                else if (sreg != null && Dst is x86MemPosition && !Arch.RegExists(sreg.Index, dsize))
+                {
+                    // Into memory it is stored from a low byte register that the address does not
+                    // use, exchanged with it around the store.
+                    var swap = new x86RegPosition(Arch, ssize, Enumerable.Range(0, 4).First(i =>
+                        !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize))));
+                    Append("	xchg " + swap + ", " + Src + "\n");
+                    Append("	mov " + Dst + ", " + swap.Copy(dsize) + "\n");
+                    Append("	xchg " + swap + ", " + Src + "\n");
+                    return;
+                }
                 else
                     Src = Src.Copy(dsize);
             }
@@ -1650,7 +1661,7 @@ namespace Compilers
                 }
             }
 
-            StdMem2MemOp(str, Dst, Src, Scope.TmpReg);
+            WidenData(str, Dst, Src, Scope.TmpReg);
         }
 
         void MoveDataMultiParts(x86DataPosition Dst, x86DataPosition Src,
@@ -1735,7 +1746,7 @@ namespace Compilers
                             dstpart + "\n");
                     else
                             if (dstpart.Size > srcpart.Size)
-                        StdMem2MemOp(str2, dstpart, srcpart,
+                        WidenData(str2, dstpart, srcpart,
                             Scope.TmpReg);
                     else
                         if (!dstpart.IsEqual(srcpart, true))
@@ -1782,6 +1793,23 @@ namespace Compilers
                 S = TmpReg;
             }
             return S;
+        }
+
+        /// <summary>
+        /// movsx and movzx write a register only, so a widening into memory is done in the
+        /// temporary register, which is then stored. Moves of one size are left to StdMem2MemOp.
+        /// </summary>
+        void WidenData(string Op, x86DataPosition D,
+            x86DataPosition S, x86DataPosition TmpReg)
+        {
+            if (!(D is x86MemPosition) || D.Size <= S.Size)
+                StdMem2MemOp(Op, D, S, TmpReg);
+            else
+            {
+                var tmp = TmpReg.Copy(D.Size);
+                Append(Op + tmp + ", " + S + "\n");
+                Append("	mov " + D + ", " + tmp + "\n");
+            }
         }
 
         void StdMem2MemOp(string Op, x86DataPosition D,

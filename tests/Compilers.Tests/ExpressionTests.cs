@@ -108,5 +108,44 @@ namespace Compilers.Tests
             string Asm = Run.Asm(Body("byte a = 200, b = 7\nbyte c = a / b\nbyte d = a % b\nreturn c + d"));
             Assert.Matches(@"\tmov al, (\w[lh])\n\txor ah, ah\n\tdiv (\w[lh])\n(?s:.*)\tmov al, \1\n\txor ah, ah\n\tdiv \2\n", Asm);
         }
+
+        [Fact]
+        public void ByteInAHighByteRegisterIsMovedToTheLowByte()
+        {
+            Assert.Contains("\tmov al, ah\n", Run.Asm(Body("byte a = 20\nbyte b = 10\nint t = a + b\nreturn t")));
+        }
+
+        [Theory]
+        [InlineData("int AsEntry()\n\tshort a = -5\n\tshort b = 2\n\tint t = a + b\n\tint* p = &t\n\treturn *p\n")]
+        [InlineData("long F(int x)\n\treturn x\nint AsEntry()\n\tlong p = F(1)\n\tlong q = F(2)\n\tlong r = F(3)\n" +
+            "\tint i = 4\n\tbyte y = 5\n\treturn (int)(p + q + r + i + y)\n")]
+        public void WideningIntoMemoryGoesThroughARegister(string Source)
+        {
+            string Asm = Run.Asm(Source);
+            Assert.Matches(@"\tmov[sz]x (\w+), [^\n]+\n\tmov dword\[esp( \+ \d+)?\], \1\n", Asm);
+            Assert.DoesNotMatch(@"\tmov[sz]x \w+\[", Asm);
+        }
+
+        [Fact]
+        public void ByteIsStoredFromEsiThroughALowByteRegister()
+        {
+            string Asm = Run.Asm("int G(byte c)\n\treturn c\nint AsEntry()\n\tint s = 0\n\tfor int i = 0 until 3\n" +
+                "\t\ts += G((byte)(65 + i))\n\treturn s\n");
+            Assert.Contains("\txchg eax, esi\n\tmov byte[esp], al\n\txchg eax, esi\n", Asm);
+        }
+
+        [Theory]
+        [InlineData("double d = 3.75\nlong L = (long)d\nreturn a + b + c + e + (int)L", @"\tfisttp qword\[esp\]\n")]
+        [InlineData("long L = 3750\ndouble back = L\nreturn a + b + c + e + (int)back", @"\tfild qword\[esp\]\n")]
+        public void LongSplitOverRegisterAndMemoryConvertsThroughMemory(string Lines, string Code)
+        {
+            Assert.Matches(Code, Run.Asm(Body("int a = 1\nint b = 2\nint c = 3\nint e = 4\n" + Lines)));
+        }
+
+        [Fact]
+        public void AbsOfADoubleIsAccepted()
+        {
+            Assert.Contains("\tfabs\n", Run.Asm(Body("double d = -2.5\nreturn (int)abs(d)")));
+        }
     }
 }
