@@ -1113,8 +1113,13 @@ namespace Compilers
                     var srcpos = GetNodePos(item.Node);
                     var dstpos = itemdata.Position;
 
-                    MoveData(dstpos, srcpos, data.Scope,
-                        item.Node.Type is SignedType);
+                    // A float computed on the x87 stack, as a call's result, has no position and
+                    // is stored from there.
+                    if (srcpos == null && item.Node.Type is FloatType)
+                        FltStore(dstpos, data.Scope, false);
+                    else
+                        MoveData(dstpos, srcpos, data.Scope,
+                            item.Node.Type is SignedType);
                 }
             }
         }

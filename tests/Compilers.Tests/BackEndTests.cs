@@ -148,5 +148,12 @@ namespace Compilers.Tests
             Asm = Run.Asm("int F(byte a, sbyte b)\n\treturn a + b\nint AsEntry()\n\treturn F(20, -3)\n");
             Assert.Contains("_F:\n\tmov dh, al\n\tmov cl, dl\n\tmov dl, dh\n\tadd dl, cl\n", Asm);
         }
+
+        [Fact]
+        public void FloatCallArgumentIsStoredFromTheFpuStack()
+        {
+            string Asm = Run.Asm("float G(float x)\n\treturn x\nint F(int d, float e)\n\treturn d + (int)e\nint AsEntry()\n\tfloat f = 2\n\treturn F(1, G(f))\n");
+            Assert.Contains("\tcall _G\n\tfstp dword[esp]\n\tpush dword[esp]\n", Asm);
+        }
     }
 }
