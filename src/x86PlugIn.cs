@@ -466,7 +466,7 @@ namespace Compilers
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
 
                 case Operator.Member:
-                    Ch[0] = Ch[0].Type.RealType is ClassType ? Value(Ch[0]) : Place(Ch[0], -1);
+                    Ch[0] = Value(Ch[0]);
                     if (Ch[0].Type.RealType is ClassType) Scope.NeedTmpReg = true;
                     Ch[1] = Place(Ch[1], -1);
                     SetData(Node, -1);

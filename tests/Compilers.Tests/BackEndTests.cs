@@ -155,5 +155,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm("float G(float x)\n\treturn x\nint F(int d, float e)\n\treturn d + (int)e\nint AsEntry()\n\tfloat f = 2\n\treturn F(1, G(f))\n");
             Assert.Contains("\tcall _G\n\tfstp dword[esp]\n\tpush dword[esp]\n", Asm);
         }
+
+        [Fact]
+        public void MemberOfAReturnedStructIsReadFromItsTemporary()
+        {
+            string Asm = Run.Asm("struct V\n\tint x, y\nV Mk()\n\tV v = new V\n\tv.x = 2\n\treturn v\nint AsEntry()\n\treturn Mk().x\n");
+            Assert.Contains("\tmov eax, esp\n\tcall _Mk\n\tmov eax, dword[esp]\n", Asm);
+        }
     }
 }
