@@ -647,7 +647,7 @@ namespace Compilers
             for (int i = 1; i < Ch.Count; i++)
             {
                 // Arguments are pushed a register at a time.
-                if (!InRegs.Contains(i) && Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType) && !(Ch[i] is LinkingNode))
+                if (!InRegs.Contains(i) && Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType))
                 {
                     CastExpressionNode Widen = new CastExpressionNode(Container.GetType(typeof(UnsignedType), Arch.RegSize), Ch[i], Ch[i].Code);
                     Widen.Child = Value(Widen.Child);

@@ -162,5 +162,12 @@ namespace Compilers.Tests
             string Asm = Run.Asm("struct V\n\tint x, y\nV Mk()\n\tV v = new V\n\tv.x = 2\n\treturn v\nint AsEntry()\n\treturn Mk().x\n");
             Assert.Contains("\tmov eax, esp\n\tcall _Mk\n\tmov eax, dword[esp]\n", Asm);
         }
+
+        [Fact]
+        public void BoolArgumentComputedAheadIsPushedWidened()
+        {
+            string Asm = Run.Asm("float G(float x)\n\treturn x\nint F(int d, bool e)\n\treturn if e then d else 0\nint AsEntry()\n\tfloat f = 2\n\treturn F(3, G(f) > 1)\n");
+            Assert.Matches(@"\tseta byte\[esp\]\n\tmovzx (\w+), byte\[esp\]\n\tpush \1\n", Asm);
+        }
     }
 }
