@@ -1604,13 +1604,16 @@ namespace Compilers
             {
                 // 64-bit code has no movzx from 32 bits and no high byte beside a 64-bit register:
                 // the 32-bit register is written, which clears the upper half, and a signed value
-                // is then extended with movsxd.
+                // is then extended with movsxd. Memory is written from the temporary register.
                 var hreg = Src as x86RegPosition;
-                if (dsize == 8 && Dst is x86RegPosition && ((ssize == 4 && !SrcSigned) || (hreg != null && hreg.HighBytes)))
+                if (dsize == 8 && ((ssize == 4 && !SrcSigned) || (hreg != null && hreg.HighBytes)))
                 {
-                    MoveDataSinglePart(Dst.Copy(4), Src, Scope, SrcSigned);
+                    var Reg = Dst is x86MemPosition ? Scope.TmpReg.Copy(8) : Dst;
+                    MoveDataSinglePart(Reg.Copy(4), Src, Scope, SrcSigned);
                     if (SrcSigned)
-                        Append("	movsxd " + Dst + ", " + Dst.Copy(4) + "\n");
+                        Append("	movsxd " + Reg + ", " + Reg.Copy(4) + "\n");
+                    if (Reg != Dst)
+                        Append("	mov " + Dst + ", " + Reg + "\n");
                     return;
                 }
 
@@ -1760,10 +1763,12 @@ namespace Compilers
             x86DataPosition TmpReg)
         {
             // x86 has no memory-to-memory form for these instructions, so a memory source is first
-            // moved into TmpReg, resized to the source width, and used as the operand. With no
-            // TmpReg the source is returned unchanged.
-            if (D is x86MemPosition &&
-                S is x86MemPosition && TmpReg != null)
+            // moved into TmpReg, resized to the source width, and used as the operand; so is a
+            // constant wider than an immediate of 64-bit code. With no TmpReg the source is
+            // returned unchanged.
+            var C = S as x86ConstPosition;
+            if (((D is x86MemPosition && S is x86MemPosition) ||
+                (C != null && x86Extensions.IsWideImm(Arch, C.Signed, C.Size))) && TmpReg != null)
             {
                 TmpReg.Size = S.Size;
 
@@ -1815,7 +1820,8 @@ namespace Compilers
         void StdMem2MemOp(string Op, x86DataPosition D,
             x86DataPosition S, x86DataPosition TmpReg)
         {
-            S = Mem2Mem(D, S, TmpReg);
+            // mov into a register takes any constant.
+            S = Mem2Mem(D, S, Op == "	mov " && D is x86RegPosition ? null : TmpReg);
 
             Append(Op + D + ", " + S + "\n");
         }

@@ -203,7 +203,16 @@ namespace Compilers
 			{
 				return NeedTmpReg(ND.Output,ND2.Output);
 			}
-			return Self.IsMem(Arch) && Node.IsMem(Arch);
+			return (Self.IsMem(Arch) && Node.IsMem(Arch)) || (Node is ConstExpressionNode C && IsWideImm(Arch,C.Signed,C.Type.Size));
+		}
+		
+		/// <summary>
+		/// 64-bit instructions take a 32-bit immediate and extend its sign; only mov into a register
+		/// takes a wider one, so a wider constant is first moved into the temporary register.
+		/// </summary>
+		public static bool IsWideImm(x86Architecture Arch,long Value,int Size)
+		{
+			return Arch.x86_64 && Size == 8 && Value != (int)Value;
 		}
 		
 		/// <summary>

@@ -574,7 +574,8 @@ namespace Compilers
                         SetOutput(Count, new x86RegPosition(Arch, 1, 1), 1);
                         Ch[1] = Count;
                     }
-                    else if (ByteMul && Ch[1] is ConstExpressionNode) Ch[1] = Place(Ch[1], NewSlot());
+                    // imul takes no constant for bytes, nor one wider than an immediate of 64-bit code.
+                    else if (Ch[1] is ConstExpressionNode C && (ByteMul || (Mul && x86Extensions.IsWideImm(Arch, C.Signed, C.Type.Size)))) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
                 }
                 Ch[0] = Place(Ch[0], Slot, SlotPos, SlotCantBe);
@@ -647,13 +648,15 @@ namespace Compilers
             for (int i = 1; i < Ch.Count; i++)
             {
                 // Arguments are pushed a register at a time.
-                if (!InRegs.Contains(i) && Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType) && !(Ch[i] is LinkingNode))
+                if (!InRegs.Contains(i) && Ch[i].Type.Size < Arch.RegSize && !(Ch[i].Type.RealType is FloatType))
                 {
                     CastExpressionNode Widen = new CastExpressionNode(Container.GetType(typeof(UnsignedType), Arch.RegSize), Ch[i], Ch[i].Code);
                     Widen.Child = Value(Widen.Child);
                     SetData(Widen, NewSlot());
                     Ch[i] = Widen;
                 }
+                // push takes no constant wider than an immediate of 64-bit code.
+                else if (!InRegs.Contains(i) && Ch[i] is ConstExpressionNode C && x86Extensions.IsWideImm(Arch, C.Signed, C.Type.Size)) Ch[i] = Place(Ch[i], NewSlot());
                 else Ch[i] = Value(Ch[i]);
             }
 
