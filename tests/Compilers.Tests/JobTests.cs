@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Compilers.Tests
@@ -40,37 +39,13 @@ namespace Compilers.Tests
             finally { Directory.SetCurrentDirectory(Old); }
         }
 
-        /// <summary>
-        /// Runs the project loop on the input in the folder, with the assembler stand-in on PATH;
-        /// fails if the loop does not end.
-        /// </summary>
-        private static string Pipe(string Dir, string Input)
-        {
-            string Old = Directory.GetCurrentDirectory(), Path_ = Environment.GetEnvironmentVariable("PATH");
-            Directory.SetCurrentDirectory(Dir);
-            string Stubs = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(Stubs, "stubs"))) Stubs = Path.GetDirectoryName(Stubs);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "stubs") + Path.PathSeparator + Path_);
-            try
-            {
-                Task<string> Job = Task.Run(() => Run.Main(Input, "-pipe"));
-                Assert.True(Job.Wait(30000), "The loop did not end.");
-                return Job.Result;
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(Old);
-                Environment.SetEnvironmentVariable("PATH", Path_);
-            }
-        }
-
         [Fact]
         public void PipeJobRunsAProjectSession()
         {
             string Dir = Run.Dir();
             File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn 6\n");
             string Project = Path.Combine(Dir, "tmp\\untitled1.asproj");
-            string Output = Pipe(Dir, "getcurrent\nnew\naddfile prog.as\nsetsetting format console\nsave\ngetcurrent\n" +
+            string Output = Run.Pipe(Dir, "getcurrent\nnew\naddfile prog.as\nsetsetting format console\nsave\ngetcurrent\n" +
                 "compile\nload " + Project + "\ngetprojects\nfly\nexit\n");
 
             Assert.StartsWith("Unknown project\n" + Project + "\n", Output);
@@ -86,8 +61,8 @@ namespace Compilers.Tests
         {
             string Dir = Run.Dir();
             File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn 6\n");
-            Pipe(Dir, "new\naddfile prog.as\nsetsetting format gui\nsaveas one.asproj\nexit\n");
-            string Output = Pipe(Dir, "load one.asproj\ncompile\nexit\n");
+            Run.Pipe(Dir, "new\naddfile prog.as\nsetsetting format gui\nsaveas one.asproj\nexit\n");
+            string Output = Run.Pipe(Dir, "load one.asproj\ncompile\nexit\n");
 
             Assert.DoesNotContain("Error", Output);
             string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "one.release.x86.s"));
@@ -99,7 +74,7 @@ namespace Compilers.Tests
         {
             string Dir = Run.Dir();
             File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn x\n");
-            string Output = Pipe(Dir, "new\naddfile prog.as\ncompile\nexit\n");
+            string Output = Run.Pipe(Dir, "new\naddfile prog.as\ncompile\nexit\n");
 
             Assert.Contains("Error 1018(1,8,1): Ismeretlen megkülömböztető név: x.", Output);
             Assert.False(Directory.Exists(Path.Combine(Dir, ".as")));
@@ -110,7 +85,7 @@ namespace Compilers.Tests
         {
             string Dir = Run.Dir();
             File.WriteAllText(Path.Combine(Dir, "Prog.as"), "int Start()\n\treturn 6\n");
-            string Output = Pipe(Dir, "NEW\naddfile Prog.as\nSetSetting entry Start\nCompile\n");
+            string Output = Run.Pipe(Dir, "NEW\naddfile Prog.as\nSetSetting entry Start\nCompile\n");
 
             Assert.DoesNotContain("Error", Output);
             Assert.DoesNotContain("Exception", Output);

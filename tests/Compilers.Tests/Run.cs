@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,6 +30,30 @@ namespace Compilers.Tests
             string Dir = Path.Combine(Path.GetTempPath(), "compilers-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             return Dir;
+        }
+
+        /// <summary>
+        /// Runs the project loop on the input in the folder, with the assembler stand-in on PATH;
+        /// fails if the loop does not end.
+        /// </summary>
+        public static string Pipe(string Dir, string Input)
+        {
+            string Old = Directory.GetCurrentDirectory(), Path_ = Environment.GetEnvironmentVariable("PATH");
+            Directory.SetCurrentDirectory(Dir);
+            string Stubs = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(Stubs, "stubs"))) Stubs = Path.GetDirectoryName(Stubs);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "stubs") + Path.PathSeparator + Path_);
+            try
+            {
+                Task<string> Job = Task.Run(() => Run.Main(Input, "-pipe"));
+                Assert.True(Job.Wait(30000), "The loop did not end.");
+                return Job.Result;
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(Old);
+                Environment.SetEnvironmentVariable("PATH", Path_);
+            }
         }
 
         /// <summary>
