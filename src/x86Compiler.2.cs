@@ -1607,18 +1607,25 @@ namespace Compilers
             if (dsize > ssize &&
                 !(uco != null))
             {
+                // movsx and movzx write a register only, so a widening into memory is done in the
+                // temporary register, which is then stored.
+                if (Dst is x86MemPosition)
+                {
+                    var Reg = Scope.TmpReg.Copy(dsize);
+                    MoveDataSinglePart(Reg, Src, Scope, SrcSigned);
+                    Append("	mov " + Dst + ", " + Reg + "\n");
+                    return;
+                }
+
                 // 64-bit code has no movzx from 32 bits and no high byte beside a 64-bit register:
                 // the 32-bit register is written, which clears the upper half, and a signed value
-                // is then extended with movsxd. Memory is written from the temporary register.
+                // is then extended with movsxd.
                 var hreg = Src as x86RegPosition;
                 if (dsize == 8 && ((ssize == 4 && !SrcSigned) || (hreg != null && hreg.HighBytes)))
                 {
-                    var Reg = Dst is x86MemPosition ? Scope.TmpReg.Copy(8) : Dst;
-                    MoveDataSinglePart(Reg.Copy(4), Src, Scope, SrcSigned);
+                    MoveDataSinglePart(Dst.Copy(4), Src, Scope, SrcSigned);
                     if (SrcSigned)
-                        Append("	movsxd " + Reg + ", " + Reg.Copy(4) + "\n");
-                    if (Reg != Dst)
-                        Append("	mov " + Dst + ", " + Reg + "\n");
+                        Append("	movsxd " + Dst + ", " + Dst.Copy(4) + "\n");
                     return;
                 }
 
@@ -1669,7 +1676,7 @@ namespace Compilers
                 }
             }
 
-            WidenData(str, Dst, Src, Scope.TmpReg);
+            StdMem2MemOp(str, Dst, Src, Scope.TmpReg);
         }
 
         void MoveDataMultiParts(x86DataPosition Dst, x86DataPosition Src,
