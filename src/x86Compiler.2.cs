@@ -209,7 +209,10 @@ namespace Compilers
 
                         // The else value is stored unconditionally first, then overwritten by cmov
                         // when the condition holds; reversing this order would lose the condition.
-                        if (Else != null)
+                        // A zero is moved, as xor would change the flags.
+                        if (Else != null && ElseMove.Src is x86ConstPosition Zero && Zero.Unsigned == 0)
+                            Append("	mov " + ElseMove.Dst.Extract() + ", 0\n");
+                        else if (Else != null)
                             MoveData(ElseMove, null);
 
                         MoveData(ThenMove, cond);

@@ -8,8 +8,8 @@ namespace Compilers
 	public static class x86Extensions
 	{
 		/// <summary>
-		/// Counts memory-to-memory conflicts against the assignment that owns this value's
-		/// position. On the second conflict it caches CanUseAssignVar as false, so later checks
+		/// Counts memory-to-memory conflicts against the assignment or linked value that owns this
+		/// value's position. On the second conflict it caches CanUseAssignVar as false, so later checks
 		/// stop putting the value straight into the assigned variable. It returns true only at that
 		/// moment.
 		/// </summary>
@@ -19,7 +19,7 @@ namespace Compilers
 			
 			if(ND.Output is x86PostCalcedPosition)
 			{
-				var UD = ND.Output as x86AssignVarPos;
+				var UD = ND.Output as x86PostCalcedPosition;
 				if(!(UD.Position is x86MemPosition)) return false;
 				x86NodeData ND2 = UD.AssignNode.ArchData as x86NodeData;
 				ND2.DontUseCount++;
@@ -551,6 +551,8 @@ namespace Compilers
 					Size = P.DataCalcPos | x86DataCalcPos.Memory;
 				}
 				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,Size,P.CantBe);
+				// A linked value of a scope below may be computed while the slot holds its value.
+				foreach(var C in Children) C.SetUsed(P.DataPos);
 			}
 			return P.DataPos;
 		}
@@ -756,6 +758,8 @@ namespace Compilers
 					var LND = LiN.ArchData as x86LinkedNodeData;
 					var Node2 = LiN.Node;
 					var ND2 = Node2.ArchData as x86NodeData;
+					// The value is computed in this place, which its own temporaries must not share.
+					LiN.Node.GetUsed(Allocator);
 
 					if(LND.Specified != null)
 					{
@@ -781,7 +785,6 @@ namespace Compilers
 						
 						Sc.SetUsed(LND.Position);
 					}
-					LiN.Node.GetUsed(Allocator);
 				}
 			}
 			

@@ -205,8 +205,8 @@ namespace Compilers
                     if (IdNode != null) IdNode.Id.CanBeInReg = false;
                     break;
                 case Operator.Call:
-                    // An argument that calls a function is computed before the others are passed,
-                    // so that call cannot destroy the registers that hold them.
+                    // An argument that calls a function or divides is computed before the others
+                    // are passed, so its code cannot destroy the registers that hold them.
                     for (int i = 1; i < Ch.Count; i++)
                         if (HasCall(Ch[i]))
                         {
@@ -254,10 +254,15 @@ namespace Compilers
             return Op;
         }
 
+        /// <summary>
+        /// Whether the node's code calls a function or divides integers, which writes the
+        /// accumulator and the data register.
+        /// </summary>
         static bool HasCall(ExpressionNode Node)
         {
             OpExpressionNode Op = Node as OpExpressionNode;
-            if (Op != null && Op.Operator == Operator.Call) return true;
+            if (Op != null && (Op.Operator == Operator.Call || (Op.Operator == Operator.Divide ||
+                Op.Operator == Operator.Modolus) && !(Op.Type.RealType is FloatType))) return true;
             foreach (ExpressionNode Child in Node.EnumChildren)
                 if (HasCall(Child)) return true;
             return false;
@@ -523,8 +528,11 @@ namespace Compilers
                     {
                         // The dividend goes to the accumulator; the quotient stays there and the
                         // remainder in the data register (ah for bytes).
-                        Ch[0] = Value(Ch[0]);
+                        // A divisor left in one of them is moved into a slot, and so is a dividend
+                        // left there when the divisor's code writes it.
                         Ch[1] = Ch[1] is ConstExpressionNode ? Place(Ch[1], NewSlot()) : Value(Ch[1]);
+                        if (FixedReg(Ch[1]) != null) Ch[1] = Move(Ch[1], NewSlot());
+                        Ch[0] = Keep(Value(Ch[0]), Ch[1]);
                         int Size = Node.Type.Size;
                         bool Mod = Operator == Operator.Modolus;
                         x86DataPosition Output = Size == 1 && Mod ? new x86RegPosition(Arch, 1, 0, true) :
@@ -584,6 +592,35 @@ namespace Compilers
             }
         }
 
+        /// <summary>
+        /// The register that a node's own code leaves its value in, as a call's result or a
+        /// quotient; null for a value in a slot or where it is.
+        /// </summary>
+        static x86DataPosition FixedReg(ExpressionNode Node)
+        {
+            x86NodeData Data = Node.ArchData as x86NodeData;
+            return Data.Index == -1 ? Data.Output : null;
+        }
+
+        /// <summary>
+        /// A value left in a fixed register is moved into a slot when the code of Later, which
+        /// runs before the value is read, writes that register.
+        /// </summary>
+        ExpressionNode Keep(ExpressionNode Node, ExpressionNode Later)
+        {
+            x86DataPosition Reg = FixedReg(Node);
+            return Reg != null && Overwrites(Later, Reg.GetRegs()) ? Move(Node, NewSlot()) : Node;
+        }
+
+        static bool Overwrites(ExpressionNode Node, x86RegList Regs)
+        {
+            x86RegList Used = (Node.ArchData as x86NodeData).UsedRegs;
+            if (Used != null && Enumerable.Range(0, Regs.Size).Any(i => Regs.Contains(i) && Used.Contains(i))) return true;
+            foreach (ExpressionNode Child in Node.EnumChildren)
+                if (Overwrites(Child, Regs)) return true;
+            return false;
+        }
+
         static x86RegList Union(x86RegList A, x86RegList B)
         {
             return A == null ? B : A.Union(B);
@@ -618,8 +655,8 @@ namespace Compilers
             else
             {
                 bool Float = Ch[0].Type.RealType is FloatType;
-                Ch[0] = Ch[0] is ConstExpressionNode && !Float ? Place(Ch[0], NewSlot()) : Value(Ch[0]);
                 Ch[1] = Value(Ch[1]);
+                Ch[0] = Ch[0] is ConstExpressionNode && !Float ? Place(Ch[0], NewSlot()) : Keep(Value(Ch[0]), Ch[1]);
             }
 
             x86NodeData Data = SetData(Node, -1);

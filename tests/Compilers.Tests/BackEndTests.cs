@@ -169,5 +169,50 @@ namespace Compilers.Tests
             string Asm = Run.Asm("float G(float x)\n\treturn x\nint F(int d, bool e)\n\treturn if e then d else 0\nint AsEntry()\n\tfloat f = 2\n\treturn F(3, G(f) > 1)\n");
             Assert.Matches(@"\tseta byte\[esp\]\n\tmovzx (\w+), byte\[esp\]\n\tpush \1\n", Asm);
         }
+
+        [Fact]
+        public void RegisterArgumentsAndSelfOutliveADivisionInALaterArgument()
+        {
+            string Asm = Run.Asm("int F(int a, int b)\n\treturn a * 100 + b\nint AsEntry()\n\tint x = 7\n\tint y = 3\n\treturn F(y, x % y)\n");
+            // the remainder is computed before the registers of the arguments are set
+            Assert.Matches(@"\tidiv [^\n]+\n\tmov (\w+), edx\n\tmov eax, [^\n]+\n\tmov edx, \1\n\tcall _F\n", Asm);
+            Asm = Run.Asm("struct S\n\tint v\n\tvoid Set(int x)\n\t\tv = x\nint AsEntry()\n\tS s = new S\n\tint x = 17\n\tint y = 5\n\ts.Set(x / y)\n\treturn s.v\n");
+            Assert.Matches(@"\tidiv [^\n]+\n\tmov (\w+), eax\n\tmov eax, esp\n\tmov edx, \1\n", Asm);
+        }
+
+        [Fact]
+        public void OperandsInTheAccumulatorOutliveTheOtherOperand()
+        {
+            string Asm = Run.Asm("int G()\n\treturn 7\nint AsEntry()\n\treturn 100 / G()\n");
+            Assert.Contains("\tcall _G\n\tmov esi, eax\n\tmov eax, 100\n\tcdq\n\tidiv esi\n", Asm);
+            Asm = Run.Asm("int AsEntry()\n\tint a = 9, b = 5, c = 100, d = 30\n\tif (a % b) < (c % d) then return 1\n\treturn 0\n");
+            Assert.Matches(@"\tmov (\w+), edx\n\tmov eax, [^\n]+\n\tcdq\n\tidiv [^\n]+\n\tcmp \1, edx\n", Asm);
+        }
+
+        [Fact]
+        public void NestedCallArgumentsKeepOffTheRegistersInUse()
+        {
+            // the register of 100 is not written while the arguments of the inner call are computed
+            string Asm = Run.Asm("int F(int a, int b)\n\treturn a\nint AsEntry()\n\tint x = 1, y = 2, z = 3\n\treturn 100 + F(5, F(z + x, x + y))\n");
+            Assert.Matches(@"\tmov (\w+), 100\n(?:(?!\t\w+ \1,).*\n)*\tadd eax, \1\n", Asm);
+            // nor is a call's result taken as the temporary register of the compare after it
+            Asm = Run.Asm("int F0(int p0, int p1, int p2)\n\treturn (p2 - p1)\nint AsEntry()\n\tint m0 = 1\n\tint m3 = 1\n" +
+                "\treturn F0(1, (F0(1, 1, (m3 * 1)) + (if 1 <> m3 then 1 else m0)), m3)\n");
+            Assert.Matches(@"\tcall _F0\n\tmov (\w+), eax\n(?:(?!\t\w+ \1,).*\n)*\tadd \1, ", Asm);
+        }
+
+        [Fact]
+        public void CallResultInMemoryAsALinkedArgument()
+        {
+            string Asm = Run.Asm("int G(int a)\n\treturn a\nint F(int a, int b)\n\treturn a\nint AsEntry()\n\tint x = 1\n\treturn F(G(1), F(x + x, G(x) | x))\n");
+            Assert.Matches(@"\tcall _G\n\tmov dword\[esp\], eax\n\tmov (\w+), dword\[esp \+ 8\]\n\tor dword\[esp\], \1\n", Asm);
+        }
+
+        [Fact]
+        public void ConditionalMoveOfZeroKeepsTheFlags()
+        {
+            string Asm = Run.Asm("int F(int a)\n\treturn if a > 3 then 7 else 0\nint AsEntry()\n\treturn F(5)\n");
+            Assert.Contains("\tcmp edx, 3\n\tmov eax, 0\n\tcmovg eax, ", Asm);
+        }
     }
 }
