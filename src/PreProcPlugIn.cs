@@ -146,8 +146,9 @@ namespace Compilers
                         {
                             // Identifiers and constants are copied into each use. Other arguments
                             // are wrapped once in a LinkedExprNode, and every use refers to it
-                            // through a LinkingNode.
-                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode)
+                            // through a LinkingNode. A parameter of the macro being defined is
+                            // copied too, so that expanding that macro replaces it in each use.
+                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode || Children[i] is MacroArgNode)
                             {
                                 Nodes.Add(Children[i]);
                             }

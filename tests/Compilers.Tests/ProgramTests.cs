@@ -17,6 +17,12 @@ namespace Compilers.Tests
             Assert.Contains("_On:\n\tdd 9\n", Asm);
         }
 
+        [Fact]
+        public void MacroHandsItsParameterToAnotherMacro()
+        {
+            Assert.Contains("_AsEntry:\n\tmov eax, 2\n", Run.Asm("#define A(x) x\n#define B(y) A(y)\nint AsEntry()\n\treturn B(2)\n"));
+        }
+
         [Theory]
         [InlineData("#error stop here\n", "Error 1054(0,7,9): : stop here.")]
         [InlineData("#if defined(X)\n", "Error 1007(0,0,14)")]
