@@ -491,8 +491,9 @@ public class MultiplicativeRecognizer : ExprRecognizer {
     public MultiplicativeRecognizer() { Operators = NewLineLeft = NewLineRight = new string[] { "*", "/", "%" }; }
 
     public override ExprRecognizerRes Recognize(PString Code, ExprPlugIn PlugIn, ref ExpressionNode Ret) {
-        // End 1 stops the backward search from matching an operator in the first character.
-        FindRes Find = StringHelper.Find(Code.String, Operators, Skip, true, false, null, true, End: 1);
+        // Find2 takes an operator only after an operand, so a leading "*" or the second "*" of
+        // "**p" is left for the indirection.
+        FindRes Find = Expressions.Find2(PlugIn.State, Code.String, Operators, Skip);
         if (Find.Position != -1) {
             List<ExpressionNode> Args = Expressions.TwoParamOpNode(Code, Find, PlugIn);
             if (Args == null) return ExprRecognizerRes.Failed;

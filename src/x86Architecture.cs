@@ -780,7 +780,7 @@ namespace Compilers
             int Len = Str.Length;
             int Depth = 0;
             int LPos = 0;
-            int RPos = 0;
+            int RPos = -1;
             int RDepth = 0;
             char Char;
             for (int I = 0; I < Len; I++)

@@ -44,6 +44,14 @@ namespace Compilers.Tests
             Assert.Contains("\tmov eax, ", Asm);
         }
 
+        [Fact]
+        public void StatementBeginsWithADereference()
+        {
+            string Asm = Run.Asm("int AsEntry()\n\tint a = 1\n\tint* p = &a\n\tint** pp = &p\n\t**pp = 5\n\t* p = 4\n\treturn **pp + a\n");
+            Assert.Matches(@"\tmov (\w+), dword\[\w+\]\n\tmov dword\[\1\], 5\n(?s:.*)\tmov dword\[\w+\], 4\n", Asm);
+            Assert.Contains("Error 1023", Run.Errors("int AsEntry()\n\t*\n\treturn 1\n"));
+        }
+
         [Theory]
         [InlineData("\telse\n\t\treturn 1\n\treturn 2", "Error 1003")]
         [InlineData("\tgoto nowhere\n\treturn 1", "Error 1065")]
