@@ -829,7 +829,7 @@ namespace Compilers
 			if(Dst == null)
 				return null;
 
-			ExpressionNode One = PlugIn.NewNode(GetIntValue(PlugIn.Container, 1, Code));
+			ExpressionNode One = PlugIn.NewNode(Dst.Type.RealType is NonFltNumType ? new ConstExpressionNode(Dst.Type, 1, Code) : GetIntValue(PlugIn.Container, 1, Code));
 			if(One == null)
 				return null;
 

@@ -69,6 +69,13 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void IncrementAndDecrementKeepTheIntegerType()
+        {
+            string Asm = Run.Asm(Body("uint u = 5\nu++\nbyte b = 5\nb++\nshort s = 3\ns--\nreturn (int)u + b + s"));
+            Assert.Matches(@"\tinc e\w+\n(?s:.*)\tinc byte\[esp\]\n(?s:.*)\tdec \w+\n", Asm);
+        }
+
+        [Fact]
         public void CompoundAssignmentsOfBitsAndShifts()
         {
             string Asm = Run.Asm(Body("int a = 10\na |= 1\na &= 3\na ^= 2\na <<= 1\na >>= 1\nreturn a"));
