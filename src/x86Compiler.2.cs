@@ -2690,9 +2690,9 @@ namespace Compilers
                 State.Format == ImageFormat.AsDLL)
             {
                 if (Arch.x86_64)
-                    Append("	format PE64 DLL 4.0\n");
+                    Append("	format PE64 GUI 4.0 DLL\n");
                 else
-                    Append("	format PE DLL 4.0\n");
+                    Append("	format PE GUI 4.0 DLL\n");
             }
             else
                 throw new Exception("ERROR");

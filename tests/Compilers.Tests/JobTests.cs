@@ -69,6 +69,17 @@ namespace Compilers.Tests
             Assert.StartsWith("\tformat PE GUI 4.0\r\n\tentry _Main\r\n", Asm);
         }
 
+        [Theory]
+        [InlineData("x86", "\tformat PE GUI 4.0 DLL\r\n")]
+        [InlineData("x64", "\tformat PE64 GUI 4.0 DLL\r\n")]
+        public void PipeDllTakesTheHeaderTheAssemblerReads(string Arch, string Header)
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "m.as"), "int Main()\n\treturn 36\n");
+            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture " + Arch + "\nsetsetting format dll\ncompile\nexit\n");
+            Assert.StartsWith(Header, File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release." + Arch + ".s")));
+        }
+
         [Fact]
         public void PipeCompileThatFailsWritesNothing()
         {
