@@ -451,7 +451,7 @@ namespace Compilers {
 				case Operator.Divide: return new ConstExpressionNode(Dst.Type, Dst.Signed / Src.Signed, OpNode.Code);
 				case Operator.Modolus: return new ConstExpressionNode(Dst.Type, Dst.Signed % Src.Signed, OpNode.Code);
 				case Operator.ShiftLeft: return new ConstExpressionNode(Dst.Type, Dst.Signed * Helper.Pow(2, Src.Signed), OpNode.Code);
-				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Signed / Helper.Pow(2, Src.Signed), OpNode.Code);
+				case Operator.ShiftRight: return new ConstExpressionNode(Dst.Type, Dst.Signed >> (int)Src.Signed, OpNode.Code);
 				case Operator.Equal: return Expressions.GetBoolValue(Container, Dst.Signed == Src.Signed, OpNode.Code);
 				case Operator.Nonequal: return Expressions.GetBoolValue(Container, Dst.Signed != Src.Signed, OpNode.Code);
 				case Operator.Greater: return Expressions.GetBoolValue(Container, Dst.Signed > Src.Signed, OpNode.Code);

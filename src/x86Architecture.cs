@@ -290,7 +290,8 @@ namespace Compilers
 
 
         /// <summary>
-        /// Ids 4 and 5 have byte forms (sil/dil) only in 64-bit mode.
+        /// Ids 4 and 5 have byte forms (sil/dil) only in 64-bit mode, and no high byte. 64-bit code
+        /// takes no high byte, as an instruction that names sil, dil or a 64-bit register cannot.
         /// </summary>
         public bool RegExists(int Index, int Size, bool HighBytes = false)
         {
@@ -299,9 +300,9 @@ namespace Compilers
             if (Size > 1)
                 return true;
             if (Index < 4)
-                return true;
+                return !(HighBytes && x86_64);
             if (Index == 4 || Index == 5)
-                if (x86_64)
+                if (x86_64 && !HighBytes)
                     return true;
             return false;
         }

@@ -1649,12 +1649,12 @@ namespace Compilers
                     dsize = ssize;
                     Dst = Dst.Copy(dsize);
                 }
-                else if (sreg != null && Dst is x86MemPosition && !Arch.RegExists(sreg.Index, dsize))
+                else if (sreg != null && (Dst is x86MemPosition || dreg != null) && !Arch.RegExists(sreg.Index, dsize))
                 {
-                    // Into memory it is stored from a low byte register that the address does not
-                    // use, exchanged with it around the store.
+                    // Into memory or a high byte it is stored from a low byte register that the
+                    // destination does not use, exchanged with it around the store.
                     var swap = new x86RegPosition(Arch, ssize, Enumerable.Range(0, 4).First(i =>
-                        !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize))));
+                        !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize)) && !x86Architecture.IsRegPos(Dst, i)));
                     Append("	xchg " + swap + ", " + Src + "\n");
                     Append("	mov " + Dst + ", " + swap.Copy(dsize) + "\n");
                     Append("	xchg " + swap + ", " + Src + "\n");
@@ -1835,6 +1835,20 @@ namespace Compilers
         void StdMem2MemOp(string Op, x86DataPosition D,
             x86DataPosition S, x86DataPosition TmpReg)
         {
+            // A byte is moved through a low byte register that neither operand uses, exchanged
+            // with a temporary register that has no byte form, as esi in 32-bit code.
+            var R = TmpReg as x86RegPosition;
+            if (R != null && S.Size == 1 && D is x86MemPosition && S is x86MemPosition && !Arch.RegExists(R.Index, 1))
+            {
+                var swap = new x86RegPosition(Arch, Arch.RegSize, Enumerable.Range(0, 4).First(i =>
+                    !(D + " " + S).Contains(x86Architecture.RegStr(i, Arch.RegSize))));
+                var whole = R.Copy(Arch.RegSize);
+                Append("	xchg " + swap + ", " + whole + "\n");
+                StdMem2MemOp(Op, D, S, swap.Copy());
+                Append("	xchg " + swap + ", " + whole + "\n");
+                return;
+            }
+
             // mov into a register takes any constant.
             S = Mem2Mem(D, S, Op == "	mov " && D is x86RegPosition ? null : TmpReg);
 
@@ -2386,6 +2400,15 @@ namespace Compilers
                 case Operator.Multiply:
                     //Check order: we can do n*m as m*n
                     //Implemented as n*m
+                    // A byte is multiplied in the accumulator, where the product is left.
+                    if (Dst.Size == 1)
+                    {
+                        var al = new x86RegPosition(Arch, 1, 0);
+                        if (!Dst.IsEqual(al))
+                            Append("	mov al, " + Dst + "\n");
+                        Append("	imul " + Src + "\n");
+                    }
+                    else
                     if (SrcSpl.Length == 1)
                     {
                         var old = Dst;
@@ -2399,8 +2422,8 @@ namespace Compilers
 
                         if (Dst is x86MemPosition)
                         {
-                            Append("	mov " + TmpReg + ", " + Dst + "\n");
-                            Dst = TmpReg;
+                            Dst = TmpReg.Copy(Dst.Size);
+                            Append("	mov " + Dst + ", " + old + "\n");
                         }
 
                         // When Dst is the accumulator and Src is not a constant, the one-operand

@@ -920,7 +920,8 @@ namespace Compilers
 				if(!AllocType.HasFlag(TmpRegAllocType.Mem) && ND.Index != -1 && !Child.SamePosition(N) && (Widen || N.NeedTmpReg(Arch,Child)))
 				{
 					Size = Child.Type.Size;
-					if(NewT.Size == Size && Size % 4 == 0 && Size > Arch.RegSize)
+					// As in an assignment, a value in several parts is copied through a general register.
+					if(NewT.Size == Size && Size % 4 == 0 && Size > Arch.RegSize && !N.IsMultiPos() && !Child.IsMultiPos())
 					{
 						AllocType = TmpRegAllocType.SSE;
 					}

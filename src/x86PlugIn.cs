@@ -205,8 +205,9 @@ namespace Compilers
                     if (IdNode != null) IdNode.Id.CanBeInReg = false;
                     break;
                 case Operator.Call:
-                    // An argument that calls a function or divides is computed before the others
-                    // are passed, so its code cannot destroy the registers that hold them.
+                    // An argument that calls a function, divides or multiplies bytes is computed
+                    // before the others are passed, so its code cannot destroy the registers that
+                    // hold them.
                     for (int i = 1; i < Ch.Count; i++)
                         if (HasCall(Ch[i]))
                         {
@@ -255,14 +256,15 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Whether the node's code calls a function or divides integers, which writes the
-        /// accumulator and the data register.
+        /// Whether the node's code calls a function, divides integers or multiplies bytes, which
+        /// writes the accumulator.
         /// </summary>
         static bool HasCall(ExpressionNode Node)
         {
             OpExpressionNode Op = Node as OpExpressionNode;
-            if (Op != null && (Op.Operator == Operator.Call || (Op.Operator == Operator.Divide ||
-                Op.Operator == Operator.Modolus) && !(Op.Type.RealType is FloatType))) return true;
+            if (Op != null && Op.Operator == Operator.Call) return true;
+            if (Op != null && !(Op.Type.RealType is FloatType) && (Op.Operator == Operator.Divide ||
+                Op.Operator == Operator.Modolus || Op.Operator == Operator.Multiply && Op.Type.Size == 1)) return true;
             foreach (ExpressionNode Child in Node.EnumChildren)
                 if (HasCall(Child)) return true;
             return false;
@@ -347,14 +349,6 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Every register but one, to keep a slot in that one.
-        /// </summary>
-        x86RegList AllBut(int Index)
-        {
-            return Regs(Enumerable.Range(0, Arch.RegCount).Where(i => i != Index).ToArray());
-        }
-
-        /// <summary>
         /// A cast to the node's own type: the back end compiles it as a move into its slot.
         /// </summary>
         ExpressionNode Move(ExpressionNode Node, int Index, x86DataCalcPos Pos = x86DataCalcPos.GRegMem, x86RegList CantBe = null)
@@ -375,6 +369,9 @@ namespace Compilers
             if (Op == null) return true;
             switch (Op.Operator)
             {
+                case Operator.Multiply:
+                    if (Node.Type.Size == 1) return true;
+                    break;
                 case Operator.Index:
                 case Operator.Member:
                 case Operator.Assignment:
@@ -522,14 +519,15 @@ namespace Compilers
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
                 }
 
+                case Operator.Multiply:
                 case Operator.Divide:
                 case Operator.Modolus:
-                    if (Float) break;
+                    if (Float || Operator == Operator.Multiply && Node.Type.Size != 1) break;
                     {
-                        // The dividend goes to the accumulator; the quotient stays there and the
-                        // remainder in the data register (ah for bytes).
-                        // A divisor left in one of them is moved into a slot, and so is a dividend
-                        // left there when the divisor's code writes it.
+                        // The dividend, or a byte factor, goes to the accumulator; the quotient or
+                        // the product stays there and the remainder in the data register (ah for
+                        // bytes). A divisor or factor left in one of them is moved into a slot, and
+                        // so is a first operand left there when the second one's code writes it.
                         Ch[1] = Ch[1] is ConstExpressionNode ? Place(Ch[1], NewSlot()) : Value(Ch[1]);
                         if (FixedReg(Ch[1]) != null) Ch[1] = Move(Ch[1], NewSlot());
                         Ch[0] = Keep(Value(Ch[0]), Ch[1]);
@@ -559,17 +557,12 @@ namespace Compilers
             {
                 // The operation is done in the place of the first operand. imul has a two operand
                 // form only for words and wider; the one operand form multiplies the accumulator
-                // and, but for bytes, writes the data register too. So a product is made in a
-                // slot of its own, not in a variable that may be the accumulator.
-                bool Mul = Operator == Operator.Multiply, ByteMul = Mul && Node.Type.Size == 1;
+                // and writes the data register too. So a product is made in a slot of its own,
+                // not in a variable that may be the accumulator.
+                bool Mul = Operator == Operator.Multiply;
                 int Slot = Target != -1 && !Mul ? Target : NewSlot();
                 x86DataCalcPos SlotPos = Mul ? x86DataCalcPos.GRegMem : Pos;
                 x86RegList SlotCantBe = Mul ? Regs(0) : CantBe;
-                if (ByteMul)
-                {
-                    SlotCantBe = AllBut(0);
-                    SlotPos = x86DataCalcPos.GeneralReg;
-                }
                 if (Operators.IsShiftOp(Operator)) SlotCantBe = Union(SlotCantBe, Regs(1));
 
                 if (Ch.Count > 1)
@@ -582,8 +575,8 @@ namespace Compilers
                         SetOutput(Count, new x86RegPosition(Arch, 1, 1), 1);
                         Ch[1] = Count;
                     }
-                    // imul takes no constant for bytes, nor one wider than an immediate of 64-bit code.
-                    else if (Ch[1] is ConstExpressionNode C && (ByteMul || (Mul && x86Extensions.IsWideImm(Arch, C.Signed, C.Type.Size)))) Ch[1] = Place(Ch[1], NewSlot());
+                    // imul takes no constant wider than an immediate of 64-bit code.
+                    else if (Ch[1] is ConstExpressionNode C && Mul && x86Extensions.IsWideImm(Arch, C.Signed, C.Type.Size)) Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
                 }
                 Ch[0] = Place(Ch[0], Slot, SlotPos, SlotCantBe);

@@ -214,5 +214,34 @@ namespace Compilers.Tests
             string Asm = Run.Asm("int F(int a)\n\treturn if a > 3 then 7 else 0\nint AsEntry()\n\treturn F(5)\n");
             Assert.Contains("\tcmp edx, 3\n\tmov eax, 0\n\tcmovg eax, ", Asm);
         }
+
+        [Fact]
+        public void BytesGoThroughRegistersWithAByteForm()
+        {
+            // a byte from memory to memory goes through a low byte register exchanged with esi
+            string Asm = Run.Asm("int F(int v)\n\treturn v\nint AsEntry()\n\tbyte x = 20\n\tbyte y = 2\n\treturn F(x + y) + F(x * y)\n");
+            Assert.Contains("\txchg eax, esi\n\tmov al, byte[esp + 5]\n\tmov byte[esp + 4], al\n\txchg eax, esi\n", Asm);
+            // a product of bytes is made in al, also when eax is the variable it is assigned to
+            Assert.Contains("\tmov al, bl\n\timul bh\n", Run.Asm("int AsEntry()\n\tbyte x = 5\n\tbyte y = 4\n\treturn x * y\n"));
+            // and before the registers of the arguments are set
+            Asm = Run.Asm("int F(byte a, byte b, byte c)\n\treturn a + b + c\nint AsEntry()\n\tint k = 4\n\tbyte q = 3\n\treturn F((byte)(k + 100), q, q * q)\n");
+            Assert.Matches(@"\timul [^\n]+\n\tmov (\S+), al\n(?:.*\n)*\tmov al, [^\n]+\n\tmov dl, [^\n]+\n\tmov cl, \1\n\tcall _F\n", Asm);
+            // esi is narrowed into a high byte through a low one
+            Asm = Run.Asm("int AsEntry()\n\tint s = 0\n\tint i = 1\n\tbyte b = (byte)i\n\tswitch b\n\tcase 1: s += 1\n\treturn s\n");
+            Assert.Contains("\txchg eax, esi\n\tmov dh, al\n\txchg eax, esi\n", Asm);
+        }
+
+        [Fact]
+        public void LongSplitOverRegisterAndMemoryIsCopiedThroughARegister()
+        {
+            string Asm = Run.Asm("long AsEntry()\n\tlong a = 5\n\treturn a + (a ^ 1) + (a ^ 2) + (a ^ 3)\n");
+            Assert.DoesNotMatch(@"\tmov dword\[.*\], dword", Asm);
+        }
+
+        [Fact]
+        public void ConstantRightShiftRoundsDown()
+        {
+            Assert.Contains("\tmov eax, -90\n", Run.Asm("int AsEntry()\n\tint x = -17\n\treturn ((-17) >> 1) * 10 - (x >> 1)\n"));
+        }
     }
 }

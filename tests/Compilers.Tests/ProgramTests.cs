@@ -169,5 +169,33 @@ namespace Compilers.Tests
             Assert.Matches(@"byte\[rsp \+ 32\](?s:.*)\tfld qword\[rsp \+ 8\](?s:.*)\tsub rsp, 8\r\n\tfld dword\[_%Const\d\]\r\n\tfstp dword\[rsp\]\r\n\tcall _Half\r\n", Asm);
             Assert.Contains("\tmovsx eax, ah\r\n\tmovsxd rax, eax\r\n", Asm);
         }
+
+        static string X64(string Source)
+        {
+            string Dir = Run.Dir();
+            File.WriteAllText(Path.Combine(Dir, "m.as"), Source);
+            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture x64\ncompile\nexit\n");
+            return File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
+        }
+
+        [Fact]
+        public void X64ProjectGivesEachByteItsOwnRegister()
+        {
+            string Asm = X64("int Add(byte a, byte b)\n\treturn a * 10 + b\nint Pick(int i)\n\tint s = 0\n\tbyte b = (byte)i\n" +
+                "\tswitch b\n\tcase 1: s += 1\n\treturn s\nint Main()\n\tbyte x = 1\n\tbyte y = 2\n\treturn Add(x, y) + Pick(1)\n");
+            Assert.Matches(@"\tmov (\S+), 1\r\n\tmov (?!\1)\S+, 2\r\n", Asm);
+            // nor a high byte, which no instruction that names sil or dil can take
+            Assert.DoesNotMatch(@"\b[a-d]h\b", Asm);
+        }
+
+        [Fact]
+        public void X64ProjectMultipliesASpilledIntInA32BitRegister()
+        {
+            string Asm = X64("int F0(int p0, int p1, int p2, int p3, int p4, int p5)\n\treturn 1\nint Main()\n\tint m0 = 1\n\tint m1 = 1\n" +
+                "\tint m2 = 1\n\tint m3 = 1\n\tint m4 = 1\n" +
+                "\tint m5 = (if ((m1 * m0) + (m4 + 1)) <= (1 + (if 1 > m4 then m0 else m3)) then (F0(1, m2, m2, m3, m0, m2) * m4) else 1)\n" +
+                "\treturn m5\n");
+            Assert.Matches(@"\tmov (e\w+), dword\[rsp\]\r\n\timul \1, dword\[rsp \+ \d+\]\r\n", Asm);
+        }
     }
 }
