@@ -2442,6 +2442,10 @@ namespace Compilers
                 case Operator.Divide:
                 case Operator.Modolus:
                     DivModData(DstSpl, SrcSpl, Signed);
+                    // 64-bit code names no high byte beside sil, dil or r8b and up, so a byte
+                    // remainder is moved from ah into al.
+                    if (Op == Operator.Modolus && Arch.x86_64 && Dst.Size == 1)
+                        Append("	mov al, ah\n");
                     break;
                 case Operator.BitwiseAnd:
                     EachPart(DstSpl, SrcSpl, TmpReg, "and");

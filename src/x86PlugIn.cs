@@ -526,15 +526,15 @@ namespace Compilers
                     {
                         // The dividend, or a byte factor, goes to the accumulator; the quotient or
                         // the product stays there and the remainder in the data register (ah for
-                        // bytes). A divisor or factor left in one of them is moved into a slot, and
+                        // bytes, moved to al in 64-bit code). A divisor or factor left in one of them is moved into a slot, and
                         // so is a first operand left there when the second one's code writes it.
                         Ch[1] = Ch[1] is ConstExpressionNode ? Place(Ch[1], NewSlot()) : Value(Ch[1]);
                         if (FixedReg(Ch[1]) != null) Ch[1] = Move(Ch[1], NewSlot());
                         Ch[0] = Keep(Value(Ch[0]), Ch[1]);
                         int Size = Node.Type.Size;
                         bool Mod = Operator == Operator.Modolus;
-                        x86DataPosition Output = Size == 1 && Mod ? new x86RegPosition(Arch, 1, 0, true) :
-                            new x86RegPosition(Arch, Size, Mod ? 2 : 0);
+                        x86DataPosition Output = Size == 1 && Mod && !Arch.x86_64 ? new x86RegPosition(Arch, 1, 0, true) :
+                            new x86RegPosition(Arch, Size, Mod && Size > 1 ? 2 : 0);
                         SetOutput(Node, Output, 0, 2);
                         return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
                     }

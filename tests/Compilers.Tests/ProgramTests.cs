@@ -167,7 +167,7 @@ namespace Compilers.Tests
             // A call result is pushed whole; only mov into a register takes a constant over 32 bits.
             Assert.DoesNotMatch(@"\besp\b|push (dword|e)|mov[sz]x r\w+, (e\w+|r\d+d|dword\[.*|ah)\r|0xFFFFFFFF|\t(?!mov)\w+ .*\d{10}\r", Asm);
             Assert.Matches(@"byte\[rsp \+ 32\](?s:.*)\tfld qword\[rsp \+ 8\](?s:.*)\tsub rsp, 8\r\n\tfld dword\[_%Const\d\]\r\n\tfstp dword\[rsp\]\r\n\tcall _Half\r\n", Asm);
-            Assert.Contains("\tmovsx eax, ah\r\n\tmovsxd rax, eax\r\n", Asm);
+            Assert.Matches(@"\tidiv \w+\r\n\tmov al, ah\r\n\tmovsx rax, al\r\n", Asm);
         }
 
         static string X64(string Source)
