@@ -2513,8 +2513,8 @@ namespace Compilers
                 var srcsize = divdPos.Size;
 
                 // The dividend must sit in the accumulator (register index 0); it is moved there
-                // unless it is already there.
-                if (!x86Architecture.IsRegPos(divdPos, 0))
+                // unless it is already there, and from ah, where a byte remainder is.
+                if (!divdPos.IsEqual(new x86RegPosition(Arch, srcsize, 0)))
                 {
                     var ax = x86Architecture.RegStr(0, srcsize, false);
                     Append("	mov " + ax + ", " + divdPos + "\n");

@@ -526,8 +526,9 @@ namespace Compilers
                     {
                         // The dividend, or a byte factor, goes to the accumulator; the quotient or
                         // the product stays there and the remainder in the data register (ah for
-                        // bytes, moved to al in 64-bit code). A divisor or factor left in one of them is moved into a slot, and
-                        // so is a first operand left there when the second one's code writes it.
+                        // bytes, moved to al in 64-bit code). A divisor or factor left in one of
+                        // them is moved into a slot, and so is a first operand left there when the
+                        // second one's code writes it.
                         Ch[1] = Ch[1] is ConstExpressionNode ? Place(Ch[1], NewSlot()) : Value(Ch[1]);
                         if (FixedReg(Ch[1]) != null) Ch[1] = Move(Ch[1], NewSlot());
                         Ch[0] = Keep(Value(Ch[0]), Ch[1]);

@@ -23,6 +23,9 @@ namespace Compilers.Tests
             string Asm = Run.Asm("int AsEntry()\n\tint a = 7, b = 2\n\treturn a / b + a % 3\n");
             Assert.Matches(@"\tmov eax, \w+\n\tcdq\n\tidiv (\w+)\n\tmov (\w+), eax\n", Asm);
             Assert.Matches(@"\tmov (\w+), 3\n\tmov eax, \w+\n\tcdq\n\tidiv \1\n\tadd \w+, edx\n", Asm);
+            // a byte remainder, in ah, is moved to al to be divided
+            Asm = Run.Asm("int AsEntry()\n\tbyte a = 87\n\tbyte b = 10\n\tbyte c = 4\n\treturn (a % b) % c\n");
+            Assert.Contains("\tdiv bh\n\tmov al, ah\n\txor ah, ah\n\tdiv byte[esp]\n", Asm);
         }
 
         [Fact]
