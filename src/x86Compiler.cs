@@ -784,6 +784,8 @@ namespace Compilers
 						}
 						
 						Sc.SetUsed(LND.Position);
+						// The scopes above are kept from it too, as their slots may hold values meanwhile.
+						for(var P = Sc.Parent; P != null; P = P.Parent) P.Allocator.SetUsed(LND.Position);
 					}
 				}
 			}

@@ -202,6 +202,10 @@ namespace Compilers.Tests
             Asm = Run.Asm("int F0(int p0, int p1, int p2)\n\treturn (p2 - p1)\nint AsEntry()\n\tint m0 = 1\n\tint m3 = 1\n" +
                 "\treturn F0(1, (F0(1, 1, (m3 * 1)) + (if 1 <> m3 then 1 else m0)), m3)\n");
             Assert.Matches(@"\tcall _F0\n\tmov (\w+), eax\n(?:(?!\t\w+ \1,).*\n)*\tadd \1, ", Asm);
+            // nor is the place of a value computed ahead inside a linked argument taken by the dividend
+            Asm = Run.Asm("int F(int a, int b)\n\treturn a + b\nint G(int a)\n\treturn a\nint AsEntry()\n\tint x = 1, y = 20\n" +
+                "\treturn (x + y) * 10 / G(F(1, F(x, 5)))\n");
+            Assert.Matches(@"\tmov (\S+), esi\n(?:(?!\t\w+ \1,).*\n)*\tmov eax, \1\n\tcdq\n\tidiv ", Asm);
         }
 
         [Fact]
