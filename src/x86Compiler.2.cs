@@ -1640,19 +1640,14 @@ namespace Compilers
             else
             {
                 str = "	mov ";
-                // A register that has no byte form, as esi in 32-bit code, is moved whole into a
-                // low byte register. The source position itself keeps its size.
+                // A register that has no byte form, as esi in 32-bit code, is stored from a low
+                // byte register that the destination does not use, exchanged with it around the
+                // store; a move of the whole register would write the high byte beside the
+                // destination.
                 var sreg = Src as x86RegPosition;
                 var dreg = Dst as x86RegPosition;
-                if (sreg != null && dreg != null && !dreg.HighBytes && !Arch.RegExists(sreg.Index, dsize))
+                if (sreg != null && (Dst is x86MemPosition || dreg != null) && !Arch.RegExists(sreg.Index, dsize))
                 {
-                    dsize = ssize;
-                    Dst = Dst.Copy(dsize);
-                }
-                else if (sreg != null && (Dst is x86MemPosition || dreg != null) && !Arch.RegExists(sreg.Index, dsize))
-                {
-                    // Into memory or a high byte it is stored from a low byte register that the
-                    // destination does not use, exchanged with it around the store.
                     var swap = new x86RegPosition(Arch, ssize, Enumerable.Range(0, 4).First(i =>
                         !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize)) && !x86Architecture.IsRegPos(Dst, i)));
                     Append("	xchg " + swap + ", " + Src + "\n");

@@ -461,6 +461,16 @@ namespace Compilers
 		}
 
 		/// <summary>
+		/// Marks a place of this scope in the scopes above, whose slots may hold values while this
+		/// scope is computed.
+		/// </summary>
+		public void SetUsedAbove(x86DataPosition Pos)
+		{
+			if(Pos != null)
+				for(var P = Parent; P != null; P = P.Parent) P.Allocator.SetUsed(Pos);
+		}
+
+		/// <summary>
 		/// Registers a node's slot with its scope. Nodes sharing a slot merge into one entry: size
 		/// and alignment become the largest requested, the allowed places are intersected, and the
 		/// forbidden registers are combined.
@@ -552,7 +562,8 @@ namespace Compilers
 				}
 				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,Size,P.CantBe);
 				// A linked value of a scope below may be computed while the slot holds its value.
-				foreach(var C in Children) C.SetUsed(P.DataPos);
+				if(P.DataPos != null) foreach(var C in Children) C.SetUsed(P.DataPos);
+				SetUsedAbove(P.DataPos);
 			}
 			return P.DataPos;
 		}
@@ -580,6 +591,7 @@ namespace Compilers
 			if(NeedTmpReg) TmpReg = Allocator.Alloc(RegSize,RegSize,x86DataCalcPos.GeneralReg,null);
 			if(NeedIndexReg) IndexReg = Allocator.Alloc(RegSize,RegSize,x86DataCalcPos.GeneralReg,null);
 			if(NeedSSETmpReg) SSETmpReg = Allocator.Alloc(16,16,x86DataCalcPos.SSEReg,null);
+			foreach(var Pos in new[] { TmpMem, TmpReg, IndexReg, SSETmpReg }) SetUsedAbove(Pos);
 		}
 	}
 	
@@ -784,8 +796,7 @@ namespace Compilers
 						}
 						
 						Sc.SetUsed(LND.Position);
-						// The scopes above are kept from it too, as their slots may hold values meanwhile.
-						for(var P = Sc.Parent; P != null; P = P.Parent) P.Allocator.SetUsed(LND.Position);
+						Sc.SetUsedAbove(LND.Position);
 					}
 				}
 			}

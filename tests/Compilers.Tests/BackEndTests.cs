@@ -101,7 +101,7 @@ namespace Compilers.Tests
         }
 
         [Theory]
-        [InlineData("int AsEntry()\n\tint a = -64, n = 3\n\treturn (a >> n) + (a << n)\n", @"\tmov ecx, (\w+)\n\tsar eax, cl\n(?s:.*)\tmov ecx, \1\n\tshl \w+, cl\n")]
+        [InlineData("int AsEntry()\n\tint a = -64, n = 3\n\treturn (a >> n) + (a << n)\n", @"\txchg eax, (\w+)\n\tmov cl, al\n\txchg eax, \1\n\tsar eax, cl\n(?s:.*)\tmov cl, al\n\txchg eax, \1\n\tshl \w+, cl\n")]
         [InlineData("int AsEntry()\n\tint n = 3, a = -64\n\treturn (a >> n) + n\n", @"\tmov cl, ([a-d])l\n\tsar eax, cl\n\tadd eax, e\1x\n")]
         [InlineData("long AsEntry()\n\tlong a = -64\n\tint n = 3\n\treturn a << n\n", @"\tmov eax, dword\[esp \+ 4\]\n\tcdq\n(?s:.*)\tcall _LongShiftLeft\n")]
         public void ShiftCountsAreReadFromCl(string Source, string Code)
@@ -206,6 +206,10 @@ namespace Compilers.Tests
             Asm = Run.Asm("int F(int a, int b)\n\treturn a + b\nint G(int a)\n\treturn a\nint AsEntry()\n\tint x = 1, y = 20\n" +
                 "\treturn (x + y) * 10 / G(F(1, F(x, 5)))\n");
             Assert.Matches(@"\tmov (\S+), esi\n(?:(?!\t\w+ \1,).*\n)*\tmov eax, \1\n\tcdq\n\tidiv ", Asm);
+            // nor the temporary register of a linked argument by the other operand of its call
+            Asm = Run.Asm("int F0(int p0, int p1)\n\treturn (int)(byte)p1\nint AsEntry()\n\tbyte m0 = 191\n\tint m1 = 2\n\tbyte m2 = 70\n" +
+                "\tint m3 = m1\n\treturn m1 | F0(m3, (m1 % 5) + (m0 | m2))\n");
+            Assert.Matches(@"\tmov (\w+), dword\[esp \+ 12\]\n(?:(?!\t\w+ \1,).*\n)*\tor eax, \1\n", Asm);
         }
 
         [Fact]
@@ -236,6 +240,9 @@ namespace Compilers.Tests
             // esi is narrowed into a high byte through a low one
             Asm = Run.Asm("int AsEntry()\n\tint s = 0\n\tint i = 1\n\tbyte b = (byte)i\n\tswitch b\n\tcase 1: s += 1\n\treturn s\n");
             Assert.Contains("\txchg eax, esi\n\tmov dh, al\n\txchg eax, esi\n", Asm);
+            // and into a low byte beside a value in the high one
+            Asm = Run.Asm("int AsEntry()\n\tbyte m0 = 69\n\tint m1 = m0 * 5\n\treturn ((if (byte)m1 < m0 then (int)m0 else m1) & m0) * m1\n");
+            Assert.Contains("\txchg eax, esi\n\tmov cl, al\n\txchg eax, esi\n\tcmp cl, ch\n", Asm);
         }
 
         [Fact]
