@@ -1648,8 +1648,7 @@ namespace Compilers
                 var dreg = Dst as x86RegPosition;
                 if (sreg != null && (Dst is x86MemPosition || dreg != null) && !Arch.RegExists(sreg.Index, dsize))
                 {
-                    var swap = new x86RegPosition(Arch, ssize, Enumerable.Range(0, 4).First(i =>
-                        !Dst.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize)) && !x86Architecture.IsRegPos(Dst, i)));
+                    var swap = ByteSwapReg(ssize, Dst);
                     Append("	xchg " + swap + ", " + Src + "\n");
                     Append("	mov " + Dst + ", " + swap.Copy(dsize) + "\n");
                     Append("	xchg " + swap + ", " + Src + "\n");
@@ -1827,6 +1826,16 @@ namespace Compilers
             }
         }
 
+        /// <summary>
+        /// A register with a low byte, eax to ebx, that no operand is or names, to exchange with a
+        /// register that has no byte form.
+        /// </summary>
+        x86RegPosition ByteSwapReg(int Size, params x86DataPosition[] Operands)
+        {
+            return new x86RegPosition(Arch, Size, Enumerable.Range(0, 4).First(i => Operands.All(P =>
+                !P.ToString().Contains(x86Architecture.RegStr(i, Arch.RegSize)) && !x86Architecture.IsRegPos(P, i))));
+        }
+
         void StdMem2MemOp(string Op, x86DataPosition D,
             x86DataPosition S, x86DataPosition TmpReg)
         {
@@ -1835,8 +1844,7 @@ namespace Compilers
             var R = TmpReg as x86RegPosition;
             if (R != null && S.Size == 1 && D is x86MemPosition && S is x86MemPosition && !Arch.RegExists(R.Index, 1))
             {
-                var swap = new x86RegPosition(Arch, Arch.RegSize, Enumerable.Range(0, 4).First(i =>
-                    !(D + " " + S).Contains(x86Architecture.RegStr(i, Arch.RegSize))));
+                var swap = ByteSwapReg(Arch.RegSize, D, S);
                 var whole = R.Copy(Arch.RegSize);
                 Append("	xchg " + swap + ", " + whole + "\n");
                 StdMem2MemOp(Op, D, S, swap.Copy());

@@ -143,26 +143,20 @@ namespace Compilers.Tests
         [Fact]
         public void X64ProjectWritesRegistersOf64BitCode()
         {
-            string Dir = Run.Dir();
-            File.WriteAllText(Path.Combine(Dir, "m.as"), "int Main()\n\tint a = 1, b = 2, c = 3, d = 4\n\treturn a * b + c * d\n");
-            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture x64\ncompile\nexit\n");
-            string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
+            string Asm = X64("int Main()\n\tint a = 1, b = 2, c = 3, d = 4\n\treturn a * b + c * d\n");
             Assert.Matches(@"_Main:\r\n\tpush rsi\r\n(?s:.*)\tmov r8d, 4\r\n(?s:.*)\timul \w+, r8d\r\n(?s:.*)\tpop rsi\r\n\tret\r\n", Asm);
         }
 
         [Fact]
         public void X64ProjectWritesStackAndWideningOf64BitCode()
         {
-            string Dir = Run.Dir();
-            File.WriteAllText(Path.Combine(Dir, "m.as"), "long Many(int a, long b, short c, byte d, int e, long f, int g, int h)\n\tlong s = b + f\n" +
+            string Asm = X64("long Many(int a, long b, short c, byte d, int e, long f, int g, int h)\n\tlong s = b + f\n" +
                 "\tint i = a + c + d + e + g + h\n\treturn s + i\ndouble Avg(double a, double b)\n\treturn (a + b) / 2\n" +
                 "float Half(float x)\n\treturn x / 2\nlong Wide(uint u)\n\treturn u\nuint UDiv(uint a, uint b)\n\treturn a / b\n" +
                 "sbyte SbMod(sbyte a, sbyte b)\n\treturn a % b\nint Main()\n\tint v = 5\n\tint* p = &v\n\t*p += 1\n" +
                 "\tint r = v + (int)Many(1, 2, 3, 4, SbMod(-7, 3), 6000000000, 7, 8)\n\tr += (int)Avg(3.0, 5.0) + (int)(Half(3.0) * 2)\n" +
                 "\tlong w = Wide(4000000000) * 3000000000 - 3999999000\n\tlong x = UDiv(100, 7)\n\tlong* q = &x\n\tr += (int)(w + *q)\n" +
-                "\tsbyte m = SbMod(-7, 3)\n\treturn r + m\n");
-            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture x64\nsetsetting format console\ncompile\nexit\n");
-            string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
+                "\tsbyte m = SbMod(-7, 3)\n\treturn r + m\n", "setsetting format console\n");
             // Parameters lie above the 8-byte return address; a float argument takes an 8-byte slot.
             // A call result is pushed whole; only mov into a register takes a constant over 32 bits.
             Assert.DoesNotMatch(@"\besp\b|push (dword|e)|mov[sz]x r\w+, (e\w+|r\d+d|dword\[.*|ah)\r|0xFFFFFFFF|\t(?!mov)\w+ .*\d{10}\r", Asm);
@@ -170,11 +164,11 @@ namespace Compilers.Tests
             Assert.Matches(@"\tidiv \w+\r\n\tmov al, ah\r\n\tmovsx rax, al\r\n", Asm);
         }
 
-        static string X64(string Source)
+        static string X64(string Source, string Settings = "")
         {
             string Dir = Run.Dir();
             File.WriteAllText(Path.Combine(Dir, "m.as"), Source);
-            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture x64\ncompile\nexit\n");
+            Run.Pipe(Dir, "new\naddfile m.as\nsetsetting architecture x64\n" + Settings + "compile\nexit\n");
             return File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x64.s"));
         }
 
