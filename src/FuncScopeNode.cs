@@ -45,8 +45,8 @@ namespace Compilers
                 Params.Add(loc);
             }
 
-            // Non-static members get an implicit read-only "this" parameter; a value-type owner is
-            // passed by reference.
+            // Non-static members get an implicit read-only "this" parameter, first, as the caller
+            // passes it before the arguments; a value-type owner is passed by reference.
             if ((Parent is StructuredTypeScope) && !IsStatic)
             {
                 var structDef = Parent as StructuredTypeScope;
@@ -55,7 +55,7 @@ namespace Compilers
                 Self = CreateVariable(new PString("this"), selfType, null) as LocalVariable;
                 Self.ReadOnly = true;
                 Self.PreAssigned = true;
-                Params.Add(Self);
+                Params.Insert(0, Self);
             }
 
             // Named tuple members become identifiers backed by RetVar, so the body can assign them

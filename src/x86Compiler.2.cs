@@ -1643,15 +1643,17 @@ namespace Compilers
                 // A register that has no byte form, as esi in 32-bit code, is stored from a low
                 // byte register that the destination does not use, exchanged with it around the
                 // store; a move of the whole register would write the high byte beside the
-                // destination.
+                // destination. The whole registers are exchanged, as a 32-bit exchange clears the
+                // upper halves in 64-bit code.
                 var sreg = Src as x86RegPosition;
                 var dreg = Dst as x86RegPosition;
                 if (sreg != null && (Dst is x86MemPosition || dreg != null) && !Arch.RegExists(sreg.Index, dsize))
                 {
-                    var swap = ByteSwapReg(ssize, Dst);
-                    Append("	xchg " + swap + ", " + Src + "\n");
+                    var swap = ByteSwapReg(Arch.RegSize, Dst);
+                    var whole = Src.Copy(Arch.RegSize);
+                    Append("	xchg " + swap + ", " + whole + "\n");
                     Append("	mov " + Dst + ", " + swap.Copy(dsize) + "\n");
-                    Append("	xchg " + swap + ", " + Src + "\n");
+                    Append("	xchg " + swap + ", " + whole + "\n");
                     return;
                 }
                 else
@@ -2430,8 +2432,9 @@ namespace Compilers
                         }
 
                         // When Dst is the accumulator and Src is not a constant, the one-operand
-                        // imul form is emitted, which multiplies by the accumulator.
-                        if (x86Architecture.IsRegPos(Dst, 0) && !(Src is x86ConstPosition))
+                        // imul form is emitted, which multiplies by the accumulator. It writes the
+                        // data register too, so a temporary in the accumulator takes the other form.
+                        if (Dst == old && x86Architecture.IsRegPos(Dst, 0) && !(Src is x86ConstPosition))
                             Append("	imul " + Src + "\n");
                         else
                             Append("	imul " + Dst + ", " + Src + "\n");

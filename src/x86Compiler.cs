@@ -461,6 +461,16 @@ namespace Compilers
 		}
 
 		/// <summary>
+		/// Marks registers in this scope and in the scopes below, which are computed while the
+		/// registers hold a value of this one.
+		/// </summary>
+		public void SetUsedRegs(x86RegList Regs)
+		{
+			Allocator.UsedRegs.SetUsed(Regs);
+			foreach(var C in Children) C.SetUsedRegs(Regs);
+		}
+
+		/// <summary>
 		/// Marks a place of this scope in the scopes above, whose slots may hold values while this
 		/// scope is computed.
 		/// </summary>
@@ -664,7 +674,7 @@ namespace Compilers
 				var ND_1 = Sc[Index_2];
 				
 				// The assignment target doubles as the right-hand side's slot. Its registers are
-				// then marked used so nothing else in the scope takes them.
+				// then marked used so nothing else in the scope, or in a scope below, takes them.
 				if(ND_1 != null && Node.CanUseAssignVar(AssVar,ND_1.CantBe,Index_2))
 				{
 					ND_1.DataPos = new x86AssignVarPos(Arch,AssVar,Node);
@@ -672,7 +682,7 @@ namespace Compilers
 					if(AssVar.ArchData != null)
 					{
 						var DP = AssVar.ArchData as x86DataPosition;
-						Sc.Allocator.UsedRegs.SetUsed(DP.GetRegs());
+						Sc.SetUsedRegs(DP.GetRegs());
 					}
 				}
 			}
@@ -687,7 +697,7 @@ namespace Compilers
 					{
 						x86DataPosition DP = ND.Input;
 						DD.DataPos = DP;
-						Sc.Allocator.UsedRegs.SetUsed(DP.GetRegs());
+						Sc.SetUsedRegs(DP.GetRegs());
 					}
 				}
 			}

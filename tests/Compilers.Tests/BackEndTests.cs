@@ -257,5 +257,29 @@ namespace Compilers.Tests
         {
             Assert.Contains("\tmov eax, -90\n", Run.Asm("int AsEntry()\n\tint x = -17\n\treturn ((-17) >> 1) * 10 - (x >> 1)\n"));
         }
+
+        [Fact]
+        public void MethodTakesThisBeforeAPointerParameter()
+        {
+            // the caller puts this in eax and the pointer in edx
+            Assert.Contains("_P_Get:\n\tmov eax, dword[edx]\n", Run.Asm("struct P\n\tint a\n\tint Get(int* o)\n\t\treturn *o\n" +
+                "int AsEntry()\n\tP x = new P\n\tint y = 15\n\treturn x.Get(&y)\n"));
+        }
+
+        [Fact]
+        public void ResultRegisterIsKeptFromTheScopesBelow()
+        {
+            // the first absolute value, made in eax, the result, is not overwritten by the pointer reloaded for the second
+            string Asm = Run.Asm("int F(int* p)\n\treturn abs(*p) + abs(*p - 10)\nint AsEntry()\n\tint a = -3\n\treturn F(&a)\n");
+            Assert.DoesNotContain("\tmov eax, dword[esp]\n", Asm);
+        }
+
+        [Fact]
+        public void ProductInATemporaryAccumulatorKeepsTheDataRegister()
+        {
+            string Asm = Run.Asm("uint g = 1048576\nint F(int a, int b, int c)\n\tif 2 > (if c <= (if 5 > b * g then 2 else 100) then 3 else 4) then return c / 100\n" +
+                "\treturn 2\nint AsEntry()\n\treturn F(1, 1048576, 1)\n");
+            Assert.Contains("\timul eax, dword[esp + 4]\n", Asm);
+        }
     }
 }

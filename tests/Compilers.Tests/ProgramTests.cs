@@ -191,5 +191,14 @@ namespace Compilers.Tests
                 "\treturn m5\n");
             Assert.Matches(@"\tmov (e\w+), dword\[rsp\]\r\n\timul \1, dword\[rsp \+ \d+\]\r\n", Asm);
         }
+
+        [Fact]
+        public void X64ProjectExchangesWholeRegistersToNarrowAnArgument()
+        {
+            // a 32-bit exchange would clear the upper half of the 64-bit argument in rax
+            string Asm = X64("long F(long a, byte c)\n\treturn a + c\nlong Main()\n\tlong v = 5000000001\n\tint k = 50\n" +
+                "\treturn F(v, (byte)(k * 5)) - 5000000000\n");
+            Assert.Matches(@"\txchg rax, r\w+\r\n\tmov byte\[rsp\], al\r\n\txchg rax, r\w+\r\n", Asm);
+        }
     }
 }
