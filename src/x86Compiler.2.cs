@@ -635,7 +635,9 @@ namespace Compilers
                 else
                 if (Op == Operator.Member)
                 {
-                    var memreg = data.Scope.TmpReg;
+                    // The temporary register holds an address here, whatever width an earlier
+                    // move gave it.
+                    var memreg = data.Scope.TmpReg == null ? null : data.Scope.TmpReg.Copy(Arch.RegSize);
 
                     var Class = GetNodePos(Ch[0], Mode);
 
@@ -768,7 +770,8 @@ namespace Compilers
                 throw new Exception("ERROR");
             x86IndexPosition retpos = null;
 
-            if (PtrAddr is x86MemPosition)
+            // A pointer or an index in memory is read into IndexReg when the position is printed.
+            if (PtrAddr is x86MemPosition || Offset is x86MemPosition)
             {
                 if (Mode == GetNodePosMode.RetNull)
                     return null;
@@ -809,7 +812,13 @@ namespace Compilers
             {
                 var str = MulBy == 1 ? Offset.ToString() : Offset + " * " + MulBy;
 
-                if (retpos != null)
+                if (Offset is x86MemPosition)
+                {
+                    retpos.Index = Offset;
+                    retpos.MulBy = MulBy;
+                    return retpos;
+                }
+                else if (retpos != null)
                 {
                     retpos.str_Offset = str;
 
@@ -1074,9 +1083,9 @@ namespace Compilers
 
             var minlabel = Pos.Extract();
 
-            // With a non-zero offset the address is computed by lea, with the size prefix
-            // suppressed for the operand string and restored afterwards.
-            if (MemPos.AllOffset != 0)
+            // With a non-zero offset or an index the address is computed by lea, with the size
+            // prefix suppressed for the operand string and restored afterwards.
+            if (MemPos.AllOffset != 0 || (minlabel as x86MemPosition).Name.Contains(" + "))
             {
                 var szold = minlabel.Size;
                 minlabel.Size = 0;
@@ -2650,7 +2659,15 @@ namespace Compilers
                     var lft = Dst;
                     Dst = GetNodePos(OpNode, GetNodePosMode.StrOnly);
 
-                    GetAddrOf(Dst, lft);
+                    // lea writes a register only, so an address kept in memory is made in the
+                    // temporary register.
+                    if (Dst is x86MemPosition)
+                    {
+                        GetAddrOf(data.Scope.TmpReg, lft);
+                        Append("	mov " + Dst + ", " + data.Scope.TmpReg + "\n");
+                    }
+                    else
+                        GetAddrOf(Dst, lft);
                     return;
                 }
 

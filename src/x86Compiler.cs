@@ -992,13 +992,17 @@ namespace Compilers
 				}
 				else if(Op == Operator.Index)
 				{
-					if(Children[0].IsMem(Arch))
+					if(Children[0].IsMem(Arch) || Children[1].IsMem(Arch))
 					{
 						Size = Arch.RegSize;
 						AllocType = TmpRegAllocType.Index;
 						if(ChkMem2Mem_Recheck_Index == 0 && Children[0].DontUseThisVar())
 							DontUseVar = true;
 					}
+				}
+				else if(Op == Operator.Address && Node.IsMem(Arch))
+				{
+					Size = Arch.RegSize;
 				}
 				else if(Op == Operator.Member)
 				{

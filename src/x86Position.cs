@@ -213,6 +213,9 @@ namespace Compilers
         public x86DataPosition Ptr;
         public x86DataPosition TmpReg;
         public string str_Offset;
+        // An index that lies in memory, multiplied by MulBy.
+        public x86DataPosition Index;
+        public int MulBy = 1;
 
         public x86IndexPosition(x86Compiler Compiler, int Size, int Offset, string str_Offset, x86DataPosition Ptr, x86DataPosition TmpReg) : base(Compiler.Arch, Size, null, Offset)
         {
@@ -222,20 +225,37 @@ namespace Compilers
             this.str_Offset = str_Offset;
         }
 
-        public override x86DataPosition Extract()
+        /// <summary>
+        /// The address text. x86 cannot use a memory value in an address, so a pointer or an index
+        /// held in memory is read into TmpReg first; with both there, TmpReg gets the whole address.
+        /// </summary>
+        string Address()
         {
             var ptr = Ptr;
-            // x86 cannot use a memory value as an address base, so a pointer held in memory is
-            // loaded into TmpReg first.
+            if (Index != null)
+            {
+                Compiler.Append("\tmov " + TmpReg + ", " + Index + "\n");
+                if (!(ptr is x86MemPosition))
+                    return ptr + " + " + TmpReg + (MulBy == 1 ? "" : " * " + MulBy);
+                if (MulBy != 1)
+                    Compiler.Append("\timul " + TmpReg + ", " + TmpReg + ", " + MulBy + "\n");
+                Compiler.Append("\tadd " + TmpReg + ", " + ptr + "\n");
+                return TmpReg.ToString();
+            }
             if (ptr is x86MemPosition)
             {
                 Compiler.Append("\tmov " + TmpReg + ", " + ptr + "\n");
                 ptr = TmpReg;
             }
             if (str_Offset == null)
-                Name = ptr.ToString();
+                return ptr.ToString();
             else
-                Name = ptr.ToString() + " + " + str_Offset;
+                return ptr.ToString() + " + " + str_Offset;
+        }
+
+        public override x86DataPosition Extract()
+        {
+            Name = Address();
             return new x86MemPosition(Arch, Size, Name, Offset);
         }
 
@@ -245,16 +265,7 @@ namespace Compilers
         /// </summary>
         public override string ToString()
         {
-            var ptr = Ptr;
-            if (ptr is x86MemPosition)
-            {
-                Compiler.Append("\tmov " + TmpReg + ", " + ptr + "\n");
-                ptr = TmpReg;
-            }
-            if (str_Offset == null)
-                Name = ptr.ToString();
-            else
-                Name = ptr.ToString() + " + " + str_Offset;
+            Name = Address();
             return base.ToString();
         }
 
@@ -262,12 +273,12 @@ namespace Compilers
         {
             if (Size == -1)
                 Size = this.Size;
-            return new x86IndexPosition(Compiler, Size, Offset, str_Offset, Ptr, TmpReg);
+            return new x86IndexPosition(Compiler, Size, Offset, str_Offset, Ptr, TmpReg) { Index = Index, MulBy = MulBy };
         }
 
         public override x86DataPosition GetPart(int Offset, int Size)
         {
-            return new x86IndexPosition(Compiler, Size, this.Offset + Offset, str_Offset, Ptr, TmpReg);
+            return new x86IndexPosition(Compiler, Size, this.Offset + Offset, str_Offset, Ptr, TmpReg) { Index = Index, MulBy = MulBy };
         }
 
         public override bool IsEqual(x86DataPosition Pos, bool Size = true)
@@ -278,7 +289,7 @@ namespace Compilers
             // Ptr and TmpReg are compared with their sizes, while the outer size check follows the
             // Size argument.
             return base.IsEqual(Pos, Size) && Ptr.IsEqual(pos.Ptr, true) &&
-                TmpReg.IsEqual(pos.TmpReg, true) && str_Offset == pos.str_Offset;
+                TmpReg.IsEqual(pos.TmpReg, true) && str_Offset == pos.str_Offset && Index == pos.Index && MulBy == pos.MulBy;
         }
     }
 

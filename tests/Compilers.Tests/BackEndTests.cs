@@ -281,5 +281,28 @@ namespace Compilers.Tests
                 "\treturn 2\nint AsEntry()\n\treturn F(1, 1048576, 1)\n");
             Assert.Contains("\timul eax, dword[esp + 4]\n", Asm);
         }
+
+        [Fact]
+        public void AddressOfAnElementAtAVariableIndexIsTakenWithLea()
+        {
+            string Asm = Run.Asm("int F(int* p, int i)\n\tint* q = &p[i]\n\treturn *q\nint AsEntry()\n\tint a = 7\n\treturn F(&a, 0)\n");
+            Assert.Contains("\tlea ebx, [eax + ecx * 4]\n", Asm);
+        }
+
+        [Fact]
+        public void AddressKeptInMemoryIsMadeInARegister()
+        {
+            string Asm = Run.Asm("int F(int* a, int* b)\n\treturn *a - *b\nint AsEntry()\n\tint x = 5\n\tint y = 2\n\treturn F(&x, &y) + F(&y, &x)\n");
+            Assert.Matches(@"\tlea (\w+), \[esp \+ 16\]\n\tmov dword\[esp \+ 8\], \1\n", Asm);
+        }
+
+        [Fact]
+        public void IndexKeptInMemoryIsReadIntoARegister()
+        {
+            string Asm = Run.Asm("int F(int a)\n\treturn a\nint G(int* q, int i)\n\treturn q[i] + F(q[i])\nint AsEntry()\n\tint x = 5\n\treturn G(&x, 0)\n");
+            // the pointer is in memory too: the register gets the whole address
+            Assert.Contains("\tmov edi, dword[esp + 4]\n\timul edi, edi, 4\n\tadd edi, dword[esp + 8]\n\tmov esi, dword[edi]\n", Asm);
+            Assert.DoesNotMatch(@"\[[^\]\n]*\[", Asm);
+        }
     }
 }

@@ -200,5 +200,13 @@ namespace Compilers.Tests
                 "\treturn F(v, (byte)(k * 5)) - 5000000000\n");
             Assert.Matches(@"\txchg rax, r\w+\r\n\tmov byte\[rsp\], al\r\n\txchg rax, r\w+\r\n", Asm);
         }
+
+        [Fact]
+        public void X64ProjectReadsTheFunctionTableIntoA64BitRegister()
+        {
+            string Asm = X64("struct S\n\tlong t\n\tvoid Add(int a, int b, byte c, short d)\n\t\tt += a + b + c + d\nlong Main()\n\tS x = new S\n" +
+                "\tint k = 50\n\tx.Add(k / 3, 0, (byte)(k * 5), (short)(k - 100))\n\treturn x.t\n");
+            Assert.Matches(@"\tmov (r\w+), qword\[rsp \+ \d+\]\r\n\tcall qword\[\1\]\r\n", Asm);
+        }
     }
 }
