@@ -65,6 +65,27 @@ namespace Compilers
             return Ok;
         }
 
+        /// <summary>
+        /// Whether the subtree holds a parameter of the macro being defined.
+        /// </summary>
+        static bool HasMacroArg(ExpressionNode Node)
+        {
+            if (Node is MacroArgNode)
+            {
+                return true;
+            }
+
+            foreach (var ChNode in Node.EnumChildren)
+            {
+                if (HasMacroArg(ChNode))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         public override PlugInRes NewNode(ref ExpressionNode Node)
         {
             // Every identifier is replaced in this mode, whether or not it names a macro.
@@ -146,9 +167,10 @@ namespace Compilers
                         {
                             // Identifiers and constants are copied into each use. Other arguments
                             // are wrapped once in a LinkedExprNode, and every use refers to it
-                            // through a LinkingNode. A parameter of the macro being defined is
-                            // copied too, so that expanding that macro replaces it in each use.
-                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode || Children[i] is MacroArgNode)
+                            // through a LinkingNode. An argument holding a parameter of the macro
+                            // being defined is copied too, as expanding that macro replaces the
+                            // parameter only in copied nodes, never inside a linked one.
+                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode || HasMacroArg(Children[i]))
                             {
                                 Nodes.Add(Children[i]);
                             }

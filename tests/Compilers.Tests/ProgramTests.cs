@@ -23,6 +23,12 @@ namespace Compilers.Tests
             Assert.Contains("_AsEntry:\n\tmov eax, 2\n", Run.Asm("#define A(x) x\n#define B(y) A(y)\nint AsEntry()\n\treturn B(2)\n"));
         }
 
+        [Fact]
+        public void MacroHandsAnExpressionOfItsParameterToAnotherMacro()
+        {
+            Assert.Contains("_AsEntry:\n\tmov eax, 10\n", Run.Asm("#define A(x) x * 2\n#define B(y) A(y + 1)\nint AsEntry()\n\treturn B(4)\n"));
+        }
+
         [Theory]
         [InlineData("#error stop here\n", "Error 1054(0,7,9): : stop here.")]
         [InlineData("#if defined(X)\n", "Error 1007(0,0,14)")]
