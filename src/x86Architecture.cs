@@ -518,8 +518,9 @@ namespace Compilers
             if (Src == null && Dst != null)
             {
                 // When the source has no own position and is computed straight into the
-                // destination, the move is taken from the cast inside it.
-                if (Children[1].GetPosition().IsEqual(Dst))
+                // destination, the move is taken from the cast inside it. A source with no
+                // position at all, as an element read through a pointer in memory, is not.
+                if (Dst.IsEqual(Children[1].GetPosition()))
                 {
                     // Cast
                     return GetCastConstBranch(Compiler, Global, Children[1], ConvConst);

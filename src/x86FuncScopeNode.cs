@@ -35,7 +35,7 @@ namespace Compilers
                     AllocTmpRetVal = true;
                 }
 
-                if ((type is NumberType) || (type is PointerType) || (type is BoolType) || (type is RefType) || (type is ClassType))
+                if ((type is NumberType) || (type is PointerType) || (type is BoolType) || (type is RefType) || (type is ClassType) || (type is EnumType))
                 {
                     var tsize = Type.RetType.Size;
                     var rsize = Arch.RegSize;
@@ -69,12 +69,13 @@ namespace Compilers
             }
         }
         /// <summary>
-        /// Returns false as soon as any expression in this scope or a nested one needs a
-        /// memory-to-memory move under the current placement.
+        /// Returns false when any expression in this scope or a nested one needs a
+        /// memory-to-memory move under the current placement. Every expression is checked, so
+        /// each asks for the temporary it lacks in the same pass.
         /// </summary>
         public bool ChkMem2Mem(CodeScopeNode Scope)
         {
-            
+            bool ok = true;
             int n = Scope.Commands.Count;
             for (int i = 0; i < n; i++)
             {
@@ -84,16 +85,16 @@ namespace Compilers
                 {
                     x86DataPosCalcer calcer = new x86DataPosCalcer(cmd, State, expr);
                     if (!calcer.ChkMem2Mem())
-                        return false;
+                        ok = false;
                 }
 
                 foreach (CodeScopeNode childScope in cmd.EnumScopes)
                 {
                     if (!ChkMem2Mem(childScope))
-                        return false;
+                        ok = false;
                 }
             }
-            return true;
+            return ok;
         }
         private void Reset(IdContainer Container)
         {
@@ -321,10 +322,11 @@ namespace Compilers
                 {
                     var regPos = param.ArchData as x86RegPosition;
                     // A register parameter whose register the body also uses is spilled to a new
-                    // stack slot.
-                    if ((regPos != null) && (ContainerData.UsedRegs[regPos.Index] > 0))
+                    // slot, and one whose address is taken to memory.
+                    if ((regPos != null) && (ContainerData.UsedRegs[regPos.Index] > 0 || param.CanBeInReg == false))
                     {
-                        var stackPos = ContainerData.Alloc(regPos.Size, regPos.Size, x86DataCalcPos.GRegMem, paramRegs);
+                        var flags = param.CanBeInReg == false ? x86DataCalcPos.Memory : x86DataCalcPos.GRegMem;
+                        var stackPos = ContainerData.Alloc(regPos.Size, regPos.Size, flags, paramRegs);
                         param.ArchData = stackPos;
                         paramsRegPos.Add(regPos, stackPos);
                         // Freeing a register that was still marked for parameters changes

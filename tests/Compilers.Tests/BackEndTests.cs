@@ -304,5 +304,29 @@ namespace Compilers.Tests
             Assert.Contains("\tmov edi, dword[esp + 4]\n\timul edi, edi, 4\n\tadd edi, dword[esp + 8]\n\tmov esi, dword[edi]\n", Asm);
             Assert.DoesNotMatch(@"\[[^\]\n]*\[", Asm);
         }
+
+        [Fact]
+        public void AddressedRegisterParameterIsMovedToMemory()
+        {
+            string Asm = Run.Asm("int F(int a)\n\tint* p = &a\n\t*p = 7\n\treturn a\nint AsEntry()\n\treturn F(1)\n");
+            Assert.Contains("_F:\n\tsub esp, 4\n\tmov dword[esp], eax\n\tmov eax, esp\n", Asm);
+        }
+
+        [Fact]
+        public void AssignmentUnderAConditionFromAPointerInMemory()
+        {
+            // the element has no place of its own to move conditionally, so the assignment is jumped over
+            string Asm = Run.Asm("int AsEntry()\n\tint a = 5\n\tint b = 1, c = 2, d = 3, e = 4, f = 6\n\tint* q = &a\n\tfor int i = 0 to 0\n" +
+                "\t\tif b <= 9\n\t\t\tb = q[i]\n\treturn a + b + c + d + e + f\n");
+            Assert.Contains("\tcmp ebx, 9\n\tjg _8\n\tmov edx, ecx\n\tmov eax, dword[esp + 8]\n\tmov ebx, dword[eax + edx * 4]\n_8:\n", Asm);
+        }
+
+        [Fact]
+        public void EveryExpressionAsksForItsTemporariesInOnePass()
+        {
+            // forty moves between globals, each needing a temporary register, more than the passes allowed
+            string Asm = Run.Asm("int a = 1\nint b = 2\nint AsEntry()\n" + string.Concat(System.Linq.Enumerable.Repeat("\ta = b\n", 40)) + "\treturn a\n");
+            Assert.Contains("\tmov eax, dword[_b]\n\tmov dword[_a], eax\n", Asm);
+        }
     }
 }

@@ -64,6 +64,12 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void FunctionReturnsAnEnum()
+        {
+            Assert.Contains("_F:\n\tmov eax, 1\n", Run.Asm("enum E\n\tA, B\nE F()\n\treturn E.B\nint AsEntry()\n\treturn (int)F()\n"));
+        }
+
+        [Fact]
         public void NestedTypesConstructorsAndTupleResults()
         {
             string Asm = Run.Asm("int g = (1 + 2) * 3\n\nstruct Outer\n\tstruct Inner\n\t\tint q\n\tInner i\n\tint w\n\n" +
