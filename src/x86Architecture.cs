@@ -509,7 +509,7 @@ namespace Compilers
                                                      ExpressionNode Node, bool ConvConst)
         {
             OpExpressionNode OpNode = Node as OpExpressionNode;
-            if (OpNode == null)
+            if (OpNode == null || OpNode.Operator != Operator.Assignment)
                 return null;
             var Children = OpNode.Children;
             x86Compiler x86Comp = Compiler as x86Compiler;

@@ -640,6 +640,10 @@ namespace Compilers
                     var memreg = data.Scope.TmpReg == null ? null : data.Scope.TmpReg.Copy(Arch.RegSize);
 
                     var Class = GetNodePos(Ch[0], Mode);
+                    // A base that has no place without its code, in RetNull mode, gives its
+                    // member none either.
+                    if (Class == null)
+                        return null;
 
                     if (Ch[0].Type is ClassType)
                     {

@@ -205,8 +205,8 @@ namespace Compilers
                     if (IdNode != null) IdNode.Id.CanBeInReg = false;
                     break;
                 case Operator.Call:
-                    // An argument that calls a function, divides or multiplies bytes is computed
-                    // before the others are passed, so its code cannot destroy the registers that
+                    // An argument that calls a function, divides, multiplies bytes or widens with
+                    // cdq is computed before the others are passed, so its code cannot destroy the registers that
                     // hold them.
                     for (int i = 1; i < Ch.Count; i++)
                         if (HasCall(Ch[i]))
@@ -256,13 +256,15 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Whether the node's code calls a function, divides integers or multiplies bytes, which
-        /// writes the accumulator.
+        /// Whether the node's code calls a function, divides integers, multiplies bytes or widens a
+        /// signed value over two registers with cdq, which writes the accumulator.
         /// </summary>
-        static bool HasCall(ExpressionNode Node)
+        bool HasCall(ExpressionNode Node)
         {
             OpExpressionNode Op = Node as OpExpressionNode;
             if (Op != null && Op.Operator == Operator.Call) return true;
+            CastExpressionNode Cast = Node as CastExpressionNode;
+            if (Cast != null && Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize) return true;
             if (Op != null && !(Op.Type.RealType is FloatType) && (Op.Operator == Operator.Divide ||
                 Op.Operator == Operator.Modolus || Op.Operator == Operator.Multiply && Op.Type.Size == 1)) return true;
             foreach (ExpressionNode Child in Node.EnumChildren)

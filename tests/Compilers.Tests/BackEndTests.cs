@@ -328,5 +328,26 @@ namespace Compilers.Tests
             string Asm = Run.Asm("int a = 1\nint b = 2\nint AsEntry()\n" + string.Concat(System.Linq.Enumerable.Repeat("\ta = b\n", 40)) + "\treturn a\n");
             Assert.Contains("\tmov eax, dword[_b]\n\tmov dword[_a], eax\n", Asm);
         }
+
+        [Fact]
+        public void ConditionalMoveIsTriedOnlyForAnAssignmentWithPlaces()
+        {
+            // a call beside an assignment in the branches of an if
+            string Asm = Run.Asm("struct S\n\tuint m = 9\n\tint M()\n\t\treturn 0\nint AsEntry()\n\tS s = new S\n\tif 5 > 0\n\t\ts.m = (uint)0\n" +
+                "\telse\n\t\ts.M()\n\treturn (int)s.m\n");
+            Assert.Contains("\tmov eax, esp\n\tmov esi, dword[esp]\n\tcall dword[esi]\n", Asm);
+            // a member of this, whose pointer is in memory, in a conditional value
+            Asm = Run.Asm("struct S\n\tlong m = 6\n\tint M(int k)\n\t\tm = (0 * k) & (k + 2)\n\t\treturn (int)(if 0 == 0 then 4 else m)\n" +
+                "int AsEntry()\n\tS s = new S\n\treturn s.M(3)\n");
+            Assert.Contains("_S_M:\n", Asm);
+        }
+
+        [Fact]
+        public void ArgumentWidenedWithCdqIsComputedBeforeTheRegistersAreSet()
+        {
+            string Asm = Run.Asm("struct S\n\tshort m\n\tint G(int a, int b)\n\t\treturn b\nint AsEntry()\n\tS s = new S\n\tint v = 0\n" +
+                "\treturn s.G(0, (int)((long)v))\n");
+            Assert.Matches(@"\tcdq\n(?:.*\n)*\tmov eax, esp\n\txor edx, edx\n\tmov ecx, ", Asm);
+        }
     }
 }
