@@ -195,9 +195,12 @@ namespace Compilers
                     ThenMove.Dst.IsEqual(ElseMove.Dst, true))
                 {
                     // When the then-move is a no-op (source equal to destination), only the
-                    // else-move is emitted, with the negated condition.
+                    // else-move is emitted, with the negated condition; cmov takes no constant,
+                    // so a constant or missing else-move is left to the jumps.
                     if (ThenMove.Src.IsEqual(ThenMove.Dst, true))
                     {
+                        if (ElseMove == null || ElseMove.Src is x86ConstPosition)
+                            return false;
                         Op = Operators.NegateOp(Op);
                         var cond = GetCmpCode(Ch, Data.Scope.TmpReg, Op);
 
@@ -1330,9 +1333,10 @@ namespace Compilers
             }
             else
                 if (Op == Operator.Add ||
-                    Op == Operator.Multiply ||
+                    (Op == Operator.Multiply && Node.Type.Size != 1) ||
                     Operators.IsBitwiseOp(Op))
             {
+                // A byte product is left in al, not in Dst.
                 //If op is + * and bitwise
                 //if Dst == first or second child
                 //move one child to Dst with '+' op

@@ -349,5 +349,19 @@ namespace Compilers.Tests
                 "\treturn s.G(0, (int)((long)v))\n");
             Assert.Matches(@"\tcdq\n(?:.*\n)*\tmov eax, esp\n\txor edx, edx\n\tmov ecx, ", Asm);
         }
+
+        [Fact]
+        public void ByteProductAssignedToItsOperandIsStoredFromAl()
+        {
+            Assert.Contains("\timul cl\n\tmov cl, al\n", Run.Asm("int AsEntry()\n\tbyte v = 10\n\tv *= v\n\treturn v\n"));
+        }
+
+        [Fact]
+        public void ConditionalMoveBesideANoOpTakesNoConstantAndNeedsAnElse()
+        {
+            string Asm = Run.Asm("int F(int a, int b)\n\tb = (if b == 0 then b else 4)\n\treturn b\nint AsEntry()\n\treturn F(0, 5)\n");
+            Assert.Contains("\tcmp edx, 0\n\tjne _4\n\tjmp _5\n_4:\n\tmov edx, 4\n", Asm);
+            Run.Asm("int AsEntry()\n\tint v = 0\n\tif 0 == 0 then v = v\n\treturn v\n");
+        }
     }
 }
