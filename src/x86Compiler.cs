@@ -902,12 +902,14 @@ namespace Compilers
 				{
 					if(LiN.Node.NeedTmpReg(Arch,(LiN.ArchData as x86LinkedNodeData).Position))
 					{
-						Size = LiN.Node.Type.Size;
+						int Size2 = LiN.Node.Type.Size;
 						// Values that are multiples of 4 bytes and wider than a general register
 						// are copied through an SSE register. For example, 16 bytes with 4-byte
-						// registers.
-						if(Size % 4 == 0 && Size > Arch.RegSize)
-							AllocType = TmpRegAllocType.SSE;
+						// registers. Others need a general one, so linked values of both kinds
+						// need both.
+						var Type2 = Size2 % 4 == 0 && Size2 > Arch.RegSize ? TmpRegAllocType.SSE : TmpRegAllocType.General;
+						AllocType = Size == -1 ? Type2 : AllocType | Type2;
+						Size = Size2;
 					}
 				}
 			}

@@ -363,5 +363,14 @@ namespace Compilers.Tests
             Assert.Contains("\tcmp edx, 0\n\tjne _4\n\tjmp _5\n_4:\n\tmov edx, 4\n", Asm);
             Run.Asm("int AsEntry()\n\tint v = 0\n\tif 0 == 0 then v = v\n\treturn v\n");
         }
+
+        [Fact]
+        public void LinkedArgumentsOfBothSizesGetBothTemporaries()
+        {
+            // a long widened ahead asks for an SSE register, and a call's result beside it for a general one
+            string Asm = Run.Asm("int F(long a, long b, uint c)\n\treturn 0\nint AsEntry()\n\tint n = 6\n\tint w = 1\n" +
+                "\tif F(w, n, (uint)F(w, 0, (uint)0)) <= 0 then return 4\n\treturn 5\n");
+            Assert.DoesNotMatch(@"\tmov dword\[[^\n]*\], dword\[", Asm);
+        }
     }
 }
