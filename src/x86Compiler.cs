@@ -226,11 +226,22 @@ namespace Compilers
 			foreach(var C in Node.EnumChildren)
 			{
 				if(!Depends && DataRegUsed(C)) Depends = true;
-				else if(Depends && C.IdUsed(AssignVar)) return false;
+				// A call may read a global, or a variable whose address it was given.
+				else if(Depends && (C.IdUsed(AssignVar) || (!(AssignVar is LocalVariable) || !AssignVar.CanBeInReg) && CallUsed(C))) return false;
 				
 				if(!_CanUseAssignVar(C,AssignVar)) return false;
 			}
 			return true;
+		}
+		
+		static bool CallUsed(ExpressionNode Node)
+		{
+			if(Node is OpExpressionNode Op && Op.Operator == Operator.Call) return true;
+			foreach(var C in Node.EnumChildren)
+			{
+				if(CallUsed(C)) return true;
+			}
+			return false;
 		}
 		
 		/// <summary>

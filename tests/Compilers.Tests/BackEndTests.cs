@@ -372,5 +372,12 @@ namespace Compilers.Tests
                 "\tif F(w, n, (uint)F(w, 0, (uint)0)) <= 0 then return 4\n\treturn 5\n");
             Assert.DoesNotMatch(@"\tmov dword\[[^\n]*\], dword\[", Asm);
         }
+
+        [Fact]
+        public void GlobalIsNotWrittenEarlyBeforeACallThatReadsIt()
+        {
+            string Asm = Run.Asm("int G = 112\nint F(int a)\n\treturn G\nint AsEntry()\n\tG = 9 - F(0)\n\treturn G\n");
+            Assert.Contains("\tcall _F\n\tsub esi, eax\n\tmov dword[_G], esi\n", Asm);
+        }
     }
 }
