@@ -76,6 +76,8 @@ namespace Compilers
 		/// </summary>
 		public static x86DataPosition GetPosition(this ExpressionNode Node)
 		{
+			// A linking node's value is where its linked node was put.
+			if(Node is LinkingNode L) return (L.LinkedNode.ArchData as x86LinkedNodeData).Position;
 			if(!(Node.ArchData is x86NodeData ND)) return null;
 			if(ND.Output is x86PostCalcedPosition)
 			{
@@ -127,7 +129,6 @@ namespace Compilers
 				var N = Node as LinkingNode;
 				var LN = N.LinkedNode;
 				if(LN.ArchData is x86MemPosition) return true;
-				return false;
 			}
 			else if(Node is OpExpressionNode)
 			{
@@ -226,20 +227,21 @@ namespace Compilers
 			foreach(var C in Node.EnumChildren)
 			{
 				if(!Depends && DataRegUsed(C)) Depends = true;
-				// A call may read a global, or a variable whose address it was given.
-				else if(Depends && (C.IdUsed(AssignVar) || (!(AssignVar is LocalVariable) || !AssignVar.CanBeInReg) && CallUsed(C))) return false;
+				// A call or a read through a pointer may read a global, or a variable whose address
+				// was taken.
+				else if(Depends && (C.IdUsed(AssignVar) || (!(AssignVar is LocalVariable) || !AssignVar.CanBeInReg) && MayReadAny(C))) return false;
 				
 				if(!_CanUseAssignVar(C,AssignVar)) return false;
 			}
 			return true;
 		}
 		
-		static bool CallUsed(ExpressionNode Node)
+		static bool MayReadAny(ExpressionNode Node)
 		{
-			if(Node is OpExpressionNode Op && Op.Operator == Operator.Call) return true;
+			if(Node is OpExpressionNode Op && (Op.Operator == Operator.Call || Op.Operator == Operator.Index)) return true;
 			foreach(var C in Node.EnumChildren)
 			{
-				if(CallUsed(C)) return true;
+				if(MayReadAny(C)) return true;
 			}
 			return false;
 		}

@@ -374,10 +374,22 @@ namespace Compilers.Tests
         }
 
         [Fact]
-        public void GlobalIsNotWrittenEarlyBeforeACallThatReadsIt()
+        public void VariableIsNotWrittenEarlyBeforeCodeThatMayReadIt()
         {
+            // a global before a call
             string Asm = Run.Asm("int G = 112\nint F(int a)\n\treturn G\nint AsEntry()\n\tG = 9 - F(0)\n\treturn G\n");
             Assert.Contains("\tcall _F\n\tsub esi, eax\n\tmov dword[_G], esi\n", Asm);
+            // a variable before a read through a pointer to it
+            Asm = Run.Asm("int AsEntry()\n\tint a = 1\n\tint* p = &a\n\ta = 5 + *p\n\treturn a\n");
+            Assert.Contains("\tmov eax, 5\n\tadd eax, dword[edx]\n\tmov dword[esp], eax\n", Asm);
+        }
+
+        [Fact]
+        public void LinkedValueSplitOverRegisterAndMemoryIsCopiedThroughARegister()
+        {
+            string Asm = Run.Asm("short G = 8\nint F(int a0, int a1, int a2, long a3)\n\tlong* p = &a3\n\ta2 *= 0\n\ta2 &= (int)(abs(abs(p[0] + G)))\n" +
+                "\treturn 0\nint AsEntry()\n\treturn G\n");
+            Assert.DoesNotMatch(@"\tmov dword\[[^\n]*\], dword\[", Asm);
         }
     }
 }
