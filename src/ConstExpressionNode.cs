@@ -167,7 +167,20 @@ namespace Compilers {
 			if (Node == null)
 				State.Messages.Add(MessageId.CannotConvertConst, Code, ToString(), To.Name.String);
 
-			return Node;
+			return Wrap(Node);
+		}
+
+		/// <summary>
+		/// An integer constant keeps only the bits of its type, as the value would at run time: a
+		/// signed one is sign-extended from them. For example, 670 as a byte is 158.
+		/// </summary>
+		private static ConstExpressionNode Wrap(ConstExpressionNode Node) {
+			if (Node == null || !(Node.Type is NonFltNumType) || Node.Type.Size >= 8)
+				return Node;
+			int Bits = 64 - Node.Type.Size * 8;
+			if (Node.Type is SignedType)
+				return new ConstExpressionNode(Node.Type, (Node.Signed << Bits) >> Bits, Node.Code);
+			return new ConstExpressionNode(Node.Type, (Node.Unsigned << Bits) >> Bits, Node.Code);
 		}
 		
 		/// <summary>
@@ -324,9 +337,9 @@ namespace Compilers {
 			}
 
 			if (Dst.Type is SignedType)
-				return SignedOps(Container, OpNode, Dst, Src);
+				return Wrap(SignedOps(Container, OpNode, Dst, Src));
 			else if (Dst.Type is UnsignedType)
-				return UnsignedOps(Container, OpNode, Dst, Src);
+				return Wrap(UnsignedOps(Container, OpNode, Dst, Src));
 			else if (Dst.Type is FloatType)
 				return FloatOps(Container, OpNode, Dst, Src);
 			else if (Dst.Type is BoolType)
@@ -404,7 +417,7 @@ namespace Compilers {
 		}
 
 		/// <summary>
-		/// Unsigned arithmetic is done on 64-bit values whatever the declared size of the type.
+		/// Unsigned arithmetic is done on 64-bit values, and DoOps wraps the result to the type.
 		/// </summary>
 		private static ConstExpressionNode UnsignedOps(IdContainer Container, OpExpressionNode OpNode, ConstExpressionNode Dst, ConstExpressionNode Src) {
 			switch (OpNode.Operator) {
@@ -440,8 +453,8 @@ namespace Compilers {
 		}
 
 		/// <summary>
-		/// Signed arithmetic is done on 64-bit values. Comparisons give a bool from Container, and
-		/// arithmetic keeps Dst's type.
+		/// Signed arithmetic is done on 64-bit values, and DoOps wraps the result to the type.
+		/// Comparisons give a bool from Container, and arithmetic keeps Dst's type.
 		/// </summary>
 		private static ConstExpressionNode SignedOps(IdContainer Container, OpExpressionNode OpNode, ConstExpressionNode Dst, ConstExpressionNode Src) {
 			switch (OpNode.Operator) {

@@ -26,6 +26,14 @@ namespace Compilers.Tests
         }
 
         [Theory]
+        [InlineData("return (byte)670", "\tmov eax, 158\n")]
+        [InlineData("return abs(1 + (9 + 2147483647))", "\tmov eax, 2147483639\n")]
+        public void ConstantsWrapToTheirType(string Line, string Code)
+        {
+            Assert.Contains(Code, Run.Asm(Body(Line)));
+        }
+
+        [Theory]
         [InlineData("return 1 +", "Error 1023(1,8,3)")]
         [InlineData("return (1 + 2", "Error 1010(1,8,1)")]
         [InlineData("return 1 $ 2", "Error 1013(1,8,5)")]
