@@ -163,6 +163,18 @@ namespace Compilers
             return false;
         }
 
+        /// <summary>
+        /// Whether the node or a node in its subtree passes Test.
+        /// </summary>
+        public bool HasNode(Func<ExpressionNode, bool> Test)
+        {
+            if (Test(this)) return true;
+
+            foreach (ExpressionNode Child in EnumChildren)
+                if (Child.HasNode(Test)) return true;
+            return false;
+        }
+
         public ExpressionNode Indirection(CompilerState State, IdContainer Container, PString Code, ExprPlugIn PlugIn)
         {
             List<ExpressionNode> Children = new List<ExpressionNode>() { this };

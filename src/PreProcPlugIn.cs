@@ -65,27 +65,6 @@ namespace Compilers
             return Ok;
         }
 
-        /// <summary>
-        /// Whether the subtree holds a parameter of the macro being defined.
-        /// </summary>
-        static bool HasMacroArg(ExpressionNode Node)
-        {
-            if (Node is MacroArgNode)
-            {
-                return true;
-            }
-
-            foreach (var ChNode in Node.EnumChildren)
-            {
-                if (HasMacroArg(ChNode))
-                {
-                    return true;
-                }
-            }
-
-            return false;
-        }
-
         public override PlugInRes NewNode(ref ExpressionNode Node)
         {
             // Every identifier is replaced in this mode, whether or not it names a macro.
@@ -170,7 +149,7 @@ namespace Compilers
                             // through a LinkingNode. An argument holding a parameter of the macro
                             // being defined is copied too, as expanding that macro replaces the
                             // parameter only in copied nodes, never inside a linked one.
-                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode || HasMacroArg(Children[i]))
+                            if (Children[i] is IdExpressionNode || Children[i] is ConstExpressionNode || Children[i].HasNode(N => N is MacroArgNode))
                             {
                                 Nodes.Add(Children[i]);
                             }

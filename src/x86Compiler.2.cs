@@ -817,15 +817,16 @@ namespace Compilers
             }
             else
             {
-                var str = MulBy == 1 ? Offset.ToString() : Offset + " * " + MulBy;
-
                 if (Offset is x86MemPosition)
                 {
                     retpos.Index = Offset;
                     retpos.MulBy = MulBy;
                     return retpos;
                 }
-                else if (retpos != null)
+
+                var str = MulBy == 1 ? Offset.ToString() : Offset + " * " + MulBy;
+
+                if (retpos != null)
                 {
                     retpos.str_Offset = str;
 

@@ -124,12 +124,7 @@ namespace Compilers
 				return false;
 			}
 			else if(Node is ConstExpressionNode) return false;
-			else if(Node is LinkingNode)
-			{
-				var N = Node as LinkingNode;
-				var LN = N.LinkedNode;
-				if(LN.ArchData is x86MemPosition) return true;
-			}
+			// A linking node is found where GetPosition puts it, below.
 			else if(Node is OpExpressionNode)
 			{
 				var N = Node as OpExpressionNode;
@@ -238,12 +233,7 @@ namespace Compilers
 		
 		static bool MayReadAny(ExpressionNode Node)
 		{
-			if(Node is OpExpressionNode Op && (Op.Operator == Operator.Call || Op.Operator == Operator.Index)) return true;
-			foreach(var C in Node.EnumChildren)
-			{
-				if(MayReadAny(C)) return true;
-			}
-			return false;
+			return Node.HasNode(N => N is OpExpressionNode Op && (Op.Operator == Operator.Call || Op.Operator == Operator.Index));
 		}
 		
 		/// <summary>

@@ -206,8 +206,8 @@ namespace Compilers
                     break;
                 case Operator.Call:
                     // An argument that calls a function, divides, multiplies bytes or widens with
-                    // cdq is computed before the others are passed, so its code cannot destroy the registers that
-                    // hold them.
+                    // cdq is computed before the others are passed, so its code cannot destroy the
+                    // registers that hold them.
                     for (int i = 1; i < Ch.Count; i++)
                         if (HasCall(Ch[i]))
                         {
@@ -261,15 +261,15 @@ namespace Compilers
         /// </summary>
         bool HasCall(ExpressionNode Node)
         {
-            OpExpressionNode Op = Node as OpExpressionNode;
-            if (Op != null && Op.Operator == Operator.Call) return true;
-            CastExpressionNode Cast = Node as CastExpressionNode;
-            if (Cast != null && Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize) return true;
-            if (Op != null && !(Op.Type.RealType is FloatType) && (Op.Operator == Operator.Divide ||
-                Op.Operator == Operator.Modolus || Op.Operator == Operator.Multiply && Op.Type.Size == 1)) return true;
-            foreach (ExpressionNode Child in Node.EnumChildren)
-                if (HasCall(Child)) return true;
-            return false;
+            return Node.HasNode(N =>
+            {
+                OpExpressionNode Op = N as OpExpressionNode;
+                if (Op != null && Op.Operator == Operator.Call) return true;
+                CastExpressionNode Cast = N as CastExpressionNode;
+                if (Cast != null && Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize) return true;
+                return Op != null && !(Op.Type.RealType is FloatType) && (Op.Operator == Operator.Divide ||
+                    Op.Operator == Operator.Modolus || Op.Operator == Operator.Multiply && Op.Type.Size == 1);
+            });
         }
 
         /// <summary>
@@ -610,11 +610,11 @@ namespace Compilers
 
         static bool Overwrites(ExpressionNode Node, x86RegList Regs)
         {
-            x86RegList Used = (Node.ArchData as x86NodeData).UsedRegs;
-            if (Used != null && Enumerable.Range(0, Regs.Size).Any(i => Regs.Contains(i) && Used.Contains(i))) return true;
-            foreach (ExpressionNode Child in Node.EnumChildren)
-                if (Overwrites(Child, Regs)) return true;
-            return false;
+            return Node.HasNode(N =>
+            {
+                x86RegList Used = (N.ArchData as x86NodeData).UsedRegs;
+                return Used != null && Enumerable.Range(0, Regs.Size).Any(i => Regs.Contains(i) && Used.Contains(i));
+            });
         }
 
         static x86RegList Union(x86RegList A, x86RegList B)
