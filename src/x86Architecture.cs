@@ -68,7 +68,7 @@ namespace Compilers
             if (!(Dst is OpExpressionNode OpNode))
                 return false;
             Operator Op = OpNode.Operator;
-            if (Op == Operator.Member || Op == Operator.Index)
+            if (Op == Operator.Member || Op == Operator.Index || Op == Operator.Condition)
             {
                 if (Mod)
                     return true;

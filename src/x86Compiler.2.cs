@@ -931,6 +931,7 @@ namespace Compilers
                 {
                     GetAddrOf(retpos,
                         GetNodePos(IchOp.Children[0]), true);
+                    fcdata.FuncCallPushed += Arch.RegSize;
                     continue;
                 }
 
@@ -1025,7 +1026,10 @@ namespace Compilers
                     if (!RefSelf)
                         PushData(Self);
                     else
+                    {
                         GetAddrOf(retpos, Self, true);
+                        fcdata.FuncCallPushed += Arch.RegSize;
+                    }
                 }
 
                 if (RetType is ValueType)
@@ -1034,6 +1038,7 @@ namespace Compilers
                         throw new Exception("ERROR");
 
                     GetAddrOf(retpos, ValueTypeRet, true);
+                    fcdata.FuncCallPushed += Arch.RegSize;
                 }
                 else
                     if (ValueTypeRet != null)

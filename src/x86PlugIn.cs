@@ -627,7 +627,7 @@ namespace Compilers
             if (Node is CastExpressionNode) return false;
             OpExpressionNode Op = Node as OpExpressionNode;
             if (Op == null) return !(Node is ConstExpressionNode);
-            return Op.Operator == Operator.Index || Op.Operator == Operator.Member;
+            return Op.Operator == Operator.Index || Op.Operator == Operator.Member || Op.Operator == Operator.Condition;
         }
 
         ExpressionNode PlaceLeaf(ExpressionNode Node)

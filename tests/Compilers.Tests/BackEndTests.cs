@@ -391,5 +391,19 @@ namespace Compilers.Tests
                 "\treturn 0\nint AsEntry()\n\treturn G\n");
             Assert.DoesNotMatch(@"\tmov dword\[[^\n]*\], dword\[", Asm);
         }
+
+        [Fact]
+        public void AddressArgumentsAfterAPushCountThePush()
+        {
+            string Asm = Run.Asm("void Set4(int* a, int* b, int* c, int* d)\n\t*d = 4\nint AsEntry()\n\tint a = 0, b = 0, c = 0, d = 0\n" +
+                "\tSet4(&a, &b, &c, &d)\n\treturn a + d\n");
+            Assert.Contains("\tpush eax\n\tlea edi, [esp + 12]\n", Asm);
+            Assert.Contains("\tmov dword[esp + 4], esi\n\tmov ecx, dword[esp + 4]\n\tcall _Set4\n", Asm);
+            // self of a method, and its function table
+            Asm = Run.Asm("struct S\n\tint x\n\tint Get(int* b, int* c, int* d)\n\t\treturn x + *d\nint AsEntry()\n\tS s = new S\n" +
+                "\tint b = 2, c = 3, d = 4\n\treturn s.Get(&b, &c, &d)\n");
+            Assert.Contains("\tpush eax\n\tlea eax, [esp + 8]\n", Asm);
+            Assert.Contains("\tmov esi, dword[esp + 8]\n\tcall dword[esi]\n", Asm);
+        }
     }
 }

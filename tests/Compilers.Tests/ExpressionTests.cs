@@ -162,5 +162,16 @@ namespace Compilers.Tests
         {
             Assert.Contains("\tfabs\n", Run.Asm(Body("double d = -2.5\nreturn (int)abs(d)")));
         }
+
+        [Fact]
+        public void DoubleConditionalValueIsReadFromItsSlot()
+        {
+            // on the right of a comparison, 0.5 stays on the x87 stack and is compared with it
+            string Asm = Run.Asm(Body("int v = 1\nif 0.5 >= (if v > 0 then -1.5 else -2.5) then return 1\nreturn 2"));
+            Assert.Contains("\tfcomp qword[esp + 8]\n\tfnstsw ax\n\tsahf\n\tjb _4\n", Asm);
+            // as an operand of arithmetic, with the other one in memory too
+            Asm = Run.Asm(Body("int h = 3\nreturn (int)(((if h > 2 then 1.5 else 2.5) - 2.0) * 4.0)"));
+            Assert.Contains("\tfld qword[esp + 8]\n\tfsub qword[_%Const2]\n", Asm);
+        }
     }
 }
