@@ -147,20 +147,22 @@ namespace Compilers {
 		/// </summary>
 		public ConstExpressionNode ConvertTo(CompilerState State, Type To) {
 			ConstExpressionNode Node;
+			// An alias converts as the type it names.
+			Type Real = To.RealType;
 			if (Type is EnumType)
-				Node = ConvertEnum(To);
+				Node = ConvertEnum(Real);
 			else if (Type is SignedType)
-				Node = ConvertSigned(To);
+				Node = ConvertSigned(Real);
 			else if (Type is UnsignedType)
-				Node = ConvertUnsigned(To);
+				Node = ConvertUnsigned(Real);
 			else if (Type is FloatType)
-				Node = ConvertFloat(To);
+				Node = ConvertFloat(Real);
 			else if (Type is BoolType)
-				Node = ConvertBool(To);
+				Node = ConvertBool(Real);
 			else if (Type is ConstStringType)
-				Node = ConvertConstStr(State, To);
+				Node = ConvertConstStr(State, Real);
 			else if (Type is AutomaticType)
-				Node = ConvertAuto(To);
+				Node = ConvertAuto(Real);
 			else
 				return this;
 

@@ -102,6 +102,8 @@ namespace Compilers
 
         ExpressionNode LowerNode(ExpressionNode Node)
         {
+            // The back end tests a value's type itself, so an alias gives way to the type it names.
+            Node.Type = Node.Type.RealType;
             if (Node.LinkedNodes != null)
                 foreach (LinkedExprNode LNode in Node.LinkedNodes) LNode.Node = Lower(LNode.Node);
 
@@ -462,10 +464,18 @@ namespace Compilers
 
                 case Operator.Index:
                     Ch[0] = Value(Ch[0]);
+                    int Scale = Node.Type.Size;
+                    // An address scales an index by 1, 2, 4 or 8 only; by another size it is
+                    // multiplied first.
+                    if (!(Ch[1] is ConstExpressionNode) && Scale != 1 && Scale != 2 && Scale != 4 && Scale != 8)
+                    {
+                        Ch[1] = NewOp(Operator.Multiply, Ch[1].Type, Ch[1].Code, Ch[1], new ConstExpressionNode(Ch[1].Type, (long)Scale, Ch[1].Code));
+                        Scale = 1;
+                    }
                     if (!(Ch[1] is ConstExpressionNode))
                         Ch[1] = Place(Ch[1], NewSlot(), x86DataCalcPos.GeneralReg);
                     else Ch[1] = Place(Ch[1], -1);
-                    (Ch[1].ArchData as x86NodeData).MulBy = Node.Type.Size;
+                    (Ch[1].ArchData as x86NodeData).MulBy = Scale;
                     SetData(Node, -1);
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);
 
@@ -549,7 +559,7 @@ namespace Compilers
                 for (int i = 0; i < Ch.Count; i++) Ch[i] = Place(Ch[i], -1);
                 if (Ch.Count == 2 && InMemory(Ch[0]) && InMemory(Ch[1]))
                 {
-                    CastExpressionNode Load = new CastExpressionNode(Ch[0].Type, Ch[0], Ch[0].Code);
+                    CastExpressionNode Load = new CastExpressionNode(Ch[0].Type.RealType, Ch[0], Ch[0].Code);
                     SetData(Load, -1);
                     Ch[0] = Load;
                 }

@@ -173,5 +173,20 @@ namespace Compilers.Tests
             Asm = Run.Asm(Body("int h = 3\nreturn (int)(((if h > 2 then 1.5 else 2.5) - 2.0) * 4.0)"));
             Assert.Contains("\tfld qword[esp + 8]\n\tfsub qword[_%Const2]\n", Asm);
         }
+
+        [Fact]
+        public void ConstantConvertsToAnAliasAsTheTypeItNames()
+        {
+            string Asm = Run.Asm("type Num = long\ntype Real = double\n" + Body("Num x = 5\nReal r = 2\nr = r + 1\nreturn (int)x + (int)(r * 3.0)"));
+            Assert.Contains("\tmov ecx, 5\n\txor ebx, ebx\n", Asm);
+            Assert.Contains("\tfld qword[esp + 4]\n\tfadd qword[_%Const1]\n\tfstp qword[esp + 4]\n", Asm);
+        }
+
+        [Fact]
+        public void StructElementAtAVariableIndexIsAddressedThroughAProduct()
+        {
+            string Asm = Run.Asm("struct P\n\tint a, b, c\n" + Body("P x = new P\nP* p = &x\nint i = 0\nreturn p[i].b"));
+            Assert.Contains("\timul edx, 16\n\tmov eax, edx\n\tmov eax, dword[ecx + eax + 4]\n", Asm);
+        }
     }
 }
