@@ -56,6 +56,14 @@ namespace Compilers
 				
 				List<ExpressionNode> ExprList = new List<ExpressionNode>() {Left};
 				
+				// A macro's parameter has no type until the macro is used, so its members are
+				// unknown.
+				if (Left.Type == null)
+				{
+					State.Messages.Add(MessageId.Untyped, LeftStr);
+					return ExprRecognizerRes.Failed;
+				}
+				
 				// RealType is used so that the lookup works on the underlying type.
 				Type RType = Left.Type.RealType;
 				// A value of structured type may only reach its non-static members.

@@ -188,10 +188,23 @@ namespace Compilers
                             return PlugInRes.Failed;
                         }
 
-                        // The expansion root owns the linked argument nodes.
-                        Node.LinkedNodes = LinkedNodes;
-
                         Node = Node.CallNewNode(Root);
+                        if (Node == null)
+                        {
+                            return PlugInRes.Failed;
+                        }
+
+                        // The expansion root owns the linked argument nodes, which the plug-ins
+                        // have already seen as the call's arguments. A body that is only its
+                        // parameter gives the argument itself.
+                        if (Node is LinkingNode)
+                            Node = (Node as LinkingNode).LinkedNode.Node;
+                        else if (LinkedNodes != null)
+                        {
+                            if (Node.LinkedNodes != null)
+                                LinkedNodes.AddRange(Node.LinkedNodes);
+                            Node.LinkedNodes = LinkedNodes;
+                        }
 
                         return PlugInRes.Ready;
                     }

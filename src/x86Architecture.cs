@@ -58,7 +58,7 @@ namespace Compilers
         /// </summary>
         public static bool NeedLoadFloatDst(ExpressionNode Dst, bool Mod)
         {
-            if (Dst is IdExpressionNode)
+            if (Dst is IdExpressionNode || Dst is LinkingNode)
             {
                 if (Mod)
                     return true;

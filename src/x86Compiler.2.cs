@@ -616,6 +616,10 @@ namespace Compilers
                 else
                 if (Op == Operator.Index)
                 {
+                    // An index's code is not made by GetExprCode, so the values it links, as a
+                    // macro's arguments, are computed here.
+                    if (Mode == GetNodePosMode.Default)
+                        CalcLinkedNodes(Node);
                     var PtrAddr = GetNodePos(Ch[0]);
                     var Offset = GetNodePos(Ch[1]);
                     var MulBy = (Ch[1].ArchData as x86NodeData).MulBy;

@@ -30,6 +30,22 @@ namespace Compilers.Tests
         }
 
         [Theory]
+        // an index, computed before the element is read
+        [InlineData("#define At(q, k) q[k]\n", "int i = 0\n\treturn At(p, i + 1)", "\tinc edx\n\tmov eax, edx\n\tmov eax, dword[ecx + eax * 4]\n")]
+        // a pointer sum, scaled once
+        [InlineData("#define Inc(q) q[0] + 1\n", "int i = 1\n\treturn Inc(p + i)", "\tmov ebx, edi\n\timul ebx, 4\n\tmov ecx, ebx\n\tadd edx, ecx\n")]
+        // a double used twice, loaded before it is multiplied
+        [InlineData("#define Sq(x) x * x\n", "double d = 2\n\treturn (int)(Sq(d + 0.5) * 4.0)", "\tfstp qword[esp + 4]\n\tfld qword[esp + 4]\n\tfmul qword[esp + 4]\n")]
+        // a body that is only its parameter
+        [InlineData("#define Wrap(k) k\n", "int i = 5\n\treturn Wrap(i + 7)", "\tmov ecx, 5\n\tmov eax, ecx\n\tadd eax, 7\n")]
+        public void MacroArgumentThatIsAnExpressionIsComputedOnce(string Define, string Lines, string Code)
+        {
+            string Asm = Run.Asm(Define + "struct A2\n\tint a0, a1\nint AsEntry()\n\tA2 a = new A2\n\tint* p = &a.a0\n\t" + Lines + "\n");
+            Assert.Contains(Code, Asm);
+        }
+
+        [Theory]
+        [InlineData("#define GetX(p) p.x\n", "Error 1051(0,16,1)")]
         [InlineData("#error stop here\n", "Error 1054(0,7,9): : stop here.")]
         [InlineData("#if defined(X)\n", "Error 1007(0,0,14)")]
         [InlineData("#endif\n", "Error 1003")]
