@@ -559,7 +559,7 @@ namespace Compilers
                 for (int i = 0; i < Ch.Count; i++) Ch[i] = Place(Ch[i], -1);
                 if (Ch.Count == 2 && InMemory(Ch[0]) && InMemory(Ch[1]))
                 {
-                    CastExpressionNode Load = new CastExpressionNode(Ch[0].Type.RealType, Ch[0], Ch[0].Code);
+                    CastExpressionNode Load = new CastExpressionNode(Ch[0].Type, Ch[0], Ch[0].Code);
                     SetData(Load, -1);
                     Ch[0] = Load;
                 }
