@@ -207,9 +207,9 @@ namespace Compilers
                     if (IdNode != null) IdNode.Id.CanBeInReg = false;
                     break;
                 case Operator.Call:
-                    // An argument that calls a function, divides, multiplies bytes or widens with
-                    // cdq is computed before the others are passed, so its code cannot destroy the
-                    // registers that hold them.
+                    // An argument that calls a function, divides, multiplies bytes, widens with cdq
+                    // or compares floats is computed before the others are passed, so its code
+                    // cannot destroy the registers that hold them.
                     for (int i = 1; i < Ch.Count; i++)
                         if (HasCall(Ch[i]))
                         {
@@ -258,15 +258,17 @@ namespace Compilers
         }
 
         /// <summary>
-        /// Whether the node's code calls a function, divides integers, multiplies bytes or widens a
-        /// signed value over two registers with cdq, which writes the accumulator.
+        /// Whether the node's code calls a function, divides integers, multiplies bytes, widens a
+        /// signed value over two registers with cdq or compares floats with fnstsw, which writes
+        /// the accumulator.
         /// </summary>
         bool HasCall(ExpressionNode Node)
         {
             return Node.HasNode(N =>
             {
                 OpExpressionNode Op = N as OpExpressionNode;
-                if (Op != null && Op.Operator == Operator.Call) return true;
+                if (Op != null && (Op.Operator == Operator.Call ||
+                    Operators.IsRelEqualityOp(Op.Operator) && Op.Children[0].Type.RealType is FloatType)) return true;
                 CastExpressionNode Cast = N as CastExpressionNode;
                 if (Cast != null && Cast.Type.Size > Arch.RegSize && Cast.Child.Type.RealType is SignedType && Cast.Child.Type.Size <= Arch.RegSize) return true;
                 return Op != null && !(Op.Type.RealType is FloatType) && (Op.Operator == Operator.Divide ||

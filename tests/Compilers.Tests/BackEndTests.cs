@@ -405,5 +405,14 @@ namespace Compilers.Tests
             Assert.Contains("\tpush eax\n\tlea eax, [esp + 8]\n", Asm);
             Assert.Contains("\tmov esi, dword[esp + 8]\n\tcall dword[esi]\n", Asm);
         }
+
+        [Fact]
+        public void FloatComparedInAnArgumentIsComputedBeforeTheRegisterArguments()
+        {
+            // fnstsw writes ax, where the pointer argument is passed
+            string Asm = Run.Asm("int F(int a, int* p)\n\treturn *p + a\nint AsEntry()\n\tint x = 40\n\tdouble d = 0.0\n" +
+                "\treturn F((if d < 1.0 then 1 else 2), &x)\n");
+            Assert.Contains("\tfnstsw ax\n\tsahf\n\tmov ebp, 2\n\tcmovb ebp, dword[_%Const2]\n\tmov edi, esp\n\tmov eax, edi\n", Asm);
+        }
     }
 }
