@@ -497,6 +497,11 @@ namespace Compilers
                     // write when it is in memory.
                     else if (Src != null && Src.Operator == Operator.Address)
                         Ch[1] = Place(Ch[1], NewSlot());
+                    // A value read through a pointer is read before the target's address is made,
+                    // as both may need the index register.
+                    else if (Src != null && (Src.Operator == Operator.Index || Src.Operator == Operator.Member) &&
+                        Ch[0] is OpExpressionNode && !(Src.Type.RealType is FloatType || Src.Type.RealType is ValueType))
+                        Ch[1] = Place(Ch[1], NewSlot());
                     else Ch[1] = Value(Ch[1]);
                     SetData(Node, -1);
                     return Target == -1 ? Node : Move(Node, Target, Pos, CantBe);

@@ -414,5 +414,14 @@ namespace Compilers.Tests
                 "\treturn F((if d < 1.0 then 1 else 2), &x)\n");
             Assert.Contains("\tfnstsw ax\n\tsahf\n\tmov ebp, 2\n\tcmovb ebp, dword[_%Const2]\n\tmov edi, esp\n\tmov eax, edi\n", Asm);
         }
+
+        [Fact]
+        public void ValueReadThroughAPointerIsReadBeforeTheTargetAddressIsMade()
+        {
+            // with esi, edi and ebp taken, both pointers lie in memory and need the index register
+            string Asm = Run.Asm("struct P\n\tint a, b, c\nint AsEntry()\n\tint k = 5, m = 6, n = 7\n\tP x = new P\n\tint v = 1\n" +
+                "\tP* p = &x\n\tint* q = &v\n\tint i = 0\n\tp[i].b = *q\n\treturn x.b + k + m + n\n");
+            Assert.Contains("\tmov ebx, dword[eax]\n\tmov eax, dword[esp + 20]\n\tmov dword[eax + edx + 4], ebx\n", Asm);
+        }
     }
 }
