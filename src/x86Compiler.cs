@@ -896,6 +896,9 @@ namespace Compilers
 		{
 			int Size = -1;
 			var AllocType = TmpRegAllocType.General;
+			// What the linked values need is joined to the node's own need at the end.
+			int LinkedSize = -1;
+			var LinkedAlloc = TmpRegAllocType.General;
 			bool DontUseVar = false;
 			var ND = Node.ArchData as x86NodeData;
 			
@@ -911,8 +914,8 @@ namespace Compilers
 						// registers. Others need a general one, so linked values of both kinds
 						// need both.
 						var Type2 = Size2 % 4 == 0 && Size2 > Arch.RegSize ? TmpRegAllocType.SSE : TmpRegAllocType.General;
-						AllocType = Size == -1 ? Type2 : AllocType | Type2;
-						Size = Size2;
+						LinkedAlloc = LinkedSize == -1 ? Type2 : LinkedAlloc | Type2;
+						LinkedSize = Size2;
 					}
 				}
 			}
@@ -1043,6 +1046,11 @@ namespace Compilers
 				}
 			}
 
+			if(LinkedSize > 0)
+			{
+				AllocType = Size > 0 ? AllocType | LinkedAlloc : LinkedAlloc;
+				Size = Math.Max(Size, LinkedSize);
+			}
 			// Size stays -1 when no temporary is needed.
 			if(Size <= 0) return true;
 			if(ChkMem2Mem_Recheck_Index == 0)

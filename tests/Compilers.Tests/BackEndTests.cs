@@ -423,5 +423,14 @@ namespace Compilers.Tests
                 "\tP* p = &x\n\tint* q = &v\n\tint i = 0\n\tp[i].b = *q\n\treturn x.b + k + m + n\n");
             Assert.Contains("\tmov ebx, dword[eax]\n\tmov eax, dword[esp + 20]\n\tmov dword[eax + edx + 4], ebx\n", Asm);
         }
+
+        [Fact]
+        public void NodeWithLinkedValuesAsksForItsOwnTemporaryToo()
+        {
+            // the linked long asks for an SSE register, the subtraction from memory for a general one
+            string Asm = Run.Asm("#define Dif(x, y) x - y\nint F(int a)\n\treturn 0\nint AsEntry()\n\tlong g = 5\n\tint x = 0\n\tint* w = &x\n" +
+                "\tlong v = Dif((if w[F(1)] == 0 then (long)1 else (long)2), -g)\n\treturn (int)v\n");
+            Assert.Contains("\tsub dword[esp + 28], ebp\n\tmov esi, dword[esp]\n\tsbb dword[esp + 32], esi\n", Asm);
+        }
     }
 }
