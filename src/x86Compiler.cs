@@ -881,15 +881,24 @@ namespace Compilers
 			return CanCalc;
 		}
 		
+		/// <summary>
+		/// After the first pass, every node asks for what it lacks in the same pass, so a long
+		/// expression does not need a pass for each temporary.
+		/// </summary>
 		bool ChkMem2Mem_Rec(ExpressionNode Node)
 		{
-			if(!ChkMem2Mem_Func(Node)) return false;
+			bool Res = ChkMem2Mem_Func(Node);
+			if(!Res && ChkMem2Mem_Recheck_Index == 0) return false;
 			
 			foreach(var C in Node.EnumChildren)
 			{
-				if(!ChkMem2Mem_Rec(C)) return false;
+				if(!ChkMem2Mem_Rec(C))
+				{
+					if(ChkMem2Mem_Recheck_Index == 0) return false;
+					Res = false;
+				}
 			}
-			return true;
+			return Res;
 		}
 
 		bool ChkMem2Mem_Func(ExpressionNode Node)

@@ -432,5 +432,22 @@ namespace Compilers.Tests
                 "\tlong v = Dif((if w[F(1)] == 0 then (long)1 else (long)2), -g)\n\treturn (int)v\n");
             Assert.Contains("\tsub dword[esp + 28], ebp\n\tmov esi, dword[esp]\n\tsbb dword[esp + 32], esi\n", Asm);
         }
+
+        [Fact]
+        public void LongExpressionAsksForAllItsTemporariesInAFewPasses()
+        {
+            // each scope of the call asked for one temporary a pass, more than the 32 passes allowed
+            Run.Asm("type Num = long\ntype Real = double\n#define Sq(x) x * x\n#define Dif(x, y) x - y\n#define Lin(a, b, c) a * b + c\n" +
+                "struct P\n\tint a = 8\n\tint b = 4\n\tint c = 7\nstruct Arr\n\tP e0, e1, e2\nNum g0 = (-438187516814) * 6163125011\n" +
+                "int g1 = 15 + 28357\nNum g2 = (long)21 - 7620758063\n" +
+                "int F5(double a0, int a1, double a2, int a3, long a4, double a5, int* a6)\n\treturn 1\nint AsEntry()\n\tint v18 = 1\n" +
+                "\tint v19 = 81949\n\tNum v21 = 8905082627\n\tReal v22 = 4.75\n\tArr arr24 = new Arr\n\tP* p25 = &arr24.e0\n" +
+                "\tint* q26 = &v19\n" +
+                "\tv18 = F5(Dif((if 1 >= *q26 then 81409.25 else 1.0), (if (long)33 <> 4677302872 then -7.0 else v22)), Lin((if " +
+                "1 == *q26 then 1 else Lin(-1, 1 & p25[2].c, 1 - p25[1].b + Sq(v18))), (26 ^ (int)(v21)) ^ *q26, (int)(v21 - " +
+                "(long)17) * (if p25[0].c < 1 then v19 % 24068 else 1)), (double)(1 & p25[g1 & 1].a), 1, Dif(((long)1 ^ g0) ^ " +
+                "(g2 - (long)1), (long)1 + v21 - Dif(((long)31 + v21) | (g2 + (long)1), (long)1 & (g0 - (long)1))), 1.0, q26)\n" +
+                "\tint h = 7\n\treturn h\n");
+        }
     }
 }
