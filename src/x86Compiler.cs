@@ -920,9 +920,10 @@ namespace Compilers
 						int Size2 = LiN.Node.Type.Size;
 						// Values that are multiples of 4 bytes and wider than a general register
 						// are copied through an SSE register. For example, 16 bytes with 4-byte
-						// registers. Others need a general one, so linked values of both kinds
-						// need both.
-						var Type2 = Size2 % 4 == 0 && Size2 > Arch.RegSize ? TmpRegAllocType.SSE : TmpRegAllocType.General;
+						// registers. Others, and values split over several places, need a general
+						// one, so linked values of both kinds need both.
+						var Type2 = Size2 % 4 == 0 && Size2 > Arch.RegSize && !LiN.Node.IsMultiPos() &&
+							!((LiN.ArchData as x86LinkedNodeData).Position is x86MultiPosition) ? TmpRegAllocType.SSE : TmpRegAllocType.General;
 						LinkedAlloc = LinkedSize == -1 ? Type2 : LinkedAlloc | Type2;
 						LinkedSize = Size2;
 					}

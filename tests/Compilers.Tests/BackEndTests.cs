@@ -449,5 +449,16 @@ namespace Compilers.Tests
                 "(g2 - (long)1), (long)1 + v21 - Dif(((long)31 + v21) | (g2 + (long)1), (long)1 & (g0 - (long)1))), 1.0, q26)\n" +
                 "\tint h = 7\n\treturn h\n");
         }
+
+        [Fact]
+        public void LinkedValueSplitOverRegisterAndMemoryAsksForAGeneralTemporary()
+        {
+            // not an SSE one, which a value in several places cannot be moved through
+            string Asm = Run.Asm("#define Dif(x, y) x - y\nstruct P\n\tint a = 1\n\tint b = -2\nlong g0 = 18\n" +
+                "long F2(byte a0, long a1, long a2, long a3)\n\treturn 1\nint F4(int a0, int a1, long a2, P* a3, int a4)\n" +
+                "\tlong v17 = -739309804171\n\tv17 += F2(1, (if 1 >= 1 then v17 ^ a2 else (long)(a3[1].b) + g0), v17 - 1 - " +
+                "(if 1 >= (-(a3[g0 & 1].a)) then Dif(1, 1) else Dif(1, 1) - F2(1, 1, 1, 1)), 1)\n\treturn 4\nint AsEntry()\n\treturn 7\n");
+            Assert.DoesNotMatch(@"\tmov dword\[[^\n]*\], dword\[", Asm);
+        }
     }
 }
