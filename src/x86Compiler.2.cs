@@ -935,7 +935,6 @@ namespace Compilers
                 {
                     GetAddrOf(retpos,
                         GetNodePos(IchOp.Children[0]), true);
-                    fcdata.FuncCallPushed += Arch.RegSize;
                     continue;
                 }
 
@@ -1030,10 +1029,7 @@ namespace Compilers
                     if (!RefSelf)
                         PushData(Self);
                     else
-                    {
                         GetAddrOf(retpos, Self, true);
-                        fcdata.FuncCallPushed += Arch.RegSize;
-                    }
                 }
 
                 if (RetType is ValueType)
@@ -1042,7 +1038,6 @@ namespace Compilers
                         throw new Exception("ERROR");
 
                     GetAddrOf(retpos, ValueTypeRet, true);
-                    fcdata.FuncCallPushed += Arch.RegSize;
                 }
                 else
                     if (ValueTypeRet != null)
@@ -1081,10 +1076,15 @@ namespace Compilers
             }
         }
 
+        /// <summary>
+        /// A pushed address counts in the pushed bytes, as PushData counts, after the text that
+        /// reads the stack before the push.
+        /// </summary>
         void GetAddrOf(x86DataPosition Dst, x86DataPosition Pos,
             bool Push = false)
         {
             var MemPos = Pos as x86MemPosition;
+            var FCData = Container.FuncScope.ArchData as x86FuncContainerData;
 
             if (MemPos == null || !MemPos.Ref)
                 throw new Exception("ERROR");
@@ -1095,6 +1095,7 @@ namespace Compilers
                     String.IsNullOrEmpty(IndxPos.str_Offset))
                 {
                     Append("	push " + IndxPos.Ptr + "\n");
+                    FCData.FuncCallPushed += Arch.RegSize;
                     return;
                 }
 
@@ -1127,6 +1128,9 @@ namespace Compilers
                     Append("	mov " + strdst + ", " +
                         MemPos.Name + "\n");
             }
+
+            if (Push)
+                FCData.FuncCallPushed += Arch.RegSize;
         }
 
         void CalcLinkedNodes(ExpressionNode Node)
