@@ -193,9 +193,10 @@ namespace Compilers
 
             // The assembler is started but not waited for, so this method returns before
             // assembling ends.
-            ProcessStartInfo Inf = new ProcessStartInfo("fasm.exe", AsmPath);
+            ProcessStartInfo Inf = new ProcessStartInfo("fasm.exe");
+            Inf.ArgumentList.Add(AsmPath);
             Inf.UseShellExecute = false;
-            Process.Start(Inf);
+            Process.Start(Inf).Dispose();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -102,6 +103,27 @@ namespace Compilers.Tests
             Assert.DoesNotContain("Exception", Output);
             string Asm = File.ReadAllText(Path.Combine(Dir, ".as", "tmp\\untitled1.release.x86.s"));
             Assert.StartsWith("\tformat PE CONSOLE 4.0\r\n\tentry _Start\r\n", Asm);
+        }
+
+        [Fact]
+        public void PipeHandsTheAssemblerAPathWithASpaceWhole()
+        {
+            string Dir = Path.Combine(Run.Dir(), "a b");
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "prog.as"), "int Main()\n\treturn 6\n");
+
+            // The assembler writes to the output of the process, so the loop runs as a process of its own.
+            ProcessStartInfo Info = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            Info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Compilers.dll"));
+            Info.ArgumentList.Add("-pipe");
+            Info.Environment["PATH"] = Run.Stubs() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            using (Process Loop = Process.Start(Info))
+            {
+                Loop.StandardInput.Write("new\naddfile prog.as\ncompile\nexit\n");
+                Loop.StandardInput.Close();
+                string Asm = Path.Combine(Dir, ".as", "tmp\\untitled1.release.x86.s");
+                Assert.Contains("fasm stand-in: read " + Asm + " (", Loop.StandardOutput.ReadToEnd());
+            }
         }
     }
 }

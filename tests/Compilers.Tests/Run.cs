@@ -33,6 +33,16 @@ namespace Compilers.Tests
         }
 
         /// <summary>
+        /// The folder of the stand-ins.
+        /// </summary>
+        public static string Stubs()
+        {
+            string Stubs = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(Stubs, "stubs"))) Stubs = Path.GetDirectoryName(Stubs);
+            return Path.Combine(Stubs, "stubs");
+        }
+
+        /// <summary>
         /// Runs the project loop on the input in the folder, with the assembler stand-in on PATH;
         /// fails if the loop does not end.
         /// </summary>
@@ -40,9 +50,7 @@ namespace Compilers.Tests
         {
             string Old = Directory.GetCurrentDirectory(), Path_ = Environment.GetEnvironmentVariable("PATH");
             Directory.SetCurrentDirectory(Dir);
-            string Stubs = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(Stubs, "stubs"))) Stubs = Path.GetDirectoryName(Stubs);
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "stubs") + Path.PathSeparator + Path_);
+            Environment.SetEnvironmentVariable("PATH", Stubs() + Path.PathSeparator + Path_);
             try
             {
                 Task<string> Job = Task.Run(() => Run.Main(Input, "-pipe"));
