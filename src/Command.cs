@@ -538,7 +538,7 @@ namespace Compilers
         
         /// <summary>
         /// Yields the scopes that may run (RunScopes true) or that never run (false). After the
-        /// first part known to be false, Run is cleared and every later part is treated as false.
+        /// first part known to be true, Run is cleared and every later part is treated as false.
         /// </summary>
         public override IEnumerable<CodeScopeNode> GetRunScopes(bool RunScopes = true)
         {
@@ -554,12 +554,12 @@ namespace Compilers
                         Res = Cond.Condition.ConditionResult;
                 }
 
-                if(Res == ConditionRes.False && Run)
+                if(Res == ConditionRes.True && Run)
                     Run = false;
             
                 if((Res != ConditionRes.False) == RunScopes)
                     yield return Cond.Then;
-                if((Res != ConditionRes.True) == RunScopes && Cond.Else != null)
+                if((Res != ConditionRes.True && Run) == RunScopes && Cond.Else != null)
                     yield return Cond.Else;
             }
         }
@@ -729,12 +729,12 @@ namespace Compilers
 
         /// <summary>
         /// ChkFirst puts the test before the body, as in while; otherwise the body runs once before
-        /// the first test, as in do-while. A condition known to be false emits nothing, not even
-        /// the labels.
+        /// the first test, as in do-while. A condition known to be false before the body emits
+        /// nothing, not even the labels.
         /// </summary>
         public void GetAsmCodeWExp(Compiler Compiler, ExpressionNode Loop = null, bool ChkFirst = true)
         {
-            if(WillRun == ConditionRes.False)
+            if(ChkFirst && WillRun == ConditionRes.False)
                 return;
 
             int Then = State.NextLabelIndex;
@@ -785,12 +785,12 @@ namespace Compilers
         {
             if(RunScopes)
             {
-                if(WillRun != ConditionRes.False)
+                if(DoWhile || WillRun != ConditionRes.False)
                     yield return InnerScope;
             }
             else
             {
-                if(WillRun == ConditionRes.False)
+                if(!DoWhile && WillRun == ConditionRes.False)
                     yield return InnerScope;
             }
         }
@@ -944,7 +944,8 @@ namespace Compilers
         /// <summary>
         /// Splits the text at each $: the text before it is kept as a string and the next word is
         /// resolved as an identifier. For example, "mov $x, 1" gives ["mov ", node for x, ", 1"].
-        /// An identifier that is not found makes the result false, and parsing goes on.
+        /// An identifier that is not found, or that names a type, makes the result false, and
+        /// parsing goes on.
         /// </summary>
         public bool Process(CompilerState State, PString AsmCode)
         {
@@ -959,8 +960,9 @@ namespace Compilers
                 AsmCode = AsmCode.Substring(PresIndex + 1);
 
                 PString Word = AsmCode.Word();
+                PlugIn.Begin();
                 ExpressionNode Node = PlugIn.NewNode(new StrExpressionNode(Word));
-                if(!(Node is IdExpressionNode))
+                if(!(Node is IdExpressionNode) || (Node as IdExpressionNode).Id is Type)
                 {
                     State.Messages.Add(MessageId.AsmNotRId, Word);
                     Node = null;

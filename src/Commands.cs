@@ -505,8 +505,8 @@ namespace Compilers
 
 
 				// MarkInd is the index into this array, so the order fixes the operator choice
-				// below: 0 is to, 1 is downto, 2 is until. "eachin" is index 3 and reaches the
-				// exception branch.
+				// below: 0 is to, 1 is downto, 2 is until. "eachin", index 3, has no end value and is
+				// reported as such.
 				FindRes FRes = StringHelper.Find(Line.String, new string[]{"to", "downto", "until", "eachin"}, null, true, true);
 				int MarkInd = FRes.Index;
 
@@ -529,7 +529,7 @@ namespace Compilers
 
 
 				MultiPlugIn PlugIn = Comm.GetPlugIn();
-				if(MarkInd == -1)
+				if(MarkInd == -1 || MarkInd == 3)
 					{
 					State.Messages.Add(MessageId.ForToDownToUntil, Code);
 					Success = false;

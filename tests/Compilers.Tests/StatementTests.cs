@@ -60,6 +60,9 @@ namespace Compilers.Tests
         [InlineData("\tbreak\n\treturn 1", "Error 1058")]
         [InlineData("\tint x\n\treturn x", "Error 1048")]
         [InlineData("\tint x = 1", "Error 1033")]
+        [InlineData("\tint r = 0\n\tfor int i = 0 eachin 5\n\t\tr++\n\treturn r", "Error 1038")]
+        [InlineData("\tasm mov eax, $int\n\treturn 1", "Error 1032")]
+        [InlineData("\treturn 1\nstruct P\n\tint x\n\tint Get()\n\t\tasm mov eax, $x\n\t\treturn 0", "Error 1032")]
         public void MisplacedStatementsAreReported(string Lines, string Message)
         {
             Assert.Contains(Message, Run.Errors("int AsEntry()\n" + Lines + "\n"));
