@@ -76,12 +76,12 @@ namespace Compilers
 
 
 
-				// A type whose Size throws, such as the automatic type, raises
-				// NotSupportedException here instead of reporting a message.
-				if(Id is Type)
+				// The automatic type has no size, so its Size is not read and CannotGetSize is
+				// reported.
+				if(Id is Type && !((Id as Type).RealType is AutomaticType))
 					Size = (Id as Type).Size;
 
-				else if(Id is Variable)
+				else if(Id is Variable && !((Id as Variable).Type.RealType is AutomaticType))
 					Size = (Id as Variable).Type.Size;
 
 

@@ -109,6 +109,7 @@ namespace Compilers
 				{
 					PointerType PType = (IdExpr.Id as Type).CreatePointerType(null, null);
 					Ret = new IdExpressionNode(PType, Code);
+					return ExprRecognizerRes.Succeeded;
 				}
 				else
 				{

@@ -93,6 +93,12 @@ namespace Compilers
                 {
                     var Const = Name as ConstExpressionNode;
                     var ConstName = Const.String;
+                    // null converts to a C string, but names no library.
+                    if (ConstName == null)
+                    {
+                        State.Messages.Add(MessageId.CannotConvertConst, Name.Code, Name.Code.String, GNode.CStrType.Name.String);
+                        return false;
+                    }
                     var IS = new ImportScopeNode(this, ConstName, Inner);
                     if (!IS.ProcessScope())
                         return false;

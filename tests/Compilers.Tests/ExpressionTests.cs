@@ -70,10 +70,18 @@ namespace Compilers.Tests
         [InlineData("int x = 1\nx = true\nreturn x", "Error 1016")]
         [InlineData("return 1 = 2", "Error 1034")]
         [InlineData("return int", "Error 1030")]
+        [InlineData("return *int", "Error 1030")]
+        [InlineData("return sizeof(var)", "Error 1079")]
         [InlineData("int x = 1\nreturn x(2)", "Error 1028")]
         public void MismatchedTypesAreReported(string Lines, string Message)
         {
             Assert.Contains(Message, Run.Errors(Body(Lines)));
+        }
+
+        [Fact]
+        public void ImportNameMustBeAString()
+        {
+            Assert.Contains("Error 1047", Run.Errors("import null\n\tint F()\n" + Body("return F()")));
         }
 
         [Fact]
