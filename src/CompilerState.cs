@@ -57,10 +57,9 @@ namespace Compilers
         {
             get
             {
-                // Increment is atomic, but the field is read again afterwards, so two concurrent
-                // callers may receive the same number.
-                Interlocked.Increment(ref AutoLabelIndex);
-                return AutoLabelIndex;
+                // The incremented value is returned as is, so two concurrent callers never
+                // receive the same number.
+                return Interlocked.Increment(ref AutoLabelIndex);
             }
         }
 

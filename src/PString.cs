@@ -78,11 +78,9 @@ namespace Compilers
 			this.String = String;
 		}
 
-		/// <summary>
-		/// File is not stored by this overload.
-		/// </summary>
 		public PString(string File, int Line, int Char, int Len, string String)
 		{
+			this.File = File;
 			this.Line = Line;
 			this.Char = Char;
 			this.String = String;

@@ -104,7 +104,7 @@ namespace Compilers
 							return false;
 						}
 					}
-					else if (i == CmpWith.Length - 1 && i + Index + 1 < Self.Length)
+					if (i == CmpWith.Length - 1 && i + Index + 1 < Self.Length)
 					{
 						bool Char1 = Func(Self[i + Index + 1]);
 						bool Char2 = Func(CmpWith[CmpWith.Length - 1]);
