@@ -909,8 +909,7 @@ namespace Compilers
                         {
                             var pos2 = GetNodePos_Float(Ch[y], GetNodePosMode.StrOnly);
 
-                            if ((pos2 == null &&
-                                (!(Ch[x] is ConstExpressionNode))) || Ch[y].Type.Size < Arch.RegSize)
+                            if (pos2 == null || Ch[y].Type.Size < Arch.RegSize)
                                 addtrail = true;
                         }
 
@@ -2341,9 +2340,9 @@ namespace Compilers
                 if (!OpNode.Reverse &&
                     (Op == Operator.Subract ||
                     Op == Operator.Divide))
-                    FloatOp(strop, C1S, Ch[1].Type is FloatType, true);
+                    FloatOp(strop, C1S, Ch[0].Type is FloatType, true);
                 else
-                    FloatOp(strop, C1S, Ch[1].Type is FloatType, false);
+                    FloatOp(strop, C1S, Ch[0].Type is FloatType, false);
             }
             else
             {
