@@ -279,9 +279,9 @@ namespace Compilers
 
                     // Value-type members are stored inline, so their own table pointer, member
                     // values and padding are emitted in place.
-                    if (Var.Type is ValueType)
+                    if (Var.Type.RealType is ValueType)
                     {
-                        StructuredType Str = Var.Type as StructuredType;
+                        StructuredType Str = Var.Type.RealType as StructuredType;
                         Str.DeclareInitValues(Comp, Str);
                     }
                     else

@@ -15,14 +15,15 @@ namespace Compilers
         /// <summary>
         /// Follows only by-value struct members: a member whose type is this scope's type, directly
         /// or through nested struct members, is reported and stops the walk with false. Non-member
-        /// identifiers and non-structured types are accepted.
+        /// identifiers, class members (references) and non-structured types are accepted. A struct
+        /// already in Seen is not walked again, so a cycle that does not pass through this type ends.
         /// </summary>
-        public bool ChkCycleInStructs(Identifier Id)
+        public bool ChkCycleInStructs(Identifier Id, HashSet<StructuredType> Seen)
         {
             MemberVariable Mb = Id as MemberVariable;
             if (Mb == null)
                 return true;
-            StructuredType Str = Mb.Type as StructuredType;
+            ValueType Str = Mb.Type.RealType as ValueType;
             if (Str == null)
                 return true;
             if (Str == Type)
@@ -30,8 +31,10 @@ namespace Compilers
                 State.Messages.Add(MessageId.CycleInStructs, Id.Name);
                 return false;
             }
+            if (!Seen.Add(Str))
+                return true;
             foreach (Identifier _Id in Str.Members)
-                if (!ChkCycleInStructs(_Id))
+                if (!ChkCycleInStructs(_Id, Seen))
                     return false;
             return true;
         }
@@ -41,8 +44,9 @@ namespace Compilers
         /// </summary>
         public bool ChkCycleInStructs()
         {
+            HashSet<StructuredType> Seen = new HashSet<StructuredType>();
             foreach (Identifier Id in Type.Members)
-                if (!ChkCycleInStructs(Id))
+                if (!ChkCycleInStructs(Id, Seen))
                     return false;
             return true;
         }
@@ -92,8 +96,9 @@ namespace Compilers
         {
             Function Func = new ConstructorFunction(this, Name, null, null);
             Func = DeclareFunction(GlobalScope.VoidType, Name, Params, Inner, Mods, Func);
-            if (Func != null)
-                State.Arch.OnNewIdentifier(Func);
+            if (Func == null)
+                return null;
+            State.Arch.OnNewIdentifier(Func);
             PString Str_Mem = null; ConstructorFunction BaseConstructor = null;
             PString FuncParams = null;
             // A first body line starting with ':' holds the base initializer, e.g. ": base(x, y)";
