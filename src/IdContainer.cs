@@ -465,9 +465,9 @@ namespace Compilers
 				return Id;
 			}
 
-			// StartsWith matches any name beginning with these three letters, so such a name is
-			// handled as a ref type and never looked up as written.
-			if (Code.String.StartsWith("ref"))
+			// Only "ref" as a word of its own starts a ref type, so a name such as "refs" is looked
+			// up as written.
+			if (StringHelper.StartsWith(Code.String, "ref", true, null))
 			{
 				PString Name = Code.TrimmedSubstring(3);
 				Type Type = GetId<Type>(Name, Mode, FuncRet, EnableMessages);
