@@ -185,7 +185,7 @@ namespace Compilers
         public override TypeConversion CanConvert(Type To)
         {
             // Every integer type widens automatically to a floating-point type.
-            if (To is FloatType)
+            if (To.RealType is FloatType)
                 return TypeConversion.Automatic;
             else
                 return base.CanConvert(To);
@@ -303,7 +303,7 @@ namespace Compilers
         {
             // A signed target at least as large is Automatic. Every other target follows the
             // integer and number rules.
-            SignedType s = To as SignedType;
+            SignedType s = To.RealType as SignedType;
             if (s != null && s.Size >= Size)
                 return TypeConversion.Automatic;
             else

@@ -330,9 +330,8 @@ namespace Compilers
 
 		public override TypeConversion CanConvert(Type To)
 			{
-			// Unlike IsEqual, this tests To directly without RealType, so an alias of a pointer
-			// type falls through to the base equality check.
-			PointerType PtrTo = To as PointerType;
+			// As in IsEqual, an alias of a pointer type converts as the pointer type it names.
+			PointerType PtrTo = To.RealType as PointerType;
 
 
 			if(PtrTo != null)
