@@ -97,6 +97,11 @@ namespace Compilers
                 State.Messages.Add(MessageId.NotValidName, e);
                 Succeeded = false;
             }
+            else if(Values.Exists(V => V.Name == Name.String))
+            {
+                State.Messages.Add(MessageId.IdAlreadyDefined, Name);
+                Succeeded = false;
+            }
 
             ConstExpressionNode Val = null;
             if(SplitPos < e.StrLen)
