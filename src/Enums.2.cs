@@ -88,9 +88,9 @@ namespace Compilers
 	[Flags]
 	public enum LetterCase
 	{
-		Lower = 0,
-		Upper = 1,
-		Both = 1,
+		Lower = 1,
+		Upper = 2,
+		Both = 3,
 	}
 
 	public enum MessageSeverity
