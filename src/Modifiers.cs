@@ -186,9 +186,10 @@ namespace Compilers
 			{
 				LastLine = Line.Copy();
 
-				// Mdfr is the leading word with any bracket group after it; Mdfr2 is the plain
-				// word.
+				// Mdfr is the leading word with any bracket group after it, kept whole in FLine for
+				// messages; Mdfr2 is the plain word.
 				PString Mdfr = Line.Word(-1, true, true, false, null, true);
+				PString FLine = Mdfr.Copy();
 				PString Mdfr2 = Mdfr.Word(-1, false, false, false, null, true);
 
 				int i = 0;
@@ -246,7 +247,7 @@ namespace Compilers
 							return null;
 						}
 
-						Out.Add(new Modifier(Attr.Type, Mdfr2, Mdfr, Params));
+						Out.Add(new Modifier(Attr.Type, Mdfr2, FLine, Params));
 						Break = true;
 						break;
 					}
