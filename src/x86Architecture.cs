@@ -336,9 +336,9 @@ namespace Compilers
 
         public static bool IsVolatileReg(int Id, CallConv Conv)
         {
-            // Register ids follow RegStr order: 0..3 are ax/cx/dx/bx and 7..10 are r8..r11. AsCall
-            // additionally treats id 3 as volatile.
-            if (Conv == CallConv.CDecl)
+            // Register ids follow RegStr order: 0..3 are ax/cx/dx/bx and 7..10 are r8..r11. StdCall
+            // keeps the same registers as CDecl; AsCall additionally treats id 3 as volatile.
+            if (Conv == CallConv.CDecl || Conv == CallConv.StdCall)
             {
                 if (Id == 0) return true;
                 if (Id == 1) return true;

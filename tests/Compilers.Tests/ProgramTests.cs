@@ -169,6 +169,15 @@ namespace Compilers.Tests
         }
 
         [Fact]
+        public void StdCallFunctionSavesTheRegistersCDeclSaves()
+        {
+            string Asm = Run.Asm("stdcall int F(int a, int b, int c, int d)\n\tint e = a * b\n\tint f = c * d\n\tint g = a + d\n" +
+                "\tint h = b + c\n\treturn e + f * g - h\nint AsEntry()\n\treturn F(1, 2, 3, 4)\n");
+            Assert.Contains("_F:\n\tpush ebx\n\tpush esi\n\tpush edi\n\tpush ebp\n", Asm);
+            Assert.Contains("\tpop ebx\n\tret 16\n", Asm);
+        }
+
+        [Fact]
         public void X64ProjectWritesRegistersOf64BitCode()
         {
             string Asm = X64("int Main()\n\tint a = 1, b = 2, c = 3, d = 4\n\treturn a * b + c * d\n");
