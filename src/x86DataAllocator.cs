@@ -247,7 +247,7 @@ namespace Compilers
             var n = Size / PartSize;
             var res = new x86DataPosition[n];
             for (int i = 0; i < n; i++)
-                res[i] = Alloc(Arch.RegSize, Align, DataCalcPos, CantBe);
+                res[i] = Alloc(PartSize, Align, DataCalcPos, CantBe);
             return new x86MultiPosition(Arch, Size, res);
         }
 
