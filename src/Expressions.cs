@@ -81,7 +81,7 @@ namespace Compilers
 				if(Id is Type && !((Id as Type).RealType is AutomaticType))
 					Size = (Id as Type).Size;
 
-				else if(Id is Variable && !((Id as Variable).Type.RealType is AutomaticType))
+				else if(Id is Variable)
 					Size = (Id as Variable).Type.Size;
 
 
