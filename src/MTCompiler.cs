@@ -81,12 +81,12 @@ namespace Compilers
 		/// <returns>True if the execution succeeded, false otherwise.</returns>
 		public bool Run()
 		{
-			bool Color = true;
-			// With Color set to true, CoreCount is always 1, and the core count warning is always
+			bool SingleThread = true;
+			// With SingleThread set to true, CoreCount is always 1, and the core count warning is always
 			// added.
-			int CoreCount = Color ? 1 : Environment.ProcessorCount;
+			int CoreCount = SingleThread ? 1 : Environment.ProcessorCount;
 			
-			if (CoreCount != Environment.ProcessorCount || Color)
+			if (CoreCount != Environment.ProcessorCount || SingleThread)
 			{
 				State.Messages.Add(MessageId.CoreCountWarning);
 			}
