@@ -297,7 +297,7 @@ namespace Compilers
                     {
                         if (Asm)
                         {
-                            Assemble(State, AsmCode.ToString());
+                            Assemble(State, AsmCode);
                         }
                     }
                 }
