@@ -23,8 +23,7 @@ namespace Compilers
 
         public CompilerState(Architecture Arch)
         {
-            List<Message> Msgs = new List<Message>();
-            Messages = new MessageCollector(Msgs, new object());
+            Messages = new MessageCollector(new List<Message>(), new object());
             this.Arch = Arch;
             OpRecognizer = new AsOpRecognizers();
             CommRecognizer = new AsCommRecognizers();
