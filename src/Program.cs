@@ -60,7 +60,7 @@ namespace Compilers
         {
             List<Project> Projects = new List<Project>();
             Project CurrProj = null;
-            int j = 0;
+            int UntitledCount = 0;
             PString String;
             
             bool Exit = false;
@@ -89,8 +89,7 @@ namespace Compilers
                         }
 
                         var proj = new Project();
-                        string j1 = (++j).ToString();
-                        proj.FileName = Path.GetFullPath("tmp\\untitled" + j1 + ".asproj");
+                        proj.FileName = Path.GetFullPath("tmp\\untitled" + (++UntitledCount) + ".asproj");
                         CurrProj = proj;
                         Projects.Add(proj);
                     }
