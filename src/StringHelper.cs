@@ -341,25 +341,25 @@ namespace Compilers
 			for (int i = 0; i < String.Length; i++)
 			{
 				char c = String[i];
-				int Base = -1;
+				int Digit = -1;
 				if (c >= '0' && c <= '9')
 				{
-					Base = c - '0';
+					Digit = c - '0';
 				}
 				else if (c >= 'a' && c <= 'z' && Case.HasFlag(LetterCase.Lower))
 				{
-					Base = c - 'a' + 10;
+					Digit = c - 'a' + 10;
 				}
 				else if (c >= 'A' && c <= 'Z' && Case.HasFlag(LetterCase.Upper))
 				{
-					Base = c - 'A' + 10;
+					Digit = c - 'A' + 10;
 				}
-				if (Base == -1)
+				if (Digit == -1)
 				{
 					return false;
 				}
 
-				Ret = Ret * Radix + Base;
+				Ret = Ret * Radix + Digit;
 			}
 			return true;
 		}
