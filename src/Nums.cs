@@ -50,7 +50,7 @@ namespace Compilers
         public override bool CanOpApplied(Operator Op, Type SrcType)
         {
             // Resolve typedefs so the NumberType checks below see the underlying type.
-            if (SrcType != null && SrcType != null)
+            if (SrcType != null)
                 SrcType = SrcType.RealType;
 
             // Abs is left out here, so among the number types only SignedType and FloatType, which
