@@ -409,15 +409,9 @@ namespace Compilers
 
 		public NumberType GetType(System.Type Type, int Size)
 		{
-			foreach (NumberType Base in GlobalScope.NumTypes)
+			foreach (NumberType Num in GlobalScope.NumTypes)
 			{
-				NumberType Num = Base as NumberType;
-				if (Num == null)
-				{
-					continue;
-				}
-
-				if ((Num.Size == Size) && Type.IsInstanceOfType(Base))
+				if ((Num.Size == Size) && Type.IsInstanceOfType(Num))
 				{
 					return Num;
 				}
