@@ -108,10 +108,9 @@ namespace Compilers
 			ModifierList Mods = null, Function Func = null)
 		{
 			Type Return;
-			bool Id = true;
 			// The return type is looked up with FuncRet set, which lets a named return value such
 			// as "int x" resolve to a NamedFuncRetType.
-			Return = GetId<Type>(TypeName, GetIdMode.Everywhere, Id, true);
+			Return = GetId<Type>(TypeName, GetIdMode.Everywhere, true, true);
 			if (Return == null)
 			{
 				return null;
