@@ -11,8 +11,6 @@ namespace Compilers
 		/// </summary>
 		public T GetIdRec<T>(string Name) where T : Identifier
 		{
-			IdentifierList l = new IdentifierList();
-			l.AddRange(this);
 			foreach (Identifier Id in this)
 			{
 				if ((Name == null || (Id.Name.String == Name)) && (Id is T))
