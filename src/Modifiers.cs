@@ -192,7 +192,6 @@ namespace Compilers
 				PString FLine = Mdfr.Copy();
 				PString Mdfr2 = Mdfr.Word(-1, false, false, false, null, true);
 
-				int i = 0;
 				bool Break = false;
 				foreach (ModifierAttributes Attr in ModifiersLst)
 				{
@@ -251,7 +250,6 @@ namespace Compilers
 						Break = true;
 						break;
 					}
-					i++;
 				}
 				if (!Break)
 				{
