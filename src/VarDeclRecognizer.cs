@@ -34,9 +34,6 @@ namespace Compilers
 					return ExprRecognizerRes.UnknownOp;
 				}
 				
-				CompilerState State = PlugIn.State;
-				IdContainer Container = PlugIn.Container;
-				
 				PString Type = Code.TrimmedSubstring(0, Position.Position);
 				
 				Ret = PlugIn.DeclareVariable(Code, Type, Id);
