@@ -286,9 +286,7 @@ namespace Compilers
                     }
                     else
                     {
-                        ExpressionNode Node = Var.InitValue;
-
-                        ConstExpressionNode Const = Node as ConstExpressionNode;
+                        ConstExpressionNode Const = Var.InitValue as ConstExpressionNode;
 
                         // A missing or non-constant initial value leaves the slot declared without
                         // data.
