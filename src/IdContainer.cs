@@ -108,10 +108,9 @@ namespace Compilers
 			ModifierList Mods = null, Function Func = null)
 		{
 			Type Return;
-			bool Id = true;
 			// The return type is looked up with FuncRet set, which lets a named return value such
 			// as "int x" resolve to a NamedFuncRetType.
-			Return = GetId<Type>(TypeName, GetIdMode.Everywhere, Id, true);
+			Return = GetId<Type>(TypeName, GetIdMode.Everywhere, true, true);
 			if (Return == null)
 			{
 				return null;
@@ -409,15 +408,9 @@ namespace Compilers
 
 		public NumberType GetType(System.Type Type, int Size)
 		{
-			foreach (NumberType Base in GlobalScope.NumTypes)
+			foreach (NumberType Num in GlobalScope.NumTypes)
 			{
-				NumberType Num = Base as NumberType;
-				if (Num == null)
-				{
-					continue;
-				}
-
-				if ((Num.Size == Size) && Type.IsInstanceOfType(Base))
+				if ((Num.Size == Size) && Type.IsInstanceOfType(Num))
 				{
 					return Num;
 				}
