@@ -55,7 +55,7 @@ namespace Compilers
                         {
                             // The folded constant replaces the caller's node through the ref
                             // parameter; a null from Root.NewNode fails the expression.
-                            Node = (ExpressionNode)Root.NewNode(N);
+                            Node = Root.NewNode(N);
 
                             if (Node == null)
                                 return PlugInRes.Failed;
@@ -85,7 +85,7 @@ namespace Compilers
 
                         if (N != Node)
                         {
-                            Node = (ExpressionNode)Root.NewNode(N);
+                            Node = Root.NewNode(N);
 
                             if (Node == null)
                                 return PlugInRes.Failed;

@@ -237,9 +237,9 @@ namespace Compilers
 
 
         IdExpressionNode IdN=new IdExpressionNode(V,Code);
-        (IdN as IdExpressionNode).MustBeAssigned=true;
+        IdN.MustBeAssigned=true;
 
-        	return (ExpressionNode)Root.NewNode(IdN);
+        	return Root.NewNode(IdN);
         }
         
         // A name the container refuses is neither recorded nor returned.
