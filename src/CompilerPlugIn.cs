@@ -108,22 +108,22 @@ namespace Compilers
                             else if ((LN[i] is OpExpressionNode))
 
                             {
-                                OpExpressionNode ako = LN[i] as OpExpressionNode;
+                                OpExpressionNode ChOp = LN[i] as OpExpressionNode;
 
                                 // A declared variable inside a tuple operand still needs a value
                                 // unless that tuple is the assignment target.
-                                if (ako.Operator == Operator.CreateTuple)
+                                if (ChOp.Operator == Operator.CreateTuple)
 
                                 {
-                                    foreach (ExpressionNode xyz in ako.Children)
+                                    foreach (ExpressionNode TupleCh in ChOp.Children)
 
                                     {
-                                        if ((xyz is IdExpressionNode) && ((xyz as IdExpressionNode).MustBeAssigned))
+                                        if ((TupleCh is IdExpressionNode) && ((TupleCh as IdExpressionNode).MustBeAssigned))
                                         {
 
 
 
-                                            State.Messages.Add(MessageId.MustHaveInitVal, xyz.Code); 
+                                            State.Messages.Add(MessageId.MustHaveInitVal, TupleCh.Code); 
                                             
                                             return false; 
 
