@@ -320,14 +320,14 @@ namespace Compilers
         /// Checks one branch on a copy of the data so assignments made in one branch do not leak
         /// into the others; the copy is kept for the later intersection.
         /// </summary>
-        static bool ChkCodeRec(CodeScopeNode Scope, CodeChkData Data, List<CodeChkData> Datas, ref bool Failed)
+        static bool ChkCodeRec(CodeScopeNode Scope, CodeChkData Data, List<CodeChkData> Datas, ref bool Succeeded)
         {
-            bool Succeeded = true;
+            bool JumpsAway = true;
             CodeChkData NewData = Data.Copy();
-            if(!Scope.ChkCodeRec(NewData, ref Failed))
-                Succeeded = false;
+            if(!Scope.ChkCodeRec(NewData, ref Succeeded))
+                JumpsAway = false;
             Datas.Add(NewData);
-            return Succeeded;
+            return JumpsAway;
         }
 
         /// <summary>
