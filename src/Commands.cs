@@ -390,8 +390,7 @@ namespace Compilers
 			{
 			if(Word.String == "repeat")
 				{
-				// The variable is named WhileComm, but repeat builds a LoopCommand.
-				LoopCommand WhileComm = Scope.CreateLoopCommand();
+				LoopCommand LoopComm = Scope.CreateLoopCommand();
 
 
 				// null is passed for Line, so everything after "repeat" is not handed to
@@ -401,12 +400,12 @@ namespace Compilers
 					return CommRecognizerRes.Failed;
 
 
-				WhileComm.InnerScope = WhileComm.CreateCodeScopeNode(Inner);
-				if(!WhileComm.InnerScope.ProcessCode())
+				LoopComm.InnerScope = LoopComm.CreateCodeScopeNode(Inner);
+				if(!LoopComm.InnerScope.ProcessCode())
 					return CommRecognizerRes.Failed;
 
 
-				if(!Scope.AddCommand(Code, WhileComm, true))
+				if(!Scope.AddCommand(Code, LoopComm, true))
 					return CommRecognizerRes.Failed;
 
 
