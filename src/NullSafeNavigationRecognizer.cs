@@ -108,8 +108,8 @@ namespace Compilers
 				ExpressionNode Link1 = PlugIn.NewNode(new LinkingNode(Ptr, Code));
 				if (Link1 == null) return ExprRecognizerRes.Failed;
 				List<ExpressionNode> ExprList = new List<ExpressionNode>() {Link1, Const};
-				ExpressionNode Eq = PlugIn.NewNode(new OpExpressionNode(Operator.Nonequal, ExprList, Code));
-				if (Eq == null) return ExprRecognizerRes.Failed;
+				ExpressionNode Neq = PlugIn.NewNode(new OpExpressionNode(Operator.Nonequal, ExprList, Code));
+				if (Neq == null) return ExprRecognizerRes.Failed;
 
 				ExpressionNode Link2 = PlugIn.NewNode(new LinkingNode(Ptr, Code));
 				if (Link2 == null) return ExprRecognizerRes.Failed;
@@ -140,9 +140,9 @@ namespace Compilers
 					State.Messages.Add(MessageId.Static, RightStr);
 					return ExprRecognizerRes.Failed;
 				}
-				ExpressionNode Link3 = PlugIn.NewNode(new IdExpressionNode(Id, Code));
-				if (Link3 == null) return ExprRecognizerRes.Failed;
-				ExprList = new List<ExpressionNode>() {Link2, Link3};
+				ExpressionNode Right = PlugIn.NewNode(new IdExpressionNode(Id, Code));
+				if (Right == null) return ExprRecognizerRes.Failed;
+				ExprList = new List<ExpressionNode>() {Link2, Right};
 				ExpressionNode Membr = PlugIn.NewNode(new OpExpressionNode(Operator.Member, ExprList, Code));
 				if (Membr == null) return ExprRecognizerRes.Failed;
 				
@@ -150,7 +150,7 @@ namespace Compilers
 				// type.
 				ExpressionNode Const2 = PlugIn.NewNode(new ConstExpressionNode(Global.AutoType, 0ul, Code));
 				if (Const2 == null) return ExprRecognizerRes.Failed;
-				ExprList = new List<ExpressionNode>() {Eq, Membr, Const2};
+				ExprList = new List<ExpressionNode>() {Neq, Membr, Const2};
 				Ret = new OpExpressionNode(Operator.Condition, ExprList, Code);
 				Ret.LinkedNodes = new List<LinkedExprNode>() {Ptr};
 				
