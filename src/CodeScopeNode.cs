@@ -123,15 +123,15 @@ namespace Compilers
 		public override bool FinishCodeChk()
 		{
 			bool Ret = base.FinishCodeChk();
-			bool State = false;
+			bool Unreachable = false;
 			foreach (Command Command in Commands)
 			{
-				if (State != Command.Unreachable)
+				if (Unreachable != Command.Unreachable)
 				{
 					if (Command.ChkUnreachable)
 					{
-						State = Command.Unreachable;
-						if (State)
+						Unreachable = Command.Unreachable;
+						if (Unreachable)
 						{
 							this.State.Messages.Add(MessageId.UnreacheableCode, Command.Code);
 						}
