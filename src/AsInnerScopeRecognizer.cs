@@ -32,8 +32,7 @@ namespace Compilers
             var NextLine = NLine(Scope, From);
             if (NextLine == -1)
                 return -1;
-            var tmp = Source[NextLine];
-            return State.GetIndent(tmp.String);
+            return State.GetIndent(Source[NextLine].String);
         }
 
         /// <summary>

@@ -75,10 +75,9 @@ namespace Compilers
             else if (RetVar.Type is NamedFuncRetType)
             {
                 var named = RetVar.Type as NamedFuncRetType;
-                Type type = named.Child;
                 // A named return value gets its own local, copied into the real return slot by
                 // CopyRetVal at the end of ProcessCode.
-                TmpRetVal = new LocalVariable(this, named.Name, type);
+                TmpRetVal = new LocalVariable(this, named.Name, named.Child);
                 State.Arch.OnNewIdentifier(TmpRetVal);
             }
         }

@@ -33,10 +33,9 @@ namespace Compilers
         public virtual void GetTypeDeclarations(TypeDeclList List, int Depth = 0)
         {
             List.AddRange(TypeDeclarations);
-            int d = Depth + 1;
             foreach (var Decl in TypeDeclarations.DeclaredScopes())
             {
-                Decl.GetTypeDeclarations(List, d);
+                Decl.GetTypeDeclarations(List, Depth + 1);
             }
         }
 
@@ -196,8 +195,7 @@ namespace Compilers
             else
             {
                 //Not function
-                var GetMode = GetIdMode.Function;
-                if (!DeclareVariables(Line, Mods, VarConvMode.Nothing, GetMode))
+                if (!DeclareVariables(Line, Mods, VarConvMode.Nothing, GetIdMode.Function))
                     return false;
             }
 
