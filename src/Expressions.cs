@@ -193,11 +193,11 @@ namespace Compilers
 			List<ExpressionNode> Children = new List<ExpressionNode>();
 			for(int i = 0; i < ReqParCount; i++)
 				{
-				ExpressionNode Node2 = Expressions.Recognize(Params[i + 1], PlugIn, true);
-				if(Node2 == null)
+				ExpressionNode Arg = Expressions.Recognize(Params[i + 1], PlugIn, true);
+				if(Arg == null)
 					return ExprRecognizerRes.Failed;
 				
-				Children.Add(Node2);
+				Children.Add(Arg);
 				}
 
 
