@@ -11,13 +11,11 @@ namespace Compilers
         public static int NLine(ScopeNode Scope, int From)
         {
             var Source = Scope.Source;
-            var State = Scope.State;
             for (int j = From; j < Source.Length; ++j)
             {
                 var sn = Source[j];
                 if (sn != null)
                 {
-                    State.GetIndent(sn.String);
                     if (sn.Trim().StrLen > 0)
                         return j;
                 }
