@@ -11,13 +11,11 @@ namespace Compilers
         public static int NLine(ScopeNode Scope, int From)
         {
             var Source = Scope.Source;
-            var State = Scope.State;
             for (int j = From; j < Source.Length; ++j)
             {
                 var sn = Source[j];
                 if (sn != null)
                 {
-                    State.GetIndent(sn.String);
                     if (sn.Trim().StrLen > 0)
                         return j;
                 }
@@ -32,8 +30,7 @@ namespace Compilers
             var NextLine = NLine(Scope, From);
             if (NextLine == -1)
                 return -1;
-            var tmp = Source[NextLine];
-            return State.GetIndent(tmp.String);
+            return State.GetIndent(Source[NextLine].String);
         }
 
         /// <summary>
