@@ -210,19 +210,19 @@ namespace Compilers
 
                 List<Identifier> Defs = new List<Identifier>
                 {
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "ULongToFloat", "float", "ulong"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "FloatToULong", "ulong", "float"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "DoubleToULong", "ulong", "double"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "LongMul", "long", "long", "long"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "LongDiv", "long", "long", "long"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "ULongDiv", "ulong", "ulong", "ulong"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "LongMod", "long", "long", "long"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "ULongMod", "ulong", "ulong", "ulong"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "LongShiftLeft", "long", "long", "long"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "LongShiftRight", "long", "long", "long"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "ULongShiftRight", "ulong", "ulong", "ulong"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "Math_ArcSine", "double", "double"),
-                    (Identifier)CreateFunc(Extern, CallConv.AsCall, "Math_ArcCosine", "double", "double"),
+                    CreateFunc(Extern, CallConv.AsCall, "ULongToFloat", "float", "ulong"),
+                    CreateFunc(Extern, CallConv.AsCall, "FloatToULong", "ulong", "float"),
+                    CreateFunc(Extern, CallConv.AsCall, "DoubleToULong", "ulong", "double"),
+                    CreateFunc(Extern, CallConv.AsCall, "LongMul", "long", "long", "long"),
+                    CreateFunc(Extern, CallConv.AsCall, "LongDiv", "long", "long", "long"),
+                    CreateFunc(Extern, CallConv.AsCall, "ULongDiv", "ulong", "ulong", "ulong"),
+                    CreateFunc(Extern, CallConv.AsCall, "LongMod", "long", "long", "long"),
+                    CreateFunc(Extern, CallConv.AsCall, "ULongMod", "ulong", "ulong", "ulong"),
+                    CreateFunc(Extern, CallConv.AsCall, "LongShiftLeft", "long", "long", "long"),
+                    CreateFunc(Extern, CallConv.AsCall, "LongShiftRight", "long", "long", "long"),
+                    CreateFunc(Extern, CallConv.AsCall, "ULongShiftRight", "ulong", "ulong", "ulong"),
+                    CreateFunc(Extern, CallConv.AsCall, "Math_ArcSine", "double", "double"),
+                    CreateFunc(Extern, CallConv.AsCall, "Math_ArcCosine", "double", "double"),
                 };
                 // CreateFunc returns null when the name can't be declared there, so Defs may
                 // contain null entries.
