@@ -581,7 +581,6 @@ namespace Compilers
             var size = Node.Type.Size;
 
             var OpNode = Node as OpExpressionNode;
-            var fscope = Container.FuncScope;
             var data = (Node.ArchData as x86NodeData);
 
             if (Node is LinkingNode)
@@ -597,7 +596,6 @@ namespace Compilers
             {
                 var Op = OpNode.Operator;
                 var Ch = OpNode.Children;
-                var ntype = OpNode.Type;
 
                 if (Op == Operator.Call)
                 {
@@ -1208,11 +1206,7 @@ namespace Compilers
         void GetCastExprCode_NonFloat(CastExpressionNode CastNode)
         {
             var Ch = CastNode.Child;
-            var fscope = Container.FuncScope;
             var data = CastNode.ArchData as x86NodeData;
-
-            var SrcSize = Ch.Type.Size;
-            var DstSize = CastNode.Type.Size;
 
             var dst = CastNode.GetPosition();
 
@@ -1781,8 +1775,6 @@ namespace Compilers
                     //If data parts have the same size or 
                     //    one of the datas has memory pos type
                     //    -> we don't need the temp register
-                    var str = "	mov ";
-
                     var uco = srcpart as x86ConstPosition;
                     if (uco != null && uco.Unsigned == 0 &&
                         !(dstpart is x86MemPosition))
@@ -1934,7 +1926,6 @@ namespace Compilers
             var data = CastNode.ArchData as x86NodeData;
             var Src = CastNode.Child;
             var SrcMem = GetNodePos(Src);
-            var fscope = Container.FuncScope;
 
             var outreq = data.Output;
             var dst = outreq == null ? null :
@@ -2082,7 +2073,6 @@ namespace Compilers
         {
             var bres = Node.Type as BoolType;
 
-            var fscope = Container.FuncScope;
             var data = Node.ArchData as x86NodeData;
 
             var thenmove = new x86MoveCondBranch(

@@ -114,7 +114,6 @@ namespace Compilers
 		/// </summary>
 		public static bool IsMem(this ExpressionNode Node,x86Architecture Arch)
 		{
-			var ND = Node.ArchData as x86NodeData;
 			if(Node is IdExpressionNode)
 			{
 				var N = Node as IdExpressionNode;
