@@ -1212,7 +1212,7 @@ namespace Compilers
 
             if (Ch.Type is FloatType)
             {
-                var lddst = GetNodePos_Float(Ch,
+                GetNodePos_Float(Ch,
                     GetNodePosMode.Default, true);
 
                 if (dst != null)
@@ -2005,7 +2005,7 @@ namespace Compilers
 
                             if (tploccur.Type is FloatType)
                             {
-                                var ldres = GetNodePos_Float(tploccur,
+                                GetNodePos_Float(tploccur,
                                     GetNodePosMode.Default, true);
                                 FltStore(srcpart, data.Scope,
                                     vr.Type is NonFltNumType);
@@ -2210,7 +2210,7 @@ namespace Compilers
                             }
                             else
                             {
-                                var ldres = GetNodePos_Float(
+                                GetNodePos_Float(
                                     Ch[1], GetNodePosMode.Default, true);
 
                                 FltStore(idpos, data.Scope, false);
@@ -2218,7 +2218,7 @@ namespace Compilers
                         }
                         else
                         {
-                            var ldres = GetNodePos_Float(
+                            GetNodePos_Float(
                                 Ch[1], GetNodePosMode.Default, true);
                         }
                     }
