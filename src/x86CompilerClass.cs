@@ -1308,10 +1308,9 @@ namespace Compilers
 
                     if (BinOp.Children.Count > 0)
                     {
-                        var dst = Dst;
                         var refself = true;
 
-                        GetCallExprCode(BinOp, null, dst, refself);
+                        GetCallExprCode(BinOp, null, Dst, refself);
                     }
 
                     return true;

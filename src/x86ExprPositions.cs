@@ -1069,8 +1069,7 @@ namespace Compilers
 				return true;
 			}
 			
-			var ND2 = Node.ArchData as x86NodeData;
-			var Sc = ND2.Scope;
+			var Sc = ND.Scope;
 			// Only one missing temporary is requested per call. Returning false makes the caller
 			// reserve it and run the whole calculation again.
 			if(AllocType.HasFlag(TmpRegAllocType.Mem) && Sc.TmpMem == null)
@@ -1123,8 +1122,7 @@ namespace Compilers
 		
 		public virtual x86RegList GetRegs()
 		{
-			x86RegList LN = new x86RegList(0);
-			return LN;
+			return new x86RegList(0);
 		}
 		
 		public abstract bool IsEqual(x86DataPosition Pos,bool Size = true);
@@ -1207,8 +1205,7 @@ namespace Compilers
 		
 		public override bool IsEqual(x86DataPosition Pos,bool Size = true)
 		{
-			var Pos2 = Position;
-			return Pos2.IsEqual(Pos,Size);
+			return Position.IsEqual(Pos,Size);
 		}
 		
 		public override string ToString()
