@@ -2029,20 +2029,20 @@ namespace Compilers
             {
                 var fOpNode = Ch[0] as OpExpressionNode;
 
-                // Passes whether the condition is a relational or equality operator, as the Signed
-                // argument, to the branch builder for both arms.
-                var Signed = Operators.IsRelEqualityOp(fOpNode.Operator);
+                // Passes whether the condition is a relational or equality operator, as the
+                // EnableMoveBranch argument, to the branch builder for both arms.
+                var EnableMoveBranch = Operators.IsRelEqualityOp(fOpNode.Operator);
 
-                var lbl1 = Arch.GetNodeCondBrach(this, Container.GlobalScope,
-                    Ch[1], true, false, Signed);
+                var ThenBranch = Arch.GetNodeCondBrach(this, Container.GlobalScope,
+                    Ch[1], true, false, EnableMoveBranch);
 
-                var lbl2 = Arch.GetNodeCondBrach(this, Container.GlobalScope,
-                    Ch[2], false, false, Signed);
+                var ElseBranch = Arch.GetNodeCondBrach(this, Container.GlobalScope,
+                    Ch[2], false, false, EnableMoveBranch);
 
                 GetConditionCode(
                     Ch[0],
-                    lbl1,
-                    lbl2);
+                    ThenBranch,
+                    ElseBranch);
                 return;
             }
             else
