@@ -372,10 +372,10 @@ namespace Compilers
             {
                 // A non-boolean operand is compared against a constant made from the node's own
                 // type with value true, so any value becomes a boolean test.
-                var NotEqualNode = new ConstExpressionNode(
+                var TrueNode = new ConstExpressionNode(
                     Node.Type, true, null);
 
-                var Ch1 = new List<ExpressionNode> { Node, NotEqualNode };
+                var Ch1 = new List<ExpressionNode> { Node, TrueNode };
 
                 OpNode = new OpExpressionNode(Operator.Equal, Ch1, null);
             }
