@@ -468,12 +468,12 @@ namespace Compilers
                             // For a value split into parts, only the most significant part is
                             // compared signed when the type is signed; the lower parts are always
                             // compared unsigned.
-                            var CanRevEqu = y == 0 &&
+                            var PartSigned = y == 0 &&
                                     OperandsType is SignedType;
                             var truejump = x86Architecture.OpInstruction(Operator.Greater,
-                                       CanRevEqu);
+                                       PartSigned);
                             var falsejump = x86Architecture.OpInstruction(Operator.Less,
-                                CanRevEqu);
+                                PartSigned);
 
                             // A strict difference in a higher part decides the order: one branch
                             // goes to Dst and the other to tmp, past the final compare. Only when
