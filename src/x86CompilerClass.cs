@@ -1999,20 +1999,20 @@ namespace Compilers
 
                             var tploccur = Ch[i];
 
-                            var srcpart = similpos.GetPart(vr.Offset,
+                            var dstpart = similpos.GetPart(vr.Offset,
                                  vr.Type.Size);
 
                             if (tploccur.Type is FloatType)
                             {
                                 GetNodePos_Float(tploccur,
                                     GetNodePosMode.Default, true);
-                                FltStore(srcpart, data.Scope,
+                                FltStore(dstpart, data.Scope,
                                     vr.Type is NonFltNumType);
                             }
                             else
                             {
                                 var srcpos = GetNodePos(tploccur);
-                                MoveData(srcpart, srcpos, data.Scope,
+                                MoveData(dstpart, srcpos, data.Scope,
                                     vr.Type is SignedType);
                             }
 
