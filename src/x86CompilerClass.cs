@@ -1062,13 +1062,13 @@ namespace Compilers
             var FScopeNode = Container.FuncScope as x86FuncScopeNode;
             var FCData = FScopeNode.ArchData as x86FuncContainerData;
 
-            var splcnt = GetSplPositions(Pos, Arch.RegSize);
+            var splpos = GetSplPositions(Pos, Arch.RegSize);
 
             // Parts are pushed from the highest to the lowest, so the low part ends up at the
             // lowest address.
-            for (int x = splcnt.Length - 1; x >= 0; x--)
+            for (int x = splpos.Length - 1; x >= 0; x--)
             {
-                Append("	push " + splcnt[x] + "\n");
+                Append("	push " + splpos[x] + "\n");
                 FCData.FuncCallPushed += Arch.RegSize;
             }
         }
