@@ -1413,8 +1413,8 @@ namespace Compilers
             }
             else
             {
-                var neweax = Scope.TmpReg;
-                Append("	xor " + neweax + ", " + neweax + "\n");
+                var tmpreg = Scope.TmpReg;
+                Append("	xor " + tmpreg + ", " + tmpreg + "\n");
 
                 ZeroMemGeneral(Dst, Scope);
             }
@@ -1466,11 +1466,11 @@ namespace Compilers
         {
             var regs = GetSplPositions(Dst,
                    Arch.RegSize);
-            var neweax = Scope.TmpReg;
+            var tmpreg = Scope.TmpReg;
 
             foreach (var item in regs)
                 Append("	mov " +
-                item + ", " + neweax + "\n");
+                item + ", " + tmpreg + "\n");
         }
 
         public void MoveData(x86DataPosition Dst,
