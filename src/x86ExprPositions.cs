@@ -563,16 +563,16 @@ namespace Compilers
 		{
 			if(P.DataPos == null)
 			{
-				x86DataCalcPos Size;
+				x86DataCalcPos CalcPos;
 				if(Strict)
 				{
-					Size = P.DataCalcPos;
+					CalcPos = P.DataCalcPos;
 				}
 				else
 				{
-					Size = P.DataCalcPos | x86DataCalcPos.Memory;
+					CalcPos = P.DataCalcPos | x86DataCalcPos.Memory;
 				}
-				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,Size,P.CantBe);
+				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,CalcPos,P.CantBe);
 				// A linked value of a scope below may be computed while the slot holds its value.
 				if(P.DataPos != null) foreach(var C in Children) C.SetUsed(P.DataPos);
 				SetUsedAbove(P.DataPos);
