@@ -792,11 +792,11 @@ namespace Compilers
 					}
 					else
 					{
-						var NodeData = ND2.Output;
+						var Output = ND2.Output;
 						// The node's own output is reused when it is already settled and free. A
 						// position computed later cannot be reused here because its target is not
 						// known yet.
-						if(NodeData != null && !(NodeData is x86PostCalcedPosition) && Allocator.IsFree(NodeData))
+						if(Output != null && !(Output is x86PostCalcedPosition) && Allocator.IsFree(Output))
 						{
 							Allocator.SetUsed(ND2.Output);
 							LND.Position = ND2.Output;
