@@ -244,7 +244,7 @@ namespace Compilers
                 Compiler.Append("\tret\n");
             }
         }
-        private void BeginFunction(Compiler Compiler, x86DataAllocator ContainerData, Dictionary<x86DataPosition, x86DataPosition> Dic)
+        private void BeginFunction(Compiler Compiler, x86DataAllocator ContainerData, Dictionary<x86DataPosition, x86DataPosition> ParamsRegPos)
         {
             var funcData = ArchData as x86FuncContainerData;
 
@@ -261,7 +261,7 @@ namespace Compilers
 
             // Register parameters whose register the body needs are moved to their stack slots
             // here, after the stack is allocated.
-            foreach (var param in Dic)
+            foreach (var param in ParamsRegPos)
             {
                 Compiler.Append("\tmov " + param.Value + ", " + param.Key + "\n");
             }
