@@ -172,7 +172,7 @@ namespace Compilers
                         Id.ArchData = new x86MemPosition(this, T.Size, AsmName, 0, true, 16);
                 }
             }
-            else if (Id is Function Func)
+            else if (Id is Function)
             {
                 // Function addresses are register-sized; the flag marks functions from an import
                 // scope.
@@ -198,7 +198,7 @@ namespace Compilers
         /// </summary>
         public override void OnNewContainer(IdContainer Container)
         {
-            if (Container is FuncScopeNode FuncScope)
+            if (Container is FuncScopeNode)
                 Container.ArchData = new x86FuncContainerData(Container);
             else if (Container is GlobalScopeNode)
             {
