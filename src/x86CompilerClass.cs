@@ -372,10 +372,10 @@ namespace Compilers
             {
                 // A non-boolean operand is compared against a constant made from the node's own
                 // type with value true, so any value becomes a boolean test.
-                var NotEqualNode = new ConstExpressionNode(
+                var TrueNode = new ConstExpressionNode(
                     Node.Type, true, null);
 
-                var Ch1 = new List<ExpressionNode> { Node, NotEqualNode };
+                var Ch1 = new List<ExpressionNode> { Node, TrueNode };
 
                 OpNode = new OpExpressionNode(Operator.Equal, Ch1, null);
             }
@@ -468,12 +468,12 @@ namespace Compilers
                             // For a value split into parts, only the most significant part is
                             // compared signed when the type is signed; the lower parts are always
                             // compared unsigned.
-                            var CanRevEqu = y == 0 &&
+                            var PartSigned = y == 0 &&
                                     OperandsType is SignedType;
                             var truejump = x86Architecture.OpInstruction(Operator.Greater,
-                                       CanRevEqu);
+                                       PartSigned);
                             var falsejump = x86Architecture.OpInstruction(Operator.Less,
-                                CanRevEqu);
+                                PartSigned);
 
                             // A strict difference in a higher part decides the order: one branch
                             // goes to Dst and the other to tmp, past the final compare. Only when
@@ -581,7 +581,6 @@ namespace Compilers
             var size = Node.Type.Size;
 
             var OpNode = Node as OpExpressionNode;
-            var fscope = Container.FuncScope;
             var data = (Node.ArchData as x86NodeData);
 
             if (Node is LinkingNode)
@@ -597,7 +596,6 @@ namespace Compilers
             {
                 var Op = OpNode.Operator;
                 var Ch = OpNode.Children;
-                var ntype = OpNode.Type;
 
                 if (Op == Operator.Call)
                 {
@@ -1064,13 +1062,13 @@ namespace Compilers
             var FScopeNode = Container.FuncScope as x86FuncScopeNode;
             var FCData = FScopeNode.ArchData as x86FuncContainerData;
 
-            var splcnt = GetSplPositions(Pos, Arch.RegSize);
+            var splpos = GetSplPositions(Pos, Arch.RegSize);
 
             // Parts are pushed from the highest to the lowest, so the low part ends up at the
             // lowest address.
-            for (int x = splcnt.Length - 1; x >= 0; x--)
+            for (int x = splpos.Length - 1; x >= 0; x--)
             {
-                Append("	push " + splcnt[x] + "\n");
+                Append("	push " + splpos[x] + "\n");
                 FCData.FuncCallPushed += Arch.RegSize;
             }
         }
@@ -1208,17 +1206,13 @@ namespace Compilers
         void GetCastExprCode_NonFloat(CastExpressionNode CastNode)
         {
             var Ch = CastNode.Child;
-            var fscope = Container.FuncScope;
             var data = CastNode.ArchData as x86NodeData;
-
-            var SrcSize = Ch.Type.Size;
-            var DstSize = CastNode.Type.Size;
 
             var dst = CastNode.GetPosition();
 
             if (Ch.Type is FloatType)
             {
-                var lddst = GetNodePos_Float(Ch,
+                GetNodePos_Float(Ch,
                     GetNodePosMode.Default, true);
 
                 if (dst != null)
@@ -1314,10 +1308,9 @@ namespace Compilers
 
                     if (BinOp.Children.Count > 0)
                     {
-                        var dst = Dst;
                         var refself = true;
 
-                        GetCallExprCode(BinOp, null, dst, refself);
+                        GetCallExprCode(BinOp, null, Dst, refself);
                     }
 
                     return true;
@@ -1420,8 +1413,8 @@ namespace Compilers
             }
             else
             {
-                var neweax = Scope.TmpReg;
-                Append("	xor " + neweax + ", " + neweax + "\n");
+                var tmpreg = Scope.TmpReg;
+                Append("	xor " + tmpreg + ", " + tmpreg + "\n");
 
                 ZeroMemGeneral(Dst, Scope);
             }
@@ -1473,11 +1466,11 @@ namespace Compilers
         {
             var regs = GetSplPositions(Dst,
                    Arch.RegSize);
-            var neweax = Scope.TmpReg;
+            var tmpreg = Scope.TmpReg;
 
             foreach (var item in regs)
                 Append("	mov " +
-                item + ", " + neweax + "\n");
+                item + ", " + tmpreg + "\n");
         }
 
         public void MoveData(x86DataPosition Dst,
@@ -1781,8 +1774,6 @@ namespace Compilers
                     //If data parts have the same size or 
                     //    one of the datas has memory pos type
                     //    -> we don't need the temp register
-                    var str = "	mov ";
-
                     var uco = srcpart as x86ConstPosition;
                     if (uco != null && uco.Unsigned == 0 &&
                         !(dstpart is x86MemPosition))
@@ -1934,7 +1925,6 @@ namespace Compilers
             var data = CastNode.ArchData as x86NodeData;
             var Src = CastNode.Child;
             var SrcMem = GetNodePos(Src);
-            var fscope = Container.FuncScope;
 
             var outreq = data.Output;
             var dst = outreq == null ? null :
@@ -2009,20 +1999,20 @@ namespace Compilers
 
                             var tploccur = Ch[i];
 
-                            var srcpart = similpos.GetPart(vr.Offset,
+                            var dstpart = similpos.GetPart(vr.Offset,
                                  vr.Type.Size);
 
                             if (tploccur.Type is FloatType)
                             {
-                                var ldres = GetNodePos_Float(tploccur,
+                                GetNodePos_Float(tploccur,
                                     GetNodePosMode.Default, true);
-                                FltStore(srcpart, data.Scope,
+                                FltStore(dstpart, data.Scope,
                                     vr.Type is NonFltNumType);
                             }
                             else
                             {
                                 var srcpos = GetNodePos(tploccur);
-                                MoveData(srcpart, srcpos, data.Scope,
+                                MoveData(dstpart, srcpos, data.Scope,
                                     vr.Type is SignedType);
                             }
 
@@ -2039,20 +2029,20 @@ namespace Compilers
             {
                 var fOpNode = Ch[0] as OpExpressionNode;
 
-                // Passes whether the condition is a relational or equality operator, as the Signed
-                // argument, to the branch builder for both arms.
-                var Signed = Operators.IsRelEqualityOp(fOpNode.Operator);
+                // Passes whether the condition is a relational or equality operator, as the
+                // EnableMoveBranch argument, to the branch builder for both arms.
+                var EnableMoveBranch = Operators.IsRelEqualityOp(fOpNode.Operator);
 
-                var lbl1 = Arch.GetNodeCondBrach(this, Container.GlobalScope,
-                    Ch[1], true, false, Signed);
+                var ThenBranch = Arch.GetNodeCondBrach(this, Container.GlobalScope,
+                    Ch[1], true, false, EnableMoveBranch);
 
-                var lbl2 = Arch.GetNodeCondBrach(this, Container.GlobalScope,
-                    Ch[2], false, false, Signed);
+                var ElseBranch = Arch.GetNodeCondBrach(this, Container.GlobalScope,
+                    Ch[2], false, false, EnableMoveBranch);
 
                 GetConditionCode(
                     Ch[0],
-                    lbl1,
-                    lbl2);
+                    ThenBranch,
+                    ElseBranch);
                 return;
             }
             else
@@ -2082,7 +2072,6 @@ namespace Compilers
         {
             var bres = Node.Type as BoolType;
 
-            var fscope = Container.FuncScope;
             var data = Node.ArchData as x86NodeData;
 
             var thenmove = new x86MoveCondBranch(
@@ -2220,7 +2209,7 @@ namespace Compilers
                             }
                             else
                             {
-                                var ldres = GetNodePos_Float(
+                                GetNodePos_Float(
                                     Ch[1], GetNodePosMode.Default, true);
 
                                 FltStore(idpos, data.Scope, false);
@@ -2228,7 +2217,7 @@ namespace Compilers
                         }
                         else
                         {
-                            var ldres = GetNodePos_Float(
+                            GetNodePos_Float(
                                 Ch[1], GetNodePosMode.Default, true);
                         }
                     }

@@ -114,7 +114,6 @@ namespace Compilers
 		/// </summary>
 		public static bool IsMem(this ExpressionNode Node,x86Architecture Arch)
 		{
-			var ND = Node.ArchData as x86NodeData;
 			if(Node is IdExpressionNode)
 			{
 				var N = Node as IdExpressionNode;
@@ -564,16 +563,16 @@ namespace Compilers
 		{
 			if(P.DataPos == null)
 			{
-				x86DataCalcPos Size;
+				x86DataCalcPos CalcPos;
 				if(Strict)
 				{
-					Size = P.DataCalcPos;
+					CalcPos = P.DataCalcPos;
 				}
 				else
 				{
-					Size = P.DataCalcPos | x86DataCalcPos.Memory;
+					CalcPos = P.DataCalcPos | x86DataCalcPos.Memory;
 				}
-				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,Size,P.CantBe);
+				P.DataPos = Allocator.Alloc(P.MinSize,P.MinAlign,CalcPos,P.CantBe);
 				// A linked value of a scope below may be computed while the slot holds its value.
 				if(P.DataPos != null) foreach(var C in Children) C.SetUsed(P.DataPos);
 				SetUsedAbove(P.DataPos);
@@ -793,11 +792,11 @@ namespace Compilers
 					}
 					else
 					{
-						var NodeData = ND2.Output;
+						var Output = ND2.Output;
 						// The node's own output is reused when it is already settled and free. A
 						// position computed later cannot be reused here because its target is not
 						// known yet.
-						if(NodeData != null && !(NodeData is x86PostCalcedPosition) && Allocator.IsFree(NodeData))
+						if(Output != null && !(Output is x86PostCalcedPosition) && Allocator.IsFree(Output))
 						{
 							Allocator.SetUsed(ND2.Output);
 							LND.Position = ND2.Output;
@@ -1070,8 +1069,7 @@ namespace Compilers
 				return true;
 			}
 			
-			var ND2 = Node.ArchData as x86NodeData;
-			var Sc = ND2.Scope;
+			var Sc = ND.Scope;
 			// Only one missing temporary is requested per call. Returning false makes the caller
 			// reserve it and run the whole calculation again.
 			if(AllocType.HasFlag(TmpRegAllocType.Mem) && Sc.TmpMem == null)
@@ -1124,8 +1122,7 @@ namespace Compilers
 		
 		public virtual x86RegList GetRegs()
 		{
-			x86RegList LN = new x86RegList(0);
-			return LN;
+			return new x86RegList(0);
 		}
 		
 		public abstract bool IsEqual(x86DataPosition Pos,bool Size = true);
@@ -1208,8 +1205,7 @@ namespace Compilers
 		
 		public override bool IsEqual(x86DataPosition Pos,bool Size = true)
 		{
-			var Pos2 = Position;
-			return Pos2.IsEqual(Pos,Size);
+			return Position.IsEqual(Pos,Size);
 		}
 		
 		public override string ToString()
