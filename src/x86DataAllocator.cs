@@ -129,13 +129,13 @@ namespace Compilers
         public static int[] RegAllocSequence = new[]
         {
             0, //eax
-            2, //ecx
-            1, //ebx
-            3, //edx
-            4, //esp
-            5, //ebp
-            6, //esi
-            7, //edi
+            2, //edx
+            1, //ecx
+            3, //ebx
+            4, //esi
+            5, //edi
+            6, //ebp
+            7, //r8
             8, 9, 10, 11, 12, 13, 14, 15
         };
 
